@@ -1,0 +1,15 @@
+using Android.App;
+using AndroidX.Fragment.App;
+
+namespace ByMeConfigurator.Droid.UI.Drawer.Batch
+{
+    [Activity(Theme = "@style/AppTheme.Wizard", WindowSoftInputMode = Android.Views.SoftInput.AdjustResize)]
+    public class PlantDeliveryBatchActivity : BaseBatchActivity
+    {
+        protected override Fragment CreateContainedFragment()
+        {
+            // PlantUID comes from the base batch activity.
+            return PlantDeliveryBatchFragment.NewInstance(PlantUID);
+        }
+    }
+}

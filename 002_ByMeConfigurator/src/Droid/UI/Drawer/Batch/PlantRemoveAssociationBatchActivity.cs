@@ -1,0 +1,17 @@
+using Android.App;
+using AndroidX.Fragment.App;
+
+namespace ByMeConfigurator.Droid.UI.Drawer.Batch
+{
+    [Activity(Theme = "@style/AppTheme.Wizard", WindowSoftInputMode = Android.Views.SoftInput.AdjustResize)]
+    public class PlantRemoveAssociationBatchActivity : BaseBatchActivity
+    {
+        /// <summary>
+        /// PlantUID comes from the base batch activity.
+        /// </summary>
+        protected override Fragment CreateContainedFragment()
+        {
+            return PlantRemoveAssociationBatchFragment.NewInstance(PlantUID);
+        }
+    }
+}

@@ -1,0 +1,16 @@
+using Android.App;
+using Android.Views;
+using AndroidX.Fragment.App;
+using ByMeConfigurator.Droid.UI.Common;
+
+namespace ByMeConfigurator.Droid.UI.Drawer.Other
+{
+    [Activity(WindowSoftInputMode = SoftInput.StateHidden, Theme = "@style/AppTheme.Wizard")]
+    public class ExportCustomTextsActivity : BaseTextFileExportActivity
+    {
+        protected override Fragment CreateContainedFragment()
+        {
+            return ExportCustomTextsFragment.NewInstance(DeviceUID);
+        }
+    }
+}
