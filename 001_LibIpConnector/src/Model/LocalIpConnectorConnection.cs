@@ -1,3 +1,4 @@
+using LibIpConnector.Messages;
 using LibIpConnector.Messages.Requests;
 using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
@@ -5,7 +6,6 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using Websockets;
-using Zeroconf;
 
 namespace LibIpConnector.Model
 {
@@ -156,7 +156,7 @@ namespace LibIpConnector.Model
         {
             //Register the ssl chain validation request (useful for localhost certificate validation)
             connection.OnServerCustomValidationRequested += Connection_OnServerCustomValidationRequested;
-            connection.Open(address, this.WebsocketProtocol, null, this.overrideWebsocketSslChainValidation);
+            connection.Open(address, WebsocketProtocol, null, this.overrideWebsocketSslChainValidation);
         }
 
         private bool Connection_OnServerCustomValidationRequested(object arg)

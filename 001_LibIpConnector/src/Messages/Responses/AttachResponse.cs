@@ -93,6 +93,23 @@ namespace LibIpConnector.Messages.Responses
         /// </summary>
         public const string UserTypeVGIP = "vgip";
 
+        /// <summary>
+        /// The function name.
+        /// </summary>
+        public const string Name = FunctionAttach;
+
+        /// <summary>
+        /// Error codes of the attach reply.
+        /// </summary>
+        public enum ConnectorErrorCode
+        {
+            NoError = ReturnCodeNoError,
+            AuthAndPrivilegeCheckingFail = ReturnCodeErrorPermissionDenied,
+            UnauthorisedInstaller = ReturnCodeErrorSystemBlock,
+            AttachAlreadyInProgress = ReturnCodeErrorSessionAlreadyStarted,
+            MemoryAllocationError = ReturnCodeErrorBusy
+        }
+
         #endregion // Constants
 
         #region Properties

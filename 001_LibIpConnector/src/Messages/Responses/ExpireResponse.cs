@@ -43,6 +43,15 @@ namespace LibIpConnector.Messages.Responses
         /// </summary>
         public const int ReasonOther = 3;
 
+        /// <summary>
+        /// Reasons the client acts on.
+        /// </summary>
+        public enum ReasonCode
+        {
+            ExpiredByCondition = ReasonTimeout,
+            ExpiredByToken = ReasonTokenRenewal
+        }
+
         #endregion // Constants
 
         #region Properties

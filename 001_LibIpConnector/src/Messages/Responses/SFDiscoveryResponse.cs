@@ -14,6 +14,11 @@ namespace LibIpConnector.Messages.Responses
         #region Properties
 
         /// <summary>
+        /// The function name.
+        /// </summary>
+        public const string Name = FunctionSFDiscovery;
+
+        /// <summary>
         /// Message Function.
         /// </summary>
         public override string Function { get { return FunctionSFDiscovery; } }
