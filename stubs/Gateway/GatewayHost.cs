@@ -1,0 +1,405 @@
+// Stand-in for a gateway on the LAN: ipconnector session/attach websockets, its web page and its DNS-SD answer, on one loopback address.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Server.Kestrel.Https;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Gateway
+{
+    public class GatewayHost
+    {
+        public const int SessionPort = 9000;
+        public const int AttachPort = 9001;
+        public const int WebPort = 443;
+        private const string Protocol = "ipconnector-protocol";
+        private const string ConfDocElement = "SFE_State_ConfDoc";
+
+        private readonly List<Client> clients = new List<Client>();
+        private WebApplication app;
+        private DnsSdResponder dnsSd;
+
+        public GatewayConfig Config { get; private set; }
+
+        // Error code sent to a refused attach (PermissionDenied).
+        public int RefusalCode { get; set; } = 2;
+
+        public async Task StartAsync(string ipAddress, GatewayConfig config)
+        {
+            Config = config;
+            var ip = IPAddress.Parse(ipAddress);
+            var certs = Path.Combine(AppContext.BaseDirectory, "certs");
+            var issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
+            var https = new HttpsConnectionAdapterOptions { ServerCertificate = CreateLeaf(ip, issuer), ServerCertificateChain = new X509Certificate2Collection(issuer) };
+
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.Logging.ClearProviders();
+            builder.Services.AddSingleton<IHostLifetime, NoLifetime>();
+            builder.WebHost.ConfigureKestrel(k =>
+            {
+                foreach (var port in new[] { SessionPort, AttachPort, WebPort })
+                {
+                    k.Listen(ip, port, l => l.UseHttps(https));
+                }
+            });
+            app = builder.Build();
+            app.UseWebSockets();
+            app.Map("/wss", ServeWebsocket);
+            app.MapGet("/", () => Results.Content("<html><body><h1>" + WebUtility.HtmlEncode(Config.Name) + "</h1></body></html>", "text/html")).RequireHost("*:" + WebPort);
+            await app.StartAsync();
+            dnsSd = new DnsSdResponder(ip, config, SessionPort);
+        }
+
+        public async Task StopAsync()
+        {
+            dnsSd?.Dispose();
+            if (app != null)
+            {
+                await app.StopAsync();
+                await app.DisposeAsync();
+            }
+        }
+
+        private static X509Certificate2 CreateLeaf(IPAddress ip, X509Certificate2 issuer)
+        {
+            var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+            var request = new CertificateRequest("CN=" + ip, key, HashAlgorithmName.SHA256);
+            var san = new SubjectAlternativeNameBuilder();
+            san.AddIpAddress(ip);
+            request.CertificateExtensions.Add(san.Build());
+            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
+            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
+            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
+            var serial = RandomNumberGenerator.GetBytes(12);
+            serial[0] &= 0x7F;
+            return request.Create(issuer, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), serial).CopyWithPrivateKey(key);
+        }
+
+        private async Task ServeWebsocket(HttpContext context)
+        {
+            if (!context.WebSockets.IsWebSocketRequest)
+            {
+                context.Response.StatusCode = 400;
+                return;
+            }
+            var client = new Client(await context.WebSockets.AcceptWebSocketAsync(context.WebSockets.WebSocketRequestedProtocols.Contains(Protocol) ? Protocol : null), app.Lifetime.ApplicationStopping);
+            bool attachSocket = context.Connection.LocalPort == AttachPort;
+            lock (clients)
+            {
+                clients.Add(client);
+            }
+            try
+            {
+                string text;
+                bool open = true;
+                while (open && (text = await client.ReceiveAsync()) != null)
+                {
+                    JObject request;
+                    try
+                    {
+                        request = JObject.Parse(text);
+                    }
+                    catch (JsonException)
+                    {
+                        await client.SendAsync("1");
+                        continue;
+                    }
+                    try
+                    {
+                        open = attachSocket ? await HandleAttachSocketAsync(client, request) : await HandleSessionSocketAsync(client, request);
+                    }
+                    catch (Exception e) when (e is not WebSocketException && e is not OperationCanceledException)
+                    {
+                        await client.SendAsync(Reply(request, 7));
+                    }
+                }
+            }
+            catch (Exception e) when (e is WebSocketException || e is OperationCanceledException)
+            {
+            }
+            finally
+            {
+                lock (clients)
+                {
+                    clients.Remove(client);
+                }
+            }
+        }
+
+        private async Task<bool> HandleSessionSocketAsync(Client client, JObject request)
+        {
+            if ((string)request["function"] != "session")
+            {
+                await client.SendAsync(Reply(request, 8));
+                return true;
+            }
+            await client.SendAsync(Reply(request, 0, new JArray(new JObject { ["communication"] = new JObject { ["ipport"] = AttachPort } })));
+            return true;
+        }
+
+        private async Task<bool> HandleAttachSocketAsync(Client client, JObject request)
+        {
+            string function = (string)request["function"];
+            var args = request["args"] as JArray ?? new JArray();
+            long.TryParse((string)request["msgid"], out long msgId);
+            client.LastMessageId = Math.Max(client.LastMessageId, msgId);
+            if (function != "attach" && (client.Token == null || (string)request["token"] != client.Token))
+            {
+                await client.SendAsync(Reply(request, 5));
+                return true;
+            }
+            JArray result = null;
+            switch (function)
+            {
+                case "attach":
+                    var credential = args[0]["credential"];
+                    if (Config.RefusedUsers.Contains((string)credential["useruid"]))
+                    {
+                        await client.SendAsync(Reply(request, RefusalCode));
+                        return true;
+                    }
+                    client.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                    lock (Config)
+                    {
+                        result = new JArray(new JObject
+                        {
+                            ["token"] = client.Token, ["password"] = credential["password"], ["plantuid"] = Config.PlantUid, ["plantname"] = Config.PlantName,
+                            ["usertype"] = "inst", ["sfcategory"] = new JArray(Config.SFCategories),
+                            ["serverinfo"] = new JObject
+                            {
+                                ["manufacturertag"] = "Melveto", ["model"] = Config.Model, ["deviceuid"] = Config.Duid, ["mac"] = Config.Mac, ["sfmodelversion"] = "1.0.0",
+                                ["softwareversion"] = Config.SoftwareVersion, ["firmwareversion"] = Config.FirmwareVersion, ["dbmodelversion"] = "1",
+                                ["hardwareversion"] = Config.HardwareVersion, ["hash"] = "", ["protocolversion"] = "2.2"
+                            }
+                        });
+                    }
+                    break;
+                case "sfdiscovery":
+                    string category = (string)args[0]["sfcategory"];
+                    lock (Config)
+                    {
+                        result = new JArray(Config.SystemFunctions.Where(sf => sf.Category == category).Select(sf => new JObject
+                        {
+                            ["idsf"] = sf.IdSf, ["sftype"] = sf.SFType, ["sstype"] = sf.SSType, ["name"] = sf.Name,
+                            ["elements"] = new JArray(sf.Elements.Select(e => new JObject { ["sfetype"] = e.SFEType, ["value"] = ValueOf(e), ["enable"] = e.Enable }))
+                        }));
+                    }
+                    break;
+                case "getstatus":
+                    lock (Config)
+                    {
+                        result = new JArray(args.Select(a => Status(FindSF((long)a["idsf"]), a["sfetype"].ToObject<List<string>>())));
+                    }
+                    break;
+                case "doaction":
+                    lock (Config)
+                    {
+                        foreach (var a in args)
+                        {
+                            Apply(FindSF((long)a["idsf"]), (string)a["sfetype"], (string)a["value"]);
+                        }
+                    }
+                    await client.SendAsync(Reply(request, 0));
+                    foreach (long idsf in args.Select(a => (long)a["idsf"]).Distinct())
+                    {
+                        await PushChangeStatusAsync(idsf);
+                    }
+                    return true;
+                case "register":
+                case "unregister":
+                    lock (clients)
+                    {
+                        foreach (var a in args)
+                        {
+                            client.Registrations.Remove((long)a["idsf"]);
+                            if (function == "register")
+                            {
+                                client.Registrations.Add((long)a["idsf"], a["sfetype"]?.ToObject<List<string>>() ?? new List<string>());
+                            }
+                        }
+                    }
+                    result = new JArray();
+                    break;
+                case "keepalive":
+                    break;
+                case "detach":
+                    await client.SendAsync(Reply(request, 0));
+                    await client.CloseAsync();
+                    return false;
+                default:
+                    await client.SendAsync(Reply(request, 8));
+                    return true;
+            }
+            await client.SendAsync(Reply(request, 0, result));
+            return true;
+        }
+
+        private async Task PushChangeStatusAsync(long idsf)
+        {
+            List<(Client Client, List<string> Types)> registered;
+            lock (clients)
+            {
+                registered = clients.Where(c => c.Registrations.ContainsKey(idsf)).Select(c => (c, c.Registrations[idsf])).ToList();
+            }
+            foreach (var (client, types) in registered)
+            {
+                JObject status;
+                lock (Config)
+                {
+                    status = Status(FindSF(idsf), types);
+                }
+                try
+                {
+                    await client.SendAsync(new JObject
+                    {
+                        ["function"] = "changestatus", ["type"] = "request", ["source"] = Config.Duid, ["msgid"] = (++client.LastMessageId).ToString(),
+                        ["args"] = new JArray(status), ["params"] = new JArray(new JObject { ["requiredresp"] = false })
+                    });
+                }
+                catch (Exception)
+                {
+                    // A client that went away gets no push.
+                }
+            }
+        }
+
+        private SystemFunction FindSF(long idsf)
+        {
+            return Config.SystemFunctions.First(sf => sf.IdSf == idsf);
+        }
+
+        // Element values of one SF; an empty type list means all of them.
+        private JObject Status(SystemFunction sf, List<string> sfeTypes)
+        {
+            var elements = sf.Elements.Where(e => sfeTypes.Count == 0 || sfeTypes.Contains(e.SFEType));
+            return new JObject { ["idsf"] = sf.IdSf, ["elements"] = new JArray(elements.Select(e => new JObject { ["sfetype"] = e.SFEType, ["value"] = ValueOf(e) })) };
+        }
+
+        private string ValueOf(SFElement element)
+        {
+            return element.SFEType == ConfDocElement ? Config.ConfDoc() : element.Value;
+        }
+
+        private void Apply(SystemFunction sf, string sfeType, string value)
+        {
+            sf.Elements.First(e => e.SFEType == sfeType).Value = value;
+            switch (sfeType)
+            {
+                case "SFE_Cmd_DeviceName":
+                    Config.Name = value;
+                    break;
+                case "SFE_Cmd_PlantName":
+                    Config.PlantName = value;
+                    break;
+                case "SFE_Cmd_PlantUniqueID":
+                    Config.PlantUid = value;
+                    break;
+            }
+        }
+
+        private JObject Reply(JObject request, int error, JArray result = null)
+        {
+            var reply = new JObject
+            {
+                ["function"] = request["function"], ["type"] = "response", ["source"] = Config.Duid, ["target"] = request["source"],
+                ["msgid"] = (string)request["msgid"], ["error"] = error
+            };
+            if (result != null)
+            {
+                reply["result"] = result;
+            }
+            return reply;
+        }
+
+        // Leaves SIGTERM/SIGINT to the process instead of the host.
+        private class NoLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        }
+
+        private class Client
+        {
+            private readonly WebSocket socket;
+            private readonly CancellationToken stopping;
+            private readonly SemaphoreSlim sendLock = new SemaphoreSlim(1, 1);
+
+            public string Token { get; set; }
+            public long LastMessageId { get; set; }
+            public Dictionary<long, List<string>> Registrations { get; } = new Dictionary<long, List<string>>();
+
+            public Client(WebSocket socket, CancellationToken stopping)
+            {
+                this.socket = socket;
+                this.stopping = stopping;
+            }
+
+            public Task SendAsync(JObject message)
+            {
+                return SendAsync(message.ToString(Formatting.None));
+            }
+
+            public async Task SendAsync(string text)
+            {
+                await sendLock.WaitAsync();
+                try
+                {
+                    await socket.SendAsync(Encoding.UTF8.GetBytes(text), WebSocketMessageType.Text, true, stopping);
+                }
+                finally
+                {
+                    sendLock.Release();
+                }
+            }
+
+            // Next text frame, or null once the peer closed.
+            public async Task<string> ReceiveAsync()
+            {
+                var buffer = new byte[8192];
+                var text = new MemoryStream();
+                WebSocketReceiveResult received;
+                do
+                {
+                    received = await socket.ReceiveAsync(buffer, stopping);
+                    if (received.MessageType == WebSocketMessageType.Close)
+                    {
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, stopping);
+                        return null;
+                    }
+                    text.Write(buffer, 0, received.Count);
+                }
+                while (!received.EndOfMessage);
+                return Encoding.UTF8.GetString(text.ToArray());
+            }
+
+            public async Task CloseAsync()
+            {
+                await sendLock.WaitAsync();
+                try
+                {
+                    await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "detach", stopping);
+                }
+                finally
+                {
+                    sendLock.Release();
+                }
+            }
+        }
+    }
+}
