@@ -64,7 +64,7 @@ namespace Cloud
                 return Results.NoContent();
             });
 
-            // GatewayAssociation: plantuid from the device record, isonline when the relay reaches the gateway, installer access from the plant.
+            // GatewayAssociation: plantuid from the device record, online when the relay reaches the gateway, installer access from the plant.
             api.MapGet("/associations", (HttpContext c) =>
             {
                 lock (s)
@@ -74,8 +74,8 @@ namespace Cloud
                         string puid = CloudStore.Str(s.Device(a.Key), "plantuid");
                         return new JObject
                         {
-                            ["deviceuid"] = a.Key, ["plantuid"] = puid, ["password"] = a.Value, ["isonline"] = s.Relay.ContainsKey(a.Key),
-                            ["isinstalleraccessallowed"] = (bool?)s.Plant(puid)?["installerremoteaccess"] ?? true
+                            ["duid"] = a.Key, ["plantuid"] = puid, ["password"] = a.Value, ["online"] = s.Relay.ContainsKey(a.Key),
+                            ["installerremoteaccess"] = (bool?)s.Plant(puid)?["installerremoteaccess"] ?? true
                         };
                     }));
                 }
@@ -83,7 +83,7 @@ namespace Cloud
             api.MapPost("/associations", async (HttpContext c) =>
             {
                 var body = await Body(c);
-                string duid = CloudStore.Str(body, "deviceuid"), password = CloudStore.Str(body, "password");
+                string duid = CloudStore.Str(body, "duid"), password = CloudStore.Str(body, "password");
                 if (string.IsNullOrEmpty(duid) || string.IsNullOrEmpty(password))
                 {
                     return Results.BadRequest();
@@ -247,7 +247,7 @@ namespace Cloud
                 string lang = c.Request.Query["langcode"].ToString().ToUpperInvariant();
                 lock (s)
                 {
-                    return Json(s.Nations.Select(n => new JObject { ["code"] = n["code"], ["localizedname"] = n["names"][lang] ?? n["names"]["EN"] }));
+                    return Json(s.Nations.Select(n => new JObject { ["code"] = n["code"], ["name"] = n["names"][lang] ?? n["names"]["EN"] }));
                 }
             });
 

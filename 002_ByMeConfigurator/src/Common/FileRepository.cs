@@ -7,8 +7,6 @@ using System.Threading.Tasks;
 using System.IO;
 using Newtonsoft.Json;
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Common.Interface;
-using Microsoft.IdentityModel.Tokens;
 using PCLStorage;
 using SharpCompress.Archives;
 using SharpCompress.Archives.Zip;

@@ -36,7 +36,7 @@ namespace ByMeConfigurator.Common.Model
             {
                 if (!this.IsRemovalOperation &&  !this.IsDisassociateOperation) 
                    if(this.OperationParameters!= null && this.OperationParameters.Count > 0)
-                      await dataService.ConfigureGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<ByMeGateway>(this.OperationParameters[0]));
+                      await dataService.ConfigureGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<ByMeGateway>((string)this.OperationParameters[0]));
                    else
                       PCLLogger.Error($"Invalid device operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 operationsRepository.SetObjectSynchronized(user, this);
@@ -98,7 +98,7 @@ namespace ByMeConfigurator.Common.Model
                    await dataService.RemoveDeviceFromPlant(DeviceUID, PlantUID, this.OperationType == OperationType.ForcedRemove);
                 }
                 else if (this.OperationParameters != null && this.OperationParameters.Count > 0)
-                   await dataService.AssociateGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<GatewayAssociation>(this.OperationParameters[0]));
+                   await dataService.AssociateGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<GatewayAssociation>((string)this.OperationParameters[0]));
                 else
                    PCLLogger.Error($"Invalid association operation for device {DeviceUID}, plant {PlantUID}, operation type {OperationType.ToString()}");
                 operationsRepository.SetObjectSynchronized(user, this);

@@ -16,9 +16,14 @@ namespace ByMeConfigurator.Common.Service
     /// </summary>
     public class AuthenticationManager
     {
-        private const string BaseUrl = "prod.cloud.example";
+        private const string DefaultBaseUrl = "prod.cloud.example";
+        private static readonly string BaseUrl = Environment.GetEnvironmentVariable("BYME_CLOUD_HOST") is string host && host.Length > 0 ? host : DefaultBaseUrl;
         public const string RedirectUrlSchema = "com.example.configurator.installer.prod";
         private const string AccountAppName = "com.example.configurator.installer.prod";
+        /// <summary>
+        /// Account property whose presence asks Login to persist the account.
+        /// </summary>
+        public const string ACCOUNT_KEEP_LOGGED = "keep_logged";
 
         /// <summary>
         /// Keeps the login in the library's embedded web view instead of the system browser.

@@ -154,7 +154,7 @@ namespace ByMeConfigurator.Common.Service
             // 12 or fewer, the result is always an empty list, whatever the firmware versions are.
             if (plantDevices.FindAll(device => device.DeviceClass == BaseByMeGateway.ModelClass.Mts).Count > 12)
             {
-                List<ByMeGateway> nonMtsDevices = plantDevices.FindAll(device => device.DeviceClass == BaseByMeGateway.ModelClass.Agp || device.DeviceClass == BaseByMeGateway.ModelClass.Vg || device.DeviceClass == BaseByMeGateway.ModelClass.Saig);
+                List<ByMeGateway> nonMtsDevices = plantDevices.FindAll(device => device.DeviceClass == BaseByMeGateway.ModelClass.Ag || device.DeviceClass == BaseByMeGateway.ModelClass.Vg || device.DeviceClass == BaseByMeGateway.ModelClass.Saig);
                 String minimunVersionTarget = null;
 
                 foreach (ByMeGateway device in nonMtsDevices)
@@ -382,7 +382,7 @@ namespace ByMeConfigurator.Common.Service
                     return false;
                 }
             }
-            else if (deviceToAdd.DeviceClass == BaseByMeGateway.ModelClass.Agp && p.Type == Plant.PlantType.SMART)
+            else if (deviceToAdd.DeviceClass == BaseByMeGateway.ModelClass.Ag && p.Type == Plant.PlantType.SMART)
             {
                 return false;
             }
@@ -516,7 +516,7 @@ namespace ByMeConfigurator.Common.Service
                 // plants, and plants whose validation rules are off, queue only failures that
                 // ShouldBeTreatedAsFailure accepts. All other plants always mark the submission as
                 // delayed.
-                if (plant.Type == Plant.PlantType.STANDARD || plant.UserValidationRules == Plant.ValidationRules.False)
+                if (plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO)
                 {
                     delayedSubmission = e.ShouldBeTreatedAsFailure();
                 }
@@ -532,16 +532,16 @@ namespace ByMeConfigurator.Common.Service
             {
                 // For a plant that is validated and not STANDARD, a delayed submission leaves
                 // local state untouched and is not queued. The caller only sees the status code.
-                if ((plant.Type == Plant.PlantType.STANDARD || plant.UserValidationRules == Plant.ValidationRules.False || !delayedSubmission))
+                if ((plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO || !delayedSubmission))
                 {
                     // The local copy is written on cloud success, or when a STANDARD plant's
                     // request is deferred. In the deferred case the cached plant reflects the
                     // change before the server does.
-                    if (responseCode == System.Net.HttpStatusCode.OK || (delayedSubmission && plant.Type == Plant.PlantType.STANDARD))
+                    if (responseCode == System.Net.HttpStatusCode.OK || (delayedSubmission && plant.Type == Plant.PlantType.PRO))
                     {
                         await plantRepo.Update(AuthenticationManager.User, plant);
                     }
-                    if (delayedSubmission && plant.Type == Plant.PlantType.STANDARD)
+                    if (delayedSubmission && plant.Type == Plant.PlantType.PRO)
                     {
                         // The full plant is serialized into the operation so that the queued Add
                         // or Update can be replayed later without the in-memory object.
@@ -595,7 +595,7 @@ namespace ByMeConfigurator.Common.Service
             catch (DataServiceException e)
             {
                 responseCode = e.Response != null ? e.Response.StatusCode : System.Net.HttpStatusCode.GatewayTimeout;
-                if (plant.Type == Plant.PlantType.STANDARD || plant.UserValidationRules == Plant.ValidationRules.False)
+                if (plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO)
                 {
                     delayedSubmission = e.ShouldBeTreatedAsFailure();
                 }
@@ -612,7 +612,7 @@ namespace ByMeConfigurator.Common.Service
                 // This runs after the return value has already been chosen. Local data is removed
                 // when the cloud call succeeds, or when the plant's rules allow offline removal. A
                 // validated non-STANDARD plant with a delayed removal keeps its local data.
-                if ((plant.Type == Plant.PlantType.STANDARD || plant.UserValidationRules == Plant.ValidationRules.False || !delayedSubmission))
+                if ((plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO || !delayedSubmission))
                 {
                     ApplicationUser user = AuthenticationManager.User;
                     PlantOperation operation = new PlantOperation(plant) { OperationType = OperationType.Remove };
@@ -792,7 +792,7 @@ namespace ByMeConfigurator.Common.Service
                 AssociationOperation operation = new AssociationOperation(device.DeviceUID, device.PlantUID);
                 // The forced flag is kept in the queued operation type, so a retry repeats the
                 // same forced or normal removal.
-                operation.OperationType = forced ? OperationType.RemoveDeviceFromPlantForced : OperationType.RemoveDeviceFromPlant;
+                operation.OperationType = forced ? OperationType.ForcedRemove : OperationType.Remove;
                 await associationRepository.Remove(user, device.DeviceUID);
                 await repositorySource.GatewayRepository.Remove(user, device.DeviceUID);
                 if (delayedSubmission)
@@ -1578,7 +1578,7 @@ namespace ByMeConfigurator.Common.Service
             // Order: Agp first, then Bluetooth, Saig, Vg, Other, then the remaining classes, with
             // Mts last. Ties are broken by DisplayName. Two devices of the same leading class both
             // return -1, so their relative order is not defined by this comparer.
-            gatewaysToSort.Sort((g1, g2) => g1.DeviceClass == BaseByMeGateway.ModelClass.Agp ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Agp ? 1 :
+            gatewaysToSort.Sort((g1, g2) => g1.DeviceClass == BaseByMeGateway.ModelClass.Ag ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Ag ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Bluetooth ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Bluetooth ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Saig ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Saig ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Vg ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Vg ? 1 :

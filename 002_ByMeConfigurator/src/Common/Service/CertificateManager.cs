@@ -2,7 +2,6 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common;
-using Java.IO;
 
 namespace ByMeConfigurator.Common.Service
 {

@@ -1,10 +1,7 @@
 #region Using Directives
 
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Common.Persistency;
-using ByMeConfigurator.Common.Resources;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.KNXProject.Wrapper;
 using System;
 using System.Collections.Generic;
 

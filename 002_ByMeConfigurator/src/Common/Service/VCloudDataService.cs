@@ -47,7 +47,8 @@ namespace ByMeConfigurator.Common.Service
             }
         }
 
-        public const String BaseUrl = "prod.melveto.cloud";
+        public const String DefaultBaseUrl = "prod.melveto.cloud";
+        public static readonly String BaseUrl = Environment.GetEnvironmentVariable("BYME_CLOUD_HOST") is string host && host.Length > 0 ? host : DefaultBaseUrl;
         const String BaseUrlTemplate = "https://{0}/ngvcloud/";
         const String InstallerDomainUrl = "inst/";
         const string PushTokenUrl = "inst/pushtoken";

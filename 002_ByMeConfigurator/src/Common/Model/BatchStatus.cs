@@ -1,0 +1,11 @@
+namespace ByMeConfigurator.Common.Model
+{
+    public enum BatchStatus
+    {
+        Working,
+        Success,
+        Failure,
+        NotAllowed,
+        UnsupportedOperation
+    }
+}

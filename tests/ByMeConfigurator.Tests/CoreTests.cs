@@ -1,0 +1,177 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using ByMeConfigurator.Common;
+using ByMeConfigurator.Common.Model;
+using ByMeConfigurator.Common.Service;
+using Xamarin.Auth;
+using Xunit;
+
+namespace ByMeConfigurator.Tests
+{
+    /// <summary>
+    /// The app core's local rules: encrypted repositories, archives, the offline operation queue.
+    /// Each test gets its own data folder through BYME_DATA_DIR.
+    /// </summary>
+    public class CoreTests : IDisposable
+    {
+        private readonly string dataDir = Path.Combine(Path.GetTempPath(), "byme-core-" + Guid.NewGuid().ToString("N"));
+
+        public CoreTests()
+        {
+            Environment.SetEnvironmentVariable("BYME_DATA_DIR", dataDir);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Directory.Delete(dataDir, true);
+            }
+            catch (IOException)
+            {
+                // The logger may still be writing its file.
+            }
+        }
+
+        private static string Base64Url(string text) => Convert.ToBase64String(Encoding.UTF8.GetBytes(text)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+
+        private static Account SignedIn(string userUID)
+        {
+            long exp = DateTimeOffset.UtcNow.AddHours(1).ToUnixTimeSeconds();
+            string token = Base64Url("{\"alg\":\"RS256\"}") + "." + Base64Url($"{{\"sub\":\"{userUID}\",\"email\":\"{userUID}@example.com\",\"exp\":{exp}}}") + ".signature";
+            return new Account(string.Empty, new Dictionary<string, string> { { "access_token", token }, { "refresh_token", "refresh-" + userUID } });
+        }
+
+        /// <summary>
+        /// What an app restart does to a repository singleton: a new instance that reads its file.
+        /// </summary>
+        private static Task<T> Restart<T>(Func<Task<T>> getInstance)
+        {
+            typeof(T).GetField("_instance", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            return getInstance();
+        }
+
+        [Fact]
+        public async Task PlantRepository_ReadsBackAfterRestartOnlyForItsUser()
+        {
+            var alice = new ApplicationUser(SignedIn("alice"));
+            var bob = new ApplicationUser(SignedIn("bob"));
+            Assert.Equal(alice.CreateRepositoryPassword(), new ApplicationUser(SignedIn("alice")).CreateRepositoryPassword());
+
+            PlantRepository repository = await Restart(() => PlantRepository.GetInstanceAsync(alice.CreateRepositoryPassword()));
+            await repository.Update(alice, new Plant { PlantUID = "plant-1", PlantName = "Villa Rossi" });
+            Assert.DoesNotContain("Villa Rossi", File.ReadAllText(Path.Combine(dataDir, "repositories", "plants.json")));
+
+            repository = await Restart(() => PlantRepository.GetInstanceAsync(alice.CreateRepositoryPassword()));
+            Assert.Equal("Villa Rossi", repository.GetPlant(alice, "plant-1")?.PlantName);
+            Assert.Empty(repository.GetPlants(bob));
+
+            repository = await Restart(() => PlantRepository.GetInstanceAsync(bob.CreateRepositoryPassword()));
+            Assert.Empty(repository.GetPlants(alice));
+            Assert.Empty(repository.GetPlants(bob));
+        }
+
+        [Fact]
+        public async Task UnzipFile_KeepsEntriesInsideTheTargetFolder()
+        {
+            var zip = new MemoryStream();
+            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
+            {
+                foreach (string name in new[] { "logic/program.txt", "../evil.txt" })
+                {
+                    using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
+                    {
+                        writer.Write("content of " + name);
+                    }
+                }
+            }
+            zip.Position = 0;
+
+            await FileRepository.Instance.UnzipFile(zip, "unzipped");
+
+            Assert.Equal("content of logic/program.txt", File.ReadAllText(Path.Combine(dataDir, "unzipped", "logic", "program.txt")));
+            Assert.False(File.Exists(Path.Combine(dataDir, "evil.txt")));
+        }
+
+        [Fact]
+        public async Task FirmwareMetadata_IsReadFromThePackage()
+        {
+            var package = new MemoryStream();
+            using (var archive = new ZipArchive(package, ZipArchiveMode.Create, true))
+            {
+                using (var writer = new StreamWriter(archive.CreateEntry("firmware.zip").Open()))
+                {
+                    writer.Write("payload");
+                }
+                using (var writer = new StreamWriter(archive.CreateEntry("metadata.json").Open()))
+                {
+                    writer.Write("{\"model\":\"MTS7\",\"version\":\"2.1.0\",\"type\":\"firmware\"}");
+                }
+            }
+            package.Position = 0;
+
+            FirmwareMetadata metadata = await FileRepository.Instance.ExtractFirmwareMetadata(package);
+
+            Assert.Equal("MTS7", metadata.Model);
+            Assert.Equal("2.1.0", metadata.Version);
+            metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS7" }, false);
+            Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS7" }, true));
+            Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS10" }, false));
+        }
+
+        [Fact]
+        public async Task OfflineChange_IsKeptInTheOperationQueue()
+        {
+            AuthenticationManager.Login(SignedIn("carla"));
+            ApplicationUser user = AuthenticationManager.User;
+            var repositories = new Repositories
+            {
+                PlantRepository = await Restart(() => PlantRepository.GetInstanceAsync(user.CreateRepositoryPassword())),
+                OperationQueueRepository = await Restart(() => OperationQueueRepository.GetInstanceAsync(user.CreateRepositoryPassword())),
+            };
+            VCloudDataService.Instance.OfflineMode = true;
+            try
+            {
+                await new Helper(repositories).CreateOrUpdatePlant(new Plant { PlantUID = "plant-2", PlantName = "Offline plant", Type = Plant.PlantType.PRO });
+            }
+            finally
+            {
+                VCloudDataService.Instance.OfflineMode = false;
+            }
+
+            Assert.Equal("Offline plant", repositories.PlantRepository.GetPlant(user, "plant-2")?.PlantName);
+            OperationQueueRepository queue = await Restart(() => OperationQueueRepository.GetInstanceAsync(user.CreateRepositoryPassword()));
+            PlantOperation operation = Assert.IsType<PlantOperation>(Assert.Single(queue.GetOperations(user)));
+            Assert.Equal("plant-2", operation.PlantUID);
+            Assert.Equal(OperationType.Add, operation.OperationType);
+        }
+
+        private class Repositories : IRepositorySource
+        {
+            public PlantRepository PlantRepository { get; set; }
+            public GatewayAssociationRepository AssociationRepository { get; set; }
+            public ByMeGatewayRepository GatewayRepository { get; set; }
+            public DeviceConnectionRestoreRepository DeviceConnectionRestoreRepository { get; set; }
+            public OperationQueueRepository OperationQueueRepository { get; set; }
+        }
+
+        private class Helper : BaseByMeHelper
+        {
+            public Helper(IRepositorySource repositorySource) : base(repositorySource)
+            {
+            }
+
+            public override Task<bool> TryConnectionAvailability(string url, bool userAuthenticationNeeded, string attachToken, CancellationToken cancellationToken, Func<X509Certificate2, bool> verifyCertificateMethod)
+            {
+                return Task.FromResult(false);
+            }
+        }
+    }
+}
