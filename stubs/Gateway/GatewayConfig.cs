@@ -28,14 +28,21 @@ namespace Gateway
         [JsonProperty("refusedusers")] public HashSet<string> RefusedUsers { get; set; } = new HashSet<string>();
         [JsonProperty("sfcategories")] public List<string> SFCategories { get; set; } = new List<string>();
         [JsonProperty("systemfunctions")] public List<SystemFunction> SystemFunctions { get; set; } = new List<SystemFunction>();
+        [JsonProperty("customtexts")] public JToken CustomTexts { get; set; } = new JObject();
+        // The automation gateway's plant: applications, devices, editor, environments, scenes (AgInfo's lists).
+        [JsonProperty("ag")] public JObject Ag { get; set; } = new JObject();
+        [JsonProperty("logicalprograms")] public JArray LogicalPrograms { get; set; } = new JArray();
+        // How many plantreport polls answer 400 (not ready) before one succeeds.
+        [JsonProperty("plantreportnotready")] public int PlantReportNotReady { get; set; }
 
-        // Each gateway gets its own copy of the shared "sfcategories"/"systemfunctions"; its own entries override them.
+        // Each gateway gets its own copy of the shared top-level entries (all but "gateways"); its own entries override them.
         public static List<GatewayConfig> Load(string path = null)
         {
             var root = JObject.Parse(File.ReadAllText(path ?? Path.Combine(System.AppContext.BaseDirectory, "gateways.json")));
             return root["gateways"].Select(g =>
             {
-                var merged = new JObject { ["sfcategories"] = root["sfcategories"], ["systemfunctions"] = root["systemfunctions"] };
+                var merged = (JObject)root.DeepClone();
+                merged.Remove("gateways");
                 merged.Merge(g, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
                 return merged.ToObject<GatewayConfig>();
             }).ToList();

@@ -1,6 +1,7 @@
-// Stand-in for a gateway on the LAN: ipconnector session/attach websockets, its web page and its DNS-SD answer, on one loopback address.
+// Stand-in for a gateway on the LAN: ipconnector session/attach websockets, its web page, REST API (GatewayApi.cs) and DNS-SD answer, on one loopback address.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -22,26 +23,35 @@ using Newtonsoft.Json.Linq;
 
 namespace Gateway
 {
-    public class GatewayHost
+    public partial class GatewayHost
     {
         public const int SessionPort = 9000;
         public const int AttachPort = 9001;
         public const int WebPort = 443;
         private const string Protocol = "ipconnector-protocol";
         private const string ConfDocElement = "SFE_State_ConfDoc";
+        private const string ThirdPartySF = "SF_ThirdPartyConfiguration";
+        // What a backup holds and a restore brings back; the first three are the plant and name.
+        private static readonly string[] PlantState = { "name", "plantuid", "plantname", "systemfunctions", "customtexts", "ag", "logicalprograms" };
 
         private readonly List<Client> clients = new List<Client>();
         private WebApplication app;
         private DnsSdResponder dnsSd;
+        private JObject factory;
+        private double clockOffset;
+        private readonly List<string> log = new List<string>();
 
         public GatewayConfig Config { get; private set; }
 
         // Error code sent to a refused attach (PermissionDenied).
         public int RefusalCode { get; set; } = 2;
 
+        public TimeSpan SetupCodeLifetime { get; set; } = TimeSpan.FromMinutes(10);
+
         public async Task StartAsync(string ipAddress, GatewayConfig config)
         {
             Config = config;
+            factory = Snapshot();
             var ip = IPAddress.Parse(ipAddress);
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             var issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
@@ -60,7 +70,11 @@ namespace Gateway
             app = builder.Build();
             app.UseWebSockets();
             app.Map("/wss", ServeWebsocket);
-            app.MapGet("/", () => Results.Content("<html><body><h1>" + WebUtility.HtmlEncode(Config.Name) + "</h1></body></html>", "text/html")).RequireHost("*:" + WebPort);
+            foreach (var page in new[] { "/", "/vgip/" })
+            {
+                app.MapGet(page, () => Results.Content("<html><body><h1>" + WebUtility.HtmlEncode(Config.Name) + "</h1><a href=\"/api/v1/system/log\" download>Log</a></body></html>", "text/html")).RequireHost("*:" + WebPort);
+            }
+            MapApi();
             await app.StartAsync();
             dnsSd = new DnsSdResponder(ip, config, SessionPort);
         }
@@ -125,7 +139,7 @@ namespace Gateway
                     }
                     catch (Exception e) when (e is not WebSocketException && e is not OperationCanceledException)
                     {
-                        await client.SendAsync(Reply(request, 7));
+                        await client.SendAsync(Reply(request, e is ArgumentException || e is JsonException || e is FormatException ? 11 : 7));
                     }
                 }
             }
@@ -193,7 +207,7 @@ namespace Gateway
                     string category = (string)args[0]["sfcategory"];
                     lock (Config)
                     {
-                        result = new JArray(Config.SystemFunctions.Where(sf => sf.Category == category).Select(sf => new JObject
+                        result = new JArray(Config.SystemFunctions.Where(sf => sf.Category == category && Config.SFCategories.Contains(category)).Select(sf => new JObject
                         {
                             ["idsf"] = sf.IdSf, ["sftype"] = sf.SFType, ["sstype"] = sf.SSType, ["name"] = sf.Name,
                             ["elements"] = new JArray(sf.Elements.Select(e => new JObject { ["sfetype"] = e.SFEType, ["value"] = ValueOf(e), ["enable"] = e.Enable }))
@@ -224,12 +238,18 @@ namespace Gateway
                 case "unregister":
                     lock (clients)
                     {
+                        // Element lists add up per SF (an empty list means all of them); unregister takes them away.
                         foreach (var a in args)
                         {
-                            client.Registrations.Remove((long)a["idsf"]);
-                            if (function == "register")
+                            long idsf = (long)a["idsf"];
+                            var types = a["sfetype"]?.ToObject<List<string>>() ?? new List<string>();
+                            client.Registrations.Remove(idsf, out var had);
+                            var kept = function == "register"
+                                ? (had == null ? types : had.Count == 0 || types.Count == 0 ? new List<string>() : had.Union(types).ToList())
+                                : (had == null || had.Count == 0 || types.Count == 0 ? null : had.Except(types).ToList());
+                            if (kept != null && (function == "register" || kept.Count > 0))
                             {
-                                client.Registrations.Add((long)a["idsf"], a["sfetype"]?.ToObject<List<string>>() ?? new List<string>());
+                                client.Registrations.Add(idsf, kept);
                             }
                         }
                     }
@@ -292,12 +312,105 @@ namespace Gateway
 
         private string ValueOf(SFElement element)
         {
-            return element.SFEType == ConfDocElement ? Config.ConfDoc() : element.Value;
+            switch (element.SFEType)
+            {
+                case ConfDocElement:
+                    return Config.ConfDoc();
+                case "SFE_State_DateTime":
+                    return ((long)(DateTimeOffset.UtcNow.ToUnixTimeSeconds() + clockOffset)).ToString(CultureInfo.InvariantCulture);
+            }
+            return element.Value;
         }
 
+        // Test hook: the current value of an element of the first SF of that type.
+        public string ValueOf(string sfType, string sfeType)
+        {
+            lock (Config)
+            {
+                return ValueOf(Element(Config.SystemFunctions.First(sf => sf.SFType == sfType), sfeType));
+            }
+        }
+
+        private static SFElement Element(SystemFunction sf, string sfeType)
+        {
+            return sf.Elements.FirstOrDefault(e => e.SFEType == sfeType);
+        }
+
+        private static void Require(bool valid)
+        {
+            if (!valid)
+            {
+                throw new ArgumentException("invalid value");
+            }
+        }
+
+        // Validates and applies a command; a command SFE_Cmd_X also sets the SF's SFE_State_X.
         private void Apply(SystemFunction sf, string sfeType, string value)
         {
+            Log(sf.SFType + " " + sfeType + " = " + value);
+            switch (sfeType)
+            {
+                case "SFE_Cmd_FactoryReset":
+                    Require(value == "Reset");
+                    Restore(factory, true);
+                    Config.PlantUid = Config.PlantName = Config.AdminUid = Config.InstallerUid = "";
+                    Config.Name = Config.Duid;
+                    clockOffset = 0;
+                    return;
+                case "SFE_Cmd_Timezone":
+                    Require(JObject.Parse(Element(sf, "SFE_State_AvailableTimezones").Value)["timezonesStrings"].Values<string>().Contains(value));
+                    break;
+                case "SFE_Cmd_DateTimeMode":
+                    Require(value == "Auto" || value == "Manual");
+                    break;
+                case "SFE_Cmd_NTPServerClient":
+                    Require(value == "Server" || value == "Client");
+                    break;
+                case "SFE_Cmd_ConfigCompleted":
+                    Require(value == "True" || value == "False");
+                    break;
+                case "SFE_Cmd_Association":
+                    Require(value == "On" || value == "Off");
+                    break;
+                case "SFE_Cmd_DateTime":
+                    clockOffset = double.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture) - DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                    break;
+                case "SFE_Cmd_SipAssociations":
+                case "SFE_Cmd_CredentialAssociation":
+                    JArray.Parse(value);
+                    break;
+                case "SFE_Cmd_GenerateSetupCode":
+                    Require(!string.IsNullOrWhiteSpace(value));
+                    Element(sf, "SFE_State_SetupCode").Value = RandomNumberGenerator.GetInt32(100000000).ToString("D8");
+                    Element(sf, "SFE_State_SetupCodeExpirationTime").Value = DateTimeOffset.UtcNow.Add(SetupCodeLifetime).ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
+                    break;
+                case "SFE_Cmd_DeleteSetupCode":
+                    Require(value == "Remove");
+                    ClearSetupCode(sf);
+                    break;
+                case "SFE_Cmd_ClientDisplayName":
+                case "SFE_Cmd_ClientDelete":
+                    var list = JArray.Parse(Element(sf, "SFE_State_AssociatedClients").Value);
+                    var renamed = sfeType == "SFE_Cmd_ClientDelete" ? null : JObject.Parse(value);
+                    var entry = list.FirstOrDefault(c => (string)c["clientid"] == (renamed == null ? value : (string)renamed["clientid"]));
+                    Require(entry != null && (renamed == null || !string.IsNullOrWhiteSpace((string)renamed["displayname"])));
+                    if (renamed == null)
+                    {
+                        entry.Remove();
+                    }
+                    else
+                    {
+                        entry["displayname"] = renamed["displayname"];
+                    }
+                    Element(sf, "SFE_State_AssociatedClients").Value = list.ToString(Formatting.None);
+                    break;
+            }
             sf.Elements.First(e => e.SFEType == sfeType).Value = value;
+            var state = sfeType.StartsWith("SFE_Cmd_") ? Element(sf, "SFE_State_" + sfeType.Substring("SFE_Cmd_".Length)) : null;
+            if (state != null)
+            {
+                state.Value = value;
+            }
             switch (sfeType)
             {
                 case "SFE_Cmd_DeviceName":
@@ -309,6 +422,56 @@ namespace Gateway
                 case "SFE_Cmd_PlantUniqueID":
                     Config.PlantUid = value;
                     break;
+            }
+        }
+
+        private static void ClearSetupCode(SystemFunction sf)
+        {
+            Element(sf, "SFE_State_SetupCode").Value = "";
+            Element(sf, "SFE_State_SetupCodeExpirationTime").Value = "0";
+            Element(sf, "SFE_State_GenerateSetupCode").Value = "";
+        }
+
+        // Test hook (and the console's "associate"): the client waiting on the vendor's setup code pairs; registered apps get a changestatus.
+        public async Task<string> AssociatePendingClientAsync(string vendor)
+        {
+            SystemFunction sf;
+            string clientId = Convert.ToHexString(RandomNumberGenerator.GetBytes(6));
+            lock (Config)
+            {
+                sf = Config.SystemFunctions.FirstOrDefault(s => s.SFType == ThirdPartySF && string.Equals(s.Name, vendor, StringComparison.OrdinalIgnoreCase)
+                    && !string.IsNullOrEmpty(Element(s, "SFE_State_SetupCode")?.Value) && long.Parse(Element(s, "SFE_State_SetupCodeExpirationTime").Value) > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
+                if (sf == null)
+                {
+                    return null;
+                }
+                var list = JArray.Parse(Element(sf, "SFE_State_AssociatedClients").Value);
+                list.Add(new JObject { ["clientid"] = clientId, ["displayname"] = Element(sf, "SFE_State_GenerateSetupCode").Value });
+                Element(sf, "SFE_State_AssociatedClients").Value = list.ToString(Formatting.None);
+                ClearSetupCode(sf);
+                Log(sf.Name + " client " + clientId + " associated");
+            }
+            await PushChangeStatusAsync(sf.IdSf);
+            return clientId;
+        }
+
+        private JObject Snapshot()
+        {
+            var all = JObject.FromObject(Config);
+            return new JObject(PlantState.Select(k => new JProperty(k, all[k])));
+        }
+
+        private void Restore(JObject state, bool keepPlant)
+        {
+            var picked = new JObject(PlantState.Skip(keepPlant ? 3 : 0).Where(k => state[k] != null).Select(k => new JProperty(k, state[k])));
+            JsonConvert.PopulateObject(picked.ToString(), Config, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+        }
+
+        private void Log(string line)
+        {
+            lock (log)
+            {
+                log.Add(DateTime.UtcNow.ToString("u", CultureInfo.InvariantCulture) + " " + line);
             }
         }
 
