@@ -1,0 +1,130 @@
+// Stand-in for Android.Text, Android.Graphics, Android.Util, Android.Runtime, Android.Database and Android.Provider: the small types the app names.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using Java.Lang;
+
+namespace Android.Text
+{
+    public interface ISpanned : ICharSequence { }
+
+    public interface IInputFilter
+    {
+        ICharSequence FilterFormatted(ICharSequence source, int start, int end, ISpanned dest, int dstart, int dend);
+    }
+
+    [Flags]
+    public enum SpanTypes
+    {
+        ExclusiveExclusive = 33,
+    }
+
+    public class SpannableString : Java.Lang.Object, ISpanned
+    {
+        readonly string text;
+        readonly List<(Java.Lang.Object What, int Start, int End)> spans = new List<(Java.Lang.Object, int, int)>();
+
+        public SpannableString(string source) { text = source ?? ""; }
+
+        public void SetSpan(Java.Lang.Object what, int start, int end, SpanTypes flags)
+        {
+            if (start < 0 || end > text.Length || start > end)
+            {
+                throw new IndexOutOfRangeException("setSpan (" + start + " ... " + end + ") ends beyond length " + text.Length);
+            }
+            spans.Add((what, start, end));
+        }
+
+        public char CharAt(int index) => text[index];
+
+        public int Length() => text.Length;
+
+        public override string ToString() => text;
+
+        public IEnumerator<char> GetEnumerator() => text.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+
+    public class TextChangedEventArgs : EventArgs
+    {
+        public TextChangedEventArgs(ICharSequence text, int start, int beforeCount, int afterCount)
+        {
+            Text = text;
+            Start = start;
+            BeforeCount = beforeCount;
+            AfterCount = afterCount;
+        }
+
+        public ICharSequence Text { get; }
+        public int Start { get; }
+        public int BeforeCount { get; }
+        public int AfterCount { get; }
+    }
+}
+
+namespace Android.Text.Style
+{
+    public class UnderlineSpan : Java.Lang.Object { }
+}
+
+namespace Android.Graphics
+{
+    public struct Color
+    {
+        readonly int argb;
+        public Color(int argb) { this.argb = argb; }
+        public override string ToString() => "#" + argb.ToString("X8");
+    }
+}
+
+namespace Android.Graphics.Drawables
+{
+    public abstract class Drawable : Java.Lang.Object { }
+}
+
+namespace Android.Util
+{
+    public class DisplayMetrics : Java.Lang.Object { }
+}
+
+namespace Android.Runtime
+{
+    public enum JniHandleOwnership
+    {
+        DoNotTransfer = 0,
+        TransferLocalRef = 1,
+        TransferGlobalRef = 2,
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
+    public sealed class GeneratedEnumAttribute : Attribute { }
+}
+
+namespace Android.Database
+{
+    public interface ICursor : IDisposable
+    {
+        bool MoveToFirst();
+        int GetColumnIndex(string columnName);
+        string GetString(int columnIndex);
+        void Close();
+    }
+}
+
+namespace Android.Provider
+{
+    public static class OpenableColumns
+    {
+        public const string DisplayName = "_display_name";
+        public const string Size = "_size";
+    }
+
+    public sealed class MediaStore
+    {
+        public static class MediaColumns
+        {
+            public const string DisplayName = "_display_name";
+        }
+    }
+}
