@@ -103,7 +103,7 @@ namespace Xamarin.Auth
     /// URL it navigates to OnPageLoading, which exchanges the code at the token URL once the
     /// redirect URL is reached and raises Completed (or Error).
     /// </summary>
-    public class OAuth2Authenticator
+    public partial class OAuth2Authenticator
     {
         static readonly HttpClient httpClient = new HttpClient();
         readonly string state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();

@@ -8,7 +8,6 @@ using AndroidX.Core.Content;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Common.SystemIntegration;
 using ByMeConfigurator.Common.UI.Drawer;
 using ByMeConfigurator.Droid.Model;
 using Java.Security;

@@ -1,6 +1,5 @@
 using Android.Content;
 using Android.Database;
-using Android.Locations;
 using Android.Net;
 using Android.Provider;
 

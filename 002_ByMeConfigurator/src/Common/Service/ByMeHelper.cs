@@ -17,7 +17,6 @@ using Java.Interop;
 using Java.Security;
 using Java.Security.Cert;
 using ByMeConfigurator.Common;
-using Java.Security.Spec;
 using System.Net;
 
 namespace  ByMeConfigurator.Common.Service

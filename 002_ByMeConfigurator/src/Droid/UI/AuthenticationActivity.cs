@@ -134,6 +134,7 @@ namespace ByMeConfigurator.Droid.UI
             }
 
             var authenticator = AuthenticationManager.CreateAuthenticator();
+            pendingAuthenticator = authenticator;
 
             // cancellation token to handle the scenario in which something goes wrong during authentication process
             var cancellationSource = new CancellationTokenSource();

@@ -11,7 +11,6 @@ using Android.Webkit;
 using AndroidX.Core.App;
 using AndroidX.Core.Content;
 using ByMeConfigurator.Common;
-using ByMeConfigurator.Common.Device;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.UI.Drawer;
 using ByMeConfigurator.Droid.UI;

@@ -4,7 +4,6 @@ using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Droid.UI.Common;
 using Android.Views;
 using ByMeConfigurator.Common.UI.Drawer;
-using ByMeConfigurator.Droid.UI.Drawer.Views;
 using Android.Widget;
 using Android.Content;
 using AndroidX.Core.Content;

@@ -30,7 +30,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters
 
             list.Add(new InfoItem(Resource.String.info_plant_id, plant.PlantUID, InfoItem.InfoSection.General));
             // Any type other than BASIC is labelled as smart.
-            list.Add(new InfoItem(Resource.String.info_plant_type, plant.Type == Plant.PlantType.BASIC ? Android.App.Application.Context.GetString(Resource.String.info_plant_type_basic) : Android.App.Application.Context.GetString(Resource.String.info_plant_type_smart), InfoItem.InfoSection.General));
+            list.Add(new InfoItem(Resource.String.info_plant_type, plant.Type == Plant.PlantType.PRO ? Android.App.Application.Context.GetString(Resource.String.info_plant_type_basic) : Android.App.Application.Context.GetString(Resource.String.info_plant_type_smart), InfoItem.InfoSection.General));
             return list;
         }
 

@@ -5,7 +5,6 @@ using Android.Graphics;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.UI.Drawer;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Droid.UI.Drawer.Views;
 using Android.Views;
 using Android.Widget;
 using LibIpConnector.Model;

@@ -6,7 +6,6 @@ using AndroidX.Fragment.App;
 using AndroidX.LocalBroadcastManager.Content;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Droid.UI.Drawer.Lights;
 using Fragment = AndroidX.Fragment.App.Fragment;
 using FragmentManager = AndroidX.Fragment.App.FragmentManager;
 

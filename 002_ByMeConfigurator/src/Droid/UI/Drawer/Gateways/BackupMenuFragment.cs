@@ -12,11 +12,9 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
-using ByMeConfigurator.Common.Encoding;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Drive;
 using LibIpConnector.Model.Events;
 using AByMeGateway = ByMeConfigurator.Common.Model.ByMeGateway;
 
@@ -181,7 +179,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
 				if (requestCode == Request_Code_Confirm_Get_Backup)
 				{
-					if (resultCode == Android.App.Result.Ok)
+					if (resultCode == (int)Android.App.Result.Ok)
 					{
 						await SaveBackupFromDevice();
 					}
@@ -190,13 +188,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					// BackupButton_Click disabled it before opening the confirmation.
 					backupButton.Enabled = true;
 				}
-				else if (requestCode == Request_Code_Output_File_Chooser && resultCode == Android.App.Result.Ok)
+				else if (requestCode == Request_Code_Output_File_Chooser && resultCode == (int)Android.App.Result.Ok)
 				{
 					// data.Data is the document the user created in the picker. It is only read
 					// when resultCode is Ok.
 					await ExportFile(data.Data);
 				}
-				else if (requestCode == Request_Code_Confirm_Delete_Backup && resultCode == Android.App.Result.Ok)
+				else if (requestCode == Request_Code_Confirm_Delete_Backup && resultCode == (int)Android.App.Result.Ok)
 				{
 					await DeleteBackupFile();
 				}
@@ -425,7 +423,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				var gateway = RetrieveDevice(Device.DeviceUID);
 
 				(string fileName, byte[] backup) = await GatewayDataService.Instance(ByMeApplication.GetInstance(Activity))
-															.GetBackup(gateway.DeviceModelName, RootApiAddress, AuthToken, usingTcpFallback: false);
+															.GetBackup(gateway.DeviceModelName, RootApiAddress, AuthToken);
 
 				// An empty or null payload is reported as no data, and the existing local backup
 				// is kept.

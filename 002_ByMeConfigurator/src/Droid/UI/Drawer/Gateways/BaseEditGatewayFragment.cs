@@ -1,7 +1,6 @@
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.Model;
-using LibIpConnector.Services;
 using System;
 using System.Text;
 using Android.App;
@@ -17,8 +16,6 @@ using AndroidX.LocalBroadcastManager.Content;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Utils;
 using ByMeConfigurator.Droid.UI.Common;
-using Integration.IntesisHome.Model.Response;
-using Integration.IntesisHome.Service;
 using LibIpConnector.Model;
 using LibIpConnector.Model.Events;
 using IpConnectorMessageEventArgs = LibIpConnector.Model.Events.IpConnectorMessageEventArgs;

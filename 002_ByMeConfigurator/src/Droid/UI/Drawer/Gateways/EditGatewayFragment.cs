@@ -5,16 +5,14 @@ using Android.OS;
 using Android.Util;
 using Android.Views;
 using Android.Widget;
+using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.Utils;
 using ByMeConfigurator.Droid.Model;
 using ByMeConfigurator.Droid.UI.Common;
-using Integration.IntesisHome.Model.Response;
-using Integration.IntesisHome.Service;
 using LibIpConnector.Model;
 using LibIpConnector.Model.Events;
-using LibIpConnector.Services;
 using static Android.Views.View;
 using BaseByMeHelper = ByMeConfigurator.Common.Service.BaseByMeHelper;
 

@@ -13,6 +13,7 @@ using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
+using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
 using Java.IO;
 using Xamarin.Essentials;
@@ -316,7 +317,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             // The partial wake lock keeps the CPU running during the upload while the screen may
             // turn off. It is acquired only right before the upload.
-            PowerManager pm = (PowerManager)this.Activity.GetSystemService(Service.PowerService);
+            PowerManager pm = (PowerManager)this.Activity.GetSystemService(Context.PowerService);
             PowerManager.WakeLock wakeLock = pm.NewWakeLock(WakeLockFlags.Partial, "MyWakelockTag");
             try
             {
@@ -389,8 +390,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                                                                                                                  this.AuthToken,
                                                                                                                  fileType,
                                                                                                                  this.isAnMtsAppUpdate,
-                                                                                                                 isMtsFirmware: gw.DeviceClass == BaseByMeGateway.ModelClass.Mts,
-                                                                                                                 progressCallback: (progress) => UpdateProgressLabel(progress));
+                                                                                                                 trackingCallBack: (progress) => UpdateProgressLabel(progress));
                     }
                     else
                     {
@@ -402,8 +402,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                                                                                                                  this.AuthToken,
                                                                                                                  fileType,
                                                                                                                  this.isAnMtsAppUpdate,
-                                                                                                                 isMtsFirmware: gw.DeviceClass == BaseByMeGateway.ModelClass.Mts,
-                                                                                                                 progressCallback: (progress) => UpdateProgressLabel(progress));
+                                                                                                                 trackingCallBack: (progress) => UpdateProgressLabel(progress));
                     }
                     // After a successful Mts upload the gateway goes on to install on its own. The
                     // connection is dropped and only Cancel is left to close the screen.

@@ -15,7 +15,6 @@ using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Droid.UI.Common;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
-using ByMeConfigurator.Droid.UI.Reusable;
 using static Android.Views.View;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Gateways

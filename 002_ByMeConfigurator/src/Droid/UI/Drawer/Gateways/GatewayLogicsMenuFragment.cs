@@ -2,7 +2,6 @@ using Android.OS;
 using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
-using ByMeConfigurator.Common.Exceptions.File;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;

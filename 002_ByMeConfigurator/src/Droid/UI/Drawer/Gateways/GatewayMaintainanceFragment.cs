@@ -22,7 +22,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
     /// Maintenance screen for one gateway, looked up by its DeviceUID. Button visibility depends on
     /// whether this gateway is the connected one, whether it is associated, and its device class.
     /// </summary>
-    public class GatewayMaintainanceFragment : BaseDrawerFragment
+    public class GatewayMaintainanceFragment : BaseDrawerFragment, IConnectionInitiator
     {
 
         private const string ArgumentDeviceUID = "ByMeConfigurator.Droid.UI.GatewayMaintainanceFragment.Arguments.DeviceUID";
@@ -292,7 +292,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 // on top of the screen left behind.
                 var intent = new Intent(Activity, typeof(PlantSyncStartActivity));
                 intent.PutExtra(PlantSyncStartActivity.ExtraPlantUID, device.PlantUID);
-                intent.PutExtra(PlantSyncStartActivity.ExtraExtraShouldProceedWithDateTime, true);
+                intent.PutExtra(PlantSyncStartActivity.ExtraShouldProceedWithDateTime, true);
                 StartActivity(intent);
 
                 DeviceRemoveCompleted();
@@ -375,7 +375,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             var intent = new Intent(this.Context, typeof(FirmwareUpdateMenuActivity));
             intent.PutExtra(FirmwareUpdateMenuActivity.ExtraDeviceUID, device.DeviceUID);
-            intent.PutExtra(FirmwareUpdateMenuActivity.ExtraIsUpgrade, false);
+            intent.PutExtra(FirmwareUpdateMenuActivity.ExtraIsAnMtsAppUpdate, false);
 
             StartActivity(intent);
         }

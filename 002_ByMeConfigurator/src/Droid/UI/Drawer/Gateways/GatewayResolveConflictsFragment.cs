@@ -9,13 +9,12 @@ using Android.Views;
 using Android.Widget;
 using AndroidX.Core.Content;
 using ByMeConfigurator.Common;
+using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.Model;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Droid.UI.Drawer.Adapter;
 using ByMeConfigurator.Droid.UI.Drawer.Adapters;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
-using ByMeConfigurator.Droid.UI.Reusable;
 using Newtonsoft.Json;
 using static Android.Views.View;
 

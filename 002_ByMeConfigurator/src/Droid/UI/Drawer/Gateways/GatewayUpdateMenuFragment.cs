@@ -11,7 +11,6 @@ using ByMeConfigurator.Droid.UI.Drawer.Other;
 using LibIpConnector.Model.Events;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Droid.UI.Installer.ServiceInstaller;
 using static Android.Views.View;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Gateways

@@ -5,7 +5,6 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Common.PCLModel;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.WebappSupport;
 using ByMeConfigurator.Droid.Model;

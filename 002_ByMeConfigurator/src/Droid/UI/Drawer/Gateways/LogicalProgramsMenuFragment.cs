@@ -7,7 +7,6 @@ using ByMeConfigurator.Common.Service;
 using System;
 using System.Security.Authentication;
 using System.IO;
-using ByMeConfigurator.Common.Exceptions.File;
 using System.Text;
 using ByMeConfigurator.Droid.UI.Common;
 using Path = System.IO.Path;

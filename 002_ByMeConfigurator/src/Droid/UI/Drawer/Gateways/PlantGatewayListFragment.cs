@@ -152,7 +152,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					// gateway may be connected.
 					if (Xamarin.Essentials.DeviceInfo.Idiom != Xamarin.Essentials.DeviceIdiom.Tablet)
                     {
-						var connectionEnabled = Utils.PhoneCanConnectToDevice(device as ByMeGateway);
+						var connectionEnabled = ByMeConfigurator.Common.Utils.Utils.PhoneCanConnectToDevice(device as ByMeGateway);
 						if (!connectionEnabled)
 						{
 							// Show a dialog to warn the user that this gateway can't be connected at the moment

@@ -1,13 +1,9 @@
 using System;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Common.PCLExclusiveHelpers;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Common.UI.Gateways;
 using ByMeConfigurator.Droid.Service;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Droid.UI.Gateways;
-using LibIpConnector.Popp;
 using Newtonsoft.Json;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Gateways

@@ -6,7 +6,6 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Droid.Managers;
 using Exception = System.Exception;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Other

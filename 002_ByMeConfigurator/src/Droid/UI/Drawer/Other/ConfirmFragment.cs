@@ -3,7 +3,6 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Droid.UI.Drawer.Connection;
 using System;
 using System.Text;
 

@@ -2,7 +2,6 @@ using Android.App;
 using Android.Views;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
-using ByMeConfigurator.Droid.UI.Wizard;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Other
 {

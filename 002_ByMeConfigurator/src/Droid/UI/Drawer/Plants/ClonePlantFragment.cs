@@ -141,7 +141,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             var plantName = plantNameEditText.Text;
             // The limit is 35 UTF-8 bytes, not characters: a name of 18 two-byte letters (36
             // bytes) is rejected.
-            if (string.IsNullOrWhiteSpace(plantName) || plantName.NumberOfBytesForUtf8String() > 35)
+            if (string.IsNullOrWhiteSpace(plantName) || BaseByMeHelper.NumberOfBytesForUtf8String(plantName) > 35)
             {
                 var message = (string.IsNullOrWhiteSpace(plantName) ? this.Activity.GetString(Resource.String.PlantManager_PlantCreation_ErrorEmpty) : this.Activity.GetString(Resource.String.PlantManager_PlantCreation_ErrorLimits));
                 plantNameEditText.Error = message;

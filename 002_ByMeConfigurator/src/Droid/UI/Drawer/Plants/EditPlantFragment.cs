@@ -1,7 +1,6 @@
 using System;
 using System.Net;
 using Android.App;
-using Android.Bluetooth;
 using Android.Content;
 using Android.OS;
 using Android.Runtime;
@@ -10,6 +9,7 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
+using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Droid.UI.Common;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
 using ByMeConfigurator.Droid.UI.Drawer.Gateways;
@@ -168,8 +168,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             // three-byte characters (36 bytes) fail.
             if (string.IsNullOrWhiteSpace(plantName) || BaseByMeHelper.NumberOfBytesForUtf8String(plantName) > 35)
             {
-                string errorMessage = string.IsNullOrWhiteSpace(plantName) ? Activity.GetString(Resource.String.choose_plant_name_error) : Activity.GetString(Resource.String.plant_name_too_long);
-                this.plantNameEditText.Error = errorMessage;
+                string nameErrorMessage = string.IsNullOrWhiteSpace(plantName) ? Activity.GetString(Resource.String.choose_plant_name_error) : Activity.GetString(Resource.String.plant_name_too_long);
+                this.plantNameEditText.Error = nameErrorMessage;
                 return;
             }
 

@@ -6,11 +6,8 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
-using ByMeConfigurator.Common.Rest;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.UI.Drawer;
-using ByMeConfigurator.Common.UI.Drawer.Plants;
-using DialogFragment = ByMeConfigurator.Common.UI.Common.DialogFragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {

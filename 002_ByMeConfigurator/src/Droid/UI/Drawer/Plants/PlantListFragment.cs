@@ -55,9 +55,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         /// Only a successful return from the add screen forces a reload; any other result goes to
         /// the base class.
         /// </summary>
-        public override async void OnActivityResult(int requestCode, Result resultCode, Intent data)
+        public override async void OnActivityResult(int requestCode, int resultCode, Intent data)
         {
-            if (requestCode == RequestCodeAddPlant && resultCode == Result.Ok)
+            if (requestCode == RequestCodeAddPlant && resultCode == (int)Android.App.Result.Ok)
             {
                 ReloadData();
             }

@@ -8,11 +8,8 @@ using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common.UI.Drawer;
-using ByMeConfigurator.Common.UI.Drawer.Plants;
-using ByMeConfigurator.Common.UI.Drawer.Reports;
 using ByMeConfigurator.Droid.UI.Common;
 using Xamarin.Auth;
-using LogType = ByMeConfigurator.Common.LogType;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {

@@ -3,7 +3,6 @@ using Android.Content.PM;
 using Android.Views;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
-using DialogFragment = ByMeConfigurator.Common.UI.Common.DialogFragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {

@@ -7,7 +7,6 @@ using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Common.UI.Drawer.Plants;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants

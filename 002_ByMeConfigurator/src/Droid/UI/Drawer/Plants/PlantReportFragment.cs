@@ -17,16 +17,15 @@ using AndroidX.Core.Content;
 using ByMeConfigurator.Droid.Model;
 using ByMeConfigurator.Droid.UI.Common;
 using ByMeConfigurator.Droid.UI.Drawer.Gateways;
-using ByMeConfigurator.Droid.UI.Drawer.Plants.New;
 using static ByMeConfigurator.Common.PCLLogger;
 using System.Net.Http.Formatting;
 using Xamarin.Essentials;
 using System.Runtime.Versioning;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
+using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Common;
 using LibIpConnector.Model.Events;
-using ByMeConfigurator.Droid.UI.Common.Fragments;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {
@@ -142,7 +141,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
                         // An error code of 2 gets its own message. Any other failure, including a
                         // missing messageEventArgs, falls back to the generic connection error.
-                        if (r.Result.messageEventArgs != null && r.Result.messageEventArgs.ErrorCode == 2) //EnhancedSec
+                        if (r.Result.error != null && r.Result.error.ErrorCode == 2) //EnhancedSec
                         {
                             errorMessageTV.Text = Activity.GetString(Resource.String.gateway_view_connection_error_enha_sec);
                         }

@@ -11,7 +11,6 @@ using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Drawer.Adapters;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
-using ByMeConfigurator.Droid.UI.WifiConfiguration;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {

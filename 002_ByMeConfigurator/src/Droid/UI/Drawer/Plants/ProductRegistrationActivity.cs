@@ -6,7 +6,6 @@ using Android.Runtime;
 using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Common.Service.Rest;
 using ByMeConfigurator.Droid.UI.Common;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants

@@ -7,6 +7,7 @@ using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
+using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Droid.UI.Common;
 using ByMeConfigurator.Droid.UI.Drawer.Adapters;
 using ByMeConfigurator.Droid.UI.Drawer.Other;

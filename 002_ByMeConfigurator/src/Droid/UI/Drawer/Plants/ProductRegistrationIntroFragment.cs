@@ -8,7 +8,6 @@ using Android.Widget;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
-using ByMeConfigurator.Common.Service.Rest;
 using Button = Android.Widget.Button;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants

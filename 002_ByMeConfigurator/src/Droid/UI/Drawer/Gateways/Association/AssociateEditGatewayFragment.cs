@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 
 using Android.OS;
-using Android.Bluetooth;
 using Android.Views;
 
 using AndroidX.Core.Content;

@@ -194,7 +194,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways.Association
                     {
                         if (ipDevice.DeviceClass == BaseByMeGateway.ModelClass.Mts)
                             alert.SetMessage(GetString(Resource.String.AssociateDevice_Home_Gateway_restriction));
-                        else if (ipDevice.DeviceClass == BaseByMeGateway.ModelClass.Byme && plant.Type == Plant.PlantType.SMART)
+                        else if (ipDevice.DeviceClass == BaseByMeGateway.ModelClass.Ag && plant.Type == Plant.PlantType.SMART)
                             alert.SetMessage(GetString(Resource.String.AssociateDevice_Smart_restriction));
                         else
                             alert.SetMessage(GetString(Resource.String.AssociateDevice_Standard_restriction));
@@ -204,7 +204,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways.Association
                         alert.SetMessage(GetString(Resource.String.PM_Error_Gateway_Already_Associated));
                     }
 
-                    alert.SetNeutralButton(GetString(Resource.String.Generic_OK), (IDialogInterfaceOnClickListener)null);
+                    alert.SetNeutralButton(GetString(Resource.String.Generic_OK), (s, e) => { });
                     alert.Show();
                 }
             }
