@@ -57,7 +57,7 @@ namespace Cloud
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             host.rootCa = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(certs, "ViewProCA.pem")));
             host.issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
-            var https = new HttpsConnectionAdapterOptions { ServerCertificate = CreateLeaf(host.issuer), ServerCertificateChain = new X509Certificate2Collection(host.issuer) };
+            var https = new HttpsConnectionAdapterOptions { ServerCertificate = Gateway.LeafCertificate.Create(host.issuer, IPAddress.Loopback, "localhost"), ServerCertificateChain = new X509Certificate2Collection(host.issuer) };
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
@@ -85,23 +85,6 @@ namespace Cloud
         {
             await app.StopAsync();
             await app.DisposeAsync();
-        }
-
-        // A leaf for 127.0.0.1 and localhost, signed by the test intermediate CA.
-        private static X509Certificate2 CreateLeaf(X509Certificate2 issuer)
-        {
-            var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
-            var san = new SubjectAlternativeNameBuilder();
-            san.AddIpAddress(IPAddress.Loopback);
-            san.AddDnsName("localhost");
-            request.CertificateExtensions.Add(san.Build());
-            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
-            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-            var serial = RandomNumberGenerator.GetBytes(12);
-            serial[0] &= 0x7F;
-            return request.Create(issuer, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), serial).CopyWithPrivateKey(key);
         }
 
         private void MapSignIn()

@@ -55,7 +55,7 @@ namespace Gateway
             var ip = IPAddress.Parse(ipAddress);
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             var issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
-            var https = new HttpsConnectionAdapterOptions { ServerCertificate = CreateLeaf(ip, issuer), ServerCertificateChain = new X509Certificate2Collection(issuer) };
+            var https = new HttpsConnectionAdapterOptions { ServerCertificate = LeafCertificate.Create(issuer, ip), ServerCertificateChain = new X509Certificate2Collection(issuer) };
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
@@ -87,21 +87,6 @@ namespace Gateway
                 await app.StopAsync();
                 await app.DisposeAsync();
             }
-        }
-
-        private static X509Certificate2 CreateLeaf(IPAddress ip, X509Certificate2 issuer)
-        {
-            var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-            var request = new CertificateRequest("CN=" + ip, key, HashAlgorithmName.SHA256);
-            var san = new SubjectAlternativeNameBuilder();
-            san.AddIpAddress(ip);
-            request.CertificateExtensions.Add(san.Build());
-            request.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, true));
-            request.CertificateExtensions.Add(new X509KeyUsageExtension(X509KeyUsageFlags.DigitalSignature, true));
-            request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
-            var serial = RandomNumberGenerator.GetBytes(12);
-            serial[0] &= 0x7F;
-            return request.Create(issuer, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), serial).CopyWithPrivateKey(key);
         }
 
         private async Task ServeWebsocket(HttpContext context)
