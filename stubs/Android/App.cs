@@ -100,6 +100,8 @@ namespace Android.App
 
         public void SetContentView(int layoutResID) => Window.SetContentView(layoutResID);
 
+        public void SetContentView(View view) => Window.SetContentView(view);
+
         public View FindViewById(int id) => Window.DecorView.FindViewById(id);
 
         public T FindViewById<T>(int id) where T : View => Window.DecorView.FindViewById<T>(id);

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
@@ -120,6 +121,15 @@ namespace Android.App
             lock (crashes)
             {
                 crashes.Clear();
+            }
+            // A CA installed on the device by its user (BYME_DEVICE_CA, a PEM file) is trusted by every TLS connection, as the system store's.
+            if (Environment.GetEnvironmentVariable("BYME_DEVICE_CA") is string caFile && caFile.Length > 0)
+            {
+                using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(X509Certificate2.CreateFromPem(System.IO.File.ReadAllText(caFile)));
+                }
             }
             appAssembly = app;
             var appType = app.GetTypes().FirstOrDefault(t => t.GetCustomAttribute<ApplicationAttribute>() != null) ?? typeof(Application);

@@ -14,6 +14,7 @@ namespace Android
     {
         public sealed class Id
         {
+            public const int Checkbox = 0x01020001;
             public const int Content = 0x01020002;
             public const int Icon = 0x01020006;
             public const int Icon1 = 0x01020007;

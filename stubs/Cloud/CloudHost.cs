@@ -29,6 +29,8 @@ namespace Cloud
         private readonly byte[] signingKey = RandomNumberGenerator.GetBytes(32);
         private readonly ConcurrentDictionary<string, CloudUser> codes = new ConcurrentDictionary<string, CloudUser>();
         private readonly ConcurrentDictionary<string, CloudUser> refreshTokens = new ConcurrentDictionary<string, CloudUser>();
+        // Codes of sign-ins where the user ticked "keep me signed in"; their token answer says keep_logged.
+        private readonly ConcurrentDictionary<string, bool> keepLoggedCodes = new ConcurrentDictionary<string, bool>();
         private X509Certificate2 rootCa, issuer;
         private WebApplication app;
 
@@ -123,6 +125,7 @@ namespace Cloud
                 {
                     string code = NewId();
                     codes[code] = user;
+                    keepLoggedCodes[code] = P("keep_logged") == "on";
                     query += "&code=" + code;
                 }
                 return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + query);
@@ -141,7 +144,12 @@ namespace Cloud
                 string refresh = NewId();
                 refreshTokens[refresh] = user;
                 string access = AccessToken(user);
-                return CloudApi.Json(new JObject { ["access_token"] = access, ["token_type"] = "bearer", ["expires_in"] = TokenSeconds, ["refresh_token"] = refresh, ["id_token"] = access, ["scope"] = "openid" });
+                var answer = new JObject { ["access_token"] = access, ["token_type"] = "bearer", ["expires_in"] = TokenSeconds, ["refresh_token"] = refresh, ["id_token"] = access, ["scope"] = "openid" };
+                if (grant == "authorization_code" && keepLoggedCodes.TryRemove(form["code"].ToString(), out bool keep) && keep)
+                {
+                    answer["keep_logged"] = "true";
+                }
+                return CloudApi.Json(answer);
             });
             app.MapPost(Realm + "/protocol/openid-connect/logout", async (HttpContext c) =>
             {

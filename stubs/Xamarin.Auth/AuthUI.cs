@@ -1,9 +1,11 @@
-// Stand-in for Xamarin.Auth's Android sign-in page: an activity that plays the browser for the authorize request.
+// Stand-in for Xamarin.Auth's Android sign-in page: an activity that plays the browser showing the sign-in server's form.
 using System;
+using System.Collections.Generic;
 using System.Net.Http;
 using Android.App;
 using Android.Content;
 using Android.OS;
+using Android.Widget;
 
 namespace Xamarin.Auth
 {
@@ -19,18 +21,44 @@ namespace Xamarin.Auth
         }
     }
 
+    /// <summary>The sign-in form: user name, keep me signed in, sign in; Back cancels the sign-in.</summary>
     [Activity(NoHistory = true)]
     public class WebAuthenticatorActivity : Activity
     {
         static readonly HttpClient httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        OAuth2Authenticator authenticator;
+        EditText username;
+        CheckBox keepLogged;
 
-        protected override async void OnCreate(Bundle savedInstanceState)
+        protected override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-            OAuth2Authenticator authenticator = OAuth2Authenticator.Showing;
+            authenticator = OAuth2Authenticator.Showing;
+            var page = new LinearLayout(this);
+            page.AddView(username = new EditText(this) { Id = Android.Resource.Id.Text1, Hint = "Username or e-mail" });
+            page.AddView(keepLogged = new CheckBox(this) { Id = Android.Resource.Id.Checkbox, Text = "Keep me signed in" });
+            var signIn = new Button(this) { Id = Android.Resource.Id.Button1, Text = "Sign in" };
+            signIn.Click += SignIn;
+            page.AddView(signIn);
+            SetContentView(page);
+        }
+
+        public override void OnBackPressed()
+        {
+            base.OnBackPressed();
+            authenticator.OnCancelled();
+        }
+
+        async void SignIn(object sender, EventArgs args)
+        {
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync(await authenticator.GetInitialUrlAsync());
+                var form = new Dictionary<string, string> { ["username"] = username.Text };
+                if (keepLogged.Checked)
+                {
+                    form["keep_logged"] = "on";
+                }
+                HttpResponseMessage response = await httpClient.PostAsync(await authenticator.GetInitialUrlAsync(), new FormUrlEncodedContent(form));
                 Uri location = response.Headers.Location ?? throw new AuthException("The sign-in page answered " + (int)response.StatusCode);
                 StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(location.AbsoluteUri)));
             }
