@@ -46,7 +46,7 @@ namespace ByMeConfigurator.Tests
             probe.Start();
             Environment.SetEnvironmentVariable("BYME_CLOUD_HOST", "127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port);
             probe.Stop();
-            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", "127.0.0.2,127.0.0.3");
+            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", Net("127.0.0.2") + "," + Net("127.0.0.3"));
             Environment.SetEnvironmentVariable("BYME_DEVICE_CA", Path.Combine(AppContext.BaseDirectory, "certs", "ViewProCA.pem"));
         }
 
@@ -63,6 +63,7 @@ namespace ByMeConfigurator.Tests
             foreach (var config in GatewayConfig.Load())
             {
                 var gateway = new GatewayHost();
+                config.Ip = Net(config.Ip);
                 await gateway.StartAsync(config.Ip, config);
                 Gateways.Add(gateway);
             }
@@ -89,7 +90,17 @@ namespace ByMeConfigurator.Tests
             Assert.Empty(crashes);
         }
 
-        public async Task StartCloudAsync() => Cloud = await CloudHost.StartAsync("https://" + Environment.GetEnvironmentVariable("BYME_CLOUD_HOST"));
+        public async Task StartCloudAsync()
+        {
+            Cloud = await CloudHost.StartAsync("https://" + Environment.GetEnvironmentVariable("BYME_CLOUD_HOST"));
+            foreach (var duid in Cloud.Store.Relay.Keys.ToList())
+            {
+                Cloud.Store.Relay[duid] = System.Text.RegularExpressions.Regex.Replace(Cloud.Store.Relay[duid], @"127\.0\.0\.\d+", m => Net(m.Value));
+            }
+        }
+
+        // The gateways' loopback subnet (BYME_TEST_NET, default 127.0.0), so that two test runs side by side don't meet.
+        internal static string Net(string ip) => (Environment.GetEnvironmentVariable("BYME_TEST_NET") ?? "127.0.0") + ip.Substring(ip.LastIndexOf('.'));
 
         public async Task StopCloudAsync()
         {

@@ -24,10 +24,11 @@ namespace ByMeConfigurator.Tests
 
         public async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", "127.0.0.2,127.0.0.3");
+            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", AppTest.Net("127.0.0.2") + "," + AppTest.Net("127.0.0.3"));
             foreach (var config in GatewayConfig.Load())
             {
                 config.RefusedUsers.Add(RefusedUserUID);
+                config.Ip = AppTest.Net(config.Ip);
                 var gateway = new GatewayHost();
                 await gateway.StartAsync(config.Ip, config);
                 Gateways.Add(gateway);
