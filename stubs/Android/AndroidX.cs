@@ -201,9 +201,10 @@ namespace AndroidX.Fragment.App
             SupportFragmentManager.MoveHostTo(Fragment.Created);
         }
 
-        internal override void PerformStart()
+        // As AndroidX's: the activity's base.OnStart() runs the pending transactions and starts the fragments.
+        protected override void OnStart()
         {
-            base.PerformStart();
+            base.OnStart();
             SupportFragmentManager.ExecutePendingTransactions();
             SupportFragmentManager.MoveHostTo(Fragment.Started);
         }
@@ -260,6 +261,7 @@ namespace AndroidX.Fragment.App
             public readonly List<Op> Ops = new List<Op>();
             public string Name;
             public bool AddToBackStack;
+            public bool Animated;
         }
 
         readonly FragmentActivity host;
@@ -327,7 +329,7 @@ namespace AndroidX.Fragment.App
                 backStack.RemoveAt(backStack.Count - 1);
                 for (int i = record.Ops.Count - 1; i >= 0; i--)
                 {
-                    Reverse(record.Ops[i]);
+                    Reverse(record.Ops[i], record.Animated);
                 }
             }
             return true;
@@ -354,12 +356,12 @@ namespace AndroidX.Fragment.App
             }
         }
 
-        void Reverse(Op op)
+        void Reverse(Op op, bool animated)
         {
             switch (op.Kind)
             {
                 case "add":
-                    RemoveFragment(op.Fragment, false);
+                    RemoveFragment(op.Fragment, false, animated);
                     break;
                 case "replace":
                     RemoveFragment(op.Fragment, false);
@@ -385,9 +387,15 @@ namespace AndroidX.Fragment.App
             MoveTo(fragment, hostState);
         }
 
-        void RemoveFragment(Fragment fragment, bool keepRemoved)
+        // A fragment popped with an exit animation stays attached until the animation has run (here: the next turn of the looper), as on Android.
+        void RemoveFragment(Fragment fragment, bool keepRemoved, bool animated = false)
         {
             Added.Remove(fragment);
+            if (animated)
+            {
+                Looper.MainLooper.Enqueue(() => MoveTo(fragment, Fragment.Initializing), 0, this);
+                return;
+            }
             MoveTo(fragment, keepRemoved ? Fragment.Created : Fragment.Initializing);
         }
 
@@ -477,7 +485,11 @@ namespace AndroidX.Fragment.App
 
         public FragmentTransaction Hide(Fragment fragment) => Op("hide", fragment);
 
-        public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit) => this;
+        public FragmentTransaction SetCustomAnimations(int enter, int exit, int popEnter, int popExit)
+        {
+            record.Animated = popExit != 0;
+            return this;
+        }
 
         public FragmentTransaction AddToBackStack(string name)
         {

@@ -115,6 +115,7 @@ namespace Android.App
                 services.Remove(record);
                 record.Instance?.OnDestroy();
             }
+            Main.NewProcess();
             dialogs.Clear();
             toasts.Clear();
             externalIntents.Clear();
@@ -323,6 +324,18 @@ namespace Android.App
             }
             throw new MissingMethodException("No JavaScript interface method " + method);
         }
+
+        // The page's alert() (confirm false) or confirm(): the web view's chrome client shows it; the task ends with the user's answer (true: OK).
+        public static Task<bool> JsDialog(WebView webView, string message, bool confirm) => Run(() =>
+        {
+            var result = new JsResult();
+            _ = confirm ? webView.ChromeClient.OnJsConfirm(webView, webView.Url, message, result) : webView.ChromeClient.OnJsAlert(webView, webView.Url, message, result);
+            return result.Answer.Task;
+        });
+
+        // The user follows a download link on the page: the web view hands its absolute URL to the download listener.
+        public static void Download(WebView webView, string href) =>
+            Run(() => webView.DownloadListener.OnDownloadStart(new System.Uri(new System.Uri(webView.Url), href).ToString(), "", "attachment", "", -1));
 
         public static IReadOnlyList<string> EvaluatedJavascript(WebView webView) => Run(() => webView.Evaluated.ToList());
 

@@ -15,13 +15,15 @@ namespace Android.OS
             public long Seq;
             public Action Action;
             public object Owner;
+            public long Generation;
         }
 
         sealed class Context : SynchronizationContext
         {
             readonly Looper looper;
-            public Context(Looper looper) { this.looper = looper; }
-            public override void Post(SendOrPostCallback d, object state) => looper.Enqueue(() => d(state), 0, null);
+            readonly long generation;
+            public Context(Looper looper, long generation) { this.looper = looper; this.generation = generation; }
+            public override void Post(SendOrPostCallback d, object state) => looper.Enqueue(() => d(state), 0, null, generation);
             public override void Send(SendOrPostCallback d, object state) => looper.Run(() => d(state));
             public override SynchronizationContext CreateCopy() => this;
         }
@@ -33,6 +35,8 @@ namespace Android.OS
         readonly Thread thread;
         long seq;
         bool running;
+        // The app's process: work of an ended process (its delayed posts and awaits) is dropped, as its process is gone.
+        long generation;
 
         Looper()
         {
@@ -57,11 +61,11 @@ namespace Android.OS
 
         internal long Now => clock.ElapsedMilliseconds;
 
-        internal void Enqueue(Action action, long delayMillis, object owner)
+        internal void Enqueue(Action action, long delayMillis, object owner, long? generation = null)
         {
             lock (queue)
             {
-                var message = new Message { Due = Now + Math.Max(0, delayMillis), Seq = seq++, Action = action, Owner = owner };
+                var message = new Message { Due = Now + Math.Max(0, delayMillis), Seq = seq++, Action = action, Owner = owner, Generation = generation ?? this.generation };
                 int i = queue.FindIndex(m => m.Due > message.Due);
                 queue.Insert(i < 0 ? queue.Count : i, message);
                 Monitor.PulseAll(queue);
@@ -101,7 +105,7 @@ namespace Android.OS
                     try { action(); }
                     catch (Exception e) { error = e; }
                     finally { done.Set(); }
-                }, 0, null);
+                }, 0, null, -1);
                 done.Wait();
             }
             if (error != null)
@@ -110,9 +114,20 @@ namespace Android.OS
             }
         }
 
+        // On this looper's thread: a new process of the app starts; the old one's pending work is dropped.
+        internal void NewProcess()
+        {
+            lock (queue)
+            {
+                generation++;
+                queue.RemoveAll(m => m.Generation != -1);
+            }
+            SynchronizationContext.SetSynchronizationContext(new Context(this, generation));
+        }
+
         void Loop()
         {
-            SynchronizationContext.SetSynchronizationContext(new Context(this));
+            SynchronizationContext.SetSynchronizationContext(new Context(this, generation));
             while (true)
             {
                 Message next;
@@ -125,6 +140,10 @@ namespace Android.OS
                     }
                     next = queue[0];
                     queue.RemoveAt(0);
+                    if (next.Generation != generation && next.Generation != -1)
+                    {
+                        continue;
+                    }
                     running = true;
                 }
                 try

@@ -94,9 +94,11 @@ namespace Android.Webkit
 
     public class JsResult : Java.Lang.Object
     {
+        // The page's script waits for this: true for OK, false for cancel.
+        internal readonly TaskCompletionSource<bool> Answer = new TaskCompletionSource<bool>();
         internal JsResult() { }
-        public void Confirm() { }
-        public void Cancel() { }
+        public void Confirm() => Answer.TrySetResult(true);
+        public void Cancel() => Answer.TrySetResult(false);
     }
 
     public class WebViewClient : Java.Lang.Object

@@ -151,7 +151,7 @@ namespace Cloud
                     s.Plants.Add(body);
                     User(c).Plants.Add(puid);
                 }
-                return clone ? Json(new JObject { ["batchprocessing"] = false }) : Results.NoContent();
+                return clone ? Json(new JObject { ["batchprocessing"] = true }) : Results.NoContent();
             });
             api.MapPut("/plants/{puid}", async (HttpContext c, string puid) =>
             {

@@ -5,6 +5,7 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Security;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
@@ -32,11 +33,14 @@ namespace Cloud
         // Codes of sign-ins where the user ticked "keep me signed in"; their token answer says keep_logged.
         private readonly ConcurrentDictionary<string, bool> keepLoggedCodes = new ConcurrentDictionary<string, bool>();
         private X509Certificate2 rootCa, issuer;
+        private HttpClient gatewayClient;
         private WebApplication app;
 
         public CloudStore Store { get; private set; }
         // expires_in of the access tokens issued from now on.
         public int TokenSeconds { get; set; } = 3600;
+        // While set, every connection is dropped unanswered, as when the phone has no network.
+        public bool Unreachable { get; set; }
         public string Url => app.Urls.First();
 
         // Cloud [url] [tokenSeconds]; the url defaults to https://$BYME_CLOUD_HOST, else https://127.0.0.1:5443.
@@ -59,12 +63,22 @@ namespace Cloud
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             host.rootCa = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(certs, "ViewProCA.pem")));
             host.issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
+            host.gatewayClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false, ServerCertificateCustomValidationCallback = host.IsGatewayCertificate });
             var https = new HttpsConnectionAdapterOptions { ServerCertificate = Gateway.LeafCertificate.Create(host.issuer, IPAddress.Loopback, "localhost"), ServerCertificateChain = new X509Certificate2Collection(host.issuer) };
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
             builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.TryParse(uri.Host, out var ip) ? ip : IPAddress.Loopback, uri.Port, l => l.UseHttps(https)));
             var app = host.app = builder.Build();
+            app.Use(async (HttpContext c, RequestDelegate next) =>
+            {
+                if (host.Unreachable)
+                {
+                    c.Abort();
+                    return;
+                }
+                await next(c);
+            });
             app.UseWebSockets();
             host.MapSignIn();
             CloudApi.Map(app.MapGroup("/ngvcloud/inst").AddEndpointFilter(async (ctx, next) =>
@@ -79,6 +93,8 @@ namespace Cloud
                 return await next(ctx);
             }), host.Store);
             app.Map("/wssmqtt/deviceproxy", host.Relay);
+            app.Map("/ngvcloud/proxyvpnauth/vimaruser/{duid}/{proto}/{**rest}", host.Proxy);
+            app.Map("/ngvcloud/proxyvpn/{duid}/{proto}/{**rest}", host.Proxy);
             await app.StartAsync();
             return host;
         }
@@ -234,6 +250,37 @@ namespace Cloud
                 return;
             }
             await Task.WhenAll(Pump(client, gateway), Pump(gateway, client));
+        }
+
+        // The gateway's web server and REST API, reached at the relay's address: the user's token comes as "code" (web app) or as bearer (API).
+        private async Task Proxy(HttpContext c, string duid, string proto, string rest)
+        {
+            string auth = c.Request.Headers.Authorization;
+            var user = UserOf(c.Request.Query["code"].FirstOrDefault() ?? auth?.Substring(auth.IndexOf(' ') + 1));
+            string target = null;
+            lock (Store)
+            {
+                if (user == null || !user.Associations.ContainsKey(duid) || !Store.Relay.TryGetValue(duid, out target))
+                {
+                    c.Response.StatusCode = 401;
+                    return;
+                }
+            }
+            var request = new HttpRequestMessage(new HttpMethod(c.Request.Method), proto + "://" + new Uri(target).Host + "/" + rest + c.Request.QueryString);
+            if (c.Request.ContentType != null)
+            {
+                request.Content = new StreamContent(c.Request.Body);
+                request.Content.Headers.TryAddWithoutValidation("Content-Type", c.Request.ContentType);
+            }
+            foreach (var name in new[] { "Cookie", "Token", "X-Language" })
+            {
+                request.Headers.TryAddWithoutValidation(name, c.Request.Headers[name].ToArray());
+            }
+            using var response = await gatewayClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+            c.Response.StatusCode = (int)response.StatusCode;
+            c.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+            c.Response.Headers.Location = response.Headers.Location?.OriginalString;
+            await response.Content.CopyToAsync(c.Response.Body);
         }
 
         private bool IsGatewayCertificate(object sender, X509Certificate certificate, X509Chain sentChain, SslPolicyErrors errors)

@@ -26,6 +26,9 @@ namespace Gateway
 
         public TimeSpan FirmwareActivationTime { get; set; } = TimeSpan.FromSeconds(2);
 
+        // Test hook: the backup export answers with a redirect to the file (true) or with the file itself.
+        public bool BackupRedirects { get; set; } = true;
+
         // Test hook: the next activated firmware update ends in the error state.
         public bool FailNextFirmwareUpdate { get; set; }
 
@@ -59,9 +62,12 @@ namespace Gateway
                     return Results.Ok();
                 });
             });
-            // The backup is fetched in two steps, as the code expects: a redirect whose Location names the file, then the file.
-            api.MapGet("{model}/services/plantdb/export", (string model) => Locked(() =>
-                Results.Redirect("download/" + string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyyMMdd-HHmmss")) + ".tar.gz")));
+            // The backup comes in two steps: a redirect whose Location names the file, then the file; or (BackupRedirects off) the file at once.
+            api.MapGet("{model}/services/plantdb/export", (string model) =>
+            {
+                string name = Locked(() => string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyyMMdd-HHmmss")) + ".tar.gz");
+                return BackupRedirects ? Results.Redirect("download/" + name) : Results.File(Backup(), "application/gzip", name);
+            });
             api.MapGet("{model}/services/plantdb/download/{name}", (string name) => Results.File(Backup(), "application/gzip", name));
             api.MapPost("{model}/services/plantdb/export", Task<IResult> (HttpContext c) => RestoreAsync(c, false));
             api.MapPost("{model}/services/plantdb/clone", Task<IResult> (HttpContext c) => RestoreAsync(c, true));
@@ -274,8 +280,8 @@ namespace Gateway
             return null;
         }
 
-        // The backup: a tar.gz holding config.json (the plant state and the model).
-        private byte[] Backup()
+        // The backup (also a test hook): a tar.gz holding config.json (the plant state and the model).
+        public byte[] Backup()
         {
             var state = Locked(() => Snapshot());
             state["model"] = Config.Model;

@@ -34,6 +34,8 @@ namespace Gateway
         [JsonProperty("logicalprograms")] public JArray LogicalPrograms { get; set; } = new JArray();
         // How many plantreport polls answer 400 (not ready) before one succeeds.
         [JsonProperty("plantreportnotready")] public int PlantReportNotReady { get; set; }
+        // Serves a self-signed certificate instead of one from the test CA.
+        [JsonProperty("selfsigned")] public bool SelfSigned { get; set; }
 
         // Each gateway gets its own copy of the shared top-level entries (all but "gateways"); its own entries override them.
         public static List<GatewayConfig> Load(string path = null)

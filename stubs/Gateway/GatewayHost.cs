@@ -48,6 +48,18 @@ namespace Gateway
 
         public TimeSpan SetupCodeLifetime { get; set; } = TimeSpan.FromMinutes(10);
 
+        // Test hook: the websockets open to this gateway now.
+        public int Connections
+        {
+            get
+            {
+                lock (clients)
+                {
+                    return clients.Count;
+                }
+            }
+        }
+
         public async Task StartAsync(string ipAddress, GatewayConfig config)
         {
             Config = config;
@@ -55,7 +67,7 @@ namespace Gateway
             var ip = IPAddress.Parse(ipAddress);
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             var issuer = X509Certificate2.CreateFromPemFile(Path.Combine(certs, "ViewProCAInt.pem"), Path.Combine(certs, "ViewProCAInt.key.pem"));
-            var https = new HttpsConnectionAdapterOptions { ServerCertificate = LeafCertificate.Create(issuer, ip), ServerCertificateChain = new X509Certificate2Collection(issuer) };
+            var https = new HttpsConnectionAdapterOptions { ServerCertificate = LeafCertificate.Create(config.SelfSigned ? null : issuer, ip), ServerCertificateChain = new X509Certificate2Collection(issuer) };
 
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
@@ -173,6 +185,7 @@ namespace Gateway
                         return true;
                     }
                     client.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                    Log((string)credential["username"] + " attached");
                     lock (Config)
                     {
                         result = new JArray(new JObject

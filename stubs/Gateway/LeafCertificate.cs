@@ -5,7 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Gateway
 {
-    // A server certificate for an address (and a host name), signed by the test intermediate CA.
+    // A server certificate for an address (and a host name), signed by the test intermediate CA, or self-signed without an issuer.
     internal static class LeafCertificate
     {
         public static X509Certificate2 Create(X509Certificate2 issuer, IPAddress ip, string dnsName = null)
@@ -24,6 +24,10 @@ namespace Gateway
             request.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(new OidCollection { new Oid("1.3.6.1.5.5.7.3.1") }, false));
             var serial = RandomNumberGenerator.GetBytes(12);
             serial[0] &= 0x7F;
+            if (issuer == null)
+            {
+                return request.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1));
+            }
             return request.Create(issuer, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), serial).CopyWithPrivateKey(key);
         }
     }

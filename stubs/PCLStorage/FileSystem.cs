@@ -73,10 +73,11 @@ namespace PCLStorage
 
         string Child(string name) => System.IO.Path.Combine(Path, name);
 
+        // Off the calling thread, as PCLStorage's own: an await on the UI thread resumes in a later message.
         public Task<ExistenceCheckResult> CheckExistsAsync(string name)
         {
             string path = Child(name);
-            return Task.FromResult(File.Exists(path) ? ExistenceCheckResult.FileExists
+            return Task.Run(() => File.Exists(path) ? ExistenceCheckResult.FileExists
                 : Directory.Exists(path) ? ExistenceCheckResult.FolderExists : ExistenceCheckResult.NotFound);
         }
 

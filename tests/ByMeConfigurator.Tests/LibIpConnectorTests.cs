@@ -81,12 +81,7 @@ namespace ByMeConfigurator.Tests
         private bool IsSignedByTestCA(object certificate)
         {
             validations++;
-            string dir = AppContext.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(dir, "002_ByMeConfigurator")))
-            {
-                dir = Path.GetDirectoryName(dir);
-            }
-            string raw = Path.Combine(dir, "002_ByMeConfigurator", "src", "Droid", "Resources", "raw");
+            string raw = Path.Combine(AppContext.BaseDirectory, "Resources", "raw");
             using (var chain = new X509Chain())
             {
                 chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;

@@ -81,9 +81,9 @@ namespace ByMeConfigurator.Common.Model
         public string Building { get; set; }
 
         [JsonProperty(PropertyName = "description")]
-        public string Description { get; set; }
+        public string Description { get; set; } = "";
 
         [JsonProperty(PropertyName = "notes")]
-        public string Notes { get; set; }
+        public string Notes { get; set; } = "";
     }
 }

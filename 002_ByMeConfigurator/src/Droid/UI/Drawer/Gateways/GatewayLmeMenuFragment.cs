@@ -102,7 +102,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                         var program = await VCloudDataService.Instance.GetLogicUnitProgram(device.PlantUID, device.DeviceInfo.AdditionalInfo.Specific.DeviceIndex, ulid);
                         // The target name is "0x" plus the ULID plus ".zip" inside the picked
                         // folder, e.g. ULID "1A2B" gives "0x1A2B.zip".
-                        using (Stream stream = Context.ContentResolver.OpenInputStream(Android.Net.Uri.Parse(Path.Combine(inputFileUri.Path, "0x" + ulid + ".zip"))))
+                        using (Stream stream = Context.ContentResolver.OpenOutputStream(Android.Net.Uri.Parse(Path.Combine(inputFileUri.Path, "0x" + ulid + ".zip"))))
                         {
                             await FileRepository.Instance.SaveAsync(stream, program);
                         }

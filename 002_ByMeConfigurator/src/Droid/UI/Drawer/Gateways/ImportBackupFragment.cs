@@ -295,7 +295,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                         // The stored path is split back into a directory and a file name for the
                         // repository lookup.
                         var backup = await FileRepository.Instance.GetAsync(System.IO.Path.GetDirectoryName(filePath), System.IO.Path.GetFileName(filePath), true);
-                        await GatewayDataService.Instance(ByMeApplication.GetInstance(Activity)).ImportBackup(RootApiAddress, device.DeviceModelName.ToLower(), backup, AuthToken);
+                        // In clone mode (no file button) the stored backup is the clone's source.
+                        var gatewayDataService = GatewayDataService.Instance(ByMeApplication.GetInstance(Activity));
+                        await (Arguments.GetBoolean(ArgumentCloneFromBackup, false) ? gatewayDataService.ClonePlantFromBackup(RootApiAddress, device.DeviceModelName.ToLower(), backup, AuthToken)
+                            : gatewayDataService.ImportBackup(RootApiAddress, device.DeviceModelName.ToLower(), backup, AuthToken));
                         this.ShowMessageActivity(this.GetString(Resource.String.action_status_finished).ToUpperInvariant(),
                             Activity.GetString(Resource.String.backup_import_success).ToUpperInvariant());
 

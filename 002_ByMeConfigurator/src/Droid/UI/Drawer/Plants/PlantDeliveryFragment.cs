@@ -99,7 +99,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         {
             // Refreshes any existing list before the new discovery starts.
             if (ListView.Adapter != null)
-                ((ByMeGatewayListAdapter)ListView.Adapter).NotifyDataSetChanged();
+                ((PlantDeliveryListAdapter)ListView.Adapter).NotifyDataSetChanged();
             
             discoverHelper.StartProgressBar();
             

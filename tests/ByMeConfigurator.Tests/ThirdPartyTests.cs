@@ -1,0 +1,107 @@
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using Android.Widget;
+using ByMeConfigurator.Droid;
+using Xunit;
+
+namespace ByMeConfigurator.Tests
+{
+    [Collection("Loopback gateways")]
+    public class ThirdPartyTests : AppTest
+    {
+        [Fact]
+        public void ListShowsTheClientsAndSendsTheirCountToTheCloud()
+        {
+            OpenClientList();
+            WaitFor(() => Cloud.Store.Files.ContainsKey("thirdpartyclient/GW0000000002"));
+            Assert.Contains("{\"vendor\":\"Google Home\",\"clients\":1}", Encoding.UTF8.GetString(Cloud.Store.Files["thirdpartyclient/GW0000000002"].Data));
+        }
+
+        [Fact]
+        public async Task AddShowsTheSetupCodeUntilTheGatewayAssociatesTheClient()
+        {
+            OpenClientList();
+            Tap("BottomButton");
+            Tap("VendorsTV");
+            Item("dialogListView", 1);
+            WaitForText("VendorsTV \"Google Home\"");
+            Type("ClientNameET", "Living speaker");
+            Tap("SaveButton");
+            WaitForText("PendingClientAssociationFragment");
+            WaitForText("\"" + Element("Google Home", "SFE_State_SetupCode") + "\"");
+
+            string clientId = await Gateways[0].AssociatePendingClientAsync("Google Home");
+            WaitFor(() => !Screen.Contains("PendingClientAssociationFragment") && Screen.Contains("\"Living speaker\""));
+            Assert.Contains("{\"clientid\":\"" + clientId + "\",\"displayname\":\"Living speaker\"}", Element("Google Home", "SFE_State_AssociatedClients"));
+        }
+
+        [Fact]
+        public void RenameChangesTheClientsNameOnTheGateway()
+        {
+            OpenClientList();
+            Tap("editButton");
+            Type("et_thirdPartyClientName", "Kitchen hub");
+            Tap("button_add_third_party_client");
+            WaitForText("\"Kitchen hub\"");
+            Assert.Contains("\"displayname\":\"Kitchen hub\"", Element("Google Home", "SFE_State_AssociatedClients"));
+        }
+
+        [Fact]
+        public void DeleteRemovesTheClientFromTheGateway()
+        {
+            OpenClientList();
+            Tap("deleteButton");
+            Tap("dialogConfirmCB");
+            DialogButton(GetString(Resource.String.delete));
+            WaitFor(() => Element("Google Home", "SFE_State_AssociatedClients") == "[]");
+            WaitFor(() => !Screen.Contains("Kitchen speaker"));
+        }
+
+        [Fact]
+        public void AnEmptyClientNameIsRefused()
+        {
+            OpenClientList();
+            Tap("BottomButton");
+            Type("ClientNameET", " ");
+            Tap("SaveButton");
+            Assert.Equal(GetString(Resource.String.thirdparty_invalidclientname), View<EditText>("ClientNameET").Error);
+            Assert.Equal("", Element("Alexa", "SFE_State_SetupCode"));
+        }
+
+        [Fact]
+        public void AGatewayWithoutThirdPartyFunctionsShowsTheUnsupportedMessage()
+        {
+            // ConfGateway only, as the VGIP.
+            Gateways[0].Config.SFCategories.Remove("ThirdParty");
+            OpenClients();
+            WaitForText(GetString(Resource.String.thirdparty_notsupported));
+        }
+
+        // The maintenance screen offers third-party clients for an MTS only, so the plant's gateway is one here.
+        void OpenClients()
+        {
+            Gateways[0].Config.Model = "MTS10";
+            Cloud.Store.Device("GW0000000002")["model"] = "MTS10";
+            Start();
+            Item("android:list", 0);
+            Tap("info_button");
+            Tap("maintainanceButton");
+            Tap("thirdparty_button");
+        }
+
+        void OpenClientList()
+        {
+            OpenClients();
+            WaitForText("\"Kitchen speaker\"");
+        }
+
+        string Element(string vendor, string sfeType)
+        {
+            lock (Gateways[0].Config)
+            {
+                return Gateways[0].Config.SystemFunctions.Single(sf => sf.Name == vendor).Elements.Single(e => e.SFEType == sfeType).Value;
+            }
+        }
+    }
+}
