@@ -121,9 +121,13 @@ namespace ByMeConfigurator.Tests
 
             Assert.Equal("MTS7", metadata.Model);
             Assert.Equal("2.1.0", metadata.Version);
-            metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS7" }, false);
-            Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS7" }, true));
+            var gateway = new ByMeGateway { Model = "MTS7" };
+            gateway.DeviceInfo.AdditionalInfo.Specific.FirmwareVersion = "2.0.4";
+            metadata.RaiseIfIncompatible(gateway, false);
+            Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(gateway, true));
             Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS10" }, false));
+            gateway.DeviceInfo.AdditionalInfo.Specific.FirmwareVersion = "2.2.0";
+            Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(gateway, false));
         }
 
         [Fact]

@@ -1,4 +1,5 @@
 using System;
+using ByMeConfigurator.Common.Service;
 using Newtonsoft.Json;
 
 namespace ByMeConfigurator.Common.Model
@@ -34,8 +35,8 @@ namespace ByMeConfigurator.Common.Model
         public string Type { get; set; }
 
         /// <summary>
-        /// Throws when the package is for another model (its model name or DeviceModelName) or of
-        /// the other kind (firmware versus MTS app).
+        /// Throws when the package is for another model (its model name or DeviceModelName), of
+        /// the other kind (firmware versus MTS app), or older than the gateway's version.
         /// </summary>
         public void RaiseIfIncompatible(ByMeGateway gateway, bool isAnMtsAppUpdate)
         {
@@ -44,6 +45,11 @@ namespace ByMeConfigurator.Common.Model
                 throw new ArgumentException("UpdateFirmwareInvalidModel");
             }
             if (string.Equals(Type, TypeApp, StringComparison.OrdinalIgnoreCase) != isAnMtsAppUpdate)
+            {
+                throw new ArgumentException("UpdateFirmwareInvalidFirmware");
+            }
+            // A package older than the version the gateway runs is refused.
+            if (!BaseByMeHelper.CheckFirmwareVersionBounds(BaseByMeHelper.GetVersionString(gateway, isAnMtsAppUpdate), Version, "0.0.0", "VGIP".Equals(gateway.Model)))
             {
                 throw new ArgumentException("UpdateFirmwareInvalidFirmware");
             }
