@@ -1,0 +1,200 @@
+using System;
+using System.Formats.Tar;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text;
+using Android.App;
+using Android.Webkit;
+using Android.Widget;
+using ByMeConfigurator.Droid;
+using ByMeConfigurator.Droid.UI;
+using ByMeConfigurator.Droid.UI.Drawer.Gateways;
+using Device;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ByMeConfigurator.Tests
+{
+    [Collection("Loopback gateways")]
+    public class BackupJobsTests : AppTest
+    {
+        // The backup menu is offered for SAIG and MTS gateways: the plant's gateway is a SAIG in these tests.
+        string LocalBackups => Path.Combine(DataDir, "plant-0001", "saig", "gw02", "backup");
+
+        void OpenBackupMenu()
+        {
+            Gateways[0].Config.Model = "SAIG";
+            Cloud.Store.Device("GW0000000002")["model"] = "SAIG";
+            Start();
+            Item("android:list", 0);
+            Tap("info_button");
+            Tap("maintainanceButton");
+            Tap("backup_button");
+            WaitFor(() => View<TextView>("localBackupInfoTV").Text == "NO BACKUP FOUND");
+        }
+
+        string TakeBackup()
+        {
+            Tap("backupButton");
+            Tap("saveButton");
+            WaitFor(() => Directory.Exists(LocalBackups) && Directory.GetFiles(LocalBackups).Length == 1 && Screen.Contains("LAST BACKUP"));
+            return Directory.GetFiles(LocalBackups).Single();
+        }
+
+        // Connects to the plant's gateway from its list; the web app asks for a restore.
+        WebView OpenRestoreMenu()
+        {
+            Item("android:list", 0);
+            WebView page = null;
+            WaitFor(() => Activity is MainActivity && (page = Phone.WebView()).Url != null);
+            Js("importPlant");
+            WaitFor(() => Activity is BackupStrategyMenuActivity);
+            return page;
+        }
+
+        // The ETPro project file goes to the plant's AG+ gateway; its answer, as the page gets it.
+        Func<string> ImportEtpro(byte[] content)
+        {
+            Start();
+            var file = Path.Combine(DataDir, "house.zip");
+            File.WriteAllBytes(file, content);
+            Item("android:list", 0);
+            var page = OpenRestoreMenu();
+            Tap("importBackupEtproButton");
+            Tap("confirmButton");
+            WaitFor(() => Activity is ExternalActivity);
+            ((ExternalActivity)Activity).Answer(file);
+            Tap("saveButton");
+            return () => DeviceHost.EvaluatedJavascript(page).LastOrDefault(js => js.Contains("'etproImportResult'")) ?? "";
+        }
+
+        static string ConfigJson(string archive) => new StreamReader(new TarReader(new GZipStream(File.OpenRead(archive), CompressionMode.Decompress)).GetNextEntry().DataStream).ReadToEnd();
+
+        [Fact]
+        public void BackupMenuTakesTheGatewaysBackupKeepsItOnThePhoneAndDeletesIt()
+        {
+            OpenBackupMenu();
+            var first = TakeBackup();
+            Assert.StartsWith("plant-0001_saig_GW0000000002_gw02_", Path.GetFileName(first));
+            Assert.Equal("SAIG", (string)JObject.Parse(ConfigJson(first))["model"]);
+
+            // A gateway that sends the file at once instead of a redirect to it.
+            Gateways[0].BackupRedirects = false;
+            Gateways[0].Config.Name = "Renamed";
+            File.Delete(first);
+            var second = TakeBackup();
+            Assert.Equal("Renamed", (string)JObject.Parse(ConfigJson(second))["name"]);
+
+            Tap("deleteBackupButton");
+            WaitForText("DUID: GW0000000002");
+            Tap("saveButton");
+            WaitFor(() => Directory.GetFiles(LocalBackups).Length == 0 && View<TextView>("localBackupInfoTV").Text == "NO BACKUP FOUND");
+        }
+
+        [Fact]
+        public void BackupMenuUploadsTheBackupToTheCloudListsAndDownloadsIt()
+        {
+            OpenBackupMenu();
+            var local = TakeBackup();
+            var bytes = File.ReadAllBytes(local);
+
+            Tap("saveBackupOnCloudButton");
+            WaitForText("\"Saved\"");
+            var cloudFile = Cloud.Store.Files["bck/plant-0001/saig/gw02"];
+            Assert.Equal(Path.GetFileName(local), cloudFile.Name);
+            Assert.Equal(bytes, cloudFile.Data);
+            Tap("saveButton");
+            WaitFor(() => View<TextView>("cloudBackupInfoTV").Text.StartsWith("LAST BACKUP"));
+
+            File.Delete(local);
+            Tap("downloadBackupFromCloudButton");
+            WaitForText("\"Saved\"");
+            Assert.Equal(bytes, File.ReadAllBytes(local));
+        }
+
+        [Fact]
+        public void BackupMenuSavesTheBackupToADocument()
+        {
+            OpenBackupMenu();
+            var local = TakeBackup();
+
+            Tap("exportBackupToFile");
+            WaitFor(() => Activity is ExternalActivity picker && picker.IsDocumentPicker && picker.Title == Path.GetFileName(local));
+            var document = Path.Combine(DataDir, "document.tar.gz");
+            ((ExternalActivity)Activity).Answer(document);
+            WaitForText("\"Saved\"");
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(document));
+        }
+
+        [Fact]
+        public void BackupMenuNineTapsListTheBackupFolders()
+        {
+            OpenBackupMenu();
+            var local = TakeBackup();
+            for (int i = 0; i < 9; i++)
+            {
+                Tap("debugLL");
+            }
+            WaitFor(() => View<TextView>("tv_debug").Text.Contains("backup") && View<TextView>("tv_debug").Text.Contains(Path.GetFileName(local)));
+        }
+
+        [Fact]
+        public void RestoringABackupTakenEarlierBringsTheGatewaysConfigurationBack()
+        {
+            OpenBackupMenu();
+            TakeBackup();
+            Tap("wizardCloseButton");
+            Back();
+            Back();
+            Gateways[0].Config.Name = "Renamed";
+
+            OpenRestoreMenu();
+            Tap("importBackupButton");
+            Tap("exportButton");
+            Tap("saveButton");
+            WaitForText(GetString(Resource.String.backup_import_success).ToUpperInvariant());
+            Assert.Equal("Gateway Living", Gateways[0].Config.Name);
+        }
+
+        [Fact]
+        public void CloningAPlantFromAStoredBackupKeepsTheGatewaysPlantAndName()
+        {
+            var stored = Path.Combine(DataDir, "plant-0001", "agx", "gw02", "backup");
+            Directory.CreateDirectory(stored);
+            File.WriteAllBytes(Path.Combine(stored, "plant-0001_agx_GW0000000002_gw02_20260101-120000.tar.gz"), Gateways[0].Backup());
+            var texts = Gateways[0].Config.CustomTexts;
+            Gateways[0].Config.CustomTexts = new JObject { ["scene1"] = "Changed" };
+            Gateways[0].Config.Name = "Renamed";
+
+            Start();
+            Item("android:list", 0);
+            OpenRestoreMenu();
+            Tap("cloneFromBackupButton");
+            Tap("exportButton");
+            Tap("saveButton");
+            WaitForText(GetString(Resource.String.backup_import_success).ToUpperInvariant());
+            Assert.True(JToken.DeepEquals(texts, Gateways[0].Config.CustomTexts));
+            Assert.Equal("Renamed", Gateways[0].Config.Name);
+        }
+
+        [Fact]
+        public void EtproImportReportsTheImportedProjectToTheWebApp()
+        {
+            var project = new MemoryStream();
+            using (var zip = new ZipArchive(project, ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("house.knxproj");
+            }
+            var result = ImportEtpro(project.ToArray());
+            WaitFor(() => result().Contains("\"statusCode\":200") && result().Contains("house.knxproj") && Activity is MainActivity);
+        }
+
+        [Fact]
+        public void AnEtproFileTheGatewayRejectsShowsTheError()
+        {
+            var result = ImportEtpro(Encoding.UTF8.GetBytes("not a project"));
+            WaitFor(() => result().Contains("\"statusCode\":422") && result().Contains("GW_ETPRO_INVALID_FILE") && Activity is MainActivity);
+        }
+    }
+}
