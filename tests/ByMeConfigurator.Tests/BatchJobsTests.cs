@@ -1,0 +1,224 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.App;
+using Android.Views;
+using Android.Widget;
+using ByMeConfigurator.Droid;
+using ByMeConfigurator.Droid.UI.Drawer.Batch;
+using Cloud;
+using Device;
+using Gateway;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ByMeConfigurator.Tests
+{
+    // Plant operations run on each gateway of a plant in turn (BaseBatchFragment), on "Casa Rossi" with both stand-in gateways.
+    [Collection("Loopback gateways")]
+    public class BatchJobsTests : AppTest, IDisposable
+    {
+        const string Ok = "icon_ok", Failed = "icon_tools";
+        readonly string discovery = Environment.GetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES");
+
+        [Fact]
+        public void RenameAPlantRenamesItOnEachGateway()
+        {
+            StartOnCasaRossi();
+            Tap("edit_button");
+            Type("plantNameEditText", "Casa Neri");
+            Tap("saveButton");
+
+            WaitForBatchEnd(Ok, Ok);
+            Assert.All(Gateways, g => Assert.Equal("Casa Neri", g.Config.PlantName));
+            Tap("Close");
+            WaitFor(() => Screen.Contains("android:title \"Casa Neri\""));
+            Assert.Equal("Casa Neri", CloudStore.Str(Cloud.Store.Plant("plant-0001"), "plantdisplayname"));
+        }
+
+        [Fact]
+        public void DateAndTimeGoFromTheMasterGatewaysScreenToEachGateway()
+        {
+            StartOnCasaRossi();
+            Maintenance("dateTimeButton");
+            Tap("Europe/Rome");
+            Item("dialogListView", 1);
+            Tap("textView_value_dateTimeMode");
+            Item("dialogListView", 1);
+            Tap("textView_value_date");
+            Pick("2030-01-02");
+            Tap("textView_value_time");
+            Pick("03:04");
+            Tap("button_save");
+
+            WaitForBatchEnd(Ok, Ok);
+            Assert.All(Gateways, g => Assert.Equal(("Europe/London", "True"), (g.ValueOf("SF_DateTimeConfig", "SFE_State_Timezone"), g.ValueOf("SF_DateTimeConfig", "SFE_Cmd_ConfigCompleted"))));
+            var master = Gateways[0];
+            Assert.Equal(("Server", "Client"), (master.ValueOf("SF_DateTimeConfig", "SFE_Cmd_NTPServerClient"), Gateways[1].ValueOf("SF_DateTimeConfig", "SFE_Cmd_NTPServerClient")));
+            Assert.Equal("Manual", master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTimeMode"));
+            var set = new DateTime(2030, 1, 2, 3, 4, 0, DateTimeKind.Local) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
+            Assert.InRange(long.Parse(master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTime")) - set.TotalSeconds, 0, 120);
+        }
+
+        [Fact]
+        public void DeliveryPutsTheLocalGatewaysOfThePlantInAssociationMode()
+        {
+            StartOnCasaRossi();
+            Tap("deliverButton");
+            WaitForText("Gateway Office");
+            Tap("button_list_footer");
+
+            WaitForBatchEnd(Ok, Ok);
+            Assert.All(Gateways, g => Assert.Equal("On", g.ValueOf("SF_Association", "SFE_Cmd_Association")));
+        }
+
+        [Fact]
+        public async Task AddingAGatewaySynchronizesThePlantWithItsIntercomPanelThenOffersDateAndTime()
+        {
+            await StartPanelAsync();
+            Start();
+            Item("android:list", 0);
+            Tap("addIconImageButton");
+            ItemWithText("Gateway Office");
+            Tap("saveButton");
+            Tap("associate_button");
+            Tap("finish_button");
+            Item("listview", 0);
+            Tap("bottom_button");
+
+            WaitFor(() => Screen.StartsWith("[EditPlantDateTimeActivity]"));
+            WaitForText("Europe/Rome");
+            Assert.Contains("\"GW0000000004\"", Gateways[1].ValueOf("SF_SIPConfig", "SFE_State_SipAssociations"));
+            Assert.All(Gateways, g => Assert.Equal(Gateways.Select(o => o.Config.Duid).Where(d => d != g.Config.Duid).OrderBy(d => d),
+                JArray.Parse(g.ValueOf("SF_Association", "SFE_Cmd_CredentialAssociation")).Select(c => (string)c["duid"]).OrderBy(d => d)));
+        }
+
+        [Fact]
+        public void DeleteAPlantResetsEachGatewayAndRemovesThePlant()
+        {
+            StartOnCasaRossi();
+            Maintenance("deleteButton");
+            Confirm();
+
+            WaitForBatchEnd(Ok, Ok);
+            Assert.All(Gateways, g => Assert.Equal(("", g.Config.Duid), (g.Config.PlantUid, g.Config.Name)));
+            Tap("Close");
+            WaitForPlantList();
+            WaitFor(() => !Screen.Contains("Casa Rossi"));
+            Assert.Null(Cloud.Store.Plant("plant-0001"));
+        }
+
+        [Fact]
+        public async Task RemoveTheAssociationOfAPlantDetachesEachGatewayForcedWhenUnreachableAndLeavesThePlant()
+        {
+            StartOnCasaRossi();
+            await StopOfficeAsync();
+            Maintenance("removeAssociationButton");
+            Confirm();
+
+            WaitForBatchEnd(Ok, Failed);
+            DialogButton(GetString(Resource.String.action_abort));
+            WaitForPlantList();
+            WaitFor(() => !Screen.Contains("Casa Rossi"));
+            Assert.Empty(Cloud.Store.Users[0].Associations);
+            Assert.DoesNotContain("plant-0001", Cloud.Store.Users[0].Plants);
+            Assert.NotNull(Cloud.Store.Plant("plant-0001"));
+        }
+
+        [Fact]
+        public async Task AnUnreachableGatewayFailsItsRowAndRetryRunsOnlyThatGateway()
+        {
+            StartOnCasaRossi();
+            await StopOfficeAsync();
+            Maintenance("deleteButton");
+            Confirm();
+
+            WaitForBatchEnd(Ok, Failed);
+            DialogButton(GetString(Android.Resource.String.No));
+            Assert.DoesNotContain("close_button \"", Screen);
+            Gateways[0].Config.Name = "Renamed after the reset";
+            Tap("retry_button");
+            WaitForBatchEnd(Failed);
+            Assert.Contains("Gateway Office", Screen);
+            Assert.Equal("Renamed after the reset", Gateways[0].Config.Name);
+
+            DialogButton(GetString(Android.Resource.String.No));
+            Back();
+            WaitFor(() => Screen.Contains("deleteButton"));
+            Assert.NotNull(Cloud.Store.Plant("plant-0001"));
+        }
+
+        // A third stand-in gateway, an intercom panel in Casa Rossi, found on the LAN.
+        async Task StartPanelAsync()
+        {
+            var panel = GatewayConfig.Load()[1];
+            (panel.Ip, panel.Duid, panel.Model, panel.Name, panel.Mac) = (Net("127.0.0.4"), "GW0000000004", "MTS7", "Panel Entrance", "02:00:00:00:00:04");
+            (panel.PlantUid, panel.PlantName) = ("plant-0001", "Casa Rossi");
+            var host = new GatewayHost();
+            await host.StartAsync(panel.Ip, panel);
+            Gateways.Add(host);
+            Cloud.Store.Devices.Add(JObject.Parse(panel.ConfDoc()));
+            Cloud.Store.Users[0].Associations[panel.Duid] = "assoc-pw-04";
+            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", discovery + "," + panel.Ip);
+        }
+
+        public void Dispose() => Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", discovery);
+
+        // Both stand-in gateways in "Casa Rossi" (plant-0001), on the LAN and in the cloud, associated with the installer; then its info page.
+        void StartOnCasaRossi()
+        {
+            var office = Gateways[1].Config;
+            office.PlantUid = "plant-0001";
+            office.PlantName = "Casa Rossi";
+            Cloud.Store.Devices.Add(JObject.Parse(office.ConfDoc()));
+            Cloud.Store.Users[0].Associations[office.Duid] = "assoc-pw-03";
+            Start();
+            Tap("info_button");
+        }
+
+        // The office gateway is switched off.
+        async Task StopOfficeAsync()
+        {
+            await Gateways[1].StopAsync();
+            Gateways.RemoveAt(1);
+        }
+
+        void ItemWithText(string text)
+        {
+            WaitForText("\"" + text + "\"");
+            var list = View<ListView>("android:list");
+            Item("android:list", DeviceHost.Run(() => Enumerable.Range(0, list.ChildCount).First(i => list.GetChildAt(i).FindViewById<TextView>(Resource.Id.text1)?.Text == text)));
+        }
+
+        void Maintenance(string button)
+        {
+            Tap("maintainanceButton");
+            Tap(button);
+        }
+
+        // The warning dialog: "Understood", then OK.
+        void Confirm()
+        {
+            Tap("dialogConfirmCB");
+            Tap("negativeButton");
+        }
+
+        // Sets the date or time picker of the dialog in front and confirms it.
+        void Pick(string value)
+        {
+            WaitFor(() => DeviceHost.Dialogs.Count > 0);
+            DeviceHost.Type(DeviceHost.Run(() => ((ViewGroup)DeviceHost.Dialogs.Last().FindViewById<View>(Android.Resource.Id.Custom)).GetChildAt(0)), value);
+            Tap(GetString(Android.Resource.String.Ok));
+        }
+
+        // Until the batch shows these row icons (one per gateway, in order) and its close or retry button.
+        void WaitForBatchEnd(params string[] icons)
+        {
+            WaitFor(() => (Screen.Contains("close_button \"") || Screen.Contains("retry_button \"")) && DeviceHost.Run(() =>
+            {
+                var list = DeviceHost.Fragments.OfType<BaseBatchFragment>().Single().View.FindViewById<ListView>(Android.Resource.Id.List);
+                return Enumerable.Range(0, list.ChildCount).Select(i => DeviceHost.DrawableName(list.GetChildAt(i).FindViewById<ImageView>(Resource.Id.imageView))).SequenceEqual(icons);
+            }));
+        }
+    }
+}
