@@ -184,5 +184,13 @@ namespace ByMeConfigurator.Tests
             WaitFor(() => DeviceHost.Dialogs.Count > 0);
             Tap(text);
         }
+
+        // Answers the document picker in front with this path.
+        public string Pick(string path)
+        {
+            WaitFor(() => Activity is ExternalActivity);
+            ((ExternalActivity)Activity).Answer(path);
+            return path;
+        }
     }
 }

@@ -63,8 +63,7 @@ namespace ByMeConfigurator.Tests
             var page = OpenRestoreMenu();
             Tap("importBackupEtproButton");
             Tap("confirmButton");
-            WaitFor(() => Activity is ExternalActivity);
-            ((ExternalActivity)Activity).Answer(file);
+            Pick(file);
             Tap("saveButton");
             return () => DeviceHost.EvaluatedJavascript(page).LastOrDefault(js => js.Contains("'etproImportResult'")) ?? "";
         }

@@ -46,9 +46,9 @@ namespace ByMeConfigurator.Tests
             Tap("textView_value_dateTimeMode");
             Item("dialogListView", 1);
             Tap("textView_value_date");
-            Pick("2030-01-02");
+            SetPicker("2030-01-02");
             Tap("textView_value_time");
-            Pick("03:04");
+            SetPicker("03:04");
             Tap("button_save");
 
             WaitForBatchEnd(Ok, Ok);
@@ -204,7 +204,7 @@ namespace ByMeConfigurator.Tests
         }
 
         // Sets the date or time picker of the dialog in front and confirms it.
-        void Pick(string value)
+        void SetPicker(string value)
         {
             WaitFor(() => DeviceHost.Dialogs.Count > 0);
             DeviceHost.Type(DeviceHost.Run(() => ((ViewGroup)DeviceHost.Dialogs.Last().FindViewById<View>(Android.Resource.Id.Custom)).GetChildAt(0)), value);

@@ -34,7 +34,7 @@ namespace ByMeConfigurator.Tests
         public void ArchiveForAnotherModelIsRefusedBeforeUpload()
         {
             OpenUpdate();
-            Pick(Archive("VGIP", "3.1.0"));
+            PickArchive(Archive("VGIP", "3.1.0"));
             WaitFor(() => Activity is MessageActivity);
             WaitForText(GetString(Resource.String.UpdateFirmwareInvalidModel).ToUpper());
             Tap("saveButton");
@@ -57,7 +57,7 @@ namespace ByMeConfigurator.Tests
         void UploadAndApply()
         {
             OpenUpdate();
-            Pick(Archive("AG+", "2.2.0"));
+            PickArchive(Archive("AG+", "2.2.0"));
             WaitForText("VERSION: 2.2.0");
             Tap("confirmButton");
             WaitForText(GetString(Resource.String.firmware_successfullytoast_1));
@@ -79,11 +79,10 @@ namespace ByMeConfigurator.Tests
             Tap("update_button");
         }
 
-        void Pick(string archive)
+        void PickArchive(string archive)
         {
             Tap("browseFirmware");
-            WaitFor(() => Activity is ExternalActivity);
-            ((ExternalActivity)Activity).Answer(archive);
+            Pick(archive);
         }
 
         // A firmware package as the gateway takes it: a tar with metadata.json and the image.

@@ -141,12 +141,5 @@ namespace ByMeConfigurator.Tests
             DeviceHost.Tap(DeviceHost.Run(() => list.GetChildAt(row).FindViewById(id)));
         }
 
-        // The document picker in front answers with this path.
-        string Pick(string path)
-        {
-            WaitFor(() => Activity is ExternalActivity);
-            ((ExternalActivity)Activity).Answer(path);
-            return path;
-        }
     }
 }

@@ -20,9 +20,7 @@ namespace ByMeConfigurator.Tests
                 Tap("fragmentActivityMenu_" + chart);
             }
             Tap("btn_confirm");
-            WaitFor(() => Activity is ExternalActivity);
-            var path = Path.Combine(DataDir, "report.txt");
-            ((ExternalActivity)Activity).Answer(path);
+            var path = Pick(Path.Combine(DataDir, "report.txt"));
             // The result (and the write) comes before the screen is back in front.
             WaitFor(() => Activity is PlantReportActivity);
 
