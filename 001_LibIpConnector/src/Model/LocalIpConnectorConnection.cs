@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
 using Websockets;
+using Zeroconf;
 
 namespace LibIpConnector.Model
 {

@@ -2,6 +2,7 @@ using System;
 using System.Security.Cryptography.X509Certificates;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Common;
+using Java.IO;
 
 namespace ByMeConfigurator.Common.Service
 {
