@@ -161,7 +161,7 @@ namespace ByMeConfigurator.Common.Service
                 {
                     string version = GetVersionString(device);
                     // The minimum is chosen by model string. Any model not listed here, including
-                    // Agp-class devices whose model is not "AG", falls back to the AG+ minimum.
+                    // Ag-class devices whose model is not "AG", falls back to the AG+ minimum.
                     switch (device.Model)
                     {
                         case "VG2F+":
@@ -372,7 +372,7 @@ namespace ByMeConfigurator.Common.Service
         {
             Plant p = repositorySource.PlantRepository.GetPlant(AuthenticationManager.User, plantUID);
             List<ByMeGateway> plantDevices = repositorySource.GatewayRepository.GetGateways(AuthenticationManager.User, plantUID);
-            // Plants can hold at most MaxNumberOfMtsPerPlant (20) MTS devices. Agp devices are
+            // Plants can hold at most MaxNumberOfMtsPerPlant (20) MTS devices. Ag-class devices are
             // refused in SMART plants. Every other class may appear only once per plant.
             if (deviceToAdd.DeviceClass == BaseByMeGateway.ModelClass.Mts)
             {
@@ -512,8 +512,8 @@ namespace ByMeConfigurator.Common.Service
             }
             catch (DataServiceException e)
             {
-                // Whether a failure is queued for retry depends on the plant kind. STANDARD
-                // plants, and plants whose validation rules are off, queue only failures that
+                // Whether a failure is queued for retry depends on the plant kind. PRO
+                // plants, and plants whose validation rules are PRO, queue only failures that
                 // ShouldBeTreatedAsFailure accepts. All other plants always mark the submission as
                 // delayed.
                 if (plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO)
@@ -530,11 +530,11 @@ namespace ByMeConfigurator.Common.Service
             }
             finally
             {
-                // For a plant that is validated and not STANDARD, a delayed submission leaves
+                // For a plant that is neither PRO nor validated by PRO rules, a delayed submission leaves
                 // local state untouched and is not queued. The caller only sees the status code.
                 if ((plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO || !delayedSubmission))
                 {
-                    // The local copy is written on cloud success, or when a STANDARD plant's
+                    // The local copy is written on cloud success, or when a PRO plant's
                     // request is deferred. In the deferred case the cached plant reflects the
                     // change before the server does.
                     if (responseCode == System.Net.HttpStatusCode.OK || (delayedSubmission && plant.Type == Plant.PlantType.PRO))
@@ -601,7 +601,7 @@ namespace ByMeConfigurator.Common.Service
                 }
                 else
                 {
-                    // For validated non-STANDARD plants, every error except NotFound is treated as
+                    // For plants neither PRO nor validated by PRO rules, every error except NotFound is treated as
                     // delayed. NotFound means the plant is already gone on the server.
                     delayedSubmission = responseCode != System.Net.HttpStatusCode.NotFound;
                 }
@@ -611,7 +611,7 @@ namespace ByMeConfigurator.Common.Service
             {
                 // This runs after the return value has already been chosen. Local data is removed
                 // when the cloud call succeeds, or when the plant's rules allow offline removal. A
-                // validated non-STANDARD plant with a delayed removal keeps its local data.
+                // plant neither PRO nor validated by PRO rules, with a delayed removal, keeps its local data.
                 if ((plant.Type == Plant.PlantType.PRO || plant.UserValidationRules == Plant.PlantType.PRO || !delayedSubmission))
                 {
                     ApplicationUser user = AuthenticationManager.User;
@@ -1575,7 +1575,7 @@ namespace ByMeConfigurator.Common.Service
 
         public void SortGatewaysByModelClass(List<ByMeGateway> gatewaysToSort)
         {
-            // Order: Agp first, then Bluetooth, Saig, Vg, Other, then the remaining classes, with
+            // Order: Ag first, then Bluetooth, Saig, Vg, Other, then the remaining classes, with
             // Mts last. Ties are broken by DisplayName. Two devices of the same leading class both
             // return -1, so their relative order is not defined by this comparer.
             gatewaysToSort.Sort((g1, g2) => g1.DeviceClass == BaseByMeGateway.ModelClass.Ag ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Ag ? 1 :

@@ -29,7 +29,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters
             list.Add(new InfoItem(Resource.String.info_plant_name, plant.PlantName, InfoItem.InfoSection.General));
 
             list.Add(new InfoItem(Resource.String.info_plant_id, plant.PlantUID, InfoItem.InfoSection.General));
-            // Any type other than BASIC is labelled as smart.
+            // Any type other than PRO is labelled as smart.
             list.Add(new InfoItem(Resource.String.info_plant_type, plant.Type == Plant.PlantType.PRO ? Android.App.Application.Context.GetString(Resource.String.info_plant_type_basic) : Android.App.Application.Context.GetString(Resource.String.info_plant_type_smart), InfoItem.InfoSection.General));
             return list;
         }

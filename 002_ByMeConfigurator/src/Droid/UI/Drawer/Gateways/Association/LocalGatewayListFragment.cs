@@ -188,7 +188,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways.Association
                     var alert = new ByMeAlertDialog(Activity, false);
 
                     // The model rule comes first: Mts gateways have the home-gateway restriction,
-                    // Byme on a SMART plant has the smart one, and anything else the standard one.
+                    // Ag on a SMART plant has the smart one, and anything else the standard one.
                     // The already-associated message shows only when the model fits.
                     if (!isValidForCurrentPlant)
                     {
