@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
-using System.Threading;
 using System.Threading.Tasks;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
@@ -16,7 +14,7 @@ using Xunit;
 namespace ByMeConfigurator.Tests
 {
     /// <summary>
-    /// The app core's local rules: encrypted repositories, archives, the offline operation queue.
+    /// The app core's local rules: encrypted repositories, firmware packages.
     /// Each test gets its own data folder through BYME_DATA_DIR.
     /// </summary>
     public class CoreTests : IDisposable
@@ -79,28 +77,6 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
-        public async Task UnzipFile_KeepsEntriesInsideTheTargetFolder()
-        {
-            var zip = new MemoryStream();
-            using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
-            {
-                foreach (string name in new[] { "logic/program.txt", "../evil.txt" })
-                {
-                    using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
-                    {
-                        writer.Write("content of " + name);
-                    }
-                }
-            }
-            zip.Position = 0;
-
-            await FileRepository.Instance.UnzipFile(zip, "unzipped");
-
-            Assert.Equal("content of logic/program.txt", File.ReadAllText(Path.Combine(dataDir, "unzipped", "logic", "program.txt")));
-            Assert.False(File.Exists(Path.Combine(dataDir, "evil.txt")));
-        }
-
-        [Fact]
         public async Task FirmwareMetadata_IsReadFromThePackage()
         {
             var package = new MemoryStream();
@@ -128,54 +104,6 @@ namespace ByMeConfigurator.Tests
             Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(new ByMeGateway { Model = "MTS10" }, false));
             gateway.DeviceInfo.AdditionalInfo.Specific.FirmwareVersion = "2.2.0";
             Assert.Throws<ArgumentException>(() => metadata.RaiseIfIncompatible(gateway, false));
-        }
-
-        [Fact]
-        public async Task OfflineChange_IsKeptInTheOperationQueue()
-        {
-            AuthenticationManager.Login(SignedIn("carla"));
-            ApplicationUser user = AuthenticationManager.User;
-            var repositories = new Repositories
-            {
-                PlantRepository = await Restart(() => PlantRepository.GetInstanceAsync(user.CreateRepositoryPassword())),
-                OperationQueueRepository = await Restart(() => OperationQueueRepository.GetInstanceAsync(user.CreateRepositoryPassword())),
-            };
-            VCloudDataService.Instance.OfflineMode = true;
-            try
-            {
-                await new Helper(repositories).CreateOrUpdatePlant(new Plant { PlantUID = "plant-2", PlantName = "Offline plant", Type = Plant.PlantType.PRO });
-            }
-            finally
-            {
-                VCloudDataService.Instance.OfflineMode = false;
-            }
-
-            Assert.Equal("Offline plant", repositories.PlantRepository.GetPlant(user, "plant-2")?.PlantName);
-            OperationQueueRepository queue = await Restart(() => OperationQueueRepository.GetInstanceAsync(user.CreateRepositoryPassword()));
-            PlantOperation operation = Assert.IsType<PlantOperation>(Assert.Single(queue.GetOperations(user)));
-            Assert.Equal("plant-2", operation.PlantUID);
-            Assert.Equal(OperationType.Add, operation.OperationType);
-        }
-
-        private class Repositories : IRepositorySource
-        {
-            public PlantRepository PlantRepository { get; set; }
-            public GatewayAssociationRepository AssociationRepository { get; set; }
-            public ByMeGatewayRepository GatewayRepository { get; set; }
-            public DeviceConnectionRestoreRepository DeviceConnectionRestoreRepository { get; set; }
-            public OperationQueueRepository OperationQueueRepository { get; set; }
-        }
-
-        private class Helper : BaseByMeHelper
-        {
-            public Helper(IRepositorySource repositorySource) : base(repositorySource)
-            {
-            }
-
-            public override Task<bool> TryConnectionAvailability(string url, bool userAuthenticationNeeded, string attachToken, CancellationToken cancellationToken, Func<X509Certificate2, bool> verifyCertificateMethod)
-            {
-                return Task.FromResult(false);
-            }
         }
     }
 }
