@@ -120,7 +120,7 @@ namespace Cloud
                     ["grant_types_supported"] = new JArray("authorization_code", "refresh_token")
                 });
             });
-            // Approves at once: the user named by login_hint or username (name or e-mail), else the first seeded user.
+            // Approves at once the user named by login_hint or username (name or e-mail), else the first seeded user; an unknown name gets the page again with its message.
             app.MapMethods(Realm + "/protocol/openid-connect/auth", new[] { "GET", "POST" }, async (HttpContext c) =>
             {
                 var form = c.Request.HasFormContentType ? await c.Request.ReadFormAsync() : null;
@@ -132,19 +132,14 @@ namespace Cloud
                 }
                 string login = P("login_hint") != "" ? P("login_hint") : P("username");
                 var user = login == "" ? Store.Users.FirstOrDefault() : Store.Users.FirstOrDefault(u => string.Equals(u.Username, login, StringComparison.OrdinalIgnoreCase) || string.Equals(u.Email, login, StringComparison.OrdinalIgnoreCase));
-                string query = "state=" + Uri.EscapeDataString(P("state"));
                 if (user == null)
                 {
-                    query += "&error=access_denied";
+                    return Results.Content("Invalid username or password.", "text/plain");
                 }
-                else
-                {
-                    string code = NewId();
-                    codes[code] = user;
-                    keepLoggedCodes[code] = P("keep_logged") == "on";
-                    query += "&code=" + code;
-                }
-                return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + query);
+                string code = NewId();
+                codes[code] = user;
+                keepLoggedCodes[code] = P("keep_logged") == "on";
+                return Results.Redirect(redirect + (redirect.Contains('?') ? "&" : "?") + "state=" + Uri.EscapeDataString(P("state")) + "&code=" + code);
             });
             app.MapPost(Realm + "/protocol/openid-connect/token", async (HttpContext c) =>
             {

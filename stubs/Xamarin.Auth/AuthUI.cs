@@ -5,6 +5,7 @@ using System.Net.Http;
 using Android.App;
 using Android.Content;
 using Android.OS;
+using Android.Views;
 using Android.Widget;
 
 namespace Xamarin.Auth
@@ -21,12 +22,13 @@ namespace Xamarin.Auth
         }
     }
 
-    /// <summary>The sign-in form: user name, keep me signed in, sign in; Back cancels the sign-in.</summary>
+    /// <summary>The sign-in form: the server's message, user name, keep me signed in, sign in; Back cancels the sign-in.</summary>
     [Activity(NoHistory = true)]
     public class WebAuthenticatorActivity : Activity
     {
         static readonly HttpClient httpClient = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         OAuth2Authenticator authenticator;
+        TextView message;
         EditText username;
         CheckBox keepLogged;
 
@@ -35,6 +37,7 @@ namespace Xamarin.Auth
             base.OnCreate(savedInstanceState);
             authenticator = OAuth2Authenticator.Showing;
             var page = new LinearLayout(this);
+            page.AddView(message = new TextView(this) { Id = Android.Resource.Id.Message, Visibility = ViewStates.Gone });
             page.AddView(username = new EditText(this) { Id = Android.Resource.Id.Text1, Hint = "Username or e-mail" });
             page.AddView(keepLogged = new CheckBox(this) { Id = Android.Resource.Id.Checkbox, Text = "Keep me signed in" });
             var signIn = new Button(this) { Id = Android.Resource.Id.Button1, Text = "Sign in" };
@@ -59,6 +62,13 @@ namespace Xamarin.Auth
                     form["keep_logged"] = "on";
                 }
                 HttpResponseMessage response = await httpClient.PostAsync(await authenticator.GetInitialUrlAsync(), new FormUrlEncodedContent(form));
+                if (response.Headers.Location == null && response.IsSuccessStatusCode)
+                {
+                    // The server kept the user on its page (an unknown name): show its message for another try.
+                    message.Text = await response.Content.ReadAsStringAsync();
+                    message.Visibility = ViewStates.Visible;
+                    return;
+                }
                 Uri location = response.Headers.Location ?? throw new AuthException("The sign-in page answered " + (int)response.StatusCode);
                 StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(location.AbsoluteUri)));
             }
