@@ -2,6 +2,7 @@
 using System;
 using System.Buffers.Text;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -27,7 +28,7 @@ namespace Cloud
     public class CloudHost
     {
         private const string Realm = "/auth/realms/cloudusers";
-        private readonly byte[] signingKey = RandomNumberGenerator.GetBytes(32);
+        private byte[] signingKey = RandomNumberGenerator.GetBytes(32);
         private readonly ConcurrentDictionary<string, CloudUser> codes = new ConcurrentDictionary<string, CloudUser>();
         private readonly ConcurrentDictionary<string, CloudUser> refreshTokens = new ConcurrentDictionary<string, CloudUser>();
         // Codes of sign-ins where the user ticked "keep me signed in"; their token answer says keep_logged.
@@ -35,6 +36,8 @@ namespace Cloud
         private X509Certificate2 rootCa, issuer;
         private HttpClient gatewayClient;
         private WebApplication app;
+        // The file that keeps the store and what was issued across starts, as a server's database; null: in memory only.
+        private string statePath;
 
         public CloudStore Store { get; private set; }
         // expires_in of the access tokens issued from now on.
@@ -43,11 +46,11 @@ namespace Cloud
         public bool Unreachable { get; set; }
         public string Url => app.Urls.First();
 
-        // Cloud [url] [tokenSeconds]; the url defaults to https://$BYME_CLOUD_HOST, else https://127.0.0.1:5443.
+        // Cloud [url] [tokenSeconds]; the url defaults to https://$BYME_CLOUD_HOST, else https://127.0.0.1:5443; the state is kept in $BYME_CLOUD_STATE when set.
         public static async Task Main(string[] args)
         {
             string cloudHost = Environment.GetEnvironmentVariable("BYME_CLOUD_HOST");
-            var host = await StartAsync(args.Length > 0 ? args[0] : "https://" + (string.IsNullOrEmpty(cloudHost) ? "127.0.0.1:5443" : cloudHost));
+            var host = await StartAsync(args.Length > 0 ? args[0] : "https://" + (string.IsNullOrEmpty(cloudHost) ? "127.0.0.1:5443" : cloudHost), null, Environment.GetEnvironmentVariable("BYME_CLOUD_STATE"));
             if (args.Length > 1)
             {
                 host.TokenSeconds = int.Parse(args[1]);
@@ -56,9 +59,24 @@ namespace Cloud
             await host.app.WaitForShutdownAsync();
         }
 
-        public static async Task<CloudHost> StartAsync(string url = "https://127.0.0.1:5443", string seedPath = null)
+        // With statePath, starts from that file when it exists (else from the seed) and writes it after each change.
+        public static async Task<CloudHost> StartAsync(string url = "https://127.0.0.1:5443", string seedPath = null, string statePath = null)
         {
-            var host = new CloudHost { Store = CloudStore.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json")) };
+            var host = new CloudHost { statePath = string.IsNullOrEmpty(statePath) ? null : statePath };
+            if (host.statePath != null && File.Exists(host.statePath))
+            {
+                var state = JsonConvert.DeserializeObject<CloudState>(File.ReadAllText(host.statePath));
+                host.Store = state.Store;
+                host.signingKey = state.SigningKey;
+                foreach (var token in state.RefreshTokens)
+                {
+                    host.refreshTokens[token.Key] = state.Store.Users.First(u => u.Sub == token.Value);
+                }
+            }
+            else
+            {
+                host.Store = CloudStore.Load(seedPath ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
+            }
             var uri = new Uri(url);
             var certs = Path.Combine(AppContext.BaseDirectory, "certs");
             host.rootCa = X509Certificate2.CreateFromPem(File.ReadAllText(Path.Combine(certs, "ViewProCA.pem")));
@@ -78,6 +96,10 @@ namespace Cloud
                     return;
                 }
                 await next(c);
+                if (c.Request.Method != "GET")
+                {
+                    host.Save();
+                }
             });
             app.UseWebSockets();
             host.MapSignIn();
@@ -167,6 +189,20 @@ namespace Cloud
                 refreshTokens.TryRemove((await c.Request.ReadFormAsync())["refresh_token"].ToString(), out _);
                 return Results.NoContent();
             });
+        }
+
+        private void Save()
+        {
+            if (statePath == null)
+            {
+                return;
+            }
+            lock (Store)
+            {
+                var state = new CloudState { Store = Store, SigningKey = signingKey, RefreshTokens = refreshTokens.ToDictionary(t => t.Key, t => t.Value.Sub) };
+                File.WriteAllText(statePath + ".tmp", JsonConvert.SerializeObject(state, Formatting.Indented));
+                File.Move(statePath + ".tmp", statePath, true);
+            }
         }
 
         private static string NewId()
@@ -313,5 +349,13 @@ namespace Cloud
                 to.Abort();
             }
         }
+    }
+
+    // What the state file holds: the store, the key that signs access tokens, refresh token -> user's sub.
+    internal class CloudState
+    {
+        public CloudStore Store { get; set; }
+        public byte[] SigningKey { get; set; }
+        public Dictionary<string, string> RefreshTokens { get; set; }
     }
 }
