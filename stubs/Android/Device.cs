@@ -124,6 +124,8 @@ namespace Android.App
                 crashes.Clear();
             }
             // A CA installed on the device by its user (BYME_DEVICE_CA, a PEM file) is trusted by every TLS connection, as the system store's.
+            // It goes to the app's CurrentUser Root store, which .NET keeps under HOME: the host points HOME at the device's own folder first,
+            // as Android gives each app a home of its own, so the machine user's stores stay as they were.
             if (Environment.GetEnvironmentVariable("BYME_DEVICE_CA") is string caFile && caFile.Length > 0)
             {
                 using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))

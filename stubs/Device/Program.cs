@@ -13,6 +13,9 @@ namespace Device
 
         public static void Main()
         {
+            // Android gives the app a home of its own, its files folder: .NET keeps the CurrentUser certificate stores there (the device's CA, the
+            // gateway CA the app adds), so they stay in the device's data folder and the machine user's trust stays as it was.
+            Environment.SetEnvironmentVariable("HOME", PCLStorage.FileSystem.Current.LocalStorage.Path);
             DeviceHost.Start(typeof(ByMeConfigurator.Droid.ByMeApplication).Assembly);
             new Thread(() =>
             {

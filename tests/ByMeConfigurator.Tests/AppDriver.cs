@@ -48,6 +48,9 @@ namespace ByMeConfigurator.Tests
             probe.Stop();
             Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", Net("127.0.0.2") + "," + Net("127.0.0.3"));
             Environment.SetEnvironmentVariable("BYME_DEVICE_CA", Path.Combine(AppContext.BaseDirectory, "certs", "ViewProCA.pem"));
+            // The device's own home, as the console's: .NET's CurrentUser certificate stores, where the device and the app put the test CA, live
+            // under it. .NET reads it at the process's first certificate work, here the stand-ins' before the device's start.
+            Environment.SetEnvironmentVariable("HOME", Path.Combine(AppContext.BaseDirectory, "device-home"));
         }
 
         public CloudHost Cloud { get; private set; }
