@@ -56,6 +56,7 @@ namespace Android.App
         static readonly List<Dialog> dialogs = new List<Dialog>();
         static readonly List<ServiceRecord> services = new List<ServiceRecord>();
         static readonly List<string> toasts = new List<string>();
+        static readonly List<(WebView WebView, string Script)> scripts = new List<(WebView, string)>();
         static readonly List<Intent> externalIntents = new List<Intent>();
         static readonly List<Exception> crashes = new List<Exception>();
         static readonly Dictionary<string, Java.Lang.Object> systemServices = new Dictionary<string, Java.Lang.Object>();
@@ -78,6 +79,9 @@ namespace Android.App
         public static View Screen => Run(() => (Dialogs.LastOrDefault()?.Window ?? CurrentActivity?.Window)?.DecorView);
 
         public static IReadOnlyList<string> Toasts => Run(() => toasts.ToList());
+
+        // Every script the app ran in its web views, in order.
+        public static IReadOnlyList<string> Scripts => Run(() => scripts.Select(s => s.Script).ToList());
 
         // Every intent the app sent to other apps, in order.
         public static IReadOnlyList<Intent> ExternalIntents => Run(() => externalIntents.ToList());
@@ -118,6 +122,7 @@ namespace Android.App
             Main.NewProcess();
             dialogs.Clear();
             toasts.Clear();
+            scripts.Clear();
             externalIntents.Clear();
             lock (crashes)
             {
@@ -237,9 +242,14 @@ namespace Android.App
 
         public static void Tap(View view) => Act(view, () => view.PerformClick());
 
-        // Types into an edit field (replacing its text, through its input filters), a date picker ("yyyy-MM-dd") or a time picker ("HH:mm").
+        // Types into an edit field (replacing its text, through its input filters), a date picker ("yyyy-MM-dd") or a time picker ("HH:mm");
+        // into a container (a labelled form field), into the edit field inside it.
         public static void Type(View view, string text)
         {
+            if (view is ViewGroup)
+            {
+                view = Run(() => EditField(view)) ?? throw new InvalidOperationException(view.GetType().Name + " holds no edit field");
+            }
             Action typing;
             if (view is TextView textView)
             {
@@ -270,6 +280,10 @@ namespace Android.App
             }
             Act(view, typing);
         }
+
+        static View EditField(View view) => view is EditText ? view
+            : view is ViewGroup group ? Enumerable.Range(0, group.ChildCount).Select(i => EditField(group.GetChildAt(i))).FirstOrDefault(v => v != null)
+            : null;
 
         // The keyboard's action key (Done, Search...) on an edit field.
         public static void EditorAction(TextView view, ImeAction action) => Act(view, () => view.OnEditorAction(action));
@@ -339,7 +353,9 @@ namespace Android.App
         public static void Download(WebView webView, string href) =>
             Run(() => webView.DownloadListener.OnDownloadStart(new System.Uri(new System.Uri(webView.Url), href).ToString(), "", "attachment", "", -1));
 
-        public static IReadOnlyList<string> EvaluatedJavascript(WebView webView) => Run(() => webView.Evaluated.ToList());
+        public static IReadOnlyList<string> EvaluatedJavascript(WebView webView) => Run(() => scripts.Where(s => s.WebView == webView).Select(s => s.Script).ToList());
+
+        internal static void EvaluateJavascript(WebView webView, string script) => Run(() => scripts.Add((webView, script)));
 
         static void Act(View view, Action action) => Run(() =>
         {

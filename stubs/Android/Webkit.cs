@@ -158,8 +158,6 @@ namespace Android.Webkit
 
         internal readonly Dictionary<string, Java.Lang.Object> JavascriptInterfaces = new Dictionary<string, Java.Lang.Object>();
 
-        internal readonly List<string> Evaluated = new List<string>();
-
         public WebSettings Settings { get; } = new WebSettings();
 
         public string Url { get; private set; }
@@ -182,7 +180,7 @@ namespace Android.Webkit
 
         public void ClearCache(bool includeDiskFiles) { }
 
-        public void EvaluateJavascript(string script, IValueCallback resultCallback) => Evaluated.Add(script);
+        public void EvaluateJavascript(string script, IValueCallback resultCallback) => Android.App.DeviceHost.EvaluateJavascript(this, script);
 
         public void LoadUrl(string url) => LoadUrl(url, new Dictionary<string, string>());
 

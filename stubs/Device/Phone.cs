@@ -58,7 +58,7 @@ namespace Device
             }
         }
 
-        // "Type id "text" [x] (disabled)"; null for a layout without id and for the window's content frame.
+        // "Type id "text" error "..." [x] (disabled)", an image's drawable, a picker's value; null for a layout without id and for the window's content frame.
         static string Describe(View view)
         {
             var id = DeviceHost.IdName(view.Id);
@@ -70,6 +70,22 @@ namespace Device
             if (view is TextView textView)
             {
                 line.Append(textView.Text.Length > 0 || textView.Hint == null ? $" \"{textView.Text}\"" : $" hint \"{textView.Hint}\"");
+                if (!string.IsNullOrEmpty(textView.Error))
+                {
+                    line.Append($" error \"{textView.Error}\"");
+                }
+            }
+            if (view is ImageView image && DeviceHost.DrawableName(image) is string drawable)
+            {
+                line.Append(" @drawable/").Append(drawable);
+            }
+            if (view is DatePicker date)
+            {
+                line.Append($" {date.Year:D4}-{date.Month + 1:D2}-{date.DayOfMonth:D2}");
+            }
+            if (view is TimePicker time)
+            {
+                line.Append($" {time.Hour:D2}:{time.Minute:D2}");
             }
             if (view is CompoundButton button)
             {
@@ -86,12 +102,14 @@ namespace Device
             return (id == null && view is ViewGroup) || view.Id == Android.Resource.Id.Content ? null : line.ToString();
         }
 
-        // The first view on the front screen (the top dialog, else the activity) with this id name, else with this text; null if none.
+        // The first view on the front screen (the top dialog, else the activity) with this id name, else with this text, else a view without id
+        // of this type (a dialog's DatePicker, TimePicker); null if none.
         public static View Find(string idOrText) => DeviceHost.Run(() =>
         {
             var all = new List<View>();
             Collect(DeviceHost.Screen, all, true);
-            return all.FirstOrDefault(v => DeviceHost.IdName(v.Id) == idOrText) ?? all.FirstOrDefault(v => (v as TextView)?.Text == idOrText);
+            return all.FirstOrDefault(v => DeviceHost.IdName(v.Id) == idOrText) ?? all.FirstOrDefault(v => (v as TextView)?.Text == idOrText)
+                ?? all.FirstOrDefault(v => v.Id == 0 && v.GetType().Name == idOrText);
         });
 
         static View Get(string idOrText) => Find(idOrText) ?? throw new ArgumentException("No view on screen named " + idOrText);
@@ -118,7 +136,8 @@ namespace Device
             return all.OfType<WebView>().FirstOrDefault() ?? throw new InvalidOperationException("No web view in the activity");
         });
 
-        // One console command: tap ID, type ID TEXT, item ID N, back, js METHOD [ARGS], pick PATH. Returns what it has to say, or null.
+        // One console command: tap ID, type ID TEXT, item ID N, back, js METHOD [ARGS], alert TEXT, confirm TEXT, download URL, pick PATH.
+        // Returns what it has to say, or null; the page's alert and confirm say their answer when the user gives it.
         public static string Execute(string line)
         {
             var words = line.Trim().Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
@@ -142,11 +161,19 @@ namespace Device
                     return null;
                 case "js":
                     return "js: " + DeviceHost.CallJavascript(WebView(), args[0], args.Length > 1 ? args[1].Split(' ') : new string[0]);
+                case "alert":
+                case "confirm":
+                    bool confirm = words[0] == "confirm";
+                    DeviceHost.JsDialog(WebView(), rest, confirm).ContinueWith(answer => Console.WriteLine(confirm ? "confirm returned " + (answer.Result ? "true" : "false") : "alert closed"));
+                    return null;
+                case "download":
+                    DeviceHost.Download(WebView(), rest);
+                    return null;
                 case "pick":
                     (DeviceHost.CurrentActivity as ExternalActivity ?? throw new InvalidOperationException("No document picker open")).Answer(rest);
                     return null;
                 default:
-                    return "commands: tap ID|TEXT, type ID TEXT, item ID N, back, js METHOD [ARGS], pick PATH, quit";
+                    return "commands: tap ID|TEXT, type ID TEXT, item ID N, back, js METHOD [ARGS], alert TEXT, confirm TEXT, download URL, pick PATH, quit";
             }
         }
     }

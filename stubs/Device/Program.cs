@@ -10,6 +10,7 @@ namespace Device
         static readonly object gate = new object();
         static string shown;
         static int toastsShown;
+        static int scriptsShown;
 
         public static void Main()
         {
@@ -54,6 +55,11 @@ namespace Device
                 for (; toastsShown < toasts.Count; toastsShown++)
                 {
                     Console.WriteLine("toast: " + toasts[toastsShown]);
+                }
+                var scripts = DeviceHost.Scripts;
+                for (; scriptsShown < scripts.Count; scriptsShown++)
+                {
+                    Console.WriteLine("script: " + scripts[scriptsShown]);
                 }
                 if (always || screen != shown)
                 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
-using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Droid;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
@@ -46,9 +45,9 @@ namespace ByMeConfigurator.Tests
             Tap("textView_value_dateTimeMode");
             Item("dialogListView", 1);
             Tap("textView_value_date");
-            SetPicker("2030-01-02");
+            SetPicker("DatePicker", "2030-01-02");
             Tap("textView_value_time");
-            SetPicker("03:04");
+            SetPicker("TimePicker", "03:04");
             Tap("button_save");
 
             WaitForBatchEnd(Ok, Ok);
@@ -204,10 +203,9 @@ namespace ByMeConfigurator.Tests
         }
 
         // Sets the date or time picker of the dialog in front and confirms it.
-        void SetPicker(string value)
+        void SetPicker(string picker, string value)
         {
-            WaitFor(() => DeviceHost.Dialogs.Count > 0);
-            DeviceHost.Type(DeviceHost.Run(() => ((ViewGroup)DeviceHost.Dialogs.Last().FindViewById<View>(Android.Resource.Id.Custom)).GetChildAt(0)), value);
+            Type(picker, value);
             Tap(GetString(Android.Resource.String.Ok));
         }
 

@@ -84,13 +84,6 @@ namespace ByMeConfigurator.Tests
             WaitForText("\"Italy\"");
         }
 
-        // A labelled form field's own edit box.
-        void TypeField(string field, string text)
-        {
-            var form = View<LabelAndPencilEdittext>(field);
-            DeviceHost.Type(DeviceHost.Run(() => form.FindViewById<EditText>(Resource.Id.edittext)), text);
-        }
-
         [Fact]
         public void SearchFiltersThePlantList()
         {
@@ -205,8 +198,8 @@ namespace ByMeConfigurator.Tests
             Tap("countryFormField");
             Item("dialogListView", 0);
             WaitForText("\"France\"");
-            TypeField("cityFormField", "Paris");
-            TypeField("postalCodeFormField", "75001");
+            Type("cityFormField", "Paris");
+            Type("postalCodeFormField", "75001");
             Tap("registerButton");
 
             WaitForText(GetString(Resource.String.do_product_registration_confirmation));
@@ -230,7 +223,7 @@ namespace ByMeConfigurator.Tests
             Tap("productRegistrationButton");
             WaitForText("\"France\"");
             Assert.Equal("Paris", View<LabelAndPencilEdittext>("cityFormField").GetInputText());
-            TypeField("cityFormField", "Lyon");
+            Type("cityFormField", "Lyon");
             Tap("registerButton");
 
             WaitForText(GetString(Resource.String.modify_product_registration_confirmation));
@@ -245,8 +238,8 @@ namespace ByMeConfigurator.Tests
         {
             Start();
             OpenRegistrationForm("Ufficio");
-            TypeField("cityFormField", "Milano");
-            TypeField("postalCodeFormField", "20100");
+            Type("cityFormField", "Milano");
+            Type("postalCodeFormField", "20100");
             Tap("registerButton");
 
             WaitForText(GetString(Resource.String.product_registration_invalid_registration));
