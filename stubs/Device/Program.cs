@@ -10,9 +10,13 @@ namespace Device
         static readonly object gate = new object();
         static string shown;
         static int toastsShown;
+        static int scriptsShown;
 
         public static void Main()
         {
+            // Android gives the app a home of its own, its files folder: .NET keeps the CurrentUser certificate stores there (the device's CA, the
+            // gateway CA the app adds), so they stay in the device's data folder and the machine user's trust stays as it was.
+            Environment.SetEnvironmentVariable("HOME", PCLStorage.FileSystem.Current.LocalStorage.Path);
             DeviceHost.Start(typeof(ByMeConfigurator.Droid.ByMeApplication).Assembly);
             new Thread(() =>
             {
@@ -51,6 +55,11 @@ namespace Device
                 for (; toastsShown < toasts.Count; toastsShown++)
                 {
                     Console.WriteLine("toast: " + toasts[toastsShown]);
+                }
+                var scripts = DeviceHost.Scripts;
+                for (; scriptsShown < scripts.Count; scriptsShown++)
+                {
+                    Console.WriteLine("script: " + scripts[scriptsShown]);
                 }
                 if (always || screen != shown)
                 {
