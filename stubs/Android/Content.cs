@@ -246,11 +246,6 @@ namespace Android.Content
     {
         void OnCancel(IDialogInterface dialog);
     }
-
-    public interface IDialogInterfaceOnClickListener
-    {
-        void OnClick(IDialogInterface dialog, int which);
-    }
 }
 
 namespace Android.Content.PM

@@ -57,7 +57,6 @@ namespace Android.App
         static readonly List<ServiceRecord> services = new List<ServiceRecord>();
         static readonly List<string> toasts = new List<string>();
         static readonly List<(WebView WebView, string Script)> scripts = new List<(WebView, string)>();
-        static readonly List<Intent> externalIntents = new List<Intent>();
         static readonly List<Exception> crashes = new List<Exception>();
         static readonly Dictionary<string, Java.Lang.Object> systemServices = new Dictionary<string, Java.Lang.Object>();
         static bool inBackground;
@@ -66,9 +65,6 @@ namespace Android.App
         static Looper Main => Looper.MainLooper;
 
         public static Application Application { get; private set; }
-
-        // Bottom to top, as the task's back stack.
-        public static IReadOnlyList<Activity> Activities => Run(() => activities.ToList());
 
         public static Activity CurrentActivity => Run(() => inBackground ? null : activities.LastOrDefault(a => a.LifeState == Activity.State.Resumed));
 
@@ -82,9 +78,6 @@ namespace Android.App
 
         // Every script the app ran in its web views, in order.
         public static IReadOnlyList<string> Scripts => Run(() => scripts.Select(s => s.Script).ToList());
-
-        // Every intent the app sent to other apps, in order.
-        public static IReadOnlyList<Intent> ExternalIntents => Run(() => externalIntents.ToList());
 
         public static IReadOnlyList<Service> Services => Run(() => services.Where(s => s.Instance != null).Select(s => s.Instance).ToList());
 
@@ -123,7 +116,6 @@ namespace Android.App
             dialogs.Clear();
             toasts.Clear();
             scripts.Clear();
-            externalIntents.Clear();
             lock (crashes)
             {
                 crashes.Clear();
@@ -418,16 +410,6 @@ namespace Android.App
 
         static ActivityAttribute Attribute(Activity activity) => activity.GetType().GetCustomAttribute<ActivityAttribute>() ?? new ActivityAttribute();
 
-        // The browser in front follows a link to the app's scheme (the sign-in redirect) and closes; the app's activity for it starts.
-        public static void OpenUri(string uri) => Run(() =>
-        {
-            if (activities.LastOrDefault() is ExternalActivity browser)
-            {
-                browser.Finish();
-            }
-            StartActivity(new Intent(Intent.ActionView, Android.Net.Uri.Parse(uri)) { Flags = ActivityFlags.NewTask }, null, -1);
-        });
-
         internal static void StartActivity(Intent intent, Activity caller, int requestCode) => Main.Enqueue(() => LaunchActivity(intent, caller, requestCode), 0, null);
 
         // An implicit intent goes to the app's activity whose [IntentFilter] matches it, else to another app.
@@ -438,10 +420,6 @@ namespace Android.App
                 return intent.ComponentType;
             }
             var handler = appAssembly?.GetTypes().FirstOrDefault(t => t.GetCustomAttributes<IntentFilterAttribute>().Any(f => f.Matches(intent)));
-            if (handler == null)
-            {
-                externalIntents.Add(intent);
-            }
             return handler ?? typeof(ExternalActivity);
         }
 

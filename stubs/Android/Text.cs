@@ -52,14 +52,10 @@ namespace Android.Text
         {
             Text = text;
             Start = start;
-            BeforeCount = beforeCount;
-            AfterCount = afterCount;
         }
 
         public ICharSequence Text { get; }
         public int Start { get; }
-        public int BeforeCount { get; }
-        public int AfterCount { get; }
     }
 }
 
