@@ -179,10 +179,12 @@ namespace Gateway
             {
                 case "attach":
                     var credential = args[0]["credential"];
+                    // A gateway that refuses an installer also closes the socket.
                     if (Config.RefusedUsers.Contains((string)credential["useruid"]))
                     {
                         await client.SendAsync(Reply(request, RefusalCode));
-                        return true;
+                        await client.CloseAsync();
+                        return false;
                     }
                     client.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                     Log((string)credential["username"] + " attached");

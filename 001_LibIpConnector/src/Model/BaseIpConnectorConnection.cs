@@ -516,17 +516,16 @@ namespace LibIpConnector.Model {
                     if (function == "keepalive" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.AuthAndPrivilegeCheckingFail) {
                         CloseWebsocket(websocket, true);
                     } else {
-                        // A refused attach (other than one already in progress) closes the
-                        // socket. Handlers are detached before closing, so no OnClosed event or
+                        // Handlers are detached before closing, so no OnClosed event or
                         // WebserverTerminated comes from that close. Only the error event and the
                         // terminate call below are raised.
-                        if (function == "attach" && response.ErrorCode != (int)AttachResponse.ConnectorErrorCode.AttachAlreadyInProgress && websocketConnection != null) {
+                        if (function == "attach" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.UnauthorisedInstaller && websocketConnection != null) {
                             websocketConnection.OnClosed -= WebsocketConnection_OnClosed;
                             websocketConnection.OnMessage -= WebsocketConnection_OnMessage;
                             websocketConnection.OnError -= WebsocketConnection_OnError;
                             websocketConnection.Close();
                             websocketConnection = null;
-                            Logger?.Info("Attach socket closed silently because the attach was refused", false);
+                            Logger?.Info("Attach socket closed silently because installer permission is denied", false);
                         }
 
                         var eventArgs = new IpConnectorMessageEventArgs(TargetDevice, response);
