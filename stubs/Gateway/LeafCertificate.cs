@@ -1,3 +1,4 @@
+// Stand-in for the server certificates the gateways and the cloud get from their CA: one for an address (and a host name), signed by the test intermediate CA, or self-signed without an issuer.
 using System;
 using System.Net;
 using System.Security.Cryptography;
@@ -5,7 +6,6 @@ using System.Security.Cryptography.X509Certificates;
 
 namespace Gateway
 {
-    // A server certificate for an address (and a host name), signed by the test intermediate CA, or self-signed without an issuer.
     internal static class LeafCertificate
     {
         public static X509Certificate2 Create(X509Certificate2 issuer, IPAddress ip, string dnsName = null)
