@@ -23,6 +23,7 @@ namespace Gateway
         private string updateState = UpdateIdle;
         private string pendingVersion;
         private int reportPolls;
+        private volatile bool restarting;
 
         public TimeSpan FirmwareActivationTime { get; set; } = TimeSpan.FromSeconds(2);
 
@@ -350,8 +351,33 @@ namespace Gateway
             });
         }
 
+        // As a gateway installing an update: it ends its clients' sessions (expire, reason 5: reset requested) and restarts, so its connections drop
+        // and it takes none until it is back, with the new version.
         private async Task ActivateFirmwareAsync()
         {
+            restarting = true;
+            List<Client> open;
+            lock (clients)
+            {
+                open = clients.ToList();
+            }
+            foreach (var client in open.Where(c => c.Token != null))
+            {
+                try
+                {
+                    await client.SendAsync(new JObject
+                    {
+                        ["function"] = "expire", ["type"] = "request", ["source"] = Config.Duid, ["msgid"] = (++client.LastMessageId).ToString(),
+                        ["args"] = new JArray(new JObject { ["reason"] = 5, ["value"] = 0 }), ["params"] = new JArray(new JObject { ["requiredresp"] = false })
+                    });
+                }
+                catch (Exception)
+                {
+                    // A client that went away needs no notice.
+                }
+            }
+            await Task.Delay(500);
+            open.ForEach(c => c.Abort());
             await Task.Delay(FirmwareActivationTime);
             Locked(() =>
             {
@@ -361,10 +387,10 @@ namespace Gateway
                     Config.FirmwareVersion = Config.SoftwareVersion = pendingVersion;
                 }
                 FailNextFirmwareUpdate = false;
+                restarting = false;
                 Log("firmware update " + updateState);
                 return true;
             });
-            await PushConfDocAsync();
         }
 
         private async Task PushConfDocAsync()

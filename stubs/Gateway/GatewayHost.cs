@@ -103,9 +103,9 @@ namespace Gateway
 
         private async Task ServeWebsocket(HttpContext context)
         {
-            if (!context.WebSockets.IsWebSocketRequest)
+            if (!context.WebSockets.IsWebSocketRequest || restarting)
             {
-                context.Response.StatusCode = 400;
+                context.Response.StatusCode = restarting ? 503 : 400;
                 return;
             }
             var client = new Client(await context.WebSockets.AcceptWebSocketAsync(context.WebSockets.WebSocketRequestedProtocols.Contains(Protocol) ? Protocol : null), app.Lifetime.ApplicationStopping);
@@ -549,6 +549,11 @@ namespace Gateway
                 }
                 while (!received.EndOfMessage);
                 return Encoding.UTF8.GetString(text.ToArray());
+            }
+
+            public void Abort()
+            {
+                socket.Abort();
             }
 
             public async Task CloseAsync()

@@ -66,7 +66,10 @@ namespace ByMeConfigurator.Tests
             Tap("update_button");
             WaitForText(GetString(Resource.String.FirmwareUpdateMenu_RequestConfirm).ToUpperInvariant());
             Tap("applyUpdate");
-            Back();
+            // The gateway restarts to install it: its connection ends, the screen says so and closes.
+            WaitFor(() => Activity is MessageActivity);
+            WaitForText(GetString(Resource.String.connectionExpired).ToUpperInvariant());
+            Tap("saveButton");
         }
 
         // From the plant list: Casa Rossi's gateways, the AG+'s info, its maintenance, its update screen.
