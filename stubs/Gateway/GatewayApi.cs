@@ -27,9 +27,6 @@ namespace Gateway
 
         public TimeSpan FirmwareActivationTime { get; set; } = TimeSpan.FromSeconds(2);
 
-        // Test hook: the backup export answers with a redirect to the file (true) or with the file itself.
-        public bool BackupRedirects { get; set; } = true;
-
         // Test hook: the next activated firmware update ends in the error state.
         public bool FailNextFirmwareUpdate { get; set; }
 
@@ -63,12 +60,9 @@ namespace Gateway
                     return Results.Ok();
                 });
             });
-            // The backup comes in two steps: a redirect whose Location names the file, then the file; or (BackupRedirects off) the file at once.
+            // The backup comes in two steps: a redirect whose Location names the file (puid_model_duid_deviceindex_yyyy_MM_dd_HH_mm_ss.tar.gz), then the file.
             api.MapGet("{model}/services/plantdb/export", (string model) =>
-            {
-                string name = Locked(() => string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyyMMdd-HHmmss")) + ".tar.gz");
-                return BackupRedirects ? Results.Redirect("download/" + name) : Results.File(Backup(), "application/gzip", name);
-            });
+                Results.Redirect("download/" + Locked(() => string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")) + ".tar.gz")));
             api.MapGet("{model}/services/plantdb/download/{name}", (string name) => Results.File(Backup(), "application/gzip", name));
             api.MapPost("{model}/services/plantdb/export", Task<IResult> (HttpContext c) => RestoreAsync(c, false));
             api.MapPost("{model}/services/plantdb/clone", Task<IResult> (HttpContext c) => RestoreAsync(c, true));

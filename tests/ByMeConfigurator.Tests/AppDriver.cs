@@ -8,6 +8,7 @@
 //   string Screen  the front screen as the host prints it;  void WaitFor(Func<bool> condition) / WaitForText(string text);  void DialogButton(string text)
 //   IReadOnlyList<string> Toasts;  Activity Activity;  string GetString(int resId)
 //   CloudHost Cloud (Cloud.Store: users, plants, devices...);  List<GatewayHost> Gateways;  Task StopCloudAsync() / StartCloudAsync();  string DataDir
+//   GatewayHost Mts;  void OpenMtsMaintenance(string button)  the shipped MTS gateway; the app started, that button of its maintenance screen tapped
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -46,7 +47,7 @@ namespace ByMeConfigurator.Tests
             probe.Start();
             Environment.SetEnvironmentVariable("BYME_CLOUD_HOST", "127.0.0.1:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port);
             probe.Stop();
-            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", Net("127.0.0.2") + "," + Net("127.0.0.3"));
+            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", Net("127.0.0.2") + "," + Net("127.0.0.3") + "," + Net("127.0.0.4"));
             Environment.SetEnvironmentVariable("BYME_DEVICE_CA", Path.Combine(AppContext.BaseDirectory, "certs", "ViewProCA.pem"));
         }
 
@@ -128,6 +129,20 @@ namespace ByMeConfigurator.Tests
                 Tap("android:button1");
                 WaitForPlantList();
             }
+        }
+
+        // The MTS10 of Negozio Gialli: the model whose maintenance screen offers backups, third-party clients and logic programs.
+        public GatewayHost Mts => Gateways.Single(g => g.Config.Duid == "GW0000000004");
+
+        public void OpenMtsMaintenance(string button)
+        {
+            Start();
+            Type("searchEditText", "Negozio");
+            WaitFor(() => View<ListView>("android:list").ChildCount == 1);
+            Item("android:list", 0);
+            Tap("info_button");
+            Tap("maintainanceButton");
+            Tap(button);
         }
 
         public void WaitForPlantList() => WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && (Phone.Find("android:list") as ListView)?.ChildCount > 0);

@@ -19,18 +19,11 @@ namespace ByMeConfigurator.Tests
     [Collection("Loopback gateways")]
     public class BackupJobsTests : AppTest
     {
-        // The backup menu is offered for SAIG and MTS gateways: the plant's gateway is a SAIG in these tests.
-        string LocalBackups => Path.Combine(DataDir, "plant-0001", "saig", "gw02", "backup");
+        string LocalBackups => Path.Combine(DataDir, "plant-0004", "mts10", "gw04", "backup");
 
         void OpenBackupMenu()
         {
-            Gateways[0].Config.Model = "SAIG";
-            Cloud.Store.Device("GW0000000002")["model"] = "SAIG";
-            Start();
-            Item("android:list", 0);
-            Tap("info_button");
-            Tap("maintainanceButton");
-            Tap("backup_button");
+            OpenMtsMaintenance("backup_button");
             WaitFor(() => View<TextView>("localBackupInfoTV").Text == "NO BACKUP FOUND");
         }
 
@@ -42,9 +35,11 @@ namespace ByMeConfigurator.Tests
             return Directory.GetFiles(LocalBackups).Single();
         }
 
-        // Connects to the plant's gateway from its list; the web app asks for a restore.
+        // From the app's start, connects to Casa Rossi's AG+; its web app asks for a restore.
         WebView OpenRestoreMenu()
         {
+            Start();
+            Item("android:list", 0);
             Item("android:list", 0);
             WebView page = null;
             WaitFor(() => Activity is MainActivity && (page = Phone.WebView()).Url != null);
@@ -53,13 +48,18 @@ namespace ByMeConfigurator.Tests
             return page;
         }
 
+        // A backup of the AG+ kept on the phone, as the backup menu names and keeps it.
+        void StoreLivingBackup()
+        {
+            var stored = Directory.CreateDirectory(Path.Combine(DataDir, "plant-0001", "agx", "gw02", "backup")).FullName;
+            File.WriteAllBytes(Path.Combine(stored, "plant-0001_agx_GW0000000002_gw02_2026_01_01_12_00_00.tar.gz"), Gateways[0].Backup());
+        }
+
         // The ETPro project file goes to the plant's AG+ gateway; its answer, as the page gets it.
         Func<string> ImportEtpro(byte[] content)
         {
-            Start();
-            var file = Path.Combine(DataDir, "house.zip");
+            var file = Path.Combine(Directory.CreateDirectory(DataDir).FullName, "house.zip");
             File.WriteAllBytes(file, content);
-            Item("android:list", 0);
             var page = OpenRestoreMenu();
             Tap("importBackupEtproButton");
             Tap("confirmButton");
@@ -74,19 +74,13 @@ namespace ByMeConfigurator.Tests
         public void BackupMenuTakesTheGatewaysBackupKeepsItOnThePhoneAndDeletesIt()
         {
             OpenBackupMenu();
-            var first = TakeBackup();
-            Assert.StartsWith("plant-0001_saig_GW0000000002_gw02_", Path.GetFileName(first));
-            Assert.Equal("SAIG", (string)JObject.Parse(ConfigJson(first))["model"]);
-
-            // A gateway that sends the file at once instead of a redirect to it.
-            Gateways[0].BackupRedirects = false;
-            Gateways[0].Config.Name = "Renamed";
-            File.Delete(first);
-            var second = TakeBackup();
-            Assert.Equal("Renamed", (string)JObject.Parse(ConfigJson(second))["name"]);
+            var backup = TakeBackup();
+            Assert.StartsWith("plant-0004_mts10_GW0000000004_gw04_", Path.GetFileName(backup));
+            Assert.Contains(DateTime.Now.ToString("dd/MM/yyyy"), View<TextView>("localBackupInfoTV").Text);
+            Assert.Equal("MTS10", (string)JObject.Parse(ConfigJson(backup))["model"]);
 
             Tap("deleteBackupButton");
-            WaitForText("DUID: GW0000000002");
+            WaitForText("DUID: GW0000000004");
             Tap("saveButton");
             WaitFor(() => Directory.GetFiles(LocalBackups).Length == 0 && View<TextView>("localBackupInfoTV").Text == "NO BACKUP FOUND");
         }
@@ -100,7 +94,7 @@ namespace ByMeConfigurator.Tests
 
             Tap("saveBackupOnCloudButton");
             WaitForText("\"Saved\"");
-            var cloudFile = Cloud.Store.Files["bck/plant-0001/saig/gw02"];
+            var cloudFile = Cloud.Store.Files["bck/plant-0004/mts10/gw04"];
             Assert.Equal(Path.GetFileName(local), cloudFile.Name);
             Assert.Equal(bytes, cloudFile.Data);
             Tap("saveButton");
@@ -139,17 +133,15 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
-        public void RestoringABackupTakenEarlierBringsTheGatewaysConfigurationBack()
+        public void RestoringAStoredBackupBringsTheGatewaysConfigurationBack()
         {
-            OpenBackupMenu();
-            TakeBackup();
-            Tap("wizardCloseButton");
-            Back();
-            Back();
+            StoreLivingBackup();
             Gateways[0].Config.Name = "Renamed";
 
             OpenRestoreMenu();
             Tap("importBackupButton");
+            WaitForText("text1 \"gw02\"");
+            WaitForText("\"2026/01/01 - 12.00.00\"");
             Tap("exportButton");
             Tap("saveButton");
             WaitForText(GetString(Resource.String.backup_import_success).ToUpperInvariant());
@@ -159,15 +151,11 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void CloningAPlantFromAStoredBackupKeepsTheGatewaysPlantAndName()
         {
-            var stored = Path.Combine(DataDir, "plant-0001", "agx", "gw02", "backup");
-            Directory.CreateDirectory(stored);
-            File.WriteAllBytes(Path.Combine(stored, "plant-0001_agx_GW0000000002_gw02_20260101-120000.tar.gz"), Gateways[0].Backup());
+            StoreLivingBackup();
             var texts = Gateways[0].Config.CustomTexts;
             Gateways[0].Config.CustomTexts = new JObject { ["scene1"] = "Changed" };
             Gateways[0].Config.Name = "Renamed";
 
-            Start();
-            Item("android:list", 0);
             OpenRestoreMenu();
             Tap("cloneFromBackupButton");
             Tap("exportButton");

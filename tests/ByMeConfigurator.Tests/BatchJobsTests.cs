@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Android.App;
@@ -14,12 +15,14 @@ using Xunit;
 
 namespace ByMeConfigurator.Tests
 {
-    // Plant operations run on each gateway of a plant in turn (BaseBatchFragment), on "Casa Rossi" with both stand-in gateways.
+    // Plant operations run on each gateway of a plant in turn (BaseBatchFragment), on "Casa Rossi" with the AG+ and the VGIP.
     [Collection("Loopback gateways")]
-    public class BatchJobsTests : AppTest, IDisposable
+    public class BatchJobsTests : AppTest
     {
         const string Ok = "icon_ok", Failed = "icon_tools";
-        readonly string discovery = Environment.GetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES");
+
+        // The shipped MTS stays in its own plant, unless a test moves it in.
+        IEnumerable<GatewayHost> CasaRossi => Gateways.Where(g => g != Mts);
 
         [Fact]
         public void RenameAPlantRenamesItOnEachGateway()
@@ -30,7 +33,7 @@ namespace ByMeConfigurator.Tests
             Tap("saveButton");
 
             WaitForBatchEnd(Ok, Ok);
-            Assert.All(Gateways, g => Assert.Equal("Casa Neri", g.Config.PlantName));
+            Assert.All(CasaRossi, g => Assert.Equal("Casa Neri", g.Config.PlantName));
             Tap("Close");
             WaitFor(() => Screen.Contains("android:title \"Casa Neri\""));
             Assert.Equal("Casa Neri", CloudStore.Str(Cloud.Store.Plant("plant-0001"), "plantdisplayname"));
@@ -52,7 +55,7 @@ namespace ByMeConfigurator.Tests
             Tap("button_save");
 
             WaitForBatchEnd(Ok, Ok);
-            Assert.All(Gateways, g => Assert.Equal(("Europe/London", "True"), (g.ValueOf("SF_DateTimeConfig", "SFE_State_Timezone"), g.ValueOf("SF_DateTimeConfig", "SFE_Cmd_ConfigCompleted"))));
+            Assert.All(CasaRossi, g => Assert.Equal(("Europe/London", "True"), (g.ValueOf("SF_DateTimeConfig", "SFE_State_Timezone"), g.ValueOf("SF_DateTimeConfig", "SFE_Cmd_ConfigCompleted"))));
             var master = Gateways[0];
             Assert.Equal(("Server", "Client"), (master.ValueOf("SF_DateTimeConfig", "SFE_Cmd_NTPServerClient"), Gateways[1].ValueOf("SF_DateTimeConfig", "SFE_Cmd_NTPServerClient")));
             Assert.Equal("Manual", master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTimeMode"));
@@ -69,13 +72,15 @@ namespace ByMeConfigurator.Tests
             Tap("button_list_footer");
 
             WaitForBatchEnd(Ok, Ok);
-            Assert.All(Gateways, g => Assert.Equal("On", g.ValueOf("SF_Association", "SFE_Cmd_Association")));
+            Assert.All(CasaRossi, g => Assert.Equal("On", g.ValueOf("SF_Association", "SFE_Cmd_Association")));
         }
 
         [Fact]
-        public async Task AddingAGatewaySynchronizesThePlantWithItsIntercomPanelThenOffersDateAndTime()
+        public void AddingAGatewaySynchronizesThePlantWithItsIntercomPanelThenOffersDateAndTime()
         {
-            await StartPanelAsync();
+            // The MTS, an intercom panel, in Casa Rossi.
+            (Mts.Config.PlantUid, Mts.Config.PlantName) = ("plant-0001", "Casa Rossi");
+            Cloud.Store.Device(Mts.Config.Duid).Merge(JObject.Parse(Mts.Config.ConfDoc()));
             Start();
             Item("android:list", 0);
             Tap("addIconImageButton");
@@ -101,7 +106,7 @@ namespace ByMeConfigurator.Tests
             Confirm();
 
             WaitForBatchEnd(Ok, Ok);
-            Assert.All(Gateways, g => Assert.Equal(("", g.Config.Duid), (g.Config.PlantUid, g.Config.Name)));
+            Assert.All(CasaRossi, g => Assert.Equal(("", g.Config.Duid), (g.Config.PlantUid, g.Config.Name)));
             Tap("Close");
             WaitForPlantList();
             WaitFor(() => !Screen.Contains("Casa Rossi"));
@@ -120,7 +125,7 @@ namespace ByMeConfigurator.Tests
             DialogButton(GetString(Resource.String.action_abort));
             WaitForPlantList();
             WaitFor(() => !Screen.Contains("Casa Rossi"));
-            Assert.Empty(Cloud.Store.Users[0].Associations);
+            Assert.Equal(new[] { Mts.Config.Duid }, Cloud.Store.Users[0].Associations.Keys);
             Assert.DoesNotContain("plant-0001", Cloud.Store.Users[0].Plants);
             Assert.NotNull(Cloud.Store.Plant("plant-0001"));
         }
@@ -148,23 +153,7 @@ namespace ByMeConfigurator.Tests
             Assert.NotNull(Cloud.Store.Plant("plant-0001"));
         }
 
-        // A third stand-in gateway, an intercom panel in Casa Rossi, found on the LAN.
-        async Task StartPanelAsync()
-        {
-            var panel = GatewayConfig.Load()[1];
-            (panel.Ip, panel.Duid, panel.Model, panel.Name, panel.Mac) = (Net("127.0.0.4"), "GW0000000004", "MTS7", "Panel Entrance", "02:00:00:00:00:04");
-            (panel.PlantUid, panel.PlantName) = ("plant-0001", "Casa Rossi");
-            var host = new GatewayHost();
-            await host.StartAsync(panel.Ip, panel);
-            Gateways.Add(host);
-            Cloud.Store.Devices.Add(JObject.Parse(panel.ConfDoc()));
-            Cloud.Store.Users[0].Associations[panel.Duid] = "assoc-pw-04";
-            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", discovery + "," + panel.Ip);
-        }
-
-        public void Dispose() => Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", discovery);
-
-        // Both stand-in gateways in "Casa Rossi" (plant-0001), on the LAN and in the cloud, associated with the installer; then its info page.
+        // The AG+ and the VGIP in "Casa Rossi" (plant-0001), on the LAN and in the cloud, associated with the installer; then its info page.
         void StartOnCasaRossi()
         {
             var office = Gateways[1].Config;

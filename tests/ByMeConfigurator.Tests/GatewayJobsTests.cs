@@ -61,7 +61,7 @@ namespace ByMeConfigurator.Tests
         {
             var config = LivingGateway.Config;
             await LivingGateway.StopAsync();
-            config.Ip = Net("127.0.0.4");
+            config.Ip = Net("127.0.0.5");
             Gateways[0] = new GatewayHost();
             await LivingGateway.StartAsync(config.Ip, config);
             Cloud.Store.Relay[Living] = "wss://" + config.Ip + ":9001/wss";

@@ -24,7 +24,7 @@ namespace ByMeConfigurator.Tests
 
         public async Task InitializeAsync()
         {
-            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", AppTest.Net("127.0.0.2") + "," + AppTest.Net("127.0.0.3"));
+            Environment.SetEnvironmentVariable("BYME_DISCOVERY_ADDRESSES", string.Join(",", new[] { "127.0.0.2", "127.0.0.3", "127.0.0.4" }.Select(AppTest.Net)));
             foreach (var config in GatewayConfig.Load())
             {
                 config.RefusedUsers.Add(RefusedUserUID);
@@ -135,7 +135,7 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
-        public async Task SearchFindsBothGateways()
+        public async Task SearchFindsEveryGateway()
         {
             var devices = await IpConnectorSearchService.Search(1);
 

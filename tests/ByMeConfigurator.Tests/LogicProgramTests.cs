@@ -14,7 +14,7 @@ namespace ByMeConfigurator.Tests
     [Collection("Loopback gateways")]
     public class LogicProgramTests : AppTest
     {
-        static readonly string SavedProgram = Path.Combine("plant-0001", "gw02", "LME", "LUMconfiguration.tar.gz");
+        static readonly string SavedProgram = Path.Combine("plant-0004", "gw04", "LME", "LUMconfiguration.tar.gz");
 
         [Fact]
         public void GatewayLogicsSavesTheGatewaysDescriptionAndSendsItToTheCloud()
@@ -24,14 +24,14 @@ namespace ByMeConfigurator.Tests
             WaitForMessage(GetString(Resource.String.desc_update_repository_import_ok));
             Tap("buttonUpdateDataForLme");
             WaitForMessage(GetString(Resource.String.desc_update_repository_import_ok));
-            Assert.Contains("\"duid\":\"GW0000000002\"", CloudFile("lme/plant-0001/gw02/desc"));
-            Assert.Contains("\"dptx\":\"DPT_Switch\"", CloudFile("lme/plant-0001/gw02/dptx"));
+            Assert.Contains("\"duid\":\"GW0000000004\"", CloudFile("lme/plant-0004/gw04/desc"));
+            Assert.Contains("\"dptx\":\"DPT_Switch\"", CloudFile("lme/plant-0004/gw04/dptx"));
         }
 
         [Fact]
         public void LogicEditorDownloadsTheGatewaysProgramFromTheCloud()
         {
-            Cloud.Store.Files["lme/plant-0001/gw02/program"] = new CloudFile { Name = "LUMconfiguration.tar.gz", Data = Program() };
+            Cloud.Store.Files["lme/plant-0004/gw04/program"] = new CloudFile { Name = "LUMconfiguration.tar.gz", Data = Program() };
             OpenMenu("buttonLogicsEditor");
             Tap("download_application_button");
             WaitForMessage(GetString(Resource.String.fragment_lme_download_description));
@@ -41,14 +41,14 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void LogicEditorDownloadsTheLogicUnitsProgramsIntoThePickedFolder()
         {
-            Cloud.Store.Files["lme/plant-0001/gw02/ul-02/program"] = new CloudFile { Name = "program.zip", Data = Program() };
+            Cloud.Store.Files["lme/plant-0004/gw04/ul-04/program"] = new CloudFile { Name = "program.zip", Data = Program() };
             OpenMenu("buttonLogicsEditor");
             Tap("download_applications_button");
             DialogButton(GetString(Resource.String.fragment_device_change_name_button_ok));
             WaitFor(() => (Activity as ExternalActivity)?.Action == "android.intent.action.OPEN_DOCUMENT_TREE");
             ((ExternalActivity)Activity).Answer(Directory.CreateDirectory(Path.Combine(DataDir, "picked")).FullName);
-            WaitForMessage(" * ul-02: " + GetString(Resource.String.downloaded).ToUpperInvariant());
-            Assert.Equal(Program(), File.ReadAllBytes(Path.Combine(DataDir, "picked", "0xul-02.zip")));
+            WaitForMessage(" * ul-04: " + GetString(Resource.String.downloaded).ToUpperInvariant());
+            Assert.Equal(Program(), File.ReadAllBytes(Path.Combine(DataDir, "picked", "0xul-04.zip")));
         }
 
         [Fact]
@@ -75,7 +75,7 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void DeleteRemovesTheGatewaysLmeProgram()
         {
-            Gateways[0].Config.LogicalPrograms.Add(new JObject { ["id"] = 1, ["source"] = "LME", ["enabled"] = false });
+            Mts.Config.LogicalPrograms.Add(new JObject { ["id"] = 1, ["source"] = "LME", ["enabled"] = false });
             OpenMenu("buttonLogicsGateway");
             Tap("delete_lme_button");
             WaitForMessage(GetString(Resource.String.fragment_configurations_operations_success_message));
@@ -85,7 +85,7 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void ConflictingProgramsAreListedAndTheEnabledOneBecomesActive()
         {
-            Gateways[0].Config.LogicalPrograms.Add(new JObject { ["id"] = 1, ["source"] = "LME", ["enabled"] = false });
+            Mts.Config.LogicalPrograms.Add(new JObject { ["id"] = 1, ["source"] = "LME", ["enabled"] = false });
             OpenMenu("buttonLogicsGateway");
             Tap("check_conflitcs_button");
             WaitForText("TextView name \"Ceiling light\"");
@@ -93,19 +93,12 @@ namespace ByMeConfigurator.Tests
             Tap("execute_button");
             WaitFor(() => Activity is MessageActivity);
             Assert.True((bool)LmeProgram()["enabled"]);
-            Assert.False((bool)Gateways[0].Config.LogicalPrograms.First(p => (int)p["id"] == 1 && (string)p["source"] == "ETS")["enabled"]);
+            Assert.False((bool)Mts.Config.LogicalPrograms.First(p => (int)p["id"] == 1 && (string)p["source"] == "ETS")["enabled"]);
         }
 
-        // The maintenance screen offers logic programs for an MTS only, so the plant's gateway is one here.
         void OpenMenu(string button)
         {
-            Gateways[0].Config.Model = "MTS10";
-            Cloud.Store.Device("GW0000000002")["model"] = "MTS10";
-            Start();
-            Item("android:list", 0);
-            Tap("info_button");
-            Tap("maintainanceButton");
-            Tap("logicalprograms_button");
+            OpenMtsMaintenance("logicalprograms_button");
             Tap(button);
         }
 
@@ -121,9 +114,9 @@ namespace ByMeConfigurator.Tests
 
         JToken LmeProgram()
         {
-            lock (Gateways[0].Config)
+            lock (Mts.Config)
             {
-                return Gateways[0].Config.LogicalPrograms.FirstOrDefault(p => (string)p["source"] == "LME");
+                return Mts.Config.LogicalPrograms.FirstOrDefault(p => (string)p["source"] == "LME");
             }
         }
 

@@ -14,7 +14,7 @@ using Xunit;
 namespace ByMeConfigurator.Tests
 {
     // The plant jobs that go through the cloud, from the plant list: the seed's installer has
-    // "Casa Rossi" (plant-0001, one AG+), "Ufficio Bianchi" (plant-0002, no gateway) and "Villa Verdi" (plant-0003, SMART).
+    // "Casa Rossi" (plant-0001, one AG+), "Ufficio Bianchi" (plant-0002, no gateway), "Villa Verdi" (plant-0003, SMART) and "Negozio Gialli" (plant-0004, one MTS10).
     [Collection("Loopback gateways")]
     public class PlantJobsTests : AppTest
     {
@@ -100,7 +100,7 @@ namespace ByMeConfigurator.Tests
             Assert.Contains("\"Casa Rossi\"", Screen);
 
             Type("searchEditText", "");
-            WaitFor(() => Rows == 3);
+            WaitFor(() => Rows == 4);
         }
 
         [Fact]
@@ -143,7 +143,7 @@ namespace ByMeConfigurator.Tests
             Tap("deleteButton");
             Confirm();
 
-            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && Rows == 2);
+            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && Rows == 3);
             Assert.DoesNotContain("Ufficio Bianchi", Screen);
             Assert.Null(CloudName("plant-0002"));
         }
@@ -193,7 +193,7 @@ namespace ByMeConfigurator.Tests
             WaitForText(GetString(Resource.String.plant_remove_association_message));
             Tap("bottomButton");
 
-            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && Rows == 2);
+            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && Rows == 3);
             Assert.DoesNotContain("plant-0003", Installer.Plants);
         }
 

@@ -14,8 +14,8 @@ namespace ByMeConfigurator.Tests
         public void ListShowsTheClientsAndSendsTheirCountToTheCloud()
         {
             OpenClientList();
-            WaitFor(() => Cloud.Store.Files.ContainsKey("thirdpartyclient/GW0000000002"));
-            Assert.Contains("{\"vendor\":\"Google Home\",\"clients\":1}", Encoding.UTF8.GetString(Cloud.Store.Files["thirdpartyclient/GW0000000002"].Data));
+            WaitFor(() => Cloud.Store.Files.ContainsKey("thirdpartyclient/GW0000000004"));
+            Assert.Contains("{\"vendor\":\"Google Home\",\"clients\":1}", Encoding.UTF8.GetString(Cloud.Store.Files["thirdpartyclient/GW0000000004"].Data));
         }
 
         [Fact]
@@ -31,7 +31,7 @@ namespace ByMeConfigurator.Tests
             WaitForText("PendingClientAssociationFragment");
             WaitForText("\"" + Element("Google Home", "SFE_State_SetupCode") + "\"");
 
-            string clientId = await Gateways[0].AssociatePendingClientAsync("Google Home");
+            string clientId = await Mts.AssociatePendingClientAsync("Google Home");
             WaitFor(() => !Screen.Contains("PendingClientAssociationFragment") && Screen.Contains("\"Living speaker\""));
             Assert.Contains("{\"clientid\":\"" + clientId + "\",\"displayname\":\"Living speaker\"}", Element("Google Home", "SFE_State_AssociatedClients"));
         }
@@ -73,34 +73,22 @@ namespace ByMeConfigurator.Tests
         public void AGatewayWithoutThirdPartyFunctionsShowsTheUnsupportedMessage()
         {
             // ConfGateway only, as the VGIP.
-            Gateways[0].Config.SFCategories.Remove("ThirdParty");
-            OpenClients();
+            Mts.Config.SFCategories.Remove("ThirdParty");
+            OpenMtsMaintenance("thirdparty_button");
             WaitForText(GetString(Resource.String.thirdparty_notsupported));
-        }
-
-        // The maintenance screen offers third-party clients for an MTS only, so the plant's gateway is one here.
-        void OpenClients()
-        {
-            Gateways[0].Config.Model = "MTS10";
-            Cloud.Store.Device("GW0000000002")["model"] = "MTS10";
-            Start();
-            Item("android:list", 0);
-            Tap("info_button");
-            Tap("maintainanceButton");
-            Tap("thirdparty_button");
         }
 
         void OpenClientList()
         {
-            OpenClients();
+            OpenMtsMaintenance("thirdparty_button");
             WaitForText("\"Kitchen speaker\"");
         }
 
         string Element(string vendor, string sfeType)
         {
-            lock (Gateways[0].Config)
+            lock (Mts.Config)
             {
-                return Gateways[0].Config.SystemFunctions.Single(sf => sf.Name == vendor).Elements.Single(e => e.SFEType == sfeType).Value;
+                return Mts.Config.SystemFunctions.Single(sf => sf.Name == vendor).Elements.Single(e => e.SFEType == sfeType).Value;
             }
         }
     }

@@ -5,28 +5,32 @@ using System.IO;
 namespace ByMeConfigurator.Common.Model
 {
     /// <summary>
-    /// A backup file, known by its name "{PlantUID}_{Model}_{DeviceUID}_{DeviceIndex}_{yyyyMMdd-HHmmss}.tar.gz".
-    /// Other names (e.g. the cloud's default "CustomBackup_dd-MM-yyyy.tar.gz") give only the date, when
-    /// their last part is one. Sorting puts the newest first.
+    /// A backup file, known by its name "{PlantUID}_{Model}_{DeviceUID}_{DeviceIndex}_{yyyy_MM_dd_HH_mm_ss}.tar.gz"
+    /// (the form BackupFilesListAdapter reads, its customId being the DeviceIndex). Other names (e.g. the
+    /// cloud's default "CustomBackup_dd-MM-yyyy.tar.gz") give only the date, when their last part is one.
+    /// Sorting puts the newest first.
     /// </summary>
     public class GatewayBackup : IComparable<GatewayBackup>
     {
-        public const string CreationFormat = "yyyyMMdd-HHmmss";
-        static readonly string[] CreationFormats = { CreationFormat, "dd-MM-yyyy" };
+        public const string CreationFormat = "yyyy_MM_dd_HH_mm_ss";
 
         public GatewayBackup(string fileName)
         {
             string name = Path.GetFileName(fileName);
             int extension = name.IndexOf('.');
             string[] parts = (extension >= 0 ? name.Substring(0, extension) : name).Split('_');
-            if (parts.Length >= 5)
+            DateTime creation;
+            if (parts.Length >= 10 && DateTime.TryParseExact(string.Join("_", parts, parts.Length - 6, 6), CreationFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out creation))
             {
                 PlantUID = parts[0];
                 Model = parts[1];
                 DeviceUID = parts[2];
                 DeviceIndex = parts[3];
             }
-            DateTime.TryParseExact(parts[parts.Length - 1], CreationFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime creation);
+            else
+            {
+                DateTime.TryParseExact(parts[parts.Length - 1], "dd-MM-yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out creation);
+            }
             Creation = creation;
         }
 

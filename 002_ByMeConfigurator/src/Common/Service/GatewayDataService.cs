@@ -293,8 +293,6 @@ namespace ByMeConfigurator.Common.Service
                 }
 
                 if ((int)webResponse.StatusCode == 200) {
-                    // Without a redirect the gateway names the file in Content-Disposition.
-                    filename = filename ?? ContentDispositionHeaderValue.Parse(webResponse.Headers["Content-Disposition"]).FileName?.Trim('"');
                     byte[] buffer = new byte[16384];
                     using (Stream stream = webResponse.GetResponseStream())
                     {
