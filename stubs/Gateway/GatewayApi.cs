@@ -23,11 +23,9 @@ namespace Gateway
         private string updateState = UpdateIdle;
         private string pendingVersion;
         private int reportPolls;
+        private volatile bool restarting;
 
         public TimeSpan FirmwareActivationTime { get; set; } = TimeSpan.FromSeconds(2);
-
-        // Test hook: the backup export answers with a redirect to the file (true) or with the file itself.
-        public bool BackupRedirects { get; set; } = true;
 
         // Test hook: the next activated firmware update ends in the error state.
         public bool FailNextFirmwareUpdate { get; set; }
@@ -62,12 +60,9 @@ namespace Gateway
                     return Results.Ok();
                 });
             });
-            // The backup comes in two steps: a redirect whose Location names the file, then the file; or (BackupRedirects off) the file at once.
+            // The backup comes in two steps: a redirect whose Location names the file (puid_model_duid_deviceindex_yyyy_MM_dd_HH_mm_ss.tar.gz), then the file.
             api.MapGet("{model}/services/plantdb/export", (string model) =>
-            {
-                string name = Locked(() => string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyyMMdd-HHmmss")) + ".tar.gz");
-                return BackupRedirects ? Results.Redirect("download/" + name) : Results.File(Backup(), "application/gzip", name);
-            });
+                Results.Redirect("download/" + Locked(() => string.Join("_", Config.PlantUid, model, Config.Duid, Config.DeviceIndex, DateTime.Now.ToString("yyyy_MM_dd_HH_mm_ss")) + ".tar.gz")));
             api.MapGet("{model}/services/plantdb/download/{name}", (string name) => Results.File(Backup(), "application/gzip", name));
             api.MapPost("{model}/services/plantdb/export", Task<IResult> (HttpContext c) => RestoreAsync(c, false));
             api.MapPost("{model}/services/plantdb/clone", Task<IResult> (HttpContext c) => RestoreAsync(c, true));
@@ -350,8 +345,33 @@ namespace Gateway
             });
         }
 
+        // As a gateway installing an update: it ends its clients' sessions (expire, reason 5: reset requested) and restarts, so its connections drop
+        // and it takes none until it is back, with the new version.
         private async Task ActivateFirmwareAsync()
         {
+            restarting = true;
+            List<Client> open;
+            lock (clients)
+            {
+                open = clients.ToList();
+            }
+            foreach (var client in open.Where(c => c.Token != null))
+            {
+                try
+                {
+                    await client.SendAsync(new JObject
+                    {
+                        ["function"] = "expire", ["type"] = "request", ["source"] = Config.Duid, ["msgid"] = (++client.LastMessageId).ToString(),
+                        ["args"] = new JArray(new JObject { ["reason"] = 5, ["value"] = 0 }), ["params"] = new JArray(new JObject { ["requiredresp"] = false })
+                    });
+                }
+                catch (Exception)
+                {
+                    // A client that went away needs no notice.
+                }
+            }
+            await Task.Delay(500);
+            open.ForEach(c => c.Abort());
             await Task.Delay(FirmwareActivationTime);
             Locked(() =>
             {
@@ -361,10 +381,10 @@ namespace Gateway
                     Config.FirmwareVersion = Config.SoftwareVersion = pendingVersion;
                 }
                 FailNextFirmwareUpdate = false;
+                restarting = false;
                 Log("firmware update " + updateState);
                 return true;
             });
-            await PushConfDocAsync();
         }
 
         private async Task PushConfDocAsync()

@@ -103,9 +103,9 @@ namespace Gateway
 
         private async Task ServeWebsocket(HttpContext context)
         {
-            if (!context.WebSockets.IsWebSocketRequest)
+            if (!context.WebSockets.IsWebSocketRequest || restarting)
             {
-                context.Response.StatusCode = 400;
+                context.Response.StatusCode = restarting ? 503 : 400;
                 return;
             }
             var client = new Client(await context.WebSockets.AcceptWebSocketAsync(context.WebSockets.WebSocketRequestedProtocols.Contains(Protocol) ? Protocol : null), app.Lifetime.ApplicationStopping);
@@ -179,10 +179,12 @@ namespace Gateway
             {
                 case "attach":
                     var credential = args[0]["credential"];
+                    // A gateway that refuses an installer also closes the socket.
                     if (Config.RefusedUsers.Contains((string)credential["useruid"]))
                     {
                         await client.SendAsync(Reply(request, RefusalCode));
-                        return true;
+                        await client.CloseAsync();
+                        return false;
                     }
                     client.Token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                     Log((string)credential["username"] + " attached");
@@ -547,6 +549,11 @@ namespace Gateway
                 }
                 while (!received.EndOfMessage);
                 return Encoding.UTF8.GetString(text.ToArray());
+            }
+
+            public void Abort()
+            {
+                socket.Abort();
             }
 
             public async Task CloseAsync()
