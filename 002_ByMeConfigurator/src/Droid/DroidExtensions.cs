@@ -36,12 +36,4 @@ namespace ByMeConfigurator.Droid
             public object Instance { get; }
         }
     }
-
-    public static class ApplicationUtils
-    {
-        public static string GetApplicationVersion(Context context)
-        {
-            return ByMeApplication.GetInstance(context).ViewProApplicationInfo.FullApplicationVersion;
-        }
-    }
 }

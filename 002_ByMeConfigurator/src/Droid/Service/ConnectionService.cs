@@ -176,15 +176,45 @@ namespace ByMeConfigurator.Droid.Service
 
         private bool Writes(bool isPrivate) => !isPrivate || !IsPrivateLoggingEnabled();
 
-        public void Debug(string message, bool isPrivate = false) { if (Writes(isPrivate)) PCLLogger.Debug(message); }
+        public void Debug(string message, bool isPrivate = false)
+        {
+            if (Writes(isPrivate))
+            {
+                PCLLogger.Debug(message);
+            }
+        }
 
-        public void Info(string message, bool isPrivate = false) { if (Writes(isPrivate)) PCLLogger.Info(message); }
+        public void Info(string message, bool isPrivate = false)
+        {
+            if (Writes(isPrivate))
+            {
+                PCLLogger.Info(message);
+            }
+        }
 
-        public void Warn(string message, bool isPrivate = false) { if (Writes(isPrivate)) PCLLogger.Warn(message); }
+        public void Warn(string message, bool isPrivate = false)
+        {
+            if (Writes(isPrivate))
+            {
+                PCLLogger.Warn(message);
+            }
+        }
 
-        public void Error(string message, bool isPrivate = false) { if (Writes(isPrivate)) PCLLogger.Error(message); }
+        public void Error(string message, bool isPrivate = false)
+        {
+            if (Writes(isPrivate))
+            {
+                PCLLogger.Error(message);
+            }
+        }
 
-        public void Error(Exception e, bool isPrivate = false) { if (Writes(isPrivate)) PCLLogger.Error(e); }
+        public void Error(Exception e, bool isPrivate = false)
+        {
+            if (Writes(isPrivate))
+            {
+                PCLLogger.Error(e);
+            }
+        }
 
         public void Fatal(string message, bool isPrivate = false) => Error(message, isPrivate);
 
