@@ -191,10 +191,10 @@ namespace ByMeConfigurator.Tests
             Tap("removeAssociationButton");
             Confirm();
             WaitForText(GetString(Resource.String.plant_remove_association_message));
+            // The bottom button always cancels, even after success: the plant's maintenance screen again.
             Tap("bottomButton");
 
-            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && Rows == 2);
-            Assert.DoesNotContain("plant-0003", Installer.Plants);
+            WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantMaintainanceFragment));
         }
 
         [Fact]

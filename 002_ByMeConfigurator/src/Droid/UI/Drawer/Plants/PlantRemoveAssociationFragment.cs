@@ -166,11 +166,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         #region Event Handlers
 
         /// <summary>
-        /// The bottom button closes the wizard with the result the operation set: Ok after a
-        /// success that set it, else Canceled, so the caller skips its Ok-only follow-up.
+        /// The bottom button always cancels, even after success or a shown error. The caller then
+        /// skips its Ok-only follow-up.
         /// </summary>
         private void BottomButton_Click(object sender, EventArgs e)
         {
+            this.Activity.SetResult(Result.Canceled);
             this.Activity.Finish();
         }
 
@@ -208,7 +209,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             // batch flow within the same wizard.
             if (plant.UserValidationRules == Plant.PlantType.SMART)
             {
-                Activity.SetResult(Result.Ok);
                 ShowMessage(Activity.GetString(Resource.String.plant_remove_association_message));
             }
             else
