@@ -73,6 +73,7 @@ namespace AndroidX.Fragment.App
                 {
                     View.Visibility = ViewStates.Gone;
                 }
+                View.IsFragmentView = true;
                 container?.AddView(View);
                 OnViewCreated(View, null);
             }

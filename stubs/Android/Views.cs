@@ -85,13 +85,16 @@ namespace Android.Views
 
         internal Color? BackgroundColor { get; private set; }
 
+        // A fragment's view in its container: it fills the container and draws over what came before it there.
+        internal bool IsFragmentView { get; set; }
+
         public event EventHandler Click;
 
         public IBinder WindowToken => Root.Window?.Token;
 
         internal View Root => Parent == null ? this : Parent.Root;
 
-        // Shown as Android's isShown: this and every ancestor visible, in a window; a closed drawer hides its drawer child.
+        // Shown as Android's isShown: this and every ancestor visible, in a window; a closed drawer hides its drawer child, a fragment's view what lies under it in a FrameLayout.
         public bool IsShown
         {
             get

@@ -192,6 +192,19 @@ namespace Android.Widget
         public FrameLayout(Context context) : base(context) { }
         public FrameLayout(Context context, IAttributeSet attrs) : base(context, attrs) { }
         public FrameLayout(Context context, IAttributeSet attrs, int defStyleAttr) : base(context, attrs) { }
+
+        // Children overlap, later ones on top: a visible fragment's view hides what was added before it (a fragment in an inner container stays under those of this one).
+        internal override bool IsChildShown(View child)
+        {
+            for (int i = ChildCount - 1; i >= 0 && GetChildAt(i) != child; i--)
+            {
+                if (GetChildAt(i).IsFragmentView && GetChildAt(i).Visibility == ViewStates.Visible)
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
     }
 
     public class RelativeLayout : ViewGroup

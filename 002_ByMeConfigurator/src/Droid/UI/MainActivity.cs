@@ -159,7 +159,7 @@ namespace ByMeConfigurator.Droid.UI
             // the matching lock mode.
             drawerLayout.SetDrawerLockMode(DrawerLayout.LockModeLockedClosed);
 
-            SupportFragmentManager.BeginTransaction().Add(Resource.Id.drawerContainer, new PlantListFragment()).Commit();
+            SupportFragmentManager.BeginTransaction().Add(Resource.Id.drawerFragmentContainer, new PlantListFragment()).Commit();
 
             try
             {
