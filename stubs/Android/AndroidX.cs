@@ -38,6 +38,8 @@ namespace AndroidX.Fragment.App
 
         public bool IsAdded => FragmentManager != null && FragmentManager.Added.Contains(this);
 
+        public bool IsResumed => State >= Resumed;
+
         public string GetString(int resId) => Resources.GetString(resId);
 
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);

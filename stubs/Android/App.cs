@@ -188,6 +188,26 @@ namespace Android.App
         internal void DeliverResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
 
+    public enum Importance
+    {
+        Foreground = 100,
+        Service = 300,
+        Cached = 400,
+    }
+
+    public class ActivityManager : Java.Lang.Object
+    {
+        // Foreground while one of the app's own activities is in front (not another app's, such as a picker); else a process with running services, else a cached one.
+        public static void GetMyMemoryState(RunningAppProcessInfo outState) =>
+            outState.Importance = DeviceHost.CurrentActivity != null && !(DeviceHost.CurrentActivity is ExternalActivity) ? Importance.Foreground
+                : DeviceHost.Services.Count > 0 ? Importance.Service : Importance.Cached;
+
+        public class RunningAppProcessInfo : Java.Lang.Object
+        {
+            public Importance Importance { get; set; }
+        }
+    }
+
     public abstract class Service : ContextWrapper
     {
         public virtual void OnCreate() { }

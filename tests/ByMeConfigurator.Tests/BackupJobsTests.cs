@@ -4,7 +4,9 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Android.App;
+using Android.Views;
 using Android.Webkit;
 using Android.Widget;
 using ByMeConfigurator.Droid;
@@ -175,6 +177,34 @@ namespace ByMeConfigurator.Tests
             WaitForText(GetString(Resource.String.backup_import_success).ToUpperInvariant());
             Assert.True(JToken.DeepEquals(texts, Gateways[0].Config.CustomTexts));
             Assert.Equal("Renamed", Gateways[0].Config.Name);
+        }
+
+        [Fact]
+        public void ARestoreConfirmedAfterTheDelayedDetachOfTheMainScreenSucceeds()
+        {
+            var stored = Path.Combine(DataDir, "plant-0001", "agx", "gw02", "backup");
+            Directory.CreateDirectory(stored);
+            File.WriteAllBytes(Path.Combine(stored, "plant-0001_agx_GW0000000002_gw02_20260101-120000.tar.gz"), Gateways[0].Backup());
+            Gateways[0].Config.Name = "Renamed";
+            Start();
+            Item("android:list", 0);
+            // The main screen detaches its gateway this long after it stops (30 s as shipped), while the restore screen uses that connection.
+            MainActivity.DelayedDetachTimeoutMillis = 3000;
+            try
+            {
+                OpenRestoreMenu();
+                Tap("importBackupButton");
+                View<View>("exportButton");
+                Thread.Sleep(3500);
+            }
+            finally
+            {
+                MainActivity.DelayedDetachTimeoutMillis = 30000;
+            }
+            Tap("exportButton");
+            Tap("saveButton");
+            WaitForText(GetString(Resource.String.backup_import_success).ToUpperInvariant());
+            Assert.Equal("Gateway Living", Gateways[0].Config.Name);
         }
 
         [Fact]

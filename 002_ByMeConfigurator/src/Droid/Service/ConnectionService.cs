@@ -19,6 +19,11 @@ namespace ByMeConfigurator.Droid.Service
 
         public BaseIpConnectorConnection Connection { get; private set; }
 
+        /// <summary>
+        /// The screen whose BoundDoConnect prepared the current connection.
+        /// </summary>
+        internal IConnectionServiceManager Owner { get; set; }
+
         public string ConnectedDeviceUID => Connection?.TargetDevice?.DeviceUID;
 
         public override IBinder OnBind(Intent intent)
@@ -102,10 +107,31 @@ namespace ByMeConfigurator.Droid.Service
             }
         }
 
+        /// <summary>
+        /// The detach that a screen posts on stop runs 30 s later, when the current connection
+        /// may be another's: it is closed only when no screen still uses it.
+        /// </summary>
         public bool DetachOnStop(out string deviceUID)
         {
             deviceUID = ConnectedDeviceUID;
-            return Disconnect(deviceUID);
+            return !IsInUse() && Disconnect(deviceUID);
+        }
+
+        /// <summary>
+        /// A connection is in use while the screen that prepared it is resumed, so the detach of a
+        /// screen stopped earlier leaves a newer screen's connection alone. MainActivity also lends
+        /// its connection to the screens in front of it (IConnectionController.GetConnectionOrDefault):
+        /// that one is in use while any screen of the app is in front.
+        /// </summary>
+        private bool IsInUse()
+        {
+            if (Owner is AndroidX.Fragment.App.Fragment fragment)
+            {
+                return fragment.IsResumed;
+            }
+            var process = new Android.App.ActivityManager.RunningAppProcessInfo();
+            Android.App.ActivityManager.GetMyMemoryState(process);
+            return process.Importance == Android.App.Importance.Foreground;
         }
 
         public void Stop()
@@ -155,9 +181,11 @@ namespace ByMeConfigurator.Droid.Service
 
         public void OnServiceConnected(ComponentName name, IBinder service)
         {
-            manager.ServiceBinder = (ConnectionServiceBinder)service;
+            var binder = (ConnectionServiceBinder)service;
+            manager.ServiceBinder = binder;
             manager.IsBound = true;
             manager.BoundDoConnect(deviceUID);
+            binder.Service.Owner = manager;
         }
 
         public void OnServiceDisconnected(ComponentName name)
