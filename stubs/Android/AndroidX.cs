@@ -38,6 +38,8 @@ namespace AndroidX.Fragment.App
 
         public bool IsAdded => FragmentManager != null && FragmentManager.Added.Contains(this);
 
+        public bool IsResumed => State >= Resumed;
+
         public string GetString(int resId) => Resources.GetString(resId);
 
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);
@@ -73,6 +75,7 @@ namespace AndroidX.Fragment.App
                 {
                     View.Visibility = ViewStates.Gone;
                 }
+                View.IsFragmentView = true;
                 container?.AddView(View);
                 OnViewCreated(View, null);
             }
