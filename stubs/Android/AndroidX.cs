@@ -540,7 +540,6 @@ namespace AndroidX.DrawerLayout.Widget
     // Its first child is the content, the next ones drawers; a closed drawer is off screen.
     public class DrawerLayout : ViewGroup
     {
-        public const int LockModeUnlocked = 0;
         public const int LockModeLockedClosed = 1;
         public const int LockModeLockedOpen = 2;
 

@@ -184,8 +184,6 @@ namespace Android.App
         internal virtual void PerformDestroy() => LifeState = State.Destroyed;
 
         internal void DeliverPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) => OnRequestPermissionsResult(requestCode, permissions, grantResults);
-
-        internal void DeliverResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
     }
 
     public enum Importance

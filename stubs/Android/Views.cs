@@ -154,7 +154,6 @@ namespace Android.Views
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1;
-            public const int WrapContent = -2;
         }
 
         public int ChildCount => children.Count;
