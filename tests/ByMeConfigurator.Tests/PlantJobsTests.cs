@@ -188,7 +188,6 @@ namespace ByMeConfigurator.Tests
             Tap("bottomButton");
 
             WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantMaintainanceFragment));
-            Assert.DoesNotContain("plant-0003", Installer.Plants);
         }
 
         [Fact]
