@@ -170,12 +170,8 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void ARestoreConfirmedAfterTheDelayedDetachOfTheMainScreenSucceeds()
         {
-            var stored = Path.Combine(DataDir, "plant-0001", "agx", "gw02", "backup");
-            Directory.CreateDirectory(stored);
-            File.WriteAllBytes(Path.Combine(stored, "plant-0001_agx_GW0000000002_gw02_20260101-120000.tar.gz"), Gateways[0].Backup());
+            StoreLivingBackup();
             Gateways[0].Config.Name = "Renamed";
-            Start();
-            Item("android:list", 0);
             // The main screen detaches its gateway this long after it stops (30 s as shipped), while the restore screen uses that connection.
             MainActivity.DelayedDetachTimeoutMillis = 3000;
             try
