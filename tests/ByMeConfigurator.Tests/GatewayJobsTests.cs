@@ -191,6 +191,9 @@ namespace ByMeConfigurator.Tests
             OpenCasaRossi();
             Tap("info_button");
             Tap("edit_button");
+            Type("deviceNameEditText", "");
+            Tap("saveButton");
+            WaitFor(() => View<EditText>("deviceNameEditText").Error == "Enter a gateway name.");
             Type("deviceNameEditText", "Living room");
             Tap("saveButton");
             WaitFor(() => Screen.StartsWith("[MainActivity]"));

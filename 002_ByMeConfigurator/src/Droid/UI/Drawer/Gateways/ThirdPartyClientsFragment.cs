@@ -312,7 +312,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             var errorMessage = GetString(Resource.String.sfuni_error);
             if (response != null)
             {
-                // Maps gateway error codes to messages: 11 refused, 2 busy, 10 limit or
+                // Maps gateway error codes to messages: 11 refused, 2 not authorized, 10 limit or
                 // out-of-range, 23 already exists. Any other code keeps the generic text.
                 if (response.ErrorCode == 11)
                 {
@@ -481,7 +481,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             var intent = new Intent();
             // Compares the shown text with the busy string, so the extra is set only when the last
-            // message was the busy error.
+            // message was the not-authorized error.
             if (messageTV.Text == GetString(Resource.String.busy))
                 intent.PutExtra(PermissionDeniedExtra, true);
 
