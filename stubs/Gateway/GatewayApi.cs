@@ -30,6 +30,9 @@ namespace Gateway
         // Test hook: the next activated firmware update ends in the error state.
         public bool FailNextFirmwareUpdate { get; set; }
 
+        // The firmware update's state, as the update status endpoint reports it.
+        public string UpdateState => updateState;
+
         private void MapApi()
         {
             foreach (var prefix in new[] { "/api/v1", "/vgip/api/v1" })

@@ -61,6 +61,8 @@ namespace ByMeConfigurator.Tests
             WaitForText("VERSION: 2.2.0");
             Tap("confirmButton");
             WaitForText(GetString(Resource.String.firmware_successfullytoast_1));
+            // The label reads so before the upload's last progress report, which would find the screen gone: Back once the gateway has the package.
+            WaitFor(() => Gateways[0].UpdateState == "GW_SERVICES_UPDATE_PENDING");
             Back();
 
             Tap("update_button");
