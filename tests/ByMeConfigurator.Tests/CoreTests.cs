@@ -77,6 +77,37 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public async Task PlantRepository_OpensAndWritesAgainAfterAFailure()
+        {
+            var alice = new ApplicationUser(SignedIn("alice"));
+            await Assert.ThrowsAnyAsync<Exception>(() => Restart(() => PlantRepository.GetInstanceAsync(" ")));
+            PlantRepository repository = await PlantRepository.GetInstanceAsync(alice.CreateRepositoryPassword()).WaitAsync(TimeSpan.FromSeconds(10));
+
+            string file = Path.Combine(dataDir, "repositories", "plants.json");
+            Directory.CreateDirectory(file);
+            await Assert.ThrowsAnyAsync<Exception>(() => repository.Update(alice, new Plant { PlantUID = "plant-1", PlantName = "Villa Rossi" }));
+            Directory.Delete(file);
+            await repository.Update(alice, new Plant { PlantUID = "plant-1", PlantName = "Villa Rossi" }).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.True(File.Exists(file));
+        }
+
+        [Fact]
+        public async Task GatewayRepository_KeepsTheOtherUsersGatewaysWhenOneSignsOut()
+        {
+            var alice = new ApplicationUser(SignedIn("alice"));
+            var bob = new ApplicationUser(SignedIn("bob"));
+            ByMeGatewayRepository repository = await Restart(() => ByMeGatewayRepository.GetInstanceAsync());
+            await repository.Update(alice, new ByMeGateway { DeviceUID = "GW-A" });
+            await repository.Update(bob, new ByMeGateway { DeviceUID = "GW-B" });
+
+            await repository.RemoveAllUserData(alice);
+
+            repository = await Restart(() => ByMeGatewayRepository.GetInstanceAsync());
+            Assert.Null(repository.GetGateway(alice, "GW-A"));
+            Assert.NotNull(repository.GetGateway(bob, "GW-B"));
+        }
+
+        [Fact]
         public async Task FirmwareMetadata_IsReadFromThePackage()
         {
             var package = new MemoryStream();

@@ -118,27 +118,35 @@ namespace ByMeConfigurator.Common.Model
         }
 
         /// <summary>
-        /// Serializes every user's data into one file. Serialization and encryption run outside
-        /// writeLock, and only the file replacement is serialized.
+        /// Serializes every user's data into one file. The snapshot is taken under dataLock and
+        /// inside writeLock, so overlapping calls write their snapshots in the order they took them.
         /// </summary>
         protected async Task Persist()
         {
-            string serializedData = JsonConvert.SerializeObject(this.data, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto });
-            if (IsPrivate)
-            {
-                serializedData = cryptoService.EncryptString(serializedData);
-            }
-
-            IFolder rootFolder = FileSystem.Current.LocalStorage;
-            IFolder folder = await rootFolder.CreateFolderAsync(this.StorageFolder, CreationCollisionOption.OpenIfExists);
-            // The lock is released only after a successful write. An exception from
-            // CreateFileAsync or WriteAllTextAsync leaves it held, which blocks every later
-            // Persist and RemoveAllUserData.
             await this.writeLock.WaitAsync();
-            // ReplaceExisting rewrites the whole file each time; there are no partial updates.
-            IFile dataFile = await folder.CreateFileAsync(this.StorageFile, CreationCollisionOption.ReplaceExisting);
-            await dataFile.WriteAllTextAsync(serializedData);
-            this.writeLock.Release();
+            try
+            {
+                string serializedData;
+                lock (this.dataLock)
+                {
+                    serializedData = JsonConvert.SerializeObject(this.data, new JsonSerializerSettings() { TypeNameHandling = TypeNameHandling.Auto });
+                }
+                if (IsPrivate)
+                {
+                    serializedData = cryptoService.EncryptString(serializedData);
+                }
+
+                IFolder rootFolder = FileSystem.Current.LocalStorage;
+                IFolder folder = await rootFolder.CreateFolderAsync(this.StorageFolder, CreationCollisionOption.OpenIfExists);
+                // ReplaceExisting rewrites the whole file each time; there are no partial updates.
+                IFile dataFile = await folder.CreateFileAsync(this.StorageFile, CreationCollisionOption.ReplaceExisting);
+                await dataFile.WriteAllTextAsync(serializedData);
+            }
+            finally
+            {
+                // Released also when the write throws, so later writes are not blocked.
+                this.writeLock.Release();
+            }
         }
 
         /// <summary>
@@ -231,9 +239,8 @@ namespace ByMeConfigurator.Common.Model
         }
 
         /// <summary>
-        /// Clears this user's items in memory, then deletes the whole file, which holds every
-        /// user's data. Other users' entries remain in memory until the next Persist writes them
-        /// back.
+        /// Clears this user's items in memory, deletes the whole file, which holds every user's
+        /// data, and then writes the other users' entries back.
         /// </summary>
         internal async Task RemoveAllUserData(ApplicationUser user)
         {
@@ -246,12 +253,19 @@ namespace ByMeConfigurator.Common.Model
             IFolder rootFolder = FileSystem.Current.LocalStorage;
             IFolder folder = await rootFolder.CreateFolderAsync(this.StorageFolder, CreationCollisionOption.OpenIfExists);
             await this.writeLock.WaitAsync();
-            if (await folder.CheckExistsAsync(this.StorageFile) == ExistenceCheckResult.FileExists)
+            try
             {
-                IFile dataFile = await folder.GetFileAsync(this.StorageFile);
-                await dataFile.DeleteAsync();
+                if (await folder.CheckExistsAsync(this.StorageFile) == ExistenceCheckResult.FileExists)
+                {
+                    IFile dataFile = await folder.GetFileAsync(this.StorageFile);
+                    await dataFile.DeleteAsync();
+                }
             }
-            this.writeLock.Release();
+            finally
+            {
+                this.writeLock.Release();
+            }
+            await Persist();
         }
     }
 }

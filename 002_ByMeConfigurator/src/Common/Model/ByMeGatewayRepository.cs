@@ -19,8 +19,14 @@ namespace ByMeConfigurator.Common.Model
             {
                 _instance = new ByMeGatewayRepository();
             }
-            await _instance.Load();
-            singletonLock.Release();
+            try
+            {
+                await _instance.Load();
+            }
+            finally
+            {
+                singletonLock.Release();
+            }
             return _instance;
         }
 

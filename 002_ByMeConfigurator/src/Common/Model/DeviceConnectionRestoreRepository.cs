@@ -20,8 +20,14 @@ namespace ByMeConfigurator.Common.Model
                 _instance = new DeviceConnectionRestoreRepository();
             }
             // Reloads from disk on every call, which overwrites in-memory state with the file.
-            await _instance.Load();
-            singletonLock.Release();
+            try
+            {
+                await _instance.Load();
+            }
+            finally
+            {
+                singletonLock.Release();
+            }
             return _instance;
         }
 

@@ -19,8 +19,14 @@ namespace ByMeConfigurator.Common.Model
             {
                 _instance = new GatewayAssociationRepository();
             }
-            await _instance.Load(password);
-            singletonLock.Release();
+            try
+            {
+                await _instance.Load(password);
+            }
+            finally
+            {
+                singletonLock.Release();
+            }
             return _instance;
         }
 

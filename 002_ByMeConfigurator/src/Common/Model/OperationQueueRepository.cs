@@ -24,8 +24,14 @@ namespace ByMeConfigurator.Common.Model
             {
                 _instance = new OperationQueueRepository();
             }
-            await _instance.Load(password);
-            singletonLock.Release();
+            try
+            {
+                await _instance.Load(password);
+            }
+            finally
+            {
+                singletonLock.Release();
+            }
             return _instance;
         }
 
@@ -51,7 +57,7 @@ namespace ByMeConfigurator.Common.Model
         /**
         * Remove operation from queue when it is properly synchronized with the cloud
         **/
-        public async void SetObjectSynchronized(ApplicationUser user, Operation operation)
+        public async Task SetObjectSynchronized(ApplicationUser user, Operation operation)
         {
             OperationUserData userData = GetUserData(user);
             userData.RemoveOperation(operation);
@@ -195,7 +201,7 @@ namespace ByMeConfigurator.Common.Model
                 }
                 // Also reached after a missing-parameter error, so an invalid operation is dropped
                 // from the queue.
-                operationsRepository.SetObjectSynchronized(user, this);
+                await operationsRepository.SetObjectSynchronized(user, this);
                 PCLLogger.Info($"Completed plant operation for plant {this.PlantUID}, operation type: {this.OperationType.ToString()}");
                 return true;
             }
@@ -215,7 +221,7 @@ namespace ByMeConfigurator.Common.Model
                 else
                 {
                     // Server error, this operation can't be done
-                    operationsRepository.SetObjectSynchronized(user, this);
+                    await operationsRepository.SetObjectSynchronized(user, this);
                     PCLLogger.Info($"Completed plant operation for plant {this.PlantUID}, operation type: {this.OperationType.ToString()}");
                 }
                 // True when the operation was dropped, false when it stays queued to be retried.

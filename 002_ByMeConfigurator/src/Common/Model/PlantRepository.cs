@@ -24,8 +24,14 @@ namespace ByMeConfigurator.Common.Model
             {
                 _instance = new PlantRepository();
             }
-            await _instance.Load(password);
-            singletonLock.Release();
+            try
+            {
+                await _instance.Load(password);
+            }
+            finally
+            {
+                singletonLock.Release();
+            }
             return _instance;
         }
 

@@ -35,7 +35,7 @@ namespace ByMeConfigurator.Common.Model
                 {
                     PCLLogger.Error($"Invalid third party client operation for device {DeviceUID}, operation type: {OperationType}");
                 }
-                operationsRepository.SetObjectSynchronized(user, this);
+                await operationsRepository.SetObjectSynchronized(user, this);
                 PCLLogger.Info($"Completed third party client operation for device {DeviceUID}, operation type: {OperationType}");
                 return true;
             }
@@ -51,7 +51,7 @@ namespace ByMeConfigurator.Common.Model
                 }
                 else
                 {
-                    operationsRepository.SetObjectSynchronized(user, this);
+                    await operationsRepository.SetObjectSynchronized(user, this);
                     PCLLogger.Info($"Completed third party client operation for device {DeviceUID}, operation type: {OperationType}");
                 }
                 return !e.ShouldBeTreatedAsFailure();

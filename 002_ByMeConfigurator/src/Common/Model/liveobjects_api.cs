@@ -39,7 +39,7 @@ namespace ByMeConfigurator.Common.Model
                       await dataService.ConfigureGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<ByMeGateway>((string)this.OperationParameters[0]));
                    else
                       PCLLogger.Error($"Invalid device operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
-                operationsRepository.SetObjectSynchronized(user, this);
+                await operationsRepository.SetObjectSynchronized(user, this);
                 PCLLogger.Info($"Completed device operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 return true;
             }
@@ -53,7 +53,7 @@ namespace ByMeConfigurator.Common.Model
                    PCLLogger.Info($"Failed device operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 else
                 {
-                   operationsRepository.SetObjectSynchronized(user, this);
+                   await operationsRepository.SetObjectSynchronized(user, this);
                    PCLLogger.Info($"Completed device operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 }
                 return !e.ShouldBeTreatedAsFailure();
@@ -101,7 +101,7 @@ namespace ByMeConfigurator.Common.Model
                    await dataService.AssociateGateway(Newtonsoft.Json.JsonConvert.DeserializeObject<GatewayAssociation>((string)this.OperationParameters[0]));
                 else
                    PCLLogger.Error($"Invalid association operation for device {DeviceUID}, plant {PlantUID}, operation type {OperationType.ToString()}");
-                operationsRepository.SetObjectSynchronized(user, this);
+                await operationsRepository.SetObjectSynchronized(user, this);
                 PCLLogger.Info($"Completed association operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 return true;
             }
@@ -117,7 +117,7 @@ namespace ByMeConfigurator.Common.Model
                 }
                 else
                 {
-                    operationsRepository.SetObjectSynchronized(user, this);
+                    await operationsRepository.SetObjectSynchronized(user, this);
                     PCLLogger.Info($"Completed association operation for device {DeviceUID}, operation type: {OperationType.ToString()}");
                 }
                 return !e.ShouldBeTreatedAsFailure();
