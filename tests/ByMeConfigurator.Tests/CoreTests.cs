@@ -108,6 +108,26 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public async Task UnzipFile_ReplacesAnOlderFileAndFailsOnABrokenArchive()
+        {
+            string folder = Path.Combine(dataDir, FileRepository.DefaultFWUpdateFilesFolderName);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "notes.txt"), "the notes of the older firmware");
+            var package = new MemoryStream();
+            using (var archive = new ZipArchive(package, ZipArchiveMode.Create, true))
+            using (var writer = new StreamWriter(archive.CreateEntry("notes.txt").Open()))
+            {
+                writer.Write("new notes");
+            }
+            package.Position = 0;
+
+            await FileRepository.Instance.UnzipFile(package, FileRepository.DefaultFWUpdateFilesFolderName);
+
+            Assert.Equal("new notes", File.ReadAllText(Path.Combine(folder, "notes.txt")));
+            await Assert.ThrowsAnyAsync<Exception>(() => FileRepository.Instance.UnzipFile(new MemoryStream(Encoding.UTF8.GetBytes("not an archive")), FileRepository.DefaultFWUpdateFilesFolderName));
+        }
+
+        [Fact]
         public async Task FirmwareMetadata_IsReadFromThePackage()
         {
             var package = new MemoryStream();

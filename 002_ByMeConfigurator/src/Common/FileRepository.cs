@@ -65,8 +65,8 @@ namespace ByMeConfigurator.Common
                                     directoryFolder = await folder.CreateFolderAsync(directoryNameFullPath, CreationCollisionOption.OpenIfExists);
                                 }
 
-                                // Create file and add data to file
-                                var file = await directoryFolder.CreateFileAsync(filename, CreationCollisionOption.OpenIfExists);
+                                // Create file and add data to file; an existing file of that name is replaced
+                                var file = await directoryFolder.CreateFileAsync(filename, CreationCollisionOption.ReplaceExisting);
 
                                 // Open the file
                                 using (var openedFile = await file.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
@@ -82,10 +82,10 @@ namespace ByMeConfigurator.Common
             }
             catch (Exception e)
             {
-                // Any failure is logged and swallowed, so callers cannot tell a partial unzip from
-                // a complete one; files written before the error remain.
+                // Any failure is logged and thrown to the caller; files written before the error
+                // remain.
                 PCLLogger.Error("Decompress unzip " + e.Message);
-                return;
+                throw e;
             }
             finally
             {
@@ -119,12 +119,8 @@ namespace ByMeConfigurator.Common
                     {
                         using (var stream = reader.OpenEntryStream())
                         {
-                            // A single ReadAsync into a 10000-byte buffer is all that is read, so
-                            // only metadata that arrives in one read of at most 10000 bytes is
-                            // parsed in full.
-                            byte[] buffer = new byte[10000];
-                            int bytesRead = await stream.ReadAsync(buffer, 0, buffer.Length);
-                            string json = System.Text.Encoding.UTF8.GetString(buffer, 0, bytesRead);
+                            // The entry is read to its end, however the decompression splits it.
+                            string json = await new StreamReader(stream, System.Text.Encoding.UTF8).ReadToEndAsync();
                             return JsonConvert.DeserializeObject<FirmwareMetadata>(json);
                         }
                     }
@@ -137,7 +133,7 @@ namespace ByMeConfigurator.Common
         internal async Task<(string, long, Stream, Action)> ExtractFirmwareFromArchive(Stream source, string extension)
         {
             // The reader is not in a using block because the returned entry stream depends on it;
-            // on the throw path below it is left undisposed.
+            // on the throw path below it is disposed before the throw.
             var reader = SharpCompress.Readers.ReaderFactory.Open(source);
             while (reader.MoveToNextEntry())
             {
@@ -154,6 +150,7 @@ namespace ByMeConfigurator.Common
                 }
             }
 
+            reader.Dispose();
             throw new ArgumentException("Invalid archive file");
         }
 
@@ -607,10 +604,8 @@ namespace ByMeConfigurator.Common
                     var files = await folder.GetFilesAsync();
                     foreach (var file in files)
                     {
-                        // The test is reversed from a plain prefix check: the stored file name
-                        // must be a prefix of fileName, so "log.txt" matches a request for
-                        // "log.txt.bak". The first match in listing order is returned.
-                        if (fileName.StartsWith(file.Name, StringComparison.CurrentCultureIgnoreCase))
+                        // Only the file of that very name matches, compared without regard to case.
+                        if (fileName.Equals(file.Name, StringComparison.CurrentCultureIgnoreCase))
                         {
                             return file.Path;
                         }
