@@ -201,6 +201,19 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public async Task UnregisterIsAnswered()
+        {
+            var (connection, _) = await ConnectAsync();
+            long id = await DiscoverAsync(connection);
+
+            var unregistered = NextSuccess(connection, "unregister");
+            string messageId = connection.Unregister(new List<SFUnregisterRequest> { new SFUnregisterRequest(id) });
+
+            Assert.Equal(messageId, (await unregistered).Response.MessageId);
+            connection.CloseConnection();
+        }
+
+        [Fact]
         public async Task DetachTerminatesWebserver()
         {
             var (connection, _) = await ConnectAsync();

@@ -623,6 +623,10 @@ namespace LibIpConnector.Model {
                     response = JsonConvert.DeserializeObject<RegisterResponse>(message);
                     break;
 
+                case "unregister":
+                    response = JsonConvert.DeserializeObject<UnregisterResponse>(message);
+                    break;
+
                 // Unknown functions raise an error and return null, so
                 // HandleWellFormedWebsocketMessage does nothing more.
                 default:
