@@ -104,7 +104,16 @@ namespace LibIpConnector.Model
                 numberOfRefreshTokenRetries++;
                 Logger.Debug(string.Format("Connection refused. Trying to refresh token. Attempt {0} of {1}", numberOfRefreshTokenRetries, MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
 
-                VCloudIpConnectorDevice vCloudIpConnectorDevice = await RefreshAuthTokenCallback(TargetDevice.DeviceUID);
+                // A failing refresh ends the connection as a null device does.
+                VCloudIpConnectorDevice vCloudIpConnectorDevice = null;
+                try
+                {
+                    vCloudIpConnectorDevice = await RefreshAuthTokenCallback(TargetDevice.DeviceUID);
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(e);
+                }
                 TargetDevice = vCloudIpConnectorDevice;
                 if (TargetDevice != null)
                 {
