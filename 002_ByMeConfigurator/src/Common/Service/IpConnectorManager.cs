@@ -61,14 +61,20 @@ namespace ByMeConfigurator.Common.Service
             {
                 return false;
             }
-            return discoveredDevices.ContainsKey(deviceUID);
+            lock (dataLock)
+            {
+                return discoveredDevices.ContainsKey(deviceUID);
+            }
         }
 
         public LocalIpConnectorDevice GetDiscoveredDevice(string deviceUID)
         {
-            if (IsDiscovered(deviceUID))
+            lock (dataLock)
             {
-                return discoveredDevices[deviceUID];
+                if (IsDiscovered(deviceUID))
+                {
+                    return discoveredDevices[deviceUID];
+                }
             }
             return null;
         }
@@ -79,11 +85,14 @@ namespace ByMeConfigurator.Common.Service
         public List<LocalIpConnectorDevice> GetDiscoveredDevicesForPlant(string plantUID)
         {
             List<LocalIpConnectorDevice> ret = new List<LocalIpConnectorDevice>();
-            foreach (LocalIpConnectorDevice device in discoveredDevices.Values)
+            lock (dataLock)
             {
-                if (device.PlantUID == plantUID)
+                foreach (LocalIpConnectorDevice device in discoveredDevices.Values)
                 {
-                    ret.Add(device);
+                    if (device.PlantUID == plantUID)
+                    {
+                        ret.Add(device);
+                    }
                 }
             }
             return ret;
@@ -119,7 +128,10 @@ namespace ByMeConfigurator.Common.Service
         /// </summary>
         public List<Plant> GetDiscoveredPlants()
         {
-            return new List<Plant>(discoveredPlants.Values);
+            lock (dataLock)
+            {
+                return new List<Plant>(discoveredPlants.Values);
+            }
         }
 
         public void ClearDiscoveredElements()
