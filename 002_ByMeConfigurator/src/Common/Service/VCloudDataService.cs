@@ -242,7 +242,7 @@ namespace ByMeConfigurator.Common.Service
 
             try {
 
-                HttpResponseMessage response = HttpClientInstance.PostAsync(PushTokenUrl, content).Result;
+                HttpResponseMessage response = await HttpClientInstance.PostAsync(PushTokenUrl, content);
 
                 PCLLogger.Info("POST inst/pushtoken response: " + response.ToString());
 
@@ -1241,9 +1241,10 @@ namespace ByMeConfigurator.Common.Service
             try
             {
 
-                HttpClientInstance.DefaultRequestHeaders.Remove("FileName");
-                HttpClientInstance.DefaultRequestHeaders.Add("FileName", filename);
-                HttpResponseMessage response = await HttpClientInstance.PutAsync(url, httpContent);
+                // The file name goes with this request only, not on the shared client.
+                HttpRequestMessage httpRequestMessage = new HttpRequestMessage(HttpMethod.Put, url) { Content = httpContent };
+                httpRequestMessage.Headers.Add("FileName", filename);
+                HttpResponseMessage response = await HttpClientInstance.SendAsync(httpRequestMessage);
 
                 PCLLogger.Info("PUT " + url + " response: " + response.ToString());
 
@@ -1267,10 +1268,6 @@ namespace ByMeConfigurator.Common.Service
                 var ex2 = new DataServiceException(ex);
                 PCLLogger.Error(ex2);
                 throw ex2;
-            }
-            finally
-            {
-                HttpClientInstance.DefaultRequestHeaders.Remove("FileName");
             }
         }
         public Task<String> HeadBackup(String puid, String dmodel, String customid)
