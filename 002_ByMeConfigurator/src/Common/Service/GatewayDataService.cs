@@ -279,6 +279,7 @@ namespace ByMeConfigurator.Common.Service
                     webRequest.AllowReadStreamBuffering = false;
                     webRequest.AllowWriteStreamBuffering = false;
                     webRequest.AllowAutoRedirect = false;
+                    webResponse.Dispose();
                     var response2 = await webRequest.GetResponseAsync();
                     webResponse = (HttpWebResponse)response2;
                 }
@@ -700,6 +701,8 @@ namespace ByMeConfigurator.Common.Service
                 }
                 await requerstStream.WriteAsync(trailer, 0, trailer.Length, cancellationToken);
                 await requerstStream.FlushAsync();
+                // Closing the stream ends the request body before the response is awaited.
+                requerstStream.Close();
                 
                 cancellationToken.ThrowIfCancellationRequested();
                 if (trackingCallBack != null)
@@ -707,12 +710,12 @@ namespace ByMeConfigurator.Common.Service
                     trackingCallBack.Invoke(100);
                 }
 
-                // The response and reader are not disposed here. A non-2xx status arrives as a
+                // The response and reader are disposed once read. A non-2xx status arrives as a
                 // WebException and ends up as ApiException("400").
-                var response = await webRequest.GetResponseAsync();
+                using var response = await webRequest.GetResponseAsync();
                 var httpResponse = response as HttpWebResponse;
                 var stream2 = httpResponse.GetResponseStream();
-                var reader = new System.IO.StreamReader(stream2);
+                using var reader = new System.IO.StreamReader(stream2);
                 var content = reader.ReadToEnd();
                 PCLLogger.Info($"POST {postMethod} response: {(!String.IsNullOrWhiteSpace(content) ? content : httpResponse.StatusDescription)}");
             }
@@ -723,13 +726,13 @@ namespace ByMeConfigurator.Common.Service
         }
 
         /// <summary>
-        /// Polls the firmware status while the gateway restarts. Only ApiException triggers a
-        /// retry; connection errors of other kinds propagate at once. After 10 failures the last
-        /// ApiException is rethrown.
+        /// Polls the firmware status while the gateway restarts. An ApiException, a network error or
+        /// a timeout triggers a retry; other errors propagate at once. After 10 failures the last
+        /// of them is rethrown.
         /// </summary>
         public static async Task<FirmwareUpdateStatus> TryGetFirmwareStatus(string apiAddress, string model, string token, ICertificateProvider certificateProvider)
         {
-            ApiException exception = null;
+            Exception exception = null;
             int retry = 0;
             while (retry < MaxConnectionRetriesForFirmwareGetStatus)
             {
@@ -740,7 +743,7 @@ namespace ByMeConfigurator.Common.Service
                     var result = await Instance(certificateProvider).GetStatus(apiAddress, model, token);
                     return result;
                 }
-                catch (ApiException ex)
+                catch (Exception ex) when (ex is ApiException || ex is HttpRequestException || ex is TaskCanceledException)
                 {
                     exception = ex;
                     PCLLogger.Debug($"TryGetFirmwareStatus: device not available (yet): {exception.Message}");
