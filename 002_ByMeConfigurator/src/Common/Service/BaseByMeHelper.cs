@@ -1512,7 +1512,7 @@ namespace ByMeConfigurator.Common.Service
                         return false;
                     }
                 }
-                if (pendingOperations.Count > 0)
+                if (pendingOperations.Count == 0)
                 {
                     PCLLogger.Info("ByMeHelper.StartSynchronization: sync completed successfully");
                 }
@@ -1576,9 +1576,9 @@ namespace ByMeConfigurator.Common.Service
         public void SortGatewaysByModelClass(List<ByMeGateway> gatewaysToSort)
         {
             // Order: Ag first, then Bluetooth, Saig, Vg, Other, then the remaining classes, with
-            // Mts last. Ties are broken by DisplayName. Two devices of the same leading class both
-            // return -1, so their relative order is not defined by this comparer.
-            gatewaysToSort.Sort((g1, g2) => g1.DeviceClass == BaseByMeGateway.ModelClass.Ag ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Ag ? 1 :
+            // Mts last. Devices of the same class are ordered by DisplayName.
+            gatewaysToSort.Sort((g1, g2) => g1.DeviceClass == g2.DeviceClass ? String.Compare(g1.DisplayName, g2.DisplayName) :
+                    g1.DeviceClass == BaseByMeGateway.ModelClass.Ag ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Ag ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Bluetooth ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Bluetooth ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Saig ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Saig ? 1 :
                     g1.DeviceClass == BaseByMeGateway.ModelClass.Vg ? -1 : g2.DeviceClass == BaseByMeGateway.ModelClass.Vg ? 1 :
