@@ -182,9 +182,11 @@ namespace ByMeConfigurator.Common.Service
                 // With no user the refresh token is null; any failure of the call is swallowed so
                 // logout still finishes locally.
                 parameters["refresh_token"] = User?.RefreshToken;
-                HttpContent payload = new FormUrlEncodedContent(parameters);
-
-                await new HttpClient().PostAsync(EndSessionUrl, payload);
+                using (HttpContent payload = new FormUrlEncodedContent(parameters))
+                using (var client = new HttpClient())
+                {
+                    await client.PostAsync(EndSessionUrl, payload);
+                }
             }
             catch (Exception)
             {

@@ -131,7 +131,8 @@ namespace ByMeConfigurator.Common.Service
             {
                 // The path is built root first, e.g. leaf "Kitchen" under "Ground floor" under
                 // "House" gives "House > Ground floor > Kitchen".
-                result = printEnvironmentsPath(agInfoReport, leaf.ParentId) + agEnvironmentPathSeparator() + result;
+                string parentPath = printEnvironmentsPath(agInfoReport, leaf.ParentId);
+                result = (parentPath.Length > 0 ? parentPath + agEnvironmentPathSeparator() : "") + result;
             }
 
             return result;
