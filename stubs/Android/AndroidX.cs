@@ -46,6 +46,9 @@ namespace AndroidX.Fragment.App
 
         public void StartActivityForResult(Intent intent, int requestCode) => Activity.StartActivityFromFragment(this, intent, requestCode);
 
+        public void RequestPermissions(string[] permissions, int requestCode) =>
+            DeviceHost.RequestPermissions(permissions, grantResults => OnRequestPermissionsResult(requestCode, permissions, grantResults));
+
         public virtual void OnCreate(Bundle savedInstanceState) { }
 
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
@@ -515,8 +518,7 @@ namespace AndroidX.Core.Content
     {
         public static int GetColor(Context context, int id) => context.Resources.GetColor(id);
 
-        // Every permission is granted on the stand-in device.
-        public static Permission CheckSelfPermission(Context context, string permission) => Permission.Granted;
+        public static Permission CheckSelfPermission(Context context, string permission) => DeviceHost.CheckSelfPermission(permission);
     }
 }
 
@@ -524,7 +526,8 @@ namespace AndroidX.Core.App
 {
     public static class ActivityCompat
     {
-        public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) => DeviceHost.RequestPermissions(activity, permissions, requestCode);
+        public static void RequestPermissions(Activity activity, string[] permissions, int requestCode) =>
+            DeviceHost.RequestPermissions(permissions, grantResults => activity.DeliverPermissionsResult(requestCode, permissions, grantResults));
 
         public static bool ShouldShowRequestPermissionRationale(Activity activity, string permission) => false;
 

@@ -59,6 +59,8 @@ namespace Android.App
         static readonly List<(WebView WebView, string Script)> scripts = new List<(WebView, string)>();
         static readonly List<Exception> crashes = new List<Exception>();
         static readonly Dictionary<string, Java.Lang.Object> systemServices = new Dictionary<string, Java.Lang.Object>();
+        static readonly HashSet<string> grantedPermissions = new HashSet<string>();
+        static string installFolder;
         static bool inBackground;
         static Assembly appAssembly;
 
@@ -113,6 +115,12 @@ namespace Android.App
                 record.Instance?.OnDestroy();
             }
             Main.NewProcess();
+            // Another data folder (BYME_DATA_DIR) is another install, which holds no runtime permission yet.
+            if (Environment.GetEnvironmentVariable("BYME_DATA_DIR") != installFolder)
+            {
+                installFolder = Environment.GetEnvironmentVariable("BYME_DATA_DIR");
+                grantedPermissions.Clear();
+            }
             dialogs.Clear();
             toasts.Clear();
             scripts.Clear();
@@ -404,9 +412,15 @@ namespace Android.App
 
         internal static void RemoveDialog(Dialog dialog) => dialogs.Remove(dialog);
 
-        // Permissions are granted on this device; the answer comes to the activity as from the system dialog.
-        internal static void RequestPermissions(Activity activity, string[] permissions, int requestCode) =>
-            Main.Enqueue(() => activity.DeliverPermissionsResult(requestCode, permissions, permissions.Select(p => Permission.Granted).ToArray()), 0, null);
+        // Runtime permissions: an install holds none until its user grants them in the system's prompt, as the user here always does.
+        // The answer goes to the one that asked: the activity (ActivityCompat.RequestPermissions) or the fragment (its own RequestPermissions).
+        internal static void RequestPermissions(string[] permissions, Action<Permission[]> answer) => Main.Enqueue(() =>
+        {
+            grantedPermissions.UnionWith(permissions);
+            answer(permissions.Select(p => Permission.Granted).ToArray());
+        }, 0, null);
+
+        internal static Permission CheckSelfPermission(string permission) => Run(() => grantedPermissions.Contains(permission)) ? Permission.Granted : Permission.Denied;
 
         static ActivityAttribute Attribute(Activity activity) => activity.GetType().GetCustomAttribute<ActivityAttribute>() ?? new ActivityAttribute();
 

@@ -78,7 +78,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
             if (result != Permission.Granted)
             {
-                ActivityCompat.RequestPermissions(Activity, new string[] { Manifest.Permission.WriteExternalStorage }, 1);
+                RequestPermissions(new string[] { Manifest.Permission.WriteExternalStorage }, 1);
                 return;
             }
 

@@ -148,7 +148,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                 {
                     // Request code 1 is not checked in OnRequestPermissionsResult; any grant there
                     // continues the export with the stored file name.
-                    ActivityCompat.RequestPermissions(Activity, new string[] { Manifest.Permission.WriteExternalStorage }, 1);
+                    RequestPermissions(new string[] { Manifest.Permission.WriteExternalStorage }, 1);
                     return;
                 }
 

@@ -348,7 +348,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             Permission checkSelfPermission = ContextCompat.CheckSelfPermission(Activity, Android.Manifest.Permission.WriteExternalStorage);
             if (checkSelfPermission != Permission.Granted)
             {
-                ActivityCompat.RequestPermissions(Activity,
+                RequestPermissions(
                     new String[] { Android.Manifest.Permission.WriteExternalStorage },
                     1);
             }
