@@ -74,9 +74,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
         {
             Debug((sender as Button).Text + " button pressed", false);
 
-            // Request write persmission
+            // Request write persmission, up to Android 12: later ones never grant it, and the picker needs none
             Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
-            if (result != Permission.Granted)
+            if (result != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
             {
                 RequestPermissions(new string[] { Manifest.Permission.WriteExternalStorage }, 1);
                 return;

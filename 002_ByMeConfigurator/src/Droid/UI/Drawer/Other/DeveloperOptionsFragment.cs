@@ -142,9 +142,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                 // result, document chooser result) that only receive codes, not the file name.
                 selectedLogFilename = e;
 
-                // Request write persmission
+                // Request write persmission, up to Android 12: later ones never grant it, and the picker needs none
                 Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
-                if (result != Permission.Granted)
+                if (result != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
                 {
                     // Request code 1 is not checked in OnRequestPermissionsResult; any grant there
                     // continues the export with the stored file name.

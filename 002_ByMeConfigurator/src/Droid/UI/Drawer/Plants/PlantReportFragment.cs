@@ -343,10 +343,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
             suggestedFileName = PlantReportHelper.getSuggestedFileName(plant) + ".txt";
 
-            // When the permission is missing, the save picker opens later from
-            // OnRequestPermissionsResult. The report text is kept in reportString until then.
+            // When the permission is missing up to Android 12 (later ones never grant it, and the
+            // picker needs none), the save picker opens later from OnRequestPermissionsResult. The
+            // report text is kept in reportString until then.
             Permission checkSelfPermission = ContextCompat.CheckSelfPermission(Activity, Android.Manifest.Permission.WriteExternalStorage);
-            if (checkSelfPermission != Permission.Granted)
+            if (checkSelfPermission != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
             {
                 RequestPermissions(
                     new String[] { Android.Manifest.Permission.WriteExternalStorage },
