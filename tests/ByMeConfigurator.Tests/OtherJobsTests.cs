@@ -1,6 +1,8 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Android.App;
@@ -113,6 +115,27 @@ namespace ByMeConfigurator.Tests
             WaitForText("Scene deleted");
             DialogButton(GetString(Android.Resource.String.Yes));
             Assert.True(await alert);
+        }
+
+        // Back while the cloud has not answered yet: the sync ends on a screen that is gone, and the app goes on.
+        [Fact]
+        public async Task LeavingTheSyncScreenBeforeTheCloudAnswersEndsQuietly()
+        {
+            Start();
+            var cloud = new Uri(Cloud.Url);
+            await StopCloudAsync();
+            var silent = new TcpListener(IPAddress.Parse(cloud.Host), cloud.Port);
+            silent.Start();
+            Tap("syncImageButton");
+            using (var held = await silent.AcceptTcpClientAsync())
+            {
+                WaitFor(() => Activity is AppSyncActivity);
+                Back();
+                WaitFor(() => Activity is MainActivity);
+            }
+            silent.Stop();
+            DeviceHost.WaitIdle();
+            Assert.True(Activity is MainActivity, Screen);
         }
 
         // The plant's first gateway, connected from the drawer, with its web app started.

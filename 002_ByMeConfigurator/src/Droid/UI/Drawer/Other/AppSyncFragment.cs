@@ -97,8 +97,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                     }
                 }
 
-                // update repository
-                if (syncSuccess)
+                // update repository, while the screen is still there
+                if (syncSuccess && Activity != null)
                 {
                     this.progressLabel.Text = Activity.GetString(Resource.String.byme_app_sync_update_repositories);
 
@@ -166,7 +166,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             actionOverlay.Visibility = ViewStates.Gone;
             // Resets the label to the initial sync text so a retry starts from the first step's
             // message.
-            this.progressLabel.Text = Activity.GetString(Resource.String.byme_app_sync_ongoing);
+            this.progressLabel.Text = Activity?.GetString(Resource.String.byme_app_sync_ongoing);
         }
 
         /// <summary>
