@@ -181,7 +181,11 @@ namespace Android.App
             }
         }
 
-        internal virtual void PerformDestroy() => LifeState = State.Destroyed;
+        internal virtual void PerformDestroy()
+        {
+            LifeState = State.Destroyed;
+            Window.DecorView.DispatchDetachedFromWindow();
+        }
 
         internal void DeliverPermissionsResult(int requestCode, string[] permissions, Permission[] grantResults) => OnRequestPermissionsResult(requestCode, permissions, grantResults);
     }

@@ -132,6 +132,11 @@ namespace Android.Views
             return handler != null;
         }
 
+        // Called as the window that shows the view goes, when its activity is destroyed.
+        protected virtual void OnDetachedFromWindow() { }
+
+        internal virtual void DispatchDetachedFromWindow() => OnDetachedFromWindow();
+
         internal virtual View FindViewTraversal(int id) => Id == id ? this : null;
 
         public View FindViewById(int id) => id == 0 ? null : FindViewTraversal(id);
@@ -192,6 +197,15 @@ namespace Android.Views
         }
 
         internal virtual bool IsChildShown(View child) => true;
+
+        internal override void DispatchDetachedFromWindow()
+        {
+            foreach (var child in children)
+            {
+                child.DispatchDetachedFromWindow();
+            }
+            base.DispatchDetachedFromWindow();
+        }
 
         internal override View FindViewTraversal(int id)
         {

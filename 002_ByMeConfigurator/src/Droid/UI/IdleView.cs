@@ -61,9 +61,15 @@ namespace ByMeConfigurator.Droid.UI
             offlineLabel.Visibility = VCloudDataService.Instance.OfflineMode ? ViewStates.Visible : ViewStates.Gone;
             // Removing before adding keeps a view that is inflated again from receiving the event
             // twice. The service singleton keeps a reference to this view for as long as the
-            // handler stays subscribed.
+            // handler stays subscribed, until the view leaves its window.
             VCloudDataService.Instance.OfflineModeChanged -= Instance_OfflineModeChanged;
             VCloudDataService.Instance.OfflineModeChanged += Instance_OfflineModeChanged;
+        }
+
+        protected override void OnDetachedFromWindow()
+        {
+            base.OnDetachedFromWindow();
+            VCloudDataService.Instance.OfflineModeChanged -= Instance_OfflineModeChanged;
         }
 
         private void Instance_OfflineModeChanged(object sender, bool e)
