@@ -26,12 +26,14 @@ namespace ByMeConfigurator.Droid
                 ICursor cursor = context.ContentResolver.Query(uri, null, null, null, null);
                 if (cursor != null && cursor.MoveToFirst())
                 {
-                    // GetColumnIndex returns -1 when the provider has no display name column.
+                    // GetColumnIndex returns -1 when the provider has no display name column, which
+                    // gives an empty name.
                     var column = cursor.GetColumnIndex(Android.Provider.OpenableColumns.DisplayName);
-                    var result = cursor.GetString(column);
+                    var result = column < 0 ? "" : cursor.GetString(column);
                     cursor.Close();
                     return result;
                 }
+                cursor?.Close();
             }
             return "";
         }

@@ -78,7 +78,7 @@ namespace ByMeConfigurator.Droid.UI
             // view's thread.
             offlineLabel.Post(() =>
             {
-                offlineLabel.Visibility = VCloudDataService.Instance.OfflineMode ? ViewStates.Visible : ViewStates.Gone;
+                offlineLabel.Visibility = VCloudDataService.Instance.OfflineMode && string.IsNullOrEmpty(messageTextView.Text) ? ViewStates.Visible : ViewStates.Gone;
             });
         }
 

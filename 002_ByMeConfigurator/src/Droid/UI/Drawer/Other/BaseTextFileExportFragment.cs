@@ -52,9 +52,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
             DeviceUID = Arguments.GetString(ArgumentDeviceUID);
 
-            // Default name from the current UTC time with ':' and '.' removed so it is usable as a
+            // Default name from the current UTC time with ':', '.' and '/' removed so it is usable as a
             // file name; its exact form depends on the current culture.
-            TextFileName = DateTime.UtcNow.ToString().Replace(":", "").Replace(".", "") + ".tmp";
+            TextFileName = DateTime.UtcNow.ToString().Replace(":", "").Replace(".", "").Replace("/", "") + ".tmp";
 
             ConnectionController = ((ByMeApplication)Activity.Application).MainConnectionController;
         }

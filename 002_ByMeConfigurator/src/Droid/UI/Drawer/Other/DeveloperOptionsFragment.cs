@@ -223,7 +223,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                 var encoding = new UnicodeEncoding();
 
                 // "rw" mode is requested on the user-picked document; any failure here is logged
-                // and otherwise not reported to the user.
+                // and told to the user.
                 using (var streamWriter = new StreamWriter(Activity.ContentResolver.OpenOutputStream(destinationUri, "rw"), encoding))
                 {
                     streamWriter.Write(logFileContent);
@@ -233,6 +233,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             catch (Exception e)
             {
                 PCLLogger.Error("Cannot export log file: " + e.Message, false);
+                Toast.MakeText(Android.App.Application.Context, Android.App.Application.Context.GetString(Resource.String.cannot_open_file), ToastLength.Long).Show();
             }
         }
 

@@ -429,9 +429,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     }
                     catch (Exception e)
                     {
-                        // Write failures are only logged, so the user is not told when an export
-                        // fails.
+                        // Write failures are logged and told to the user.
                         Error("Cannot export report file: " + e.Message);
+                        Toast.MakeText(Activity, GetString(Resource.String.cannot_open_file), ToastLength.Long).Show();
                     }
                 }
             }
