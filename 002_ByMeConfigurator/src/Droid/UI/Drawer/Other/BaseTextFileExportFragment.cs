@@ -52,9 +52,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
             DeviceUID = Arguments.GetString(ArgumentDeviceUID);
 
-            // Default name from the current UTC time with ':' and '.' removed so it is usable as a
+            // Default name from the current UTC time with ':', '.' and '/' removed so it is usable as a
             // file name; its exact form depends on the current culture.
-            TextFileName = DateTime.UtcNow.ToString().Replace(":", "").Replace(".", "") + ".tmp";
+            TextFileName = DateTime.UtcNow.ToString().Replace(":", "").Replace(".", "").Replace("/", "") + ".tmp";
 
             ConnectionController = ((ByMeApplication)Activity.Application).MainConnectionController;
         }
@@ -78,11 +78,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
         {
             Debug((sender as Button).Text + " button pressed", false);
 
-            // Request write persmission
+            // Request write persmission, up to Android 12: later ones never grant it, and the picker needs none
             Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
-            if (result != Permission.Granted)
+            if (result != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
             {
-                ActivityCompat.RequestPermissions(Activity, new string[] { Manifest.Permission.WriteExternalStorage }, 1);
+                RequestPermissions(new string[] { Manifest.Permission.WriteExternalStorage }, 1);
                 return;
             }
 

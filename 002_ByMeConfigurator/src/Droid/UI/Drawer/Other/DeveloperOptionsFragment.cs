@@ -142,13 +142,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                 // result, document chooser result) that only receive codes, not the file name.
                 selectedLogFilename = e;
 
-                // Request write persmission
+                // Request write persmission, up to Android 12: later ones never grant it, and the picker needs none
                 Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
-                if (result != Permission.Granted)
+                if (result != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
                 {
                     // Request code 1 is not checked in OnRequestPermissionsResult; any grant there
                     // continues the export with the stored file name.
-                    ActivityCompat.RequestPermissions(Activity, new string[] { Manifest.Permission.WriteExternalStorage }, 1);
+                    RequestPermissions(new string[] { Manifest.Permission.WriteExternalStorage }, 1);
                     return;
                 }
 
@@ -223,7 +223,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
                 var encoding = new UnicodeEncoding();
 
                 // "rw" mode is requested on the user-picked document; any failure here is logged
-                // and otherwise not reported to the user.
+                // and told to the user.
                 using (var streamWriter = new StreamWriter(Activity.ContentResolver.OpenOutputStream(destinationUri, "rw"), encoding))
                 {
                     streamWriter.Write(logFileContent);
@@ -233,6 +233,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             catch (Exception e)
             {
                 PCLLogger.Error("Cannot export log file: " + e.Message, false);
+                Toast.MakeText(Android.App.Application.Context, Android.App.Application.Context.GetString(Resource.String.cannot_open_file), ToastLength.Long).Show();
             }
         }
 

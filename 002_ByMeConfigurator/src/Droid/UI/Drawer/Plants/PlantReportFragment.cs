@@ -343,12 +343,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
             suggestedFileName = PlantReportHelper.getSuggestedFileName(plant) + ".txt";
 
-            // When the permission is missing, the save picker opens later from
-            // OnRequestPermissionsResult. The report text is kept in reportString until then.
+            // When the permission is missing up to Android 12 (later ones never grant it, and the
+            // picker needs none), the save picker opens later from OnRequestPermissionsResult. The
+            // report text is kept in reportString until then.
             Permission checkSelfPermission = ContextCompat.CheckSelfPermission(Activity, Android.Manifest.Permission.WriteExternalStorage);
-            if (checkSelfPermission != Permission.Granted)
+            if (checkSelfPermission != Permission.Granted && Build.VERSION.SdkInt < BuildVersionCodes.Tiramisu)
             {
-                ActivityCompat.RequestPermissions(Activity,
+                RequestPermissions(
                     new String[] { Android.Manifest.Permission.WriteExternalStorage },
                     1);
             }
@@ -428,9 +429,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     }
                     catch (Exception e)
                     {
-                        // Write failures are only logged, so the user is not told when an export
-                        // fails.
+                        // Write failures are logged and told to the user.
                         Error("Cannot export report file: " + e.Message);
+                        Toast.MakeText(Activity, GetString(Resource.String.cannot_open_file), ToastLength.Long).Show();
                     }
                 }
             }
