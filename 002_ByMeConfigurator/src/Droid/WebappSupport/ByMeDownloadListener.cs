@@ -56,9 +56,9 @@ namespace ByMeConfigurator.Droid.WebappSupport
 
         public void OnDownloadStart(string url, string userAgent, string contentDisposition, string mimetype, long contentLength)
         {
-            // With permission already granted the download starts immediately and nothing is
-            // stored as pending.
-            if (ContextCompat.CheckSelfPermission(activity, Manifest.Permission.WriteExternalStorage) == Permission.Granted)
+            // With permission already granted, or from Android 13 on (which never grants it, and the
+            // picker needs none), the download starts immediately and nothing is stored as pending.
+            if (ContextCompat.CheckSelfPermission(activity, Manifest.Permission.WriteExternalStorage) == Permission.Granted || Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
             {
                 StartDownload(url, contentDisposition, mimetype);
             }
