@@ -60,6 +60,8 @@ namespace AndroidX.Fragment.App
 
         public virtual void OnStop() { }
 
+        public virtual void OnDestroy() { }
+
         public virtual void OnSaveInstanceState(Bundle outState) { }
 
         public virtual void OnActivityResult(int requestCode, int resultCode, Intent data) { }
@@ -452,6 +454,7 @@ namespace AndroidX.Fragment.App
                         f.DestroyView();
                         break;
                     case Fragment.Created:
+                        f.OnDestroy();
                         f.FragmentManager = null;
                         f.Activity = null;
                         break;

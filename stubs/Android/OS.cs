@@ -197,6 +197,8 @@ namespace Android.OS
 
         public void PutInt(string key, int value) => Put(key, value);
 
+        public void PutIntArray(string key, int[] value) => Put(key, value);
+
         public string GetString(string key) => Get(key) as string;
 
         public string GetString(string key, string defaultValue) => Get(key) as string ?? defaultValue;
@@ -206,6 +208,8 @@ namespace Android.OS
         public bool GetBoolean(string key, bool defaultValue) => Get(key) is bool b ? b : defaultValue;
 
         public int GetInt(string key, int defaultValue) => Get(key) is int i ? i : defaultValue;
+
+        public int[] GetIntArray(string key) => Get(key) as int[];
     }
 
     public enum BuildVersionCodes

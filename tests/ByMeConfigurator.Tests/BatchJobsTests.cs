@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Widget;
 using ByMeConfigurator.Droid;
+using ByMeConfigurator.Droid.UI;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
 using Cloud;
 using Device;
@@ -60,6 +61,20 @@ namespace ByMeConfigurator.Tests
             Assert.Equal("Manual", master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTimeMode"));
             var set = new DateTime(2030, 1, 2, 3, 4, 0, DateTimeKind.Local) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
             Assert.InRange(long.Parse(master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTime")) - set.TotalSeconds, 0, 120);
+        }
+
+        [Fact]
+        public void ABatchLeftForTheLauncherEndsWithItsScreen()
+        {
+            StartOnCasaRossi();
+            Maintenance("syncButton");
+            DialogButton(GetString(Resource.String.proceed));
+            WaitFor(() => Screen.Contains(Ok));
+            DeviceHost.Home();
+            DeviceHost.Launch();
+
+            WaitFor(() => Activity is MainActivity && Gateways.All(g => g.Connections == 0));
+            DeviceHost.WaitIdle();
         }
 
         [Fact]

@@ -35,6 +35,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
         private ConnectionServiceConnection connectionServiceConnection;
         private const string RestoreCurrentIndex = "currentIndex";
         private const string RestoreBatchSuccessful = "batchSuccessful";
+        private const string RestoreStatuses = "statuses";
+        private int[] restoredStatuses;
 
         protected abstract string GetDefaultRetryTextMessage();
         protected abstract void DoBatchAction(BaseIpConnectorConnection connection);
@@ -140,12 +142,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
         {
             base.OnCreate(savedInstanceState);
 
-            // Index and overall result survive recreation, so a restored fragment resumes counting
-            // from where it stopped.
+            // Index, overall result and each device's status survive recreation, so a restored
+            // fragment resumes counting from where it stopped.
             if (savedInstanceState != null)
             {
                 CurrentBatchOperationIndex = savedInstanceState.GetInt(RestoreCurrentIndex, 0);
                 batchSuccessful = savedInstanceState.GetBoolean(RestoreBatchSuccessful, true);
+                restoredStatuses = savedInstanceState.GetIntArray(RestoreStatuses);
             }
 
             PlantUID = Arguments.GetString(ArgumentPlantUID);
@@ -158,6 +161,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
 
             outState.PutInt(RestoreCurrentIndex, CurrentBatchOperationIndex);
             outState.PutBoolean(RestoreBatchSuccessful, batchSuccessful);
+            outState.PutIntArray(RestoreStatuses, Data.Select(o => (int)o.Status).ToArray());
         }
 
         public override void OnActivityCreated(Bundle savedInstanceState)
@@ -168,6 +172,28 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             // bound views.
             ByMeHelper = new ByMeHelper((ByMeApplication)Context.ApplicationContext);
             StartBatch();
+        }
+
+        public override void OnDestroy()
+        {
+            // A batch whose screen is destroyed (e.g. its task cleared when the app is opened
+            // again from the launcher) ends with it: its events would find no context.
+            if (IsBound)
+            {
+                BaseIpConnectorConnection connection = ServiceBinder?.Service?.Connection;
+                if (connection != null)
+                {
+                    connection.IpConnectorError -= Connection_IpConnectorError;
+                    connection.IpConnectorSuccess -= Connection_IpConnectorSuccess;
+                    connection.WebserverTerminated -= Connection_WebserverTerminated;
+                    connection.IpConnectorExpired -= Connection_IpConnectorExpired;
+                }
+                ServiceBinder?.Service?.Disconnect(null);
+                Context.UnbindService(connectionServiceConnection);
+                IsBound = false;
+            }
+
+            base.OnDestroy();
         }
 
         protected override void BindSubviews(View view)
@@ -202,6 +228,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             // Discovery runs before the gateway list is built so the discovered-device lookup
             // below has fresh addresses.
             await DiscoverHelper.DoDiscoverDevices(Activity, ByMeHelper);
+            // The screen may be gone by then, as when its task is cleared from the launcher.
+            if (Activity == null)
+            {
+                return;
+            }
 
             List<BatchItem<ByMeGateway>> devicesList = null;
             // On retry, subclasses may limit the run to devices whose last status was Failure,
@@ -258,6 +289,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             {
                 Data = new List<BatchItem<ByMeGateway>>();
             }
+
+            // The devices done before a recreation keep the statuses they ended with.
+            for (int i = 0; restoredStatuses != null && i < Math.Min(restoredStatuses.Length, Data.Count); i++)
+            {
+                Data[i].Status = (BatchStatus)restoredStatuses[i];
+            }
+            restoredStatuses = null;
 
             ListView.Adapter = CreateListAdapter(Data);
 
@@ -347,6 +385,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                 // Only a successful operation may trigger DetachAndRemove plus RemoveAssociation;
                 // failures fall through to a plain Disconnect.
                 await DoDisconnect(batchItem.Item, lastOperationStatus == BatchStatus.Success);
+                // The screen may have been destroyed during the disconnect, ending the batch.
+                if (!IsBound)
+                {
+                    return;
+                }
 
                 SetItemStatus(batchItem, lastOperationStatus);
 
