@@ -64,6 +64,21 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public void ABluetoothGatewayThatRefusesTheTimeZoneFailsItsRow()
+        {
+            // The office gateway as a Bluetooth one that knows only Rome's time zone.
+            Gateways[1].Config.Model = "BLEG";
+            Gateways[1].Config.SystemFunctions.Single(sf => sf.SFType == "SF_DateTimeConfig").Elements.Single(e => e.SFEType == "SFE_State_AvailableTimezones").Value = "{\"timezonesStrings\":[\"Europe/Rome\"]}";
+            StartOnCasaRossi();
+            Maintenance("dateTimeButton");
+            Tap("Europe/Rome");
+            Item("dialogListView", 1);
+            Tap("button_save");
+
+            WaitForBatchEnd(Ok, Failed);
+        }
+
+        [Fact]
         public void ABatchLeftForTheLauncherEndsWithItsScreen()
         {
             StartOnCasaRossi();

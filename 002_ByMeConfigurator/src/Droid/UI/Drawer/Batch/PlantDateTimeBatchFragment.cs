@@ -171,6 +171,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                         // Settings accepted: restart the time server, and its reply falls through
                         // to OnDoActionReceived to complete the step.
                         restartNTPServerMessageId = ByMeHelper.UpdateServerNTPOperationCompletedStatus(ServiceBinder.Service.Connection, true);
+                        if (restartNTPServerMessageId == null)
+                        {
+                            await OnBatchOperationFailed(BatchStatus.Failure);
+                        }
                     }
                 }
                 else if (res.MessageId == restartNTPServerMessageId && restartCausedByCommandError)
@@ -195,14 +199,30 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             }
             else
             {
+                BatchItem<ByMeGateway> item = Data[CurrentBatchOperationIndex];
+                // Any other failure on a non-Bluetooth gateway still restarts the time server, so
+                // it is not left stopped after the stop command. The restart goes first, while the
+                // connection is still this gateway's: the base handling ends the step and connects
+                // the next one.
+                if (item.Item.DeviceClass != BaseByMeGateway.ModelClass.Bluetooth)
+                {
+                    restartCausedByCommandError = true;
+                    restartNTPServerMessageId = ByMeHelper.UpdateServerNTPOperationCompletedStatus(ServiceBinder.Service.Connection, true);
+                }
                 string messageToDisplay = GetDefaultRetryTextMessage();
                 if (eventArgs.Function == "doaction")
                 {
                     // Error code 11 on the settings command shows the dedicated date/time failure
-                    // text in place of the base handling.
+                    // text in place of the base handling; the restart's reply then fails the step,
+                    // or the base handling does when no restart was sent (Bluetooth, or a restart
+                    // that could not be sent).
                     if (eventArgs.Response?.MessageId == updateDateTimeSettingsMessageId && eventArgs.ErrorCode == 11)
                     {
                         SetText(GetString(Resource.String.message_datetime_failed));
+                        if (restartNTPServerMessageId == null)
+                        {
+                            base.Connection_IpConnectorError(sender, eventArgs);
+                        }
                     }
                     else
                     {
@@ -212,14 +232,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                 else
                 {
                     base.Connection_IpConnectorError(sender, eventArgs);
-                }
-                BatchItem<ByMeGateway> item = Data[CurrentBatchOperationIndex];
-                // Any other failure on a non-Bluetooth gateway still restarts the time server, so
-                // it is not left stopped after the stop command.
-                if (item.Item.DeviceClass != BaseByMeGateway.ModelClass.Bluetooth)
-                {
-                    restartCausedByCommandError = true;
-                    restartNTPServerMessageId = ByMeHelper.UpdateServerNTPOperationCompletedStatus(ServiceBinder.Service.Connection, true);
                 }
             }
         }
