@@ -40,6 +40,8 @@ namespace AndroidX.Fragment.App
 
         public bool IsResumed => State >= Resumed;
 
+        public bool IsHidden => Hidden;
+
         public string GetString(int resId) => Resources.GetString(resId);
 
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);

@@ -167,6 +167,21 @@ namespace Android.App
             }
         });
 
+        // The recent-apps screen: brings the task to front as it was left.
+        public static void Recents() => Run(() =>
+        {
+            inBackground = false;
+            var top = activities.Last();
+            if (top.LifeState == Activity.State.Stopped)
+            {
+                top.PerformStart();
+            }
+            if (top.LifeState != Activity.State.Resumed)
+            {
+                top.PerformResume();
+            }
+        });
+
         // The home button: the activity in front pauses and stops.
         public static void Home() => Run(() =>
         {

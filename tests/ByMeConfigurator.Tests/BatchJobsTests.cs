@@ -79,6 +79,19 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public void SynchronizationComesBackFromTheHomeScreenWithoutStartingAgain()
+        {
+            StartOnCasaRossi();
+            Maintenance("syncButton");
+            DialogButton(GetString(Resource.String.proceed));
+            WaitFor(() => DeviceHost.Fragments.Any(f => f is BaseBatchFragment));
+            DeviceHost.Home();
+            DeviceHost.Recents();
+
+            WaitForBatchEnd(Ok, Ok);
+        }
+
+        [Fact]
         public void ABatchLeftForTheLauncherEndsWithItsScreen()
         {
             StartOnCasaRossi();

@@ -60,12 +60,17 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         }
         
         /// <summary>
-        /// The checks run on every start, so returning to this screen repeats them and may push the
-        /// next step again.
+        /// The checks run on every start while this screen is in front; once it is hidden behind
+        /// the next step it pushed, a restart of the activity leaves them, and that step, be.
         /// </summary>
         public override void OnStart()
         {
             base.OnStart();
+
+            if (IsHidden)
+            {
+                return;
+            }
 
             // must have value
             string plantUID = Arguments.GetString(ArgumentPlantUID);
