@@ -1,5 +1,6 @@
 using Android.App;
 using AndroidX.Fragment.App;
+using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Batch
 {

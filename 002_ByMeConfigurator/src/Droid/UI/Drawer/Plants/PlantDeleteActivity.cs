@@ -3,6 +3,7 @@ using Android.Content.PM;
 using Android.Views;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
+using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 {
