@@ -160,6 +160,24 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public void CloneLeftBeforeTheCloudAnswersEndsQuietly()
+        {
+            Start();
+            OpenMaintenance("Ufficio");
+            Tap("cloneButton");
+            string uid = View<TextView>("plantuid_textview").Text;
+            Type("plantname_edittext", "Ufficio Copia");
+            lock (Cloud.Store)
+            {
+                Tap("create_button");
+                Back();
+            }
+
+            WaitFor(() => ((ByMeApplication)DeviceHost.Application).PlantRepository.Contains(AuthenticationManager.User, uid));
+            DeviceHost.WaitIdle();
+        }
+
+        [Fact]
         public void CloneOfAPlantGoneFromTheCloudShowsItsMessage()
         {
             Start();
@@ -188,6 +206,42 @@ namespace ByMeConfigurator.Tests
             Tap("bottomButton");
 
             WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantMaintainanceFragment));
+        }
+
+        [Fact]
+        public void RemoveTheAssociationOfASmartPlantLeftBeforeTheCloudAnswersEndsQuietly()
+        {
+            Start();
+            OpenMaintenance("Villa");
+            Tap("removeAssociationButton");
+            lock (Cloud.Store)
+            {
+                Confirm();
+                WaitFor(() => Activity is PlantRemoveAssociationActivity);
+                Back();
+                Cloud.Store.Plant("plant-0003")["plantdisplayname"] = "Villa Verdi 2";
+            }
+
+            WaitFor(() => ((ByMeApplication)DeviceHost.Application).PlantRepository.GetPlant(AuthenticationManager.User, "plant-0003").PlantName == "Villa Verdi 2");
+            DeviceHost.WaitIdle();
+        }
+
+        [Fact]
+        public void AddingAPlantFromTheNetworkThatTheCloudFailsToAssociateListsThePlantsAgain()
+        {
+            (Gateways[1].Config.PlantUid, Gateways[1].Config.PlantName) = ("plant-0009", "Casa Nuova");
+            Start();
+            Tap("addImageButton");
+            Tap("addExistingPlantButton");
+            WaitForText("\"Casa Nuova\"");
+            Cloud.Unreachable = true;
+            var list = View<ListView>("android:list");
+            Item("android:list", DeviceHost.Run(() => Enumerable.Range(0, list.ChildCount).First(i => list.GetChildAt(i).FindViewById<TextView>(Resource.Id.text1)?.Text == "Casa Nuova")));
+            Tap("dialogConfirmCB");
+            DialogButton(GetString(Resource.String.alert_yes));
+
+            WaitForText(GetString(Resource.String.wizard_error_unknown));
+            View<ListView>("android:list");
         }
 
         [Fact]
@@ -231,6 +285,23 @@ namespace ByMeConfigurator.Tests
             {
                 Assert.Equal("Lyon", CloudStore.Str(Cloud.Store.Registration("plant-0001"), "city"));
             }
+        }
+
+        [Fact]
+        public void EditProductRegistrationWithACountryNoLongerListedAsksForTheCountry()
+        {
+            lock (Cloud.Store)
+            {
+                Cloud.Store.Registrations.Add(new JObject { ["plantuid"] = "plant-0001", ["city"] = "Paris", ["zipcode"] = "75001", ["country"] = "XX", ["floor"] = "3" });
+            }
+            Start();
+            OpenMaintenance("Rossi");
+            Tap("productRegistrationButton");
+            var floor = View<LabelAndPencilEdittext>("floorFormField");
+            WaitFor(() => floor.GetInputText() == "3");
+            Tap("registerButton");
+
+            WaitForText(GetString(Resource.String.product_registration_error_empty_mandatory_fields));
         }
 
         [Fact]

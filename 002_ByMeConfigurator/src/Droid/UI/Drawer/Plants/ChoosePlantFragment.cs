@@ -216,6 +216,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 // Hide progress bar
                 progressOverlay.Visibility = ViewStates.Gone;
                 topBar.Visibility = ViewStates.Visible;
+                ListView.Visibility = ViewStates.Visible;
                 messageLabel.Visibility = ViewStates.Visible;
                 ((BaseWizardActivity)Activity).NavigationLocked = false;
 

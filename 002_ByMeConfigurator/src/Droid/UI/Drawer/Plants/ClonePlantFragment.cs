@@ -159,6 +159,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 BroadcastEventManager.SendPlantRepositoryUpdatedBroadcast(Context);
             }
             catch (System.Exception e) {
+                // Activity is null if the fragment was detached during the await.
+                if (Activity == null)
+                {
+                    return;
+                }
+
                 // The exception message is tried as a string resource name; if no such resource
                 // exists the raw message is shown.
                 var messageToBeTranslated = e.Message;
@@ -181,7 +187,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 return;
             }
 
-            
+            // Activity may be null if the fragment was detached during the await.
+            if (Activity == null)
+            {
+                return;
+            }
+
             var message2 = success ? GetString(Resource.String.PlantManager_PlantCreation_Success) : GetString(Resource.String.error_saving_changes);
             var title = success ? GetString(Resource.String.PlantManager_PlantCreation_Title) : GetString(Resource.String.error);
 
@@ -191,12 +202,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             intent2.PutExtra(MessageActivity.ExtraButtonLabel, GetString(Resource.String.close));
             StartActivity(intent2);
 
-            // Activity may be null if the fragment was detached during the await.
-            if (Activity != null)
-            {
-                Activity.SetResult(Android.App.Result.Ok);
-                Activity.Finish();
-            }
+            Activity.SetResult(Android.App.Result.Ok);
+            Activity.Finish();
         }
 
         private void PlantNameEditText_EditorAction(object sender, TextView.EditorActionEventArgs e)

@@ -234,7 +234,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             catch (Exception e)
             {
                 PCLLogger.Error(nameof(PlantRemoveAssociationFragment) + ".PerformOperation()", e);
-                OnOperationFailed(e);
+                // Detached while the fetch was awaited: no screen is left to show the failure on.
+                if (Activity != null)
+                {
+                    OnOperationFailed(e);
+                }
             }
         }
         #endregion

@@ -292,8 +292,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     pr.PlantUID = plant.PlantUID;
                     pr.PlantName = plant.PlantName;
 
-                    // Find returns null when the stored code is not in the list, and
-                    // GetProductRegistrationData then fails reading Code.
+                    // Find returns null when the stored code is not in the list; the country is
+                    // then left blank for the user to choose.
                     selectedCountry = Countries.Find(c => c.Code == pr.Country);
                 }
 
@@ -368,7 +368,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             pr.AddressNumber = addressNumberFormField.GetInputText();
             pr.Building = buildingFormField.GetInputText();
             pr.City = cityFormField.GetInputText();
-            pr.Country = selectedCountry.Code;
+            pr.Country = selectedCountry?.Code;
             pr.Floor = floorFormField.GetInputText();
             pr.PlantName = plant.PlantName;
             pr.PlantUID = plant.PlantUID;
@@ -394,8 +394,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             }
             else
             {
-                // Throws when the stored country code is not in the loaded list.
-                countryFormField.Text = Countries.Find(c => c.Code == pr.Country).LocalizedName;
+                // Left blank when the stored country code is not in the loaded list.
+                countryFormField.Text = Countries.Find(c => c.Code == pr.Country)?.LocalizedName;
             }
             floorFormField.SetInputText(pr.Floor);
             plantNameFormField.Text = plant.PlantName;

@@ -164,6 +164,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
           }
           catch (Exception e)
           {
+              // Detached while the refresh was awaited: no screen is left to show the error on.
+              if (Activity == null)
+              {
+                  return;
+              }
+
               errorMessage = GetString(Resource.String.error_message_generic_warn);
 
               // Only data-service failures flagged as failures get the connection-lost message;
