@@ -188,7 +188,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         {
             if (plant != null && plant.Type == Plant.PlantType.SMART)
             {
-                dateTimeModeTV.Enabled = false;
+                dateTimeModeTV.Post(() =>
+                {
+                    dateTimeModeTV.Enabled = false;
+                });
             }
 
             // Each view update is posted because this handler can run off the UI thread.

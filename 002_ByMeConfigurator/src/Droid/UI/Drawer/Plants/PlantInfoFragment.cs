@@ -85,11 +85,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
             // Fetch plant and gateway UIDs from arguments
             string plantUID = Arguments.GetString(ArgumentPlantUID);
-            // Finish() does not stop this method, so ReloadPlant and the gateway lookup still run
-            // afterwards.
+            // Finish() does not stop this method, so it returns before ReloadPlant and the gateway
+            // lookup.
             if (string.IsNullOrWhiteSpace(plantUID) || AuthenticationManager.User == null)
             {
                 Activity.Finish();
+                return;
             }
 
             // Get plant from repository

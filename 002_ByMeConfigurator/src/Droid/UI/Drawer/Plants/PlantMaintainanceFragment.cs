@@ -67,11 +67,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
             var plantUID = this.Arguments.GetString(ArgumentPlantUID);
 
-            // Finish only schedules the activity's end and does not return. Execution continues
-            // into the repository lookups below even with a blank UID or no user.
+            // Finish only schedules the activity's end and does not return, so the method returns
+            // before the repository lookups below with a blank UID or no user.
             if(string.IsNullOrWhiteSpace(plantUID) || AuthenticationManager.User == null)
             {
                 Activity.Finish();
+                return;
             }
 
             var PlantRepository = ((ByMeApplication)Activity.Application).PlantRepository;
