@@ -183,16 +183,16 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     var allKnownMtss = (Context.ApplicationContext as ByMeApplication).GatewayRepository.GetGateways(ByMeConfigurator.Common.Service.AuthenticationManager.User, plant.PlantUID).Where(g => g.DeviceClass == BaseByMeGateway.ModelClass.Mts).ToList();
 
                     mtsAssociationList = new List<SipAssociation>(allKnownMtss.Count);
-                    
+                    CurrentNumberOfSelectedMTS = 0;
 
                     foreach (var device in allKnownMtss)
                     {
                         var sipAssociation = new SipAssociation() { DeviceUID = device.DeviceUID, DisplayName = device.DisplayName, Model = device.Model, IsSipAccountEnabled=false };
                         // A panel is pre-ticked when the gateway already has a SIP association for
-                        // its DeviceUID, and each match also raises the selection count.
+                        // its DeviceUID, and each ticked panel raises the selection count once.
                         foreach(var association in sipAccountsSettings.SipAssociations)
                         {
-                            if(association.DeviceUID == sipAssociation.DeviceUID)
+                            if(association.DeviceUID == sipAssociation.DeviceUID && !sipAssociation.IsSipAccountEnabled)
                             {
                                 sipAssociation.IsSipAccountEnabled = true;
                                 CurrentNumberOfSelectedMTS++;
@@ -215,7 +215,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 }
                 catch (Exception e)
                 {
-                 
+                    // Shown as a failed getstatus: the quit button, and a batch with no SIP selection.
+                    HandleIpConnectorError(eventArgs);
                 }
                 finally
                 {
