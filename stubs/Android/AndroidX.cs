@@ -40,6 +40,8 @@ namespace AndroidX.Fragment.App
 
         public bool IsResumed => State >= Resumed;
 
+        public bool IsHidden => Hidden;
+
         public string GetString(int resId) => Resources.GetString(resId);
 
         public void StartActivity(Intent intent) => Activity.StartActivity(intent);
@@ -62,6 +64,8 @@ namespace AndroidX.Fragment.App
         public virtual void OnResume() { }
 
         public virtual void OnStop() { }
+
+        public virtual void OnDestroy() { }
 
         public virtual void OnSaveInstanceState(Bundle outState) { }
 
@@ -455,6 +459,7 @@ namespace AndroidX.Fragment.App
                         f.DestroyView();
                         break;
                     case Fragment.Created:
+                        f.OnDestroy();
                         f.FragmentManager = null;
                         f.Activity = null;
                         break;

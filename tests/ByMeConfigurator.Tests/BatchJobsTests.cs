@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Android.App;
 using Android.Widget;
 using ByMeConfigurator.Droid;
+using ByMeConfigurator.Droid.UI;
 using ByMeConfigurator.Droid.UI.Drawer.Batch;
 using Cloud;
 using Device;
@@ -60,6 +61,48 @@ namespace ByMeConfigurator.Tests
             Assert.Equal("Manual", master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTimeMode"));
             var set = new DateTime(2030, 1, 2, 3, 4, 0, DateTimeKind.Local) - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local);
             Assert.InRange(long.Parse(master.ValueOf("SF_DateTimeSetting", "SFE_State_DateTime")) - set.TotalSeconds, 0, 120);
+        }
+
+        [Fact]
+        public void ABluetoothGatewayThatRefusesTheTimeZoneFailsItsRow()
+        {
+            // The office gateway as a Bluetooth one that knows only Rome's time zone.
+            Gateways[1].Config.Model = "BLEG";
+            Gateways[1].Config.SystemFunctions.Single(sf => sf.SFType == "SF_DateTimeConfig").Elements.Single(e => e.SFEType == "SFE_State_AvailableTimezones").Value = "{\"timezonesStrings\":[\"Europe/Rome\"]}";
+            StartOnCasaRossi();
+            Maintenance("dateTimeButton");
+            Tap("Europe/Rome");
+            Item("dialogListView", 1);
+            Tap("button_save");
+
+            WaitForBatchEnd(Ok, Failed);
+        }
+
+        [Fact]
+        public void SynchronizationComesBackFromTheHomeScreenWithoutStartingAgain()
+        {
+            StartOnCasaRossi();
+            Maintenance("syncButton");
+            DialogButton(GetString(Resource.String.proceed));
+            WaitFor(() => DeviceHost.Fragments.Any(f => f is BaseBatchFragment));
+            DeviceHost.Home();
+            DeviceHost.Recents();
+
+            WaitForBatchEnd(Ok, Ok);
+        }
+
+        [Fact]
+        public void ABatchLeftForTheLauncherEndsWithItsScreen()
+        {
+            StartOnCasaRossi();
+            Maintenance("syncButton");
+            DialogButton(GetString(Resource.String.proceed));
+            WaitFor(() => Screen.Contains(Ok));
+            DeviceHost.Home();
+            DeviceHost.Launch();
+
+            WaitFor(() => Activity is MainActivity && Gateways.All(g => g.Connections == 0));
+            DeviceHost.WaitIdle();
         }
 
         [Fact]
