@@ -1,6 +1,7 @@
 using Android.App;
 using Android.Views;
 using AndroidX.Fragment.App;
+using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Other
 {

@@ -2,6 +2,7 @@ using Android.App;
 using Android.Views;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
+using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Other
 {

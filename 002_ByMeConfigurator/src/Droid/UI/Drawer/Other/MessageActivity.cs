@@ -1,6 +1,7 @@
 using Android.App;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
+using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Other
 {
