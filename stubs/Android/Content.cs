@@ -161,13 +161,17 @@ namespace Android.Content
         void OnServiceDisconnected(ComponentName name);
     }
 
-    // Resolves file: URIs (and bare paths) to the local file system, as a document provider for the stand-in device.
+    // Resolves file: URIs (and bare paths) and the document provider's documents to the local file system, as a document provider for the stand-in device.
     public class ContentResolver : Java.Lang.Object
     {
         internal ContentResolver() { }
 
         static string LocalPath(Android.Net.Uri uri)
         {
+            if (uri.Scheme == "content" && Android.Provider.DocumentsContract.Id(uri, "document") is string document)
+            {
+                return document;
+            }
             if (uri.Scheme != null && uri.Scheme != "file")
             {
                 throw new FileNotFoundException("No content provider: " + uri);

@@ -33,10 +33,11 @@ namespace Android.App
 
         public bool IsDocumentPicker => Action == Intent.ActionCreateDocument || Action == Intent.ActionGetContent || Action == "android.intent.action.OPEN_DOCUMENT" || Action == "android.intent.action.OPEN_DOCUMENT_TREE";
 
-        // The user picks (or names) this local file or folder.
+        // The user picks (or names) this local file or folder; a folder picked for OPEN_DOCUMENT_TREE comes back as the provider's tree.
         public void Answer(string path) => DeviceHost.Run(() =>
         {
-            SetResult(Result.Ok, new Intent { Data = Android.Net.Uri.Parse("file://" + System.IO.Path.GetFullPath(path)) });
+            SetResult(Result.Ok, new Intent { Data = Action == "android.intent.action.OPEN_DOCUMENT_TREE" ? Android.Provider.DocumentsContract.BuildTreeDocumentUri(System.IO.Path.GetFullPath(path))
+                : Android.Net.Uri.Parse("file://" + System.IO.Path.GetFullPath(path)) });
             Finish();
         });
     }

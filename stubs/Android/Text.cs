@@ -123,4 +123,38 @@ namespace Android.Provider
             public const string DisplayName = "_display_name";
         }
     }
+
+    // The external storage's document provider, as the document picker hands out its folders: content://AUTHORITY/tree/ID[/document/ID],
+    // where a document's id is its absolute path on the device. A new document never replaces one of the same name: it becomes "name (1).ext".
+    public static class DocumentsContract
+    {
+        const string Authority = "com.android.externalstorage.documents";
+
+        internal static Android.Net.Uri BuildTreeDocumentUri(string documentId) => Android.Net.Uri.Parse("content://" + Authority + "/tree/" + System.Uri.EscapeDataString(documentId));
+
+        // The id after "tree" or "document" in such a URI; null for any other URI.
+        internal static string Id(Android.Net.Uri uri, string kind)
+        {
+            var segments = uri.ToString().Split('/');
+            int i = Array.IndexOf(segments, kind);
+            return uri.ToString().StartsWith("content://" + Authority + "/tree/") && i > 0 && i + 1 < segments.Length ? System.Uri.UnescapeDataString(segments[i + 1]) : null;
+        }
+
+        public static string GetTreeDocumentId(Android.Net.Uri documentUri) => Id(documentUri, "tree") ?? throw new ArgumentException("Invalid URI: " + documentUri);
+
+        public static Android.Net.Uri BuildDocumentUriUsingTree(Android.Net.Uri treeUri, string documentId) =>
+            Android.Net.Uri.Parse("content://" + Authority + "/tree/" + System.Uri.EscapeDataString(GetTreeDocumentId(treeUri)) + "/document/" + System.Uri.EscapeDataString(documentId));
+
+        public static Android.Net.Uri CreateDocument(Android.Content.ContentResolver content, Android.Net.Uri parentDocumentUri, string mimeType, string displayName)
+        {
+            var folder = Id(parentDocumentUri, "document") ?? throw new System.IO.FileNotFoundException("No document: " + parentDocumentUri);
+            var path = System.IO.Path.Combine(folder, displayName);
+            for (int n = 1; System.IO.File.Exists(path) || System.IO.Directory.Exists(path); n++)
+            {
+                path = System.IO.Path.Combine(folder, System.IO.Path.GetFileNameWithoutExtension(displayName) + " (" + n + ")" + System.IO.Path.GetExtension(displayName));
+            }
+            System.IO.File.Create(path).Dispose();
+            return BuildDocumentUriUsingTree(parentDocumentUri, path);
+        }
+    }
 }

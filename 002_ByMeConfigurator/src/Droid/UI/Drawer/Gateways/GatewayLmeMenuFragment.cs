@@ -8,6 +8,7 @@ using Android.App;
 using Android.Content;
 using Android.Net;
 using Android.OS;
+using Android.Provider;
 using Android.Views;
 using Android.Widget;
 using ByMeConfigurator.Common;
@@ -94,6 +95,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 // The report opens with an upper-cased heading, then one " * ulid: STATUS" line
                 // per program.
                 conflicts.AppendLine(this.GetString(Resource.String.fragment_lme_download_programs).ToUpperInvariant());
+                // The picker returns a document tree; each program becomes a new document in the
+                // tree's root folder.
+                var folderUri = DocumentsContract.BuildDocumentUriUsingTree(inputFileUri, DocumentsContract.GetTreeDocumentId(inputFileUri));
                 foreach (var ulid in ulids)
                 {
                     conflicts.Append($" * {ulid}: ");
@@ -102,7 +106,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                         var program = await VCloudDataService.Instance.GetLogicUnitProgram(device.PlantUID, device.DeviceInfo.AdditionalInfo.Specific.DeviceIndex, ulid);
                         // The target name is "0x" plus the ULID plus ".zip" inside the picked
                         // folder, e.g. ULID "1A2B" gives "0x1A2B.zip".
-                        using (Stream stream = Context.ContentResolver.OpenOutputStream(Android.Net.Uri.Parse(Path.Combine(inputFileUri.Path, "0x" + ulid + ".zip"))))
+                        using (Stream stream = Context.ContentResolver.OpenOutputStream(DocumentsContract.CreateDocument(Context.ContentResolver, folderUri, "application/zip", "0x" + ulid + ".zip")))
                         {
                             await FileRepository.Instance.SaveAsync(stream, program);
                         }
