@@ -109,6 +109,14 @@ namespace ByMeConfigurator.Tests
         }
 
         [Fact]
+        public void BackupMenuOfAGatewayWithoutTheConfigurationCategoryShowsTheConnectionError()
+        {
+            Mts.Config.SFCategories.Remove("ConfGateway");
+            OpenMtsMaintenance("backup_button");
+            WaitForText(GetString(Resource.String.gateway_connection_error));
+        }
+
+        [Fact]
         public void BackupMenuSavesTheBackupToADocument()
         {
             OpenBackupMenu();

@@ -335,6 +335,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 else
                 {
                     Disconnect(GetString(Resource.String.fragmentConnect_loadConfigurationError_perm));
+                    tcs.TrySetResult((false, null));
                 }
             }
             else if (function == "sfdiscovery")
