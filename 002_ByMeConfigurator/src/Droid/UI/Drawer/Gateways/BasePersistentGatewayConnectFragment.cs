@@ -402,6 +402,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             UnsubscribeFromConnectionEvents();
             tcs.TrySetResult((false, args));
             connection.IpConnectorError += OnConnectorError;
+            connection.IpConnectorExpired -= OnExpire;
             connection.IpConnectorExpired += OnExpire;
             NavigationLocked = false;
         }
@@ -469,6 +470,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
                 tcs.TrySetResult((false, null));
                 connection.IpConnectorError += OnConnectorError;
+                connection.IpConnectorExpired -= OnExpire;
                 connection.IpConnectorExpired += OnExpire;
                 NavigationLocked = false;
             }
