@@ -87,6 +87,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 			loadingView = view.FindViewById<LinearLayout>(Resource.Id.loadingView);
 			topBar = view.FindViewById<LinearLayout>(Resource.Id.top_bar);
 
+			// The view is still created while the activity finishes for a missing gateway.
+			if (device == null) return;
+
 			deviceUIDTextView.Text = device.DeviceUID;
 			deviceModelTextView.Text = device.ToLocalizedModelName(Context); 
 			deviceNameEditText.Text = device.DisplayName;
