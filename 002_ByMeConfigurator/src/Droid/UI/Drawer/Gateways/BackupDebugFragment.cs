@@ -37,11 +37,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         public override void OnCreate(Bundle savedInstanceState)
         {
             base.OnCreate(savedInstanceState);
-
-
-            // Loading starts in OnCreate, before BindSubviews sets debugTV; the await has to
-            // finish after the view is bound, or the assignments below have no view to write to.
-            UpdateInfo();
         }
 
 
@@ -52,6 +47,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         protected override void BindSubviews(View view)
         {
             debugTV = view.FindViewById<TextView>(Resource.Id.tv_debug);
+
+            // Loading starts once debugTV is bound, so the listing always has its view to write to.
+            UpdateInfo();
         }
 
         protected override void DetachEventHandlers()
