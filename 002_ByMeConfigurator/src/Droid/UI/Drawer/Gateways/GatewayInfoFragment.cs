@@ -207,7 +207,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 (ListView.Adapter as GatewayInfoListAdapter).EditButtonClick -= Adapter_EditButtonClick;
             }
 
-            ListView.Adapter = CreateListAdapter(null);
+            // A gateway that could not be loaded has no rows to show.
+            ListView.Adapter = device == null ? null : CreateListAdapter(null);
         }
 
         protected override IListAdapter CreateListAdapter(System.Collections.Generic.IList<InfoItem> objects)
@@ -296,6 +297,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         {
             // Disconnect is shown only for the gateway that is connected now; otherwise connect
             // and maintenance depend on association and on not being in discovery-only mode.
+            // A gateway that could not be loaded offers no button.
+            if (device == null)
+            {
+                buttonsLL.Visibility = ViewStates.Gone;
+                return;
+            }
             if (ConnectionController != null && ConnectionController.ConnectedDeviceUID == device.DeviceUID)
             {
                 connectButton.Visibility = ViewStates.Gone;

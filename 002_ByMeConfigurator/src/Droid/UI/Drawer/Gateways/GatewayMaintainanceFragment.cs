@@ -393,6 +393,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         {
             // We should be able to do everything locally from the menu
             // If not connected, we need to be associated, or else we can't do anything.
+            // A gateway that could not be loaded offers no button.
+            if (device == null)
+            {
+                buttonsLL.Visibility = ViewStates.Gone;
+                return;
+            }
             if (ConnectionController != null && ConnectionController.ConnectedDeviceUID == device.DeviceUID)
             {
                 deleteButton.Visibility = ViewStates.Visible;
