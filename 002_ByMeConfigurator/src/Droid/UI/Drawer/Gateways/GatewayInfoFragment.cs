@@ -325,12 +325,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 }
             }
 
-            // Runs after the branches above, so for Bluetooth gateways it hides the button row
-            // whatever they set.
+            // Runs after the branches above, so for Bluetooth gateways it hides connect and
+            // maintenance whatever they set, and leaves disconnect as set.
             if (device.DeviceClass == BaseByMeGateway.ModelClass.Bluetooth)
             {
                 // bluetooth gateway supports only disconnect operation
-                buttonsLL.Visibility = ViewStates.Gone;
+                connectButton.Visibility = ViewStates.Gone;
+                maintainanceButton.Visibility = ViewStates.Gone;
             }
         }
         private void showOfflineOperationNotPermittedDialog()
