@@ -189,7 +189,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         {
             if (IsBound)
             {
-                await DoDisconnect();
+                await Disconnect();
             }
 
             ShowProgressBar();
