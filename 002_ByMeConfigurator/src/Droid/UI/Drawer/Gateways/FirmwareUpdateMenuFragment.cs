@@ -499,6 +499,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                         cursor.Close();
                         return name;
                     }
+                    cursor?.Close();
                 }
             }
 
