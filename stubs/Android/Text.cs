@@ -135,15 +135,16 @@ namespace Android.Provider
         // The id after "tree" or "document" in such a URI; null for any other URI.
         internal static string Id(Android.Net.Uri uri, string kind)
         {
-            var segments = uri.ToString().Split('/');
+            var text = uri.ToString();
+            var segments = text.Split('/');
             int i = Array.IndexOf(segments, kind);
-            return uri.ToString().StartsWith("content://" + Authority + "/tree/") && i > 0 && i + 1 < segments.Length ? System.Uri.UnescapeDataString(segments[i + 1]) : null;
+            return text.StartsWith("content://" + Authority + "/tree/") && i > 0 && i + 1 < segments.Length ? System.Uri.UnescapeDataString(segments[i + 1]) : null;
         }
 
         public static string GetTreeDocumentId(Android.Net.Uri documentUri) => Id(documentUri, "tree") ?? throw new ArgumentException("Invalid URI: " + documentUri);
 
         public static Android.Net.Uri BuildDocumentUriUsingTree(Android.Net.Uri treeUri, string documentId) =>
-            Android.Net.Uri.Parse("content://" + Authority + "/tree/" + System.Uri.EscapeDataString(GetTreeDocumentId(treeUri)) + "/document/" + System.Uri.EscapeDataString(documentId));
+            Android.Net.Uri.Parse(BuildTreeDocumentUri(GetTreeDocumentId(treeUri)) + "/document/" + System.Uri.EscapeDataString(documentId));
 
         public static Android.Net.Uri CreateDocument(Android.Content.ContentResolver content, Android.Net.Uri parentDocumentUri, string mimeType, string displayName)
         {
