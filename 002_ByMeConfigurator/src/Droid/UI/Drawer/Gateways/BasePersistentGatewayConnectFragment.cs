@@ -335,6 +335,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 else
                 {
                     Disconnect(GetString(Resource.String.fragmentConnect_loadConfigurationError_perm));
+                    tcs.TrySetResult((false, null));
                 }
             }
             else if (function == "sfdiscovery")
@@ -401,6 +402,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             UnsubscribeFromConnectionEvents();
             tcs.TrySetResult((false, args));
             connection.IpConnectorError += OnConnectorError;
+            connection.IpConnectorExpired -= OnExpire;
             connection.IpConnectorExpired += OnExpire;
             NavigationLocked = false;
         }
@@ -468,6 +470,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
                 tcs.TrySetResult((false, null));
                 connection.IpConnectorError += OnConnectorError;
+                connection.IpConnectorExpired -= OnExpire;
                 connection.IpConnectorExpired += OnExpire;
                 NavigationLocked = false;
             }
