@@ -170,12 +170,12 @@ namespace ByMeConfigurator.Common.Model
         /// The arguments are reversed for Associated, so associated gateways (true) sort before
         /// unassociated ones; ties fall back to DisplayName.
         /// </summary>
-        public int CompareTo(BaseByMeGateway obj)
+        public int CompareTo(BaseByMeGateway other)
         {
-            int associationState = obj.Associated.CompareTo(this.Associated);
+            int associationState = other.Associated.CompareTo(this.Associated);
             if (associationState == 0)
             {
-                return string.Compare(this.DisplayName, obj.DisplayName);
+                return string.Compare(this.DisplayName, other.DisplayName);
             }
             return associationState;
         }
