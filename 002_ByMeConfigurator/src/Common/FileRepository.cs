@@ -193,9 +193,9 @@ namespace ByMeConfigurator.Common
                 if (await rootFolder.CheckExistsAsync(rootFolderName) == ExistenceCheckResult.FolderExists)
                 {
                     var folder = await rootFolder.GetFolderAsync(rootFolderName);
-                    foreach (var folderName in await folder.GetFoldersAsync())
+                    foreach (var subfolder in await folder.GetFoldersAsync())
                     {
-                        folderNames.Add(folderName.Name);
+                        folderNames.Add(subfolder.Name);
                     }
                 }
                 return folderNames;
@@ -424,9 +424,9 @@ namespace ByMeConfigurator.Common
         public async Task<IEnumerable<string>> GetBackupFilenamesAsync(string rootPath)
         {
             var backups = new List<string>();
-            var folders = await GetFolderAsync(rootPath);
-            var folderNames = await folders.GetFoldersAsync();
-            foreach (var folder in folderNames)
+            var rootFolder = await GetFolderAsync(rootPath);
+            var subfolders = await rootFolder.GetFoldersAsync();
+            foreach (var folder in subfolders)
             {
                 IList<IFile> filesList;
                 // Each subfolder of rootPath contributes the files of its "backup" child when that
@@ -455,8 +455,7 @@ namespace ByMeConfigurator.Common
         public async Task<byte[]> GetAsync(string path, string filename, bool isAbsolute = false)
         {
             var folder = await GetFolderAsync(path);
-            var file = await LoadFileAsync(folder, filename);
-            return file;
+            return await LoadFileAsync(folder, filename);
         }
 
         /// <summary>
