@@ -40,17 +40,17 @@ namespace  ByMeConfigurator.Common.Service
         public async override Task<bool> TryConnectionAvailability(string url, bool userAuthenticationNeeded, string attachToken, CancellationToken cancellationToken, Func<X509Certificate2, bool> verifyCertificateMethod)
         {
             int retry = 0;
-            while (retry < 20)
+            while (retry < MaxConnectionRetries)
             {
                 cancellationToken.ThrowIfCancellationRequested();
 
-                PCLLogger.Debug("Waiting delay... " + (retry + 1) + "/" + 20);
+                PCLLogger.Debug("Waiting delay... " + (retry + 1) + "/" + MaxConnectionRetries);
 
                 await Task.Delay(IntervalBetweenConnectionRetries, cancellationToken);
 
                 cancellationToken.ThrowIfCancellationRequested();
 
-                PCLLogger.Debug("Trying connection availability: " + (retry + 1) + "/" + 20);
+                PCLLogger.Debug("Trying connection availability: " + (retry + 1) + "/" + MaxConnectionRetries);
                 Javax.Net.Ssl.HttpsURLConnection connection = null;
                 try
                 {
