@@ -352,8 +352,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(responseString, true);
                     return JsonConvert.DeserializeObject<List<ByMeGateway>>(responseString);
                 }
@@ -471,8 +470,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(responseString, true);
                     return JsonConvert.DeserializeObject<List<GatewayAssociation>>(responseString);
                 }
@@ -704,8 +702,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(responseString, true);
                     return JsonConvert.DeserializeObject<List<Plant>>(responseString);
                 }
@@ -776,8 +773,7 @@ namespace ByMeConfigurator.Common.Service
                     else
                     {
                         var dse = new DataServiceException(response);
-                        var content2 = await response.Content.ReadAsStringAsync();
-                        string responseString = content2;
+                        string responseString = await response.Content.ReadAsStringAsync();
                         if (!String.IsNullOrWhiteSpace(responseString))
                         {
                             dse = new DataServiceException(new Exception(responseString));
@@ -787,8 +783,7 @@ namespace ByMeConfigurator.Common.Service
                 }
                 else
                 {
-                    var content2 = await response.Content.ReadAsStringAsync();
-                    string outputJson = content2;
+                    string outputJson = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(outputJson);
                     return JsonConvert.DeserializeObject<ClonePlantResponse>(outputJson);
                 }
@@ -1356,8 +1351,7 @@ namespace ByMeConfigurator.Common.Service
                 {
                     IEnumerable<String> values;
                     response.Headers.TryGetValues("FileName", out values);
-                    var responseBytes = await response.Content.ReadAsByteArrayAsync();
-                    var backup = responseBytes;
+                    var backup = await response.Content.ReadAsByteArrayAsync();
                     var filename = String.IsNullOrEmpty(values?.FirstOrDefault()) ? String.Format("CustomBackup_{0:dd-MM-yyyy}.tar.gz", DateTime.Now) : values.FirstOrDefault();
 #if DEBUG
                     PCLLogger.Debug("Downloaded backup file size: " + backup.Length.ToString() + " bytes");
@@ -1409,8 +1403,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     var listResp = new List<String>();
                     if (!String.IsNullOrWhiteSpace(responseString))
                     {
@@ -1516,8 +1509,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(responseString);
                     var countries = JsonConvert.DeserializeObject<List<Country>>(responseString);
                     countries.Sort();
@@ -1573,8 +1565,7 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var res = await response.Content.ReadAsStringAsync();
-                    string responseString = res;
+                    string responseString = await response.Content.ReadAsStringAsync();
                     PCLLogger.Info(responseString);
                     var registration = JsonConvert.DeserializeObject<ProductRegistration>(responseString);
                     return registration;
