@@ -250,8 +250,7 @@ namespace ByMeConfigurator.Common.Service
             HttpWebResponse webResponse = null;
 
             try {
-                var response = await webRequest.GetResponseAsync();
-                webResponse = (HttpWebResponse)response;
+                webResponse = (HttpWebResponse)await webRequest.GetResponseAsync();
                 PCLLogger.Info($"GET {modelName}/services/plantdb/export response: {webResponse}");
                 // Only one redirect hop is followed. If the second response is itself a 3xx, the
                 // method returns the null or redirect file name with an empty array.
@@ -280,10 +279,9 @@ namespace ByMeConfigurator.Common.Service
                     webRequest.AllowWriteStreamBuffering = false;
                     webRequest.AllowAutoRedirect = false;
                     webResponse.Dispose();
-                    var response2 = await webRequest.GetResponseAsync();
-                    webResponse = (HttpWebResponse)response2;
+                    webResponse = (HttpWebResponse)await webRequest.GetResponseAsync();
                 }
-                else if ((int)webResponse.StatusCode != 200) {
+                else if (webResponse.StatusCode != HttpStatusCode.OK) {
                     var responseContent = string.Empty;
                     using (var responseStream = webResponse.GetResponseStream())
                     using (var reader = new StreamReader(responseStream, Encoding.UTF8))
@@ -293,7 +291,7 @@ namespace ByMeConfigurator.Common.Service
                     throw new ApiException(webResponse.StatusCode.ToString(), responseContent);
                 }
 
-                if ((int)webResponse.StatusCode == 200) {
+                if (webResponse.StatusCode == HttpStatusCode.OK) {
                     byte[] buffer = new byte[16384];
                     using (Stream stream = webResponse.GetResponseStream())
                     {
@@ -714,8 +712,7 @@ namespace ByMeConfigurator.Common.Service
                 // WebException and ends up as ApiException("400").
                 using var response = await webRequest.GetResponseAsync();
                 var httpResponse = response as HttpWebResponse;
-                var stream2 = httpResponse.GetResponseStream();
-                using var reader = new System.IO.StreamReader(stream2);
+                using var reader = new System.IO.StreamReader(httpResponse.GetResponseStream());
                 var content = reader.ReadToEnd();
                 PCLLogger.Info($"POST {postMethod} response: {(!String.IsNullOrWhiteSpace(content) ? content : httpResponse.StatusDescription)}");
             }
