@@ -1107,13 +1107,13 @@ namespace ByMeConfigurator.Common.Service
             {
                 try
                 {
-                    var stream = await client.GetStringAsync(url);
+                    var content = await client.GetStringAsync(url);
                     
                     // Only the first 30 characters are logged.
-                    PCLLogger.Info($"GET {url} response: " + stream.Substring(0, Math.Min(30, stream.Length)) + "...");
+                    PCLLogger.Info($"GET {url} response: " + content.Substring(0, Math.Min(30, content.Length)) + "...");
 
                     await FileRepository.Instance.DeleteTempFilesAsync();
-                    await FileRepository.Instance.SaveAsync(FileRepository.DefaultTempFilesFolderName, filename, stream);
+                    await FileRepository.Instance.SaveAsync(FileRepository.DefaultTempFilesFolderName, filename, content);
 
                     var filepath = await FileRepository.GetFilePath(filename,FileRepository.DefaultTempFilesFolderName);
                     return filepath;
