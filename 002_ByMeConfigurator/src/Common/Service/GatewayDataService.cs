@@ -75,7 +75,7 @@ namespace ByMeConfigurator.Common.Service
         /// token argument, so a refreshed login reaches the next client without the caller passing
         /// it in.
         /// </summary>
-        HttpClient GetClient(string baseUrl, string token, int? timeoutSeconds = 15)
+        HttpClient GetClient(string baseUrl, string token, int? timeoutSeconds = DefaultLocalRequestTimeoutInSeconds)
         {
             var cookieContainer = new CookieContainer();
             // new Uri(baseUrl) throws for a malformed address. The cookie is only sent to the host
@@ -97,7 +97,7 @@ namespace ByMeConfigurator.Common.Service
 
             var client = new HttpClient(httpClientHandler)
             {
-                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? 15)
+                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? DefaultLocalRequestTimeoutInSeconds)
             };
             // Set on DefaultRequestHeaders, so this applies to every request made through this
             // client, including retries that reuse it.
@@ -179,7 +179,7 @@ namespace ByMeConfigurator.Common.Service
                 HttpResponseMessage response = null;
                 // A local gateway gets 15 s. A remote connection gets 30 s because it has to go
                 // through an extra hop.
-                using (var client = GetClient(connection.RootApiUrl, connection.CurrentToken, connection.IsLocal ? 15 : 30))
+                using (var client = GetClient(connection.RootApiUrl, connection.CurrentToken, connection.IsLocal ? DefaultLocalRequestTimeoutInSeconds : DefaultRemoteRequestTimeoutInSeconds))
                 {
                     var url = new Uri($"{connection.RootApiUrl}/api/v1/agx/services/customtexts/export");
                     response = await client.GetAsync(url);
@@ -353,7 +353,7 @@ namespace ByMeConfigurator.Common.Service
                 content.Headers.Add("Content-Type", "application/gzip");
                 form.Add(content, "Backup", "Backup.tar.gz");
 
-                using (var client = GetClient(baseAddress, token, 15))
+                using (var client = GetClient(baseAddress, token, DefaultLocalRequestTimeoutInSeconds))
                 {
                     // With a 15 s timeout, a large archive on a slow link can fail with
                     // TaskCanceledException, which is not caught here.
@@ -397,7 +397,7 @@ namespace ByMeConfigurator.Common.Service
                 content.Headers.Add("Content-Type", "application/gzip");
                 form.Add(content, "Backup", "Backup.tar.gz");
 
-                using (var client = GetClient(baseAddress, token, 15))
+                using (var client = GetClient(baseAddress, token, DefaultLocalRequestTimeoutInSeconds))
                 {
                     response = await client.PostAsync(new Uri($"{baseAddress}/api/v1/{model}/services/plantdb/export"), form);
                 }
@@ -505,7 +505,7 @@ namespace ByMeConfigurator.Common.Service
         /// progress. fileSize is only used when the request has no Content-Length, for example when
         /// it is sent chunked.
         /// </summary>
-        protected HttpClient GetProgressTrackingEnabledClient(string baseUrl, string token, double fileSize, int? timeoutSeconds = 15, Action<double> trackingCallBack = null)
+        protected HttpClient GetProgressTrackingEnabledClient(string baseUrl, string token, double fileSize, int? timeoutSeconds = DefaultLocalRequestTimeoutInSeconds, Action<double> trackingCallBack = null)
         {
             var cookieContainer = new CookieContainer();
             cookieContainer.Add(new Uri(baseUrl), new Cookie("token", token));
@@ -544,7 +544,7 @@ namespace ByMeConfigurator.Common.Service
             
             var client = new HttpClient(progressHandler)
             {
-                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? 15)
+                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? DefaultLocalRequestTimeoutInSeconds)
             };
 
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthenticationManager.User.Token);
