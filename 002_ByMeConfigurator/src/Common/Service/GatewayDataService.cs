@@ -188,9 +188,9 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var s = await response.Content.ReadAsStringAsync();
-                    PCLLogger.Info(s);
-                    return s;
+                    var customTexts = await response.Content.ReadAsStringAsync();
+                    PCLLogger.Info(customTexts);
+                    return customTexts;
                 }
                 else
                 {
@@ -199,8 +199,7 @@ namespace ByMeConfigurator.Common.Service
                     if (response.StatusCode == HttpStatusCode.Unauthorized && !isAfterTokenRefreshRetry)
                     {
                         await RefreshTokens();
-                        var s = await GetCustomTexts(connection, true);
-                        return s; 
+                        return await GetCustomTexts(connection, true);
                     } else {
                         var exception = new ApiException(response.StatusCode.ToString(), await response.Content.ReadAsStringAsync());
                         PCLLogger.Error(exception);
