@@ -286,33 +286,33 @@ namespace ByMeConfigurator.Common.Service
             agInfoReport.Applications.Sort(delegate (AgApplication a, AgApplication b)
             { return a.Id.CompareTo(b.Id); });
 
-            Dictionary<string, List<AgEditor>> orderDevicesByApplicatiopnsCategory = new Dictionary<string, List<AgEditor>>();
+            Dictionary<string, List<AgEditor>> orderEditorsByApplicationsCategory = new Dictionary<string, List<AgEditor>>();
 
             List<AgEditor> editorsInAppsCategory = new List<AgEditor>();
             foreach (AgApplication app in agInfoReport.Applications)
             {
                 // Each application's category gets an entry even when it has no editors, so such a
                 // category still prints its heading followed by a blank line.
-                if (!orderDevicesByApplicatiopnsCategory.ContainsKey(app.Category))
+                if (!orderEditorsByApplicationsCategory.ContainsKey(app.Category))
                 {
-                    orderDevicesByApplicatiopnsCategory[app.Category] = new List<AgEditor>();
+                    orderEditorsByApplicationsCategory[app.Category] = new List<AgEditor>();
                 }
 
                 editorsInAppsCategory = agInfoReport.Editor.FindAll(e => e.ApplicationId == app.Id);
 
                 foreach (AgEditor editor in editorsInAppsCategory)
                 {
-                    orderDevicesByApplicatiopnsCategory[app.Category].Add(editor);
+                    orderEditorsByApplicationsCategory[app.Category].Add(editor);
                 }
             }
 
-            if (orderDevicesByApplicatiopnsCategory.Keys.Count > 0)
+            if (orderEditorsByApplicationsCategory.Keys.Count > 0)
             {
                 // Format: [applicationID.groupID] Editor name - Environment path
-                foreach (string category in orderDevicesByApplicatiopnsCategory.Keys)
+                foreach (string category in orderEditorsByApplicationsCategory.Keys)
                 {
                     result += category + newLine;
-                    foreach (var editor in orderDevicesByApplicatiopnsCategory[category])
+                    foreach (var editor in orderEditorsByApplicationsCategory[category])
                     {
                         result += "[" + editor.ApplicationId.ToString() + "." + editor.GroupId.ToString() + "] " + editor.Name + " - " + printEnvironmentsPath(agInfoReport, editor.EnvironmentId) + newLine;
                     }
