@@ -157,19 +157,19 @@ namespace ByMeConfigurator.Common.Service
             {
                 var device = devicesOfPlant[i];
                 chart += device.DisplayName + newLine;
-                chart += "\t" + propertyString(uidTitle, device.DeviceUID, true);
+                chart += tab + propertyString(uidTitle, device.DeviceUID, true);
                 // deviceModelFriendlyNames is read by the same index as devicesOfPlant, so it must
                 // hold at least as many entries, in the same order.
-                chart += "\t" + propertyString(modelTitle, deviceModelFriendlyNames[i], true);
+                chart += tab + propertyString(modelTitle, deviceModelFriendlyNames[i], true);
                 // The null-conditional chain lets a gateway without DeviceInfo still print its
                 // line with an empty value.
-                chart += "\t" + propertyString(softwareVersionTitle, device.DeviceInfo?.SoftwareVersion, true);
-                chart += "\t" + propertyString(hardwareVersionTitle, device.DeviceInfo?.HardwareVersion, true);
+                chart += tab + propertyString(softwareVersionTitle, device.DeviceInfo?.SoftwareVersion, true);
+                chart += tab + propertyString(hardwareVersionTitle, device.DeviceInfo?.HardwareVersion, true);
                 // The firmware line is printed only for gateways of class Mts; other classes show
                 // software and hardware versions only.
                 if (device.DeviceClass == BaseByMeGateway.ModelClass.Mts)
                 {
-                    chart += "\t" + propertyString(firmwareVersionTitle, device.DeviceInfo?.AdditionalInfo?.Specific?.FirmwareVersion, true);
+                    chart += tab + propertyString(firmwareVersionTitle, device.DeviceInfo?.AdditionalInfo?.Specific?.FirmwareVersion, true);
                 }
                 chart += newLine;
             }
