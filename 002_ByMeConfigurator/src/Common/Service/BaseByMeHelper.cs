@@ -188,7 +188,7 @@ namespace ByMeConfigurator.Common.Service
                     // minimum version is checked. For VGIP the third component is parsed as hex:
                     // "1.1.0000000A" gives build 10, which is compared with the minimum
                     // "1.1.00000000" (build 0).
-                    if (!CheckFirmwareVersionBounds(GetVersionString(device), GetVersionString(device), minimunVersionTarget, "VGIP".Equals(device.Model)))
+                    if (!CheckFirmwareVersionBounds(version, version, minimunVersionTarget, "VGIP".Equals(device.Model)))
                     {
                         outdatedGateways.Add(device);
                     }
