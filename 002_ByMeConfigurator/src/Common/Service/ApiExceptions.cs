@@ -17,7 +17,7 @@ namespace ByMeConfigurator.Common.Service
             try
             {
                 JObject detail = JObject.Parse(response);
-                if (detail.ContainsKey(("error")))
+                if (detail.ContainsKey("error"))
                 {
                     ErrorKey = detail["error"].Value<string>();
                 }
@@ -25,7 +25,7 @@ namespace ByMeConfigurator.Common.Service
                 {
                     ErrorKey = "Error: " + statusCode;
                 }
-                if (detail.ContainsKey(("debugError")))
+                if (detail.ContainsKey("debugError"))
                 {
                     DebugError = detail["debugError"].Value<string>();
                 }
