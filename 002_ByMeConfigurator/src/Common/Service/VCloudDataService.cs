@@ -91,7 +91,7 @@ namespace ByMeConfigurator.Common.Service
 
             HttpClientInstance = new HttpClient(httpClientHandler);
             HttpClientInstance.BaseAddress = new Uri(String.Format(BaseUrlTemplate, BaseUrl));
-            HttpClientInstance.Timeout = TimeSpan.FromSeconds(30);
+            HttpClientInstance.Timeout = TimeSpan.FromSeconds(DefaultRemoteRequestTimeoutInSeconds);
             SetAuthorizationHeaders(AuthenticationManager.User);
 
             if (!String.IsNullOrWhiteSpace(DeviceAUID))
