@@ -75,7 +75,7 @@ namespace ByMeConfigurator.Common.Service
         /// token argument, so a refreshed login reaches the next client without the caller passing
         /// it in.
         /// </summary>
-        HttpClient GetClient(string baseUrl, string token, int? timeoutSeconds = 15)
+        HttpClient GetClient(string baseUrl, string token, int? timeoutSeconds = DefaultLocalRequestTimeoutInSeconds)
         {
             var cookieContainer = new CookieContainer();
             // new Uri(baseUrl) throws for a malformed address. The cookie is only sent to the host
@@ -97,7 +97,7 @@ namespace ByMeConfigurator.Common.Service
 
             var client = new HttpClient(httpClientHandler)
             {
-                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? 15)
+                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? DefaultLocalRequestTimeoutInSeconds)
             };
             // Set on DefaultRequestHeaders, so this applies to every request made through this
             // client, including retries that reuse it.
@@ -179,7 +179,7 @@ namespace ByMeConfigurator.Common.Service
                 HttpResponseMessage response = null;
                 // A local gateway gets 15 s. A remote connection gets 30 s because it has to go
                 // through an extra hop.
-                using (var client = GetClient(connection.RootApiUrl, connection.CurrentToken, connection.IsLocal ? 15 : 30))
+                using (var client = GetClient(connection.RootApiUrl, connection.CurrentToken, connection.IsLocal ? DefaultLocalRequestTimeoutInSeconds : DefaultRemoteRequestTimeoutInSeconds))
                 {
                     var url = new Uri($"{connection.RootApiUrl}/api/v1/agx/services/customtexts/export");
                     response = await client.GetAsync(url);
@@ -188,9 +188,9 @@ namespace ByMeConfigurator.Common.Service
 
                 if (response.IsSuccessStatusCode)
                 {
-                    var s = await response.Content.ReadAsStringAsync();
-                    PCLLogger.Info(s);
-                    return s;
+                    var customTexts = await response.Content.ReadAsStringAsync();
+                    PCLLogger.Info(customTexts);
+                    return customTexts;
                 }
                 else
                 {
@@ -199,8 +199,7 @@ namespace ByMeConfigurator.Common.Service
                     if (response.StatusCode == HttpStatusCode.Unauthorized && !isAfterTokenRefreshRetry)
                     {
                         await RefreshTokens();
-                        var s = await GetCustomTexts(connection, true);
-                        return s; 
+                        return await GetCustomTexts(connection, true);
                     } else {
                         var exception = new ApiException(response.StatusCode.ToString(), await response.Content.ReadAsStringAsync());
                         PCLLogger.Error(exception);
@@ -250,8 +249,7 @@ namespace ByMeConfigurator.Common.Service
             HttpWebResponse webResponse = null;
 
             try {
-                var response = await webRequest.GetResponseAsync();
-                webResponse = (HttpWebResponse)response;
+                webResponse = (HttpWebResponse)await webRequest.GetResponseAsync();
                 PCLLogger.Info($"GET {modelName}/services/plantdb/export response: {webResponse}");
                 // Only one redirect hop is followed. If the second response is itself a 3xx, the
                 // method returns the null or redirect file name with an empty array.
@@ -280,10 +278,9 @@ namespace ByMeConfigurator.Common.Service
                     webRequest.AllowWriteStreamBuffering = false;
                     webRequest.AllowAutoRedirect = false;
                     webResponse.Dispose();
-                    var response2 = await webRequest.GetResponseAsync();
-                    webResponse = (HttpWebResponse)response2;
+                    webResponse = (HttpWebResponse)await webRequest.GetResponseAsync();
                 }
-                else if ((int)webResponse.StatusCode != 200) {
+                else if (webResponse.StatusCode != HttpStatusCode.OK) {
                     var responseContent = string.Empty;
                     using (var responseStream = webResponse.GetResponseStream())
                     using (var reader = new StreamReader(responseStream, Encoding.UTF8))
@@ -293,7 +290,7 @@ namespace ByMeConfigurator.Common.Service
                     throw new ApiException(webResponse.StatusCode.ToString(), responseContent);
                 }
 
-                if ((int)webResponse.StatusCode == 200) {
+                if (webResponse.StatusCode == HttpStatusCode.OK) {
                     byte[] buffer = new byte[16384];
                     using (Stream stream = webResponse.GetResponseStream())
                     {
@@ -355,7 +352,7 @@ namespace ByMeConfigurator.Common.Service
                 content.Headers.Add("Content-Type", "application/gzip");
                 form.Add(content, "Backup", "Backup.tar.gz");
 
-                using (var client = GetClient(baseAddress, token, 15))
+                using (var client = GetClient(baseAddress, token, DefaultLocalRequestTimeoutInSeconds))
                 {
                     // With a 15 s timeout, a large archive on a slow link can fail with
                     // TaskCanceledException, which is not caught here.
@@ -399,7 +396,7 @@ namespace ByMeConfigurator.Common.Service
                 content.Headers.Add("Content-Type", "application/gzip");
                 form.Add(content, "Backup", "Backup.tar.gz");
 
-                using (var client = GetClient(baseAddress, token, 15))
+                using (var client = GetClient(baseAddress, token, DefaultLocalRequestTimeoutInSeconds))
                 {
                     response = await client.PostAsync(new Uri($"{baseAddress}/api/v1/{model}/services/plantdb/export"), form);
                 }
@@ -507,7 +504,7 @@ namespace ByMeConfigurator.Common.Service
         /// progress. fileSize is only used when the request has no Content-Length, for example when
         /// it is sent chunked.
         /// </summary>
-        protected HttpClient GetProgressTrackingEnabledClient(string baseUrl, string token, double fileSize, int? timeoutSeconds = 15, Action<double> trackingCallBack = null)
+        protected HttpClient GetProgressTrackingEnabledClient(string baseUrl, string token, double fileSize, int? timeoutSeconds = DefaultLocalRequestTimeoutInSeconds, Action<double> trackingCallBack = null)
         {
             var cookieContainer = new CookieContainer();
             cookieContainer.Add(new Uri(baseUrl), new Cookie("token", token));
@@ -546,7 +543,7 @@ namespace ByMeConfigurator.Common.Service
             
             var client = new HttpClient(progressHandler)
             {
-                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? 15)
+                Timeout = TimeSpan.FromSeconds(timeoutSeconds ?? DefaultLocalRequestTimeoutInSeconds)
             };
 
             client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", AuthenticationManager.User.Token);
@@ -714,8 +711,7 @@ namespace ByMeConfigurator.Common.Service
                 // WebException and ends up as ApiException("400").
                 using var response = await webRequest.GetResponseAsync();
                 var httpResponse = response as HttpWebResponse;
-                var stream2 = httpResponse.GetResponseStream();
-                using var reader = new System.IO.StreamReader(stream2);
+                using var reader = new System.IO.StreamReader(httpResponse.GetResponseStream());
                 var content = reader.ReadToEnd();
                 PCLLogger.Info($"POST {postMethod} response: {(!String.IsNullOrWhiteSpace(content) ? content : httpResponse.StatusDescription)}");
             }
@@ -1110,13 +1106,13 @@ namespace ByMeConfigurator.Common.Service
             {
                 try
                 {
-                    var stream = await client.GetStringAsync(url);
+                    var content = await client.GetStringAsync(url);
                     
                     // Only the first 30 characters are logged.
-                    PCLLogger.Info($"GET {url} response: " + stream.Substring(0, Math.Min(30, stream.Length)) + "...");
+                    PCLLogger.Info($"GET {url} response: " + content.Substring(0, Math.Min(30, content.Length)) + "...");
 
                     await FileRepository.Instance.DeleteTempFilesAsync();
-                    await FileRepository.Instance.SaveAsync(FileRepository.DefaultTempFilesFolderName, filename, stream);
+                    await FileRepository.Instance.SaveAsync(FileRepository.DefaultTempFilesFolderName, filename, content);
 
                     var filepath = await FileRepository.GetFilePath(filename,FileRepository.DefaultTempFilesFolderName);
                     return filepath;

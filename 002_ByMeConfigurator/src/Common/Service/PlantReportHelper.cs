@@ -157,19 +157,19 @@ namespace ByMeConfigurator.Common.Service
             {
                 var device = devicesOfPlant[i];
                 chart += device.DisplayName + newLine;
-                chart += "\t" + propertyString(uidTitle, device.DeviceUID, true);
+                chart += tab + propertyString(uidTitle, device.DeviceUID, true);
                 // deviceModelFriendlyNames is read by the same index as devicesOfPlant, so it must
                 // hold at least as many entries, in the same order.
-                chart += "\t" + propertyString(modelTitle, deviceModelFriendlyNames[i], true);
+                chart += tab + propertyString(modelTitle, deviceModelFriendlyNames[i], true);
                 // The null-conditional chain lets a gateway without DeviceInfo still print its
                 // line with an empty value.
-                chart += "\t" + propertyString(softwareVersionTitle, device.DeviceInfo?.SoftwareVersion, true);
-                chart += "\t" + propertyString(hardwareVersionTitle, device.DeviceInfo?.HardwareVersion, true);
+                chart += tab + propertyString(softwareVersionTitle, device.DeviceInfo?.SoftwareVersion, true);
+                chart += tab + propertyString(hardwareVersionTitle, device.DeviceInfo?.HardwareVersion, true);
                 // The firmware line is printed only for gateways of class Mts; other classes show
                 // software and hardware versions only.
                 if (device.DeviceClass == BaseByMeGateway.ModelClass.Mts)
                 {
-                    chart += "\t" + propertyString(firmwareVersionTitle, device.DeviceInfo?.AdditionalInfo?.Specific?.FirmwareVersion, true);
+                    chart += tab + propertyString(firmwareVersionTitle, device.DeviceInfo?.AdditionalInfo?.Specific?.FirmwareVersion, true);
                 }
                 chart += newLine;
             }
@@ -286,33 +286,33 @@ namespace ByMeConfigurator.Common.Service
             agInfoReport.Applications.Sort(delegate (AgApplication a, AgApplication b)
             { return a.Id.CompareTo(b.Id); });
 
-            Dictionary<string, List<AgEditor>> orderDevicesByApplicatiopnsCategory = new Dictionary<string, List<AgEditor>>();
+            Dictionary<string, List<AgEditor>> orderEditorsByApplicationsCategory = new Dictionary<string, List<AgEditor>>();
 
             List<AgEditor> editorsInAppsCategory = new List<AgEditor>();
             foreach (AgApplication app in agInfoReport.Applications)
             {
                 // Each application's category gets an entry even when it has no editors, so such a
                 // category still prints its heading followed by a blank line.
-                if (!orderDevicesByApplicatiopnsCategory.ContainsKey(app.Category))
+                if (!orderEditorsByApplicationsCategory.ContainsKey(app.Category))
                 {
-                    orderDevicesByApplicatiopnsCategory[app.Category] = new List<AgEditor>();
+                    orderEditorsByApplicationsCategory[app.Category] = new List<AgEditor>();
                 }
 
                 editorsInAppsCategory = agInfoReport.Editor.FindAll(e => e.ApplicationId == app.Id);
 
                 foreach (AgEditor editor in editorsInAppsCategory)
                 {
-                    orderDevicesByApplicatiopnsCategory[app.Category].Add(editor);
+                    orderEditorsByApplicationsCategory[app.Category].Add(editor);
                 }
             }
 
-            if (orderDevicesByApplicatiopnsCategory.Keys.Count > 0)
+            if (orderEditorsByApplicationsCategory.Keys.Count > 0)
             {
                 // Format: [applicationID.groupID] Editor name - Environment path
-                foreach (string category in orderDevicesByApplicatiopnsCategory.Keys)
+                foreach (string category in orderEditorsByApplicationsCategory.Keys)
                 {
                     result += category + newLine;
-                    foreach (var editor in orderDevicesByApplicatiopnsCategory[category])
+                    foreach (var editor in orderEditorsByApplicationsCategory[category])
                     {
                         result += "[" + editor.ApplicationId.ToString() + "." + editor.GroupId.ToString() + "] " + editor.Name + " - " + printEnvironmentsPath(agInfoReport, editor.EnvironmentId) + newLine;
                     }
