@@ -148,7 +148,7 @@ namespace ByMeConfigurator.Droid.UI
             webview.SetDownloadListener(webViewDownloadListener);
             // The webapp calls back through this name, so it must match what the webapp's
             // JavaScript expects.
-            webview.AddJavascriptInterface(new ByMeJavascriptInterface(this), "ByMe_Android");
+            webview.AddJavascriptInterface(new ByMeJavascriptInterface(this), ByMeJavascriptInterface.JsNamespace);
 
             // Stays hidden behind the idle view until the webapp reports OnWebappStarted.
             webview.Visibility = ViewStates.Gone;
@@ -186,10 +186,10 @@ namespace ByMeConfigurator.Droid.UI
         {
             // Keeps only the language part of the culture name, e.g. "it-IT" becomes "it". This
             // assumes the name has at least two characters.
-            var change = new Java.Util.Locale(System.Globalization.CultureInfo.CurrentUICulture.Name.Substring(0, 2));
+            var locale = new Java.Util.Locale(System.Globalization.CultureInfo.CurrentUICulture.Name.Substring(0, 2));
             var config = this.BaseContext.Resources.Configuration;
-            Java.Util.Locale.Default = change;
-            config.SetLocale(change);
+            Java.Util.Locale.Default = locale;
+            config.SetLocale(locale);
             BaseContext.Resources.UpdateConfiguration(config, BaseContext.Resources.DisplayMetrics);
         }
 
@@ -873,15 +873,15 @@ namespace ByMeConfigurator.Droid.UI
         /// <summary>
         /// One-shot: after the first page finishes, later WebView errors no longer disconnect.
         /// </summary>
-        void WebViewClient_LoadFinished(WebView sender, string arg)
+        void WebViewClient_LoadFinished(WebView sender, string url)
         {
             webViewClient.LoadFinished -= WebViewClient_LoadFinished;
             webViewClient.Error -= WebViewClient_Error;
         }
 
-        void WebViewClient_Error(WebView sender, string arg)
+        void WebViewClient_Error(WebView sender, string message)
         {
-            DoDisconnect(null, GetString(Resource.String.error_text_load_webapp_error) + ": " + arg);
+            DoDisconnect(null, GetString(Resource.String.error_text_load_webapp_error) + ": " + message);
         }
 
         private void OpenDrawer(bool animated = true)
