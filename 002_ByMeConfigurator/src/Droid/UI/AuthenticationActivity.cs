@@ -123,8 +123,8 @@ namespace ByMeConfigurator.Droid.UI
 
         private async void StartAuthenticator()
         {
-            var isUsePlatformAvailable = await AuthenticationManager.IsPlatformAvailable();
-            if (!isUsePlatformAvailable)
+            var isPlatformAvailable = await AuthenticationManager.IsPlatformAvailable();
+            if (!isPlatformAvailable)
             {
                 PCLLogger.Warn("Cloud platform unavailable");
                 // An unreachable platform shows the retry dialog instead of the login UI; its
@@ -199,8 +199,8 @@ namespace ByMeConfigurator.Droid.UI
             AuthenticationManager.Login(account, shouldPersist);
             VCloudDataService.Instance.Login();
 
-            var ai = (((ByMeApplication)this.Application).ViewProApplicationInfo);
-            PushTokenManager.SendPushToken(ai);
+            var applicationInfo = ((ByMeApplication)this.Application).ViewProApplicationInfo;
+            PushTokenManager.SendPushToken(applicationInfo);
 
             PCLLogger.Info($"{AuthenticationManager.User.UserInfoString}");
 
