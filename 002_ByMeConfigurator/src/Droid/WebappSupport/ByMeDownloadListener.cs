@@ -109,10 +109,10 @@ namespace ByMeConfigurator.Droid.WebappSupport
                 await FileRepository.Instance.DeleteTempFilesAsync();
 
                 // Without a connection or token an empty string is passed as the auth part.
-                var hostWithAuth = (activity as IConnectionController)?.GetConnectionOrDefault((activity as IConnectionController)?.ConnectedDeviceUID)?.CurrentToken ?? string.Empty;
+                var token = (activity as IConnectionController)?.GetConnectionOrDefault((activity as IConnectionController)?.ConnectedDeviceUID)?.CurrentToken ?? string.Empty;
                 var service = GatewayDataService.Instance(ByMeApplication.GetInstance(activity));
 
-                var downloadUrl = await service.DownloadToFile(url, hostWithAuth,
+                await service.DownloadToFile(url, token,
                     MainActivity.TempDeviceLogFilename);
 
                 Intent intentDownloaded = new Intent(Intent.ActionCreateDocument);
