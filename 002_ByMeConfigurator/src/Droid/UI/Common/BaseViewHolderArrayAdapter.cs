@@ -37,8 +37,8 @@ namespace ByMeConfigurator.Droid.UI.Common
                 viewHolder = CreateViewHolder(v);
             }
 
-            DataType d = GetItem(position);
-            PopulateViewHolder(viewHolder, d, position);
+            DataType item = GetItem(position);
+            PopulateViewHolder(viewHolder, item, position);
 
             return v;
         }

@@ -108,7 +108,7 @@ namespace ByMeConfigurator.Droid.UI.Common
             }
             else
             {
-                titleTextView.Text = title.ToString();
+                titleTextView.Text = title;
                 titleTextView.Visibility = ViewStates.Visible;
             }
         }
