@@ -71,7 +71,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters
             currentItem = item;
 
             string path = item.Filename;
-            string directory = Path.GetDirectoryName(path);
             string fileName = Path.GetFileName(path);
 
             // Files whose names do not match the pattern show "Custom" for both id and timestamp.

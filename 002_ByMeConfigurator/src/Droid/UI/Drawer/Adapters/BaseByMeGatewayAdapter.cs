@@ -80,7 +80,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters {
 
 			// The info button is hidden for gateways without a device id, since the event would
 			// carry no usable id.
-			infoImageButton.Visibility = string.IsNullOrWhiteSpace(device.DeviceUID) ? ViewStates.Gone : ViewStates.Visible; ;
+			infoImageButton.Visibility = string.IsNullOrWhiteSpace(device.DeviceUID) ? ViewStates.Gone : ViewStates.Visible;
 		}
 	}
 

@@ -133,8 +133,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters {
 
 		public override View GetView(int position, View convertView, ViewGroup parent) {
 			View row = convertView ?? LayoutInflater.FromContext(context).Inflate(Resource.Layout.plant_list_item, null);
-			// The holder is looked up from the row tag; only the shown code's CreateViewHolder is
-			// called here and it does not set the tag.
+			// The holder is looked up from the row tag; a new row gets one from CreateViewHolder,
+			// whose base constructor sets the tag.
 			PlantViewHolder viewHolder = row.Tag is PlantViewHolder ? row.Tag as PlantViewHolder : CreateViewHolder(row);
 			Plant plant = items[position];
 
@@ -189,7 +189,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters {
 			protected override FilterResults PerformFiltering(Java.Lang.ICharSequence constraint) {
 				FilterResults results = new FilterResults();
 
-				List<Plant> resutlsData = new List<Plant>();
+				List<Plant> filteredPlants = new List<Plant>();
 
 				if(_adapter.originalData == null) {
 					_adapter.originalData = _adapter.items;
@@ -204,14 +204,14 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Adapters {
 				if(_adapter.originalData != null && _adapter.originalData.Any()) {
 					// Case-insensitive substring match; an empty constraint matches every
 					// installation.
-					resutlsData.AddRange(_adapter.originalData.Where(plant => plant.PlantName.ToLower().Contains(constraint.ToString().ToLower())));
+					filteredPlants.AddRange(_adapter.originalData.Where(plant => plant.PlantName.ToLower().Contains(constraint.ToString().ToLower())));
 				}
 
 				// Values must be Java objects to cross the filter's thread boundary, so each plant
 				// is wrapped and unwrapped in PublishResults.
-				results.Values = Java.Lang.Object.FromArray(resutlsData.Select(r => r.ToJavaObject()).ToArray());
+				results.Values = Java.Lang.Object.FromArray(filteredPlants.Select(r => r.ToJavaObject()).ToArray());
 
-				results.Count = resutlsData.Count;
+				results.Count = filteredPlants.Count;
 
 				// Disposed here and again in PublishResults; both release the Java reference on
 				// the .NET wrapper.
