@@ -23,14 +23,14 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
         public static ConfirmFragment NewInstance(string title, string text)
         {
-            var confrim = new ConfirmFragment();
+            var fragment = new ConfirmFragment();
 
             var arguments = new Bundle();
             arguments.PutString(ConfirmFragment.ArgumentTitle, title);
             arguments.PutString(ConfirmFragment.ArgumentText, text);
-            confrim.Arguments = arguments;
+            fragment.Arguments = arguments;
 
-            return confrim;
+            return fragment;
         }
 
         protected override void BindSubviews(View view)

@@ -12,15 +12,15 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
         public static MessageFragment NewInstance(string title, string text, string buttonLabel = null)
         {
-            var confrim = new MessageFragment();
+            var fragment = new MessageFragment();
 
             var arguments = new Bundle();
             arguments.PutString(MessageFragment.ArgumentTitle, title);
             arguments.PutString(MessageFragment.ArgumentText, text);
             arguments.PutString(MessageFragment.ArgumentButtonLabel, buttonLabel);
-            confrim.Arguments = arguments;
+            fragment.Arguments = arguments;
 
-            return confrim;
+            return fragment;
         }
 
         protected override int GetLayoutResourceId()
