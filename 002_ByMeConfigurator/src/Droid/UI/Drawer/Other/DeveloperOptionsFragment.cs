@@ -41,9 +41,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
         public static DeveloperOptionsFragment NewInstance()
         {
-            var help = new DeveloperOptionsFragment { };
+            var fragment = new DeveloperOptionsFragment { };
 
-            return help;
+            return fragment;
         }
 
         public override void OnCreate(Bundle savedInstanceState)
@@ -81,15 +81,15 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             // Any level other than Debug leaves the box unchecked.
             debugLogLevelCB.Checked = PCLLogger.MinLogLevel == PCLLogger.LogLevel.Debug;
 
-            List<string> ret = await PCLLogger.GetLogFileNames();
+            List<string> logFileNames = await PCLLogger.GetLogFileNames();
 
             // Sorts names in descending ordinal-insensitive culture order, so names that embed a
             // date sort newest first.
-            ret.Sort((a, b) => -1 * string.Compare(a, b));
+            logFileNames.Sort((a, b) => -1 * string.Compare(a, b));
 
             var fileItems = new List<FileItem>();
 
-            foreach (var logFile in ret)
+            foreach (var logFile in logFileNames)
             {
                 fileItems.Add(new FileItem(logFile));
             }
@@ -106,9 +106,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             return adapter;
         }
 
-        private async void Adapter_DeleteButtonClick(object sender, string e)
+        private async void Adapter_DeleteButtonClick(object sender, string logFileName)
         {
-            await PCLLogger.RemoveLogFile(e);
+            await PCLLogger.RemoveLogFile(logFileName);
 
             ReloadData();
         }
@@ -134,13 +134,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             PCLLogger.MinLogLevel = debugLogLevelCB.Checked ? PCLLogger.LogLevel.Debug : PCLLogger.LogLevel.Info;
         }
 
-        private void Adapter_ExportButtonClick(object sender, string e)
+        private void Adapter_ExportButtonClick(object sender, string logFileName)
         {
             try
             {
                 // Kept in a field because the export continues in later callbacks (permission
                 // result, document chooser result) that only receive codes, not the file name.
-                selectedLogFilename = e;
+                selectedLogFilename = logFileName;
 
                 // Request write persmission, up to Android 12: later ones never grant it, and the picker needs none
                 Permission result = ContextCompat.CheckSelfPermission(Activity, Manifest.Permission.WriteExternalStorage);
@@ -156,7 +156,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             }
             catch (Exception ex)
             {
-                Error(string.Format("Error trying to export log file {0}, exception:", e), false);
+                Error(string.Format("Error trying to export log file {0}, exception:", logFileName), false);
                 Error(ex, false);
             }
         }
