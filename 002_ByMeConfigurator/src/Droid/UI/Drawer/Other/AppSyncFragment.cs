@@ -43,7 +43,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
         protected override async void BindSubviews(View view)
         {
-            var infoButton = ((Activity)Activity).FindViewById<ImageButton>(Resource.Id.drawer_info_bt);
+            var infoButton = Activity.FindViewById<ImageButton>(Resource.Id.drawer_info_bt);
             infoButton.Visibility = ViewStates.Gone;
 
             this.actionOverlay = view.FindViewById<LinearLayout>(Resource.Id.action_overlay);
@@ -145,9 +145,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
             {
                 var byMeHelper = new ByMeHelper((ByMeApplication)Activity.Application);
 
-                var updateRepositorySuccess = await byMeHelper.UpdateRepositories(true);
-
-                return updateRepositorySuccess;
+                return await byMeHelper.UpdateRepositories(true);
             }
             catch (DataServiceException e)
             {
