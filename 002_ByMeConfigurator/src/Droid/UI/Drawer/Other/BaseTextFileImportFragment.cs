@@ -142,7 +142,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
                     // Exceptions thrown by the subclass after reading land in the same catch and
                     // are reported as an unopenable file.
-                    await OperationCompleted(contentString.ToString());
+                    await OperationCompleted(contentString);
                 }
                 catch (Exception ex)
                 {
