@@ -53,8 +53,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Other
 
             // Indices 1 and 0 must match the attribute order in the LabelAndPencilEdittext
             // styleable.
-            var isRequired = arr.GetBoolean(1, false);
-            var labelResource = arr.GetResourceId(0, -1);
+            var isRequired = arr.GetBoolean(Resource.Styleable.LabelAndPencilEdittext_required, false);
+            var labelResource = arr.GetResourceId(Resource.Styleable.LabelAndPencilEdittext_label, -1);
 
             this.SetRequired(isRequired);
 
