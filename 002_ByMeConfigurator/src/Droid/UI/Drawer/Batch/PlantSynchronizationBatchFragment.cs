@@ -172,8 +172,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                 if (!string.IsNullOrWhiteSpace(masterDeviceUID))
                 {
                     Intent datetimeIntent = new Intent(Context, typeof(EditPlantDateTimeActivity));
-                    datetimeIntent.PutExtra("ByMeConfigurator.Droid.UI.EditPlantDateTimeActivity.Extra.MasterDeviceUID", masterDeviceUID);
-                    datetimeIntent.PutExtra("ByMeConfigurator.Droid.UI.EditPlantDateTimeActivity.Extra.PlantUID", PlantUID);
+                    datetimeIntent.PutExtra(EditPlantDateTimeActivity.ExtraMasterDeviceUID, masterDeviceUID);
+                    datetimeIntent.PutExtra(EditPlantDateTimeActivity.ExtraPlantUID, PlantUID);
                     this.StartActivity(datetimeIntent);
                     this.Activity.Finish();
                 }
