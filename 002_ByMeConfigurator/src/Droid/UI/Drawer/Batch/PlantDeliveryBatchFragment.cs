@@ -36,15 +36,15 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             var localDevices = IpConnectorManager.Instance.GetDiscoveredDevicesForPlant(PlantUID)
                 .Where(d => string.IsNullOrWhiteSpace(d.AdminUID)).ToList();
 
-            List<BatchItem<ByMeGateway>> BatchItems = new List<BatchItem<ByMeGateway>>();
+            List<BatchItem<ByMeGateway>> batchItems = new List<BatchItem<ByMeGateway>>();
             foreach (var gateway in gatewaysOfPlant)
             {
                 if (localDevices.Any(localDevice => localDevice.DeviceUID == gateway.DeviceUID))
                 {
-                    BatchItems.Add(new BatchItem<ByMeGateway>(gateway));
+                    batchItems.Add(new BatchItem<ByMeGateway>(gateway));
                 }
             }
-            return BatchItems;
+            return batchItems;
         }
 
         /// <summary>
