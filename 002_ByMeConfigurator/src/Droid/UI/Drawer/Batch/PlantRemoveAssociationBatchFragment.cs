@@ -61,9 +61,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                     // whatever those calls return.
                     dialog.SetNegativeButton(GetString(Resource.String.action_abort), async (s, evt) =>
                     {
-                        foreach (BatchItem<ByMeGateway> b in FailedOperations)
+                        foreach (BatchItem<ByMeGateway> failedOperation in FailedOperations)
                         {
-                            await ByMeHelper.RemoveAssociation(b.Item, true);
+                            await ByMeHelper.RemoveAssociation(failedOperation.Item, true);
                         }
                         dialog.Hide();
                         Activity.SetResult(Result.Ok);
