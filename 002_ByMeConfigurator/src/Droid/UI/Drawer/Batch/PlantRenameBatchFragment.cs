@@ -78,8 +78,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             // and the same value goes to every gateway.
             if (plantName == null)
             {
-                Plant p = ((ByMeApplication)Context.ApplicationContext).PlantRepository.GetPlant(AuthenticationManager.User, PlantUID);
-                plantName = p.PlantName;
+                Plant plant = ((ByMeApplication)Context.ApplicationContext).PlantRepository.GetPlant(AuthenticationManager.User, PlantUID);
+                plantName = plant.PlantName;
             }
 
             return base.PrepareBatchItems(gatewaysOfPlant);
@@ -114,7 +114,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
             }
             // Blocks on the update task; the result is not checked, so a failed save does not fail
             // the step.
-            bool ret = ByMeHelper.UpdateGatewayConfiguration(gateway).Result;
+            ByMeHelper.UpdateGatewayConfiguration(gateway).Wait();
             return base.OnGetStatusReceived(connection, response);
         }
     }
