@@ -515,7 +515,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
 
                 // Error code 2 is reported as NotAllowed rather than Failure; both count in
                 // FailedOperations, but only Failure triggers association removal on close.
-                if (eventArgs.ErrorCode == 2)
+                if (eventArgs.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                 {
                     await OnBatchOperationFailed(BatchStatus.NotAllowed);
                 }

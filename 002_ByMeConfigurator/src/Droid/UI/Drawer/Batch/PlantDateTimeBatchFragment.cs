@@ -216,7 +216,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Batch
                     // text in place of the base handling; the restart's reply then fails the step,
                     // or the base handling does when no restart was sent (Bluetooth, or a restart
                     // that could not be sent).
-                    if (eventArgs.Response?.MessageId == updateDateTimeSettingsMessageId && eventArgs.ErrorCode == 11)
+                    if (eventArgs.Response?.MessageId == updateDateTimeSettingsMessageId && eventArgs.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorElementValue)
                     {
                         SetText(GetString(Resource.String.message_datetime_failed));
                         if (restartNTPServerMessageId == null)
