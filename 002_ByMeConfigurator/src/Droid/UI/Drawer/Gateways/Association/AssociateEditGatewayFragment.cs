@@ -46,10 +46,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways.Association {
 		protected override BaseByMeGateway RetrieveGateway(string deviceUID){
 			// Only locally discovered devices can be associated; a gateway that is not discovered
 			// yields null.
-			LocalIpConnectorDevice iFive = IpConnectorManager.Instance.GetDiscoveredDevice(deviceUID);
+			LocalIpConnectorDevice discoveredDevice = IpConnectorManager.Instance.GetDiscoveredDevice(deviceUID);
 
-			if(iFive != null) {
-				return new UnassociatedByMeGateway(iFive);
+			if(discoveredDevice != null) {
+				return new UnassociatedByMeGateway(discoveredDevice);
 			} else {
 				return null;
 			}
