@@ -191,13 +191,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				updateRepositoryBroadcastReceiver = new UpdateRepositoryBroadcastReceiver(this);
 			}
 
-			var intentFilter = new IntentFilter("BroadcastEventManager.Action.REPOSITORY_UPDATED_GATEWAY");
-			var intentFilter2 = new IntentFilter("BroadcastEventManager.Action.CONNECTION_UPDATED");
+			var gatewayUpdatedFilter = new IntentFilter("BroadcastEventManager.Action.REPOSITORY_UPDATED_GATEWAY");
+			var connectionUpdatedFilter = new IntentFilter("BroadcastEventManager.Action.CONNECTION_UPDATED");
 			var manager = LocalBroadcastManager.GetInstance(Context);
-			manager.RegisterReceiver(updateRepositoryBroadcastReceiver, intentFilter);
+			manager.RegisterReceiver(updateRepositoryBroadcastReceiver, gatewayUpdatedFilter);
 			// One receiver serves both actions, so any gateway repository update or connection
 			// change reloads the whole list.
-			manager.RegisterReceiver(updateRepositoryBroadcastReceiver, intentFilter2);
+			manager.RegisterReceiver(updateRepositoryBroadcastReceiver, connectionUpdatedFilter);
 
 			// Reloading here catches changes made while stopped, since no broadcasts arrive during
 			// that time.
