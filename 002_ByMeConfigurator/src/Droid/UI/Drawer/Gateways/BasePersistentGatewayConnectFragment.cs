@@ -462,9 +462,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
         {
             // A false result means the request could not be sent, so the task fails here without
             // waiting for an event.
-            var succes = ByMeHelper.GetGatewayConfiguration(connection);
+            var success = ByMeHelper.GetGatewayConfiguration(connection);
 
-            if (!succes)
+            if (!success)
             {
                 UnsubscribeFromConnectionEvents();
 
