@@ -360,7 +360,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
                     if (gateway != null)
                     {
-                        bool updated = await ByMeHelper.UpdateGatewayConfiguration(gateway);
+                        await ByMeHelper.UpdateGatewayConfiguration(gateway);
                     }
                     else
                     {
