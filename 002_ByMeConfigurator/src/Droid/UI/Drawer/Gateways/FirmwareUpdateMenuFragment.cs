@@ -220,7 +220,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             // Activity result 0 is Canceled. A cancelled chooser is ignored, and the previous
             // selection is kept.
-            if (resultCode != 0)
+            if (resultCode != (int)Result.Canceled)
             {
                 if (requestCode == Request_Code_Firmware_Chooser)
                 {

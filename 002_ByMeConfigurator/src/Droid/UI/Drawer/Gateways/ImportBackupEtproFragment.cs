@@ -139,7 +139,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             base.OnActivityResult(requestCode, resultCode, data);
             fileChooserJustVisible = false;
 
-            if (resultCode == 0)
+            if (resultCode == (int)Result.Canceled)
             {
                 // Activiy was cancelled without any valid result to deliver
                 return;

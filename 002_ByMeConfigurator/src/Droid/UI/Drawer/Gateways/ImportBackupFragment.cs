@@ -252,7 +252,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             // Zero is Result.Canceled. Only the stored-backup confirm re-enables list imports
             // here; the chooser flag has already been cleared above.
-            if (resultCode == 0)
+            if (resultCode == (int)Result.Canceled)
             {
                 // Activiy was cancelled without any valid result to deliver
                 if (requestCode == Request_Code_Confirm_Apply_Backup)
