@@ -119,7 +119,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             for (int i = start; i < end; i++)
             {
                 var type = Character.GetType(source.CharAt(i));
-                if (type == 19 || type == 28) return new Java.Lang.String("");
+                if (type == Character.Surrogate || type == Character.OtherSymbol) return new Java.Lang.String("");
             }
 
             return null;
