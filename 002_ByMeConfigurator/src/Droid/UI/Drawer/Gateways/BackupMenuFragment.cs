@@ -15,6 +15,7 @@ using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
+using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
 using AByMeGateway = ByMeConfigurator.Common.Model.ByMeGateway;
 
@@ -150,7 +151,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					else
 					{
 						backupButton.Enabled = false;
-						if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == 2)
+						if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
 						{
 							errorMessageTV.Text = Activity.GetString(Resource.String.gateway_connection_error_user_not_registered);
 						}

@@ -397,7 +397,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             {
                 // Error code 2 maps to the not-authorized message, which
                 // CloseMessageViewButton_Click later turns into PermissionDeniedExtra.
-                if(eventArgs.ErrorCode == 2)
+                if(eventArgs.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                 {
                     _= Disconnect(GetString(Resource.String.exception_message_cloud_user_not_authorized));
                     return;

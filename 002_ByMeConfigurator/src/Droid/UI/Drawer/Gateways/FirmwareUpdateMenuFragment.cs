@@ -15,6 +15,7 @@ using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
+using LibIpConnector.Messages.Responses;
 using Java.IO;
 using Xamarin.Essentials;
 using System.Text;
@@ -195,7 +196,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                    {
                        // Error code 2 is reported as the device being unavailable. Every other
                        // failure, or a null error, counts as a communication error.
-                       if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == 2)
+                       if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                        {
                            errorMessageTV.Text = Context.GetString(Resource.String.Generic_Device_Unavailable);
                        }

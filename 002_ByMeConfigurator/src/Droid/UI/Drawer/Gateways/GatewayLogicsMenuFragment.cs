@@ -5,6 +5,7 @@ using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
+using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
 using System;
 using System.Text;
@@ -170,7 +171,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                     buttonImportDataFromRepository.Enabled = false;
                     // Error code 2 gets its own message; every other failure, including a null
                     // error, shows the generic one.
-                    if (t.Result.Item2 != null && t.Result.Item2.ErrorCode == 2)
+                    if (t.Result.Item2 != null && t.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                     {
                         errorTextView.Text = Activity.GetString(Resource.String.connection_failed_tls1_3);
                     }

@@ -8,6 +8,7 @@ using Android.Widget;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
+using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
 using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
@@ -157,7 +158,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                     this.isConnected = true;
                 } else
                 {
-                    if(r.Result.Item2 != null && r.Result.Item2.ErrorCode == 2)
+                    if(r.Result.Item2 != null && r.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                     {
                         this.errorTextView.Text = this.Context.GetString(Resource.String.fragment_logical_programs_check_overlay_error_conflicts);
                     } else
