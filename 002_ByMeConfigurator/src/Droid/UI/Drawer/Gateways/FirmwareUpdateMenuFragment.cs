@@ -424,20 +424,19 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             }
             catch (Exception ex)
             {
-                var fragment = this;
                 string message = LogException("Error updating firmware", ex);
 
                 // The error handling is posted to a view, so the UI is updated on the UI thread.
                 // The null check skips it when the view is gone.
                 this.textViewInstructions?.Post(() =>
                 {
-                    fragment.ShowMessageActivity(fragment.GetString(Resource.String.firmware_failtitle_1).ToUpperInvariant(), message);
+                    ShowMessageActivity(GetString(Resource.String.firmware_failtitle_1).ToUpperInvariant(), message);
 
-                    fragment.textViewInstructions.Text = fragment.questionText;
-                    fragment.confirmButton.Enabled = true;
-                    fragment.cancelButton.Enabled = true;
-                    fragment.browseButton.Enabled = true;
-                    fragment.progressView.Visibility = ViewStates.Gone;
+                    textViewInstructions.Text = questionText;
+                    confirmButton.Enabled = true;
+                    cancelButton.Enabled = true;
+                    browseButton.Enabled = true;
+                    progressView.Visibility = ViewStates.Gone;
                 });
             }
             finally
