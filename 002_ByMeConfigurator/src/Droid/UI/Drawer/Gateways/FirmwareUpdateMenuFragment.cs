@@ -272,8 +272,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
         protected override BaseByMeGateway RetrieveDevice(string deviceUID)
         {
-            IRepositorySource context = (ByMeApplication)Context.ApplicationContext;
-            return context.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
+            IRepositorySource source = (ByMeApplication)Context.ApplicationContext;
+            return source.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
         }
 
         protected override void AttachEventHandlers()

@@ -58,8 +58,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
         protected override BaseByMeGateway RetrieveDevice(string deviceUID)
         {
-            var ownerActivity = (IRepositorySource)(ByMeApplication)Context.ApplicationContext;
-            return ownerActivity.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
+            IRepositorySource source = (ByMeApplication)Context.ApplicationContext;
+            return source.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
         }
 
         protected override void AttachEventHandlers()
