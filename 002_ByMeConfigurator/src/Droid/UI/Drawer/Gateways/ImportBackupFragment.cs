@@ -233,10 +233,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             {
                 StartActivityForResult(Intent.CreateChooser(intent, Activity.GetString(Resource.String.select_gz_file)), Request_Code_Input_File_Chooser);
             }
-            catch (System.Exception e2)
+            catch (System.Exception ex)
             {
                 PCLLogger.Error("Error trying to open intent, exception:");
-                PCLLogger.Error(e2);
+                PCLLogger.Error(ex);
                 fileChooserJustVisible = false;
             }
         }
