@@ -124,20 +124,20 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                     // t.Result is read inside the try, so a failed list request surfaces here as
                     // an exception and is reported like any other error.
                     try {
-                        var aps = await GatewayDataService.Instance((ByMeApplication.GetInstance(this.Activity))).GetApplications(rootApiAddress, token, pLang);
+                        var applications = await GatewayDataService.Instance((ByMeApplication.GetInstance(this.Activity))).GetApplications(rootApiAddress, token, pLang);
                         // Inner join on Id: only programs present in both lists appear, with Name
                         // from the application and Source and IsEnabled from the logical-program
                         // entry; disabled ones are kept.
-                        this.conflicts = aps.Join(t.Result,
+                        this.conflicts = applications.Join(t.Result,
                             o => o.Id,
                             i => i.Id,
-                            (i, o) => {
+                            (application, program) => {
                                 return new Conflict()
                                 {
-                                    Id = i.Id,
-                                    Name = i.Name,
-                                    Source = o.Source,
-                                    IsEnabled = o.IsEnabled
+                                    Id = application.Id,
+                                    Name = application.Name,
+                                    Source = program.Source,
+                                    IsEnabled = program.IsEnabled
                                 };
                             }).Where((i) => !i.IsEnabled).ToList();
                         // Build list of corresponding object
