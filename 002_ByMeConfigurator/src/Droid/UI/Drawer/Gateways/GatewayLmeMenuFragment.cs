@@ -91,16 +91,16 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             PCLLogger.Info("Downloading Logics 01468");
             try
             {
-                var conflicts = new StringBuilder();
+                var report = new StringBuilder();
                 // The report opens with an upper-cased heading, then one " * ulid: STATUS" line
                 // per program.
-                conflicts.AppendLine(this.GetString(Resource.String.fragment_lme_download_programs).ToUpperInvariant());
+                report.AppendLine(this.GetString(Resource.String.fragment_lme_download_programs).ToUpperInvariant());
                 // The picker returns a document tree; each program becomes a new document in the
                 // tree's root folder.
                 var folderUri = DocumentsContract.BuildDocumentUriUsingTree(inputFileUri, DocumentsContract.GetTreeDocumentId(inputFileUri));
                 foreach (var ulid in ulids)
                 {
-                    conflicts.Append($" * {ulid}: ");
+                    report.Append($" * {ulid}: ");
                     try
                     {
                         var program = await VCloudDataService.Instance.GetLogicUnitProgram(device.PlantUID, device.DeviceInfo.AdditionalInfo.Specific.DeviceIndex, ulid);
@@ -110,18 +110,18 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                         {
                             await FileRepository.Instance.SaveAsync(stream, program);
                         }
-                        conflicts.AppendLine(this.GetString(Resource.String.downloaded).ToUpperInvariant());
+                        report.AppendLine(this.GetString(Resource.String.downloaded).ToUpperInvariant());
                     }
                     catch (Exception e)
                     {
                         this.LogException("LME Download 1468 Exception", e);
-                        conflicts.AppendLine(this.GetString(Resource.String.not_downloaded).ToUpperInvariant());
+                        report.AppendLine(this.GetString(Resource.String.not_downloaded).ToUpperInvariant());
                     }
                 }
 
                 // The report is shown even when every program failed; only an exception outside
                 // the loop takes the error path.
-                ShowMessageFragment(GetString(Resource.String.fragment_lme_title), conflicts.ToString());
+                ShowMessageFragment(GetString(Resource.String.fragment_lme_title), report.ToString());
             }
             catch (Exception exc)
             {
