@@ -218,8 +218,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 		async Task UpdateLocalBackupUIStatus()
 		{
 			var path = GatewayBackup.GetPath(Device);
-			IEnumerable<string> filenames = await FileRepository.Instance.GetFilenamesAsync(path);
-			var localBackupFilenames = filenames;
+			IEnumerable<string> localBackupFilenames = await FileRepository.Instance.GetFilenamesAsync(path);
 			var localBackupAvailable = localBackupFilenames != null && localBackupFilenames.Any();
 
 			deleteBackupButton.Post(() =>
@@ -670,8 +669,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				var gateway = RetrieveDevice(Device.DeviceUID);
 
 				var filenames = await FileRepository.Instance.GetFilenamesAsync(GatewayBackup.GetPath(gateway));
-				IEnumerable<string> filenames1 = filenames;
-				string filename = filenames1.FirstOrDefault();
+				string filename = filenames.FirstOrDefault();
 
 				if (filename != null)
 				{
