@@ -17,7 +17,6 @@ using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
 using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
-using AByMeGateway = ByMeConfigurator.Common.Model.ByMeGateway;
 
 using Button = Android.Widget.Button;
 
@@ -244,7 +243,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					// Gateways with no DeviceIndex fall back to the older layout. Every file under
 					// PlantUID/DeviceModelName is scanned, and after the sort the first one is
 					// shown.
-					if (string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+					if (string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 					{
 						List<string> deviceFilenames = await ByMeConfigurator.Common.FileRepository.GetFilenamesRecursively(Path.Combine(Device.PlantUID, Device.DeviceModelName));
 
@@ -328,9 +327,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 						// When the gateway has a DeviceIndex, only a backup with that index
 						// counts, compared case-insensitively. If none matches, the cloud backup
 						// is reported as unavailable even when other backups exist.
-						if (!string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+						if (!string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 						{
-							var deviceIndex = ((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex.ToLowerInvariant();
+							var deviceIndex = ((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex.ToLowerInvariant();
 							backup = backups.Find(b => b.DeviceIndex.ToLowerInvariant() == deviceIndex);
 						}
 						else
@@ -383,7 +382,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 		{
 			// Without a DeviceIndex a backup cannot be taken, so the user only gets an
 			// explanation.
-			if (string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+			if (string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 			{
 				ByMeAlertDialog dialog = new ByMeAlertDialog(Activity, false);
 				dialog.SetMessage(GetString(Resource.String.gateway_backup_not_available));
@@ -674,7 +673,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				if (filename != null)
 				{
 					var backup = await FileRepository.Instance.GetAsync(GatewayBackup.GetPath(gateway), filename);
-					await VCloudDataService.Instance.PutBackup(gateway.PlantUID, gateway.DeviceModelName, ((AByMeGateway)gateway).DeviceInfo.AdditionalInfo.Specific.DeviceIndex, filename, backup);
+					await VCloudDataService.Instance.PutBackup(gateway.PlantUID, gateway.DeviceModelName, ((ByMeGateway)gateway).DeviceInfo.AdditionalInfo.Specific.DeviceIndex, filename, backup);
 
 					await UpdateCloudBackupUIStatus();
 					ShowMessageActivity(GetString(Resource.String.information_alert_title), Activity.GetString(Resource.String.save_successful));
@@ -704,7 +703,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 			}
 			// Device is cast to the ByMe gateway type, so a different device type would throw
 			// here.
-			var f = BackupDebugFragment.NewInstance(Arguments.GetString(ArgumentDeviceUID), ((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex);
+			var f = BackupDebugFragment.NewInstance(Arguments.GetString(ArgumentDeviceUID), ((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex);
 			PushFragment(f);
 			numberOfTapsLeftToShowDebugMenu = 8;
 		}
