@@ -725,9 +725,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 			if (filesAndFoldersName.Count > 0)
 			{
 				PCLLogger.Debug($"Backup files and folders for device {Device.DeviceUID.ToUpperInvariant()}:", doLogInFileOnly: false);
-				foreach (var filesAndFoldersNames in filesAndFoldersName)
+				foreach (var fileOrFolderName in filesAndFoldersName)
 				{
-					PCLLogger.Debug(filesAndFoldersNames, doLogInFileOnly: false);
+					PCLLogger.Debug(fileOrFolderName, doLogInFileOnly: false);
 				}
 			}
 			numberOfTapsLeftToShowDebugMenu = 8;
