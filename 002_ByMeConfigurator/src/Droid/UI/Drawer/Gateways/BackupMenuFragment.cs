@@ -15,8 +15,8 @@ using ByMeConfigurator.Common;
 using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using ByMeConfigurator.Droid.UI.Common;
+using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
-using AByMeGateway = ByMeConfigurator.Common.Model.ByMeGateway;
 
 using Button = Android.Widget.Button;
 
@@ -150,7 +150,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					else
 					{
 						backupButton.Enabled = false;
-						if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == 2)
+						if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
 						{
 							errorMessageTV.Text = Activity.GetString(Resource.String.gateway_connection_error_user_not_registered);
 						}
@@ -217,8 +217,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 		async Task UpdateLocalBackupUIStatus()
 		{
 			var path = GatewayBackup.GetPath(Device);
-			IEnumerable<string> filenames = await FileRepository.Instance.GetFilenamesAsync(path);
-			var localBackupFilenames = filenames;
+			IEnumerable<string> localBackupFilenames = await FileRepository.Instance.GetFilenamesAsync(path);
 			var localBackupAvailable = localBackupFilenames != null && localBackupFilenames.Any();
 
 			deleteBackupButton.Post(() =>
@@ -244,7 +243,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 					// Gateways with no DeviceIndex fall back to the older layout. Every file under
 					// PlantUID/DeviceModelName is scanned, and after the sort the first one is
 					// shown.
-					if (string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+					if (string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 					{
 						List<string> deviceFilenames = await ByMeConfigurator.Common.FileRepository.GetFilenamesRecursively(Path.Combine(Device.PlantUID, Device.DeviceModelName));
 
@@ -328,9 +327,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 						// When the gateway has a DeviceIndex, only a backup with that index
 						// counts, compared case-insensitively. If none matches, the cloud backup
 						// is reported as unavailable even when other backups exist.
-						if (!string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+						if (!string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 						{
-							var deviceIndex = ((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex.ToLowerInvariant();
+							var deviceIndex = ((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex.ToLowerInvariant();
 							backup = backups.Find(b => b.DeviceIndex.ToLowerInvariant() == deviceIndex);
 						}
 						else
@@ -383,7 +382,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 		{
 			// Without a DeviceIndex a backup cannot be taken, so the user only gets an
 			// explanation.
-			if (string.IsNullOrWhiteSpace(((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
+			if (string.IsNullOrWhiteSpace(((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex))
 			{
 				ByMeAlertDialog dialog = new ByMeAlertDialog(Activity, false);
 				dialog.SetMessage(GetString(Resource.String.gateway_backup_not_available));
@@ -669,13 +668,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				var gateway = RetrieveDevice(Device.DeviceUID);
 
 				var filenames = await FileRepository.Instance.GetFilenamesAsync(GatewayBackup.GetPath(gateway));
-				IEnumerable<string> filenames1 = filenames;
-				string filename = filenames1.FirstOrDefault();
+				string filename = filenames.FirstOrDefault();
 
 				if (filename != null)
 				{
 					var backup = await FileRepository.Instance.GetAsync(GatewayBackup.GetPath(gateway), filename);
-					await VCloudDataService.Instance.PutBackup(gateway.PlantUID, gateway.DeviceModelName, ((AByMeGateway)gateway).DeviceInfo.AdditionalInfo.Specific.DeviceIndex, filename, backup);
+					await VCloudDataService.Instance.PutBackup(gateway.PlantUID, gateway.DeviceModelName, ((ByMeGateway)gateway).DeviceInfo.AdditionalInfo.Specific.DeviceIndex, filename, backup);
 
 					await UpdateCloudBackupUIStatus();
 					ShowMessageActivity(GetString(Resource.String.information_alert_title), Activity.GetString(Resource.String.save_successful));
@@ -705,7 +703,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 			}
 			// Device is cast to the ByMe gateway type, so a different device type would throw
 			// here.
-			var f = BackupDebugFragment.NewInstance(Arguments.GetString(ArgumentDeviceUID), ((AByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex);
+			var f = BackupDebugFragment.NewInstance(Arguments.GetString(ArgumentDeviceUID), ((ByMeGateway)Device).DeviceInfo.AdditionalInfo.Specific.DeviceIndex);
 			PushFragment(f);
 			numberOfTapsLeftToShowDebugMenu = 8;
 		}
@@ -727,9 +725,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 			if (filesAndFoldersName.Count > 0)
 			{
 				PCLLogger.Debug($"Backup files and folders for device {Device.DeviceUID.ToUpperInvariant()}:", doLogInFileOnly: false);
-				foreach (var filesAndFoldersNames in filesAndFoldersName)
+				foreach (var fileOrFolderName in filesAndFoldersName)
 				{
-					PCLLogger.Debug(filesAndFoldersNames, doLogInFileOnly: false);
+					PCLLogger.Debug(fileOrFolderName, doLogInFileOnly: false);
 				}
 			}
 			numberOfTapsLeftToShowDebugMenu = 8;

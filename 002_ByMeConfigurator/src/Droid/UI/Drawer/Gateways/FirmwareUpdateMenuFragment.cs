@@ -15,6 +15,7 @@ using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
+using LibIpConnector.Messages.Responses;
 using Java.IO;
 using Xamarin.Essentials;
 using System.Text;
@@ -195,7 +196,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                    {
                        // Error code 2 is reported as the device being unavailable. Every other
                        // failure, or a null error, counts as a communication error.
-                       if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == 2)
+                       if (r.Result.Item2 != null && r.Result.Item2.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied)
                        {
                            errorMessageTV.Text = Context.GetString(Resource.String.Generic_Device_Unavailable);
                        }
@@ -220,7 +221,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             // Activity result 0 is Canceled. A cancelled chooser is ignored, and the previous
             // selection is kept.
-            if (resultCode != 0)
+            if (resultCode != (int)Result.Canceled)
             {
                 if (requestCode == Request_Code_Firmware_Chooser)
                 {
@@ -271,8 +272,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
         protected override BaseByMeGateway RetrieveDevice(string deviceUID)
         {
-            IRepositorySource context = (ByMeApplication)Context.ApplicationContext;
-            return context.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
+            IRepositorySource source = (ByMeApplication)Context.ApplicationContext;
+            return source.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
         }
 
         protected override void AttachEventHandlers()
@@ -423,20 +424,19 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             }
             catch (Exception ex)
             {
-                var fragment = this;
                 string message = LogException("Error updating firmware", ex);
 
                 // The error handling is posted to a view, so the UI is updated on the UI thread.
                 // The null check skips it when the view is gone.
                 this.textViewInstructions?.Post(() =>
                 {
-                    fragment.ShowMessageActivity(fragment.GetString(Resource.String.firmware_failtitle_1).ToUpperInvariant(), message);
+                    ShowMessageActivity(GetString(Resource.String.firmware_failtitle_1).ToUpperInvariant(), message);
 
-                    fragment.textViewInstructions.Text = fragment.questionText;
-                    fragment.confirmButton.Enabled = true;
-                    fragment.cancelButton.Enabled = true;
-                    fragment.browseButton.Enabled = true;
-                    fragment.progressView.Visibility = ViewStates.Gone;
+                    textViewInstructions.Text = questionText;
+                    confirmButton.Enabled = true;
+                    cancelButton.Enabled = true;
+                    browseButton.Enabled = true;
+                    progressView.Visibility = ViewStates.Gone;
                 });
             }
             finally

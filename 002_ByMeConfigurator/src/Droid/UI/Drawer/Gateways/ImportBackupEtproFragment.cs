@@ -58,8 +58,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
         protected override BaseByMeGateway RetrieveDevice(string deviceUID)
         {
-            var ownerActivity = (IRepositorySource)(ByMeApplication)Context.ApplicationContext;
-            return ownerActivity.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
+            IRepositorySource source = (ByMeApplication)Context.ApplicationContext;
+            return source.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
         }
 
         protected override void AttachEventHandlers()
@@ -122,10 +122,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
                 this.StartActivityForResult(Intent.CreateChooser(intent, Activity.GetString(Resource.String.select_backup_file_from_etpro)),
                     Request_Code_Input_File_Chooser);
             }
-            catch (System.Exception e2)
+            catch (System.Exception ex)
             {
                 PCLLogger.Error("Error trying to open intent, exception:");
-                PCLLogger.Error(e2);
+                PCLLogger.Error(ex);
                 fileChooserJustVisible = false;
             }
         }
@@ -139,7 +139,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             base.OnActivityResult(requestCode, resultCode, data);
             fileChooserJustVisible = false;
 
-            if (resultCode == 0)
+            if (resultCode == (int)Result.Canceled)
             {
                 // Activiy was cancelled without any valid result to deliver
                 return;

@@ -108,8 +108,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
         protected override BaseByMeGateway RetrieveDevice(string deviceUID)
         {
-            var ownerActivity = (IRepositorySource)(ByMeApplication)Context.ApplicationContext;
-            return ownerActivity.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
+            IRepositorySource source = (ByMeApplication)Context.ApplicationContext;
+            return source.GatewayRepository.GetGateway(AuthenticationManager.User, deviceUID);
         }
 
         protected override void AttachEventHandlers()
@@ -233,10 +233,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
             {
                 StartActivityForResult(Intent.CreateChooser(intent, Activity.GetString(Resource.String.select_gz_file)), Request_Code_Input_File_Chooser);
             }
-            catch (System.Exception e2)
+            catch (System.Exception ex)
             {
                 PCLLogger.Error("Error trying to open intent, exception:");
-                PCLLogger.Error(e2);
+                PCLLogger.Error(ex);
                 fileChooserJustVisible = false;
             }
         }
@@ -252,7 +252,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 
             // Zero is Result.Canceled. Only the stored-backup confirm re-enables list imports
             // here; the chooser flag has already been cleared above.
-            if (resultCode == 0)
+            if (resultCode == (int)Result.Canceled)
             {
                 // Activiy was cancelled without any valid result to deliver
                 if (requestCode == Request_Code_Confirm_Apply_Backup)
