@@ -113,11 +113,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                             // it up would hide these two specific messages.
                             if (e is ApiException && ((ApiException)e).StatusCode == HttpStatusCode.NotFound.ToString())
                             {
-                                message = GetString(2131624257).ToUpperInvariant();
+                                message = GetString(Resource.String.plant_report_error_not_found).ToUpperInvariant();
                             }
                             else if (e is ApiException && ((ApiException)e).StatusCode == HttpStatusCode.Forbidden.ToString())
                             {
-                                message = GetString(2131623940).ToUpperInvariant();
+                                message = GetString(Resource.String.plant_report_error_forbidden).ToUpperInvariant();
                             }
                             else if (e is TimeoutException || e is ApiException || e is TaskCanceledException)
                             {
@@ -306,13 +306,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     detailedApplicationsChart = PlantReportHelper.getApplicationsChart(agReportInfo,
                         GetString(Resource.String.activity_plant_detailed_applications_chart_title_full),
                         GetString(Resource.String.list_items_nodes2),
-                        GetString(2131624348),
-                        GetString(2131624084),
-                        GetString(2131624161),
+                        GetString(Resource.String.plant_report_category_type),
+                        GetString(Resource.String.plant_report_environment),
+                        GetString(Resource.String.plant_report_hidden),
                         GetString(Resource.String.lbl_republish),
-                        GetString(2131624155),
+                        GetString(Resource.String.plant_report_group),
                         GetString(Resource.String.list_items_nodes2),
-                        GetString(2131624157),
+                        GetString(Resource.String.plant_report_group_addresses),
                         GetString(Resource.String.activity_plant_automatic_links_id),
                         GetString(Resource.String.scene_events),
                         GetString(Resource.String.activity_plant_ungrouped_applications));
@@ -328,11 +328,11 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     detailedSceneChart = PlantReportHelper.getScenariosChart(agReportInfo,
                          GetString(Resource.String.general_scenes),
                          GetString(Resource.String.list_items_nodes2),
-                         GetString(2131624084),
+                         GetString(Resource.String.plant_report_environment),
                          GetString(Resource.String.lbl_activations_limit),
                          GetString(Resource.String.list_items_actions),
-                         GetString(2131624156),
-                         GetString(2131624324),
+                         GetString(Resource.String.plant_report_knx_group_address),
+                         GetString(Resource.String.plant_report_knx_scene_number),
                          GetString(Resource.String.activity_plant_execution_errors),
                          GetString(Resource.String.scene_events),
                         GetString(Resource.String.activity_plant_ungrouped_applications));
