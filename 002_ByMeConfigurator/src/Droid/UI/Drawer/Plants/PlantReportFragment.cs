@@ -95,8 +95,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                         {
                             string lang = ((ByMeApplication)Activity.Application).ViewProApplicationInfo.LanguageCode;
 
-                            AgInfo agReports = await GatewayDataService.Instance(ByMeApplication.GetInstance(view.Context)).TryGetPlantReport(RootApiAddress, AuthToken, lang);
-                            agReportInfo = agReports;
+                            agReportInfo = await GatewayDataService.Instance(ByMeApplication.GetInstance(view.Context)).TryGetPlantReport(RootApiAddress, AuthToken, lang);
 
                             // The section picker is shown only after agReportInfo has been
                             // assigned from the gateway response.
@@ -250,7 +249,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     gateways.Sort((a, b) => string.Compare(a.DisplayName, b.DisplayName, StringComparison.CurrentCulture));
 
                     List<string> gateways_name = new List<string>();
-                    foreach (BaseByMeGateway gateway in gateways.Cast<BaseByMeGateway>())
+                    foreach (BaseByMeGateway gateway in gateways)
                     {
                         gateways_name.Add(gateway.ToLocalizedModelName(Activity));
                     }
