@@ -21,13 +21,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         const string ArgumentPlantUID = "ByMeConfigurator.Droid.UI.ClonePlantFragment.Arguments.PlantUID";
         const string RestorePlantUID = "plantUID";
 
-        /// <summary>
-        /// Java Character.GetType category values: surrogate halves and other symbols are rejected
-        /// in names.
-        /// </summary>
-        const int SurrogateCharacterType = 19;
-        const int OtherSymbolCharacterType = 28;
-
         string plantUID = null;
         Plant originalPlant = null;
         Plant newPlant = null;
@@ -226,8 +219,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             for (int i = start; i < end; i++)
             {
                 var type = Java.Lang.Character.GetType(source.CharAt(i));
-                if (type == SurrogateCharacterType ||
-                        type == OtherSymbolCharacterType)
+                if (type == Java.Lang.Character.Surrogate ||
+                        type == Java.Lang.Character.OtherSymbol)
                 {
                     return new Java.Lang.String("");
                 }
