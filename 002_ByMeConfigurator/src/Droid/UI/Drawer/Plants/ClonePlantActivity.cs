@@ -17,8 +17,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 		protected override AndroidX.Fragment.App.Fragment CreateContainedFragment()
 		{
             var plantUID = this.Intent.GetStringExtra(ExtraPlantUID);
-			var fragment = ClonePlantFragment.NewInstance(plantUID);
-			return fragment;
+			return ClonePlantFragment.NewInstance(plantUID);
 		}
 	}
 }

@@ -92,7 +92,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         protected override string GetTitle()
         {
 
-            return (Activity as Android.App.Activity).GetString(Resource.String.title_activity_clone_plant);
+            return Activity.GetString(Resource.String.title_activity_clone_plant);
         }
 
         protected override bool ShouldShowBackButton()
@@ -163,8 +163,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 var messageToBeTranslated = e.Message;
                 try
                 {
-                    var resName = e.Message;
-                    messageToBeTranslated = this.Resources.GetString(this.Resources.GetIdentifier(resName, "string", Activity.PackageName));
+                    messageToBeTranslated = this.Resources.GetString(this.Resources.GetIdentifier(e.Message, "string", Activity.PackageName));
                 }
                 catch
                 {
@@ -186,14 +185,14 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 return;
             }
 
-            var message2 = success ? GetString(Resource.String.PlantManager_PlantCreation_Success) : GetString(Resource.String.error_saving_changes);
+            var resultMessage = success ? GetString(Resource.String.PlantManager_PlantCreation_Success) : GetString(Resource.String.error_saving_changes);
             var title = success ? GetString(Resource.String.PlantManager_PlantCreation_Title) : GetString(Resource.String.error);
 
-            var intent2 = new Intent(Activity, typeof(MessageActivity));
-            intent2.PutExtra(MessageActivity.ExtraTitle, title);
-            intent2.PutExtra(MessageActivity.ExtraText, message2);
-            intent2.PutExtra(MessageActivity.ExtraButtonLabel, GetString(Resource.String.close));
-            StartActivity(intent2);
+            var resultIntent = new Intent(Activity, typeof(MessageActivity));
+            resultIntent.PutExtra(MessageActivity.ExtraTitle, title);
+            resultIntent.PutExtra(MessageActivity.ExtraText, resultMessage);
+            resultIntent.PutExtra(MessageActivity.ExtraButtonLabel, GetString(Resource.String.close));
+            StartActivity(resultIntent);
 
             Activity.SetResult(Android.App.Result.Ok);
             Activity.Finish();
