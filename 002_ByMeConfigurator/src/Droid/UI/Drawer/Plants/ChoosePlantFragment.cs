@@ -129,9 +129,9 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
         protected override void OpenItemAtIndex(int position)
         {
-            // The cast does not check bounds; position must index Data as it stood when the
+            // position is not checked against Data's size; it must index Data as it stood when the
             // adapter was built.
-            Plant selectedPlant = (Plant)Data[position];
+            Plant selectedPlant = Data[position];
 
             // Check if the selected plant is null
             if (selectedPlant == null)
@@ -155,15 +155,15 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         private async Task ProceedAfterConfirm(Plant selectedPlant)
         {
             // Search for this plant in the discovered devices
-            var discoveredPlants = IpConnectorManager.Instance.GetDiscoveredDevicesForPlant(selectedPlant.PlantUID);
+            var discoveredDevices = IpConnectorManager.Instance.GetDiscoveredDevicesForPlant(selectedPlant.PlantUID);
 
             var isContainClientCode = false;
 
             // Leaves silently if any discovered device is bound to another installer, or if this
             // user already holds the plant.
-            foreach (LocalIpConnectorDevice cPlant in discoveredPlants)
+            foreach (LocalIpConnectorDevice device in discoveredDevices)
             {
-                var associatedUID = cPlant.InstallerUID;
+                var associatedUID = device.InstallerUID;
                 if (!string.IsNullOrWhiteSpace(associatedUID))
                 {
                     if (associatedUID != AuthenticationManager.User.UserUID || ((ByMeApplication)Context.ApplicationContext).PlantRepository.Contains(AuthenticationManager.User, selectedPlant.PlantUID))
@@ -174,7 +174,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
                 // These gateway models mark the plant as carrying a client code, which is the only
                 // case where offline association is allowed.
-                if (cPlant.Model == "AG" || cPlant.Model == "AG+" || cPlant.Model == "AG+ Full Mount")
+                if (device.Model == "AG" || device.Model == "AG+" || device.Model == "AG+ Full Mount")
                 {
                     isContainClientCode = true;
                 }
