@@ -186,19 +186,18 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             }
 
             plant.PlantName = plantName;
-            var createPResponse = await bymeHelper.CreateOrUpdatePlant(plant);
-            var statusCode = createPResponse;
-            var statusCodeInt = (int)createPResponse;
+            var statusCode = await bymeHelper.CreateOrUpdatePlant(plant);
+            var statusCodeInt = (int)statusCode;
             // Only 200 counts as success; other 2xx and 3xx codes fail but leave no message unless
             // the installation is cloud-connected.
-            bool updateSucessful = (int)createPResponse == 200;
+            bool updateSucessful = statusCode == HttpStatusCode.OK;
             string errorMessage = "";
 
             if (statusCodeInt >= 400 && statusCodeInt < 500)
             {
                 // 403 is reported as the limit on associated installations being reached; every
                 // other 4xx gives the generic creation error.
-                if (createPResponse == HttpStatusCode.Forbidden)
+                if (statusCode == HttpStatusCode.Forbidden)
                 {
                     errorMessage = this.GetString(Resource.String.max_plant_associations_number);
                 }
@@ -207,7 +206,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     errorMessage = this.GetString(Resource.String.cannot_create_plant);
                 }
             }
-            else if ((int)createPResponse != 200 && plant.Type == Plant.PlantType.SMART)
+            else if (statusCode != HttpStatusCode.OK && plant.Type == Plant.PlantType.SMART)
             {
                 errorMessage = this.GetString(Resource.String.smart_plant_offline_message);
             }
@@ -217,8 +216,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             // created, never on a rename.
             if (updateSucessful && plant.Type == Plant.PlantType.SMART && !IsEditing)
             {
-                var configureSResponse = await bymeHelper.ConfigureSmartPlant(plant);
-                updateSucessful = configureSResponse;
+                updateSucessful = await bymeHelper.ConfigureSmartPlant(plant);
                 if (!updateSucessful)
                 {
                     errorMessage = this.GetString(Resource.String.smart_plant_config_error);
