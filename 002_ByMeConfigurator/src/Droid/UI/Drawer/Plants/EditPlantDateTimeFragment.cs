@@ -144,8 +144,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             {
                 case "getstatus":
                 {
-                    var response = eventArgs.Response;
-                    var getStatusResponse = (GetStatusResponse)response;
+                    var getStatusResponse = (GetStatusResponse)eventArgs.Response;
 
                     try
                     {

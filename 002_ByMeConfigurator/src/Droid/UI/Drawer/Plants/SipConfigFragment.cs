@@ -99,7 +99,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
 		protected override string GetTitle()
 		{
-			return (Activity as Activity).GetString(Resource.String.sip_config_screen_title);
+			return Activity.GetString(Resource.String.sip_config_screen_title);
 		}
 
 		protected override BaseByMeGateway RetrieveDevice(string deviceUID)
@@ -167,14 +167,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         /// </summary>
         protected override async void Connection_IpConnectorSuccess(object sender, IpConnectorMessageEventArgs eventArgs)
 		{
-            var functionID = eventArgs.Function;
-            var function = functionID;
+            var function = eventArgs.Function;
 
             if (function == "getstatus")
             {
 
-                var response = eventArgs.Response;
-                var getStatusResponse = (GetStatusResponse)response;
+                var getStatusResponse = (GetStatusResponse)eventArgs.Response;
                 try
                 {
                     sipAccountsSettings = ByMeHelper.ParseSIPAccountsSettings(getStatusResponse);
