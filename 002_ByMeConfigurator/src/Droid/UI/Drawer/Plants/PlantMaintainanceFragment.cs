@@ -75,8 +75,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 return;
             }
 
-            var PlantRepository = ((ByMeApplication)Activity.Application).PlantRepository;
-            plant = PlantRepository.GetPlant(AuthenticationManager.User, plantUID);
+            var plantRepository = ((ByMeApplication)Activity.Application).PlantRepository;
+            plant = plantRepository.GetPlant(AuthenticationManager.User, plantUID);
 
             var bymeGatewayRepository = ((ByMeApplication)Activity.Application).GatewayRepository;
             // Loaded once here. Button visibility and the delete and remove paths all rely on this
@@ -447,14 +447,14 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 this.ConnectionController.Disconnect(this.ConnectionController.ConnectedDeviceUID);
             }
 
-            var reportsHomeFragment = new Android.Content.Intent(Context, typeof(PlantReportActivity));
-            reportsHomeFragment.PutExtra(PlantReportActivity.ExtraPlantUID, plant.PlantUID);
+            var reportIntent = new Android.Content.Intent(Context, typeof(PlantReportActivity));
+            reportIntent.PutExtra(PlantReportActivity.ExtraPlantUID, plant.PlantUID);
             // The Ag UID extra is optional. The report activity receives only the plant UID when
             // the plant has no Ag gateway.
             if(agModule != null) {
-                reportsHomeFragment.PutExtra(PlantReportActivity.ExtraAgUID, agModule.DeviceUID);
+                reportIntent.PutExtra(PlantReportActivity.ExtraAgUID, agModule.DeviceUID);
             }
-            StartActivity(reportsHomeFragment);
+            StartActivity(reportIntent);
         }
 
         #endregion
