@@ -27,12 +27,12 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         FrameLayout errorOverlay;
         Button continueButton;
 
-        public static PlantSyncStartFragment NewInstance(string plantUID, bool ShouldProceedWithDateTime)
+        public static PlantSyncStartFragment NewInstance(string plantUID, bool shouldProceedWithDateTime)
         {
             var fragment = new PlantSyncStartFragment();
             var args = new Bundle();
             args.PutString(ArgumentPlantUID, plantUID);
-            args.PutBoolean(ArgumentShouldProceedWithDateTime, ShouldProceedWithDateTime);
+            args.PutBoolean(ArgumentShouldProceedWithDateTime, shouldProceedWithDateTime);
             fragment.Arguments = args;
 
             return fragment;
@@ -160,7 +160,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         /// </summary>
         void ProceedToSync()
         {
-            string gatewattUIDForSipConfigRequest = null;
+            string gatewayUIDForSipConfigRequest = null;
 
             var listOfGateways = ((ByMeApplication)Context.ApplicationContext).GatewayRepository.GetGateways(AuthenticationManager.User, Arguments.GetString(ArgumentPlantUID));
             // Bluetooth gateways are left out before both the Mts check and the Vg lookup.
@@ -173,13 +173,13 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 var primaryGateway = listOfGateways.FirstOrDefault(g => g.DeviceClass == ByMeGateway.ModelClass.Vg);
                 if (primaryGateway != null)
                 {
-                    gatewattUIDForSipConfigRequest = primaryGateway.DeviceUID;
+                    gatewayUIDForSipConfigRequest = primaryGateway.DeviceUID;
                 }
             }
 
-            if (!string.IsNullOrWhiteSpace(gatewattUIDForSipConfigRequest))
+            if (!string.IsNullOrWhiteSpace(gatewayUIDForSipConfigRequest))
             {
-                PushFragment(SipConfigFragment.NewInstance(gatewattUIDForSipConfigRequest, 
+                PushFragment(SipConfigFragment.NewInstance(gatewayUIDForSipConfigRequest, 
                                                            Arguments.GetString(ArgumentPlantUID), 
                                                            Arguments.GetBoolean(ArgumentShouldProceedWithDateTime)));
             }
