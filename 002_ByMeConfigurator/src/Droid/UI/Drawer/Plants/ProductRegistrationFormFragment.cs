@@ -219,7 +219,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                     {
                         faultMessage = GetString(Resource.String.network_error);
                     }
-                    else if ((int)response == 422 && !(plant.IsRegistered.HasValue && plant.IsRegistered.Value))
+                    else if (response == HttpStatusCode.UnprocessableEntity && !(plant.IsRegistered.HasValue && plant.IsRegistered.Value))
                     {
                         faultMessage = GetString(Resource.String.product_registration_invalid_registration);
                     }
