@@ -282,10 +282,10 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             newSettings.DateTime = finalTime.Subtract(new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Local)).TotalSeconds.ToString();
 
             var intent = new Intent(Context, typeof(PlantDateTimeBatchActivity));
-            // These extra keys are plain strings and must match the ones the batch activity reads.
-            intent.PutExtra("ByMeConfigurator.Droid.UI.PlantDateTimeBatchActivity.Extra.ExtraMasterDeviceUID", Arguments.GetString(ArgumentDeviceUID));
-            intent.PutExtra("ByMeConfigurator.Droid.UI.PlantDateTimeBatchActivity.Extra.ExtraDateTimeSettings", JsonConvert.SerializeObject(newSettings));
-            intent.PutExtra("ByMeConfigurator.Droid.UI.BaseBatchActivity.Extra.PlantUID", Arguments.GetString(ArgumentPlantUID));
+            // These extra keys are the batch activity's own constants, which it reads back.
+            intent.PutExtra(PlantDateTimeBatchActivity.ExtraMasterDeviceUID, Arguments.GetString(ArgumentDeviceUID));
+            intent.PutExtra(PlantDateTimeBatchActivity.ExtraDateTimeSettings, JsonConvert.SerializeObject(newSettings));
+            intent.PutExtra(BaseBatchActivity.ExtraPlantUID, Arguments.GetString(ArgumentPlantUID));
             StartActivity(intent);
             // This screen closes once the batch has started, so its result never includes the
             // batch outcome.

@@ -83,7 +83,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             if (thereArePlantsToDeliver)
             {
                 var intent = new Intent(Context, typeof(PlantDeliveryBatchActivity));
-                intent.PutExtra("ByMeConfigurator.Droid.UI.BaseBatchActivity.Extra.PlantUID", plantUID);
+                intent.PutExtra(BaseBatchActivity.ExtraPlantUID, plantUID);
                 StartActivity(intent);
             }
             Activity.Finish();

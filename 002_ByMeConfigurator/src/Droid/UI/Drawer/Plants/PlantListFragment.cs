@@ -81,8 +81,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             // Both actions go to the same receiver, so a plant repository update and a connection
             // change both lead to a full list reload.
             AndroidX.LocalBroadcastManager.Content.LocalBroadcastManager localBroadcastManager = AndroidX.LocalBroadcastManager.Content.LocalBroadcastManager.GetInstance(Context);
-            localBroadcastManager.RegisterReceiver(updateRepositoryBroadcastReceiver, new IntentFilter("BroadcastEventManager.Action.REPOSITORY_UPDATED_PLANT"));
-            localBroadcastManager.RegisterReceiver(updateRepositoryBroadcastReceiver, new IntentFilter("BroadcastEventManager.Action.CONNECTION_UPDATED"));
+            localBroadcastManager.RegisterReceiver(updateRepositoryBroadcastReceiver, new IntentFilter(Service.BroadcastEventManager.ActionPlantRepositoryUpdated));
+            localBroadcastManager.RegisterReceiver(updateRepositoryBroadcastReceiver, new IntentFilter(Service.BroadcastEventManager.ActionConnectionUpdated));
         }
 
         public override void OnStop()

@@ -1,6 +1,7 @@
 using Android.App;
 using AndroidX.Fragment.App;
 using ByMeConfigurator.Droid.UI.Common;
+using ByMeConfigurator.Droid.UI.Drawer.Batch;
 using Fragment = AndroidX.Fragment.App.Fragment;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
@@ -18,7 +19,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         {
             // The plant and date/time flag keys belong to the batch activities; if the date/time
             // flag is missing it defaults to false.
-            return SipConfigFragment.NewInstance(Intent.GetStringExtra(ExtraDeviceUID), Intent.GetStringExtra("ByMeConfigurator.Droid.UI.BaseBatchActivity.Extra.PlantUID"), Intent.GetBooleanExtra("ByMeConfigurator.Droid.UI.PlantSynchronizationBatchActivity.Extra.ExtraShouldProceedWithDateTime", false));
+            return SipConfigFragment.NewInstance(Intent.GetStringExtra(ExtraDeviceUID), Intent.GetStringExtra(BaseBatchActivity.ExtraPlantUID), Intent.GetBooleanExtra(PlantSynchronizationBatchActivity.ExtraShouldProceedWithDateTime, false));
         }
     }
 }
