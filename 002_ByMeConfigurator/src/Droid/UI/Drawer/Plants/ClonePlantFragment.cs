@@ -21,13 +21,6 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         const string ArgumentPlantUID = "ByMeConfigurator.Droid.UI.ClonePlantFragment.Arguments.PlantUID";
         const string RestorePlantUID = "plantUID";
 
-        /// <summary>
-        /// Java Character.GetType category values: surrogate halves and other symbols are rejected
-        /// in names.
-        /// </summary>
-        const int SurrogateCharacterType = 19;
-        const int OtherSymbolCharacterType = 28;
-
         string plantUID = null;
         Plant originalPlant = null;
         Plant newPlant = null;
@@ -99,7 +92,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
         protected override string GetTitle()
         {
 
-            return (Activity as Android.App.Activity).GetString(Resource.String.title_activity_clone_plant);
+            return Activity.GetString(Resource.String.title_activity_clone_plant);
         }
 
         protected override bool ShouldShowBackButton()
@@ -170,8 +163,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 var messageToBeTranslated = e.Message;
                 try
                 {
-                    var resName = e.Message;
-                    messageToBeTranslated = this.Resources.GetString(this.Resources.GetIdentifier(resName, "string", Activity.PackageName));
+                    messageToBeTranslated = this.Resources.GetString(this.Resources.GetIdentifier(e.Message, "string", Activity.PackageName));
                 }
                 catch
                 {
@@ -193,14 +185,14 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
                 return;
             }
 
-            var message2 = success ? GetString(Resource.String.PlantManager_PlantCreation_Success) : GetString(Resource.String.error_saving_changes);
+            var resultMessage = success ? GetString(Resource.String.PlantManager_PlantCreation_Success) : GetString(Resource.String.error_saving_changes);
             var title = success ? GetString(Resource.String.PlantManager_PlantCreation_Title) : GetString(Resource.String.error);
 
-            var intent2 = new Intent(Activity, typeof(MessageActivity));
-            intent2.PutExtra(MessageActivity.ExtraTitle, title);
-            intent2.PutExtra(MessageActivity.ExtraText, message2);
-            intent2.PutExtra(MessageActivity.ExtraButtonLabel, GetString(Resource.String.close));
-            StartActivity(intent2);
+            var resultIntent = new Intent(Activity, typeof(MessageActivity));
+            resultIntent.PutExtra(MessageActivity.ExtraTitle, title);
+            resultIntent.PutExtra(MessageActivity.ExtraText, resultMessage);
+            resultIntent.PutExtra(MessageActivity.ExtraButtonLabel, GetString(Resource.String.close));
+            StartActivity(resultIntent);
 
             Activity.SetResult(Android.App.Result.Ok);
             Activity.Finish();
@@ -226,8 +218,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
             for (int i = start; i < end; i++)
             {
                 var type = Java.Lang.Character.GetType(source.CharAt(i));
-                if (type == SurrogateCharacterType ||
-                        type == OtherSymbolCharacterType)
+                if (type == Java.Lang.Character.Surrogate ||
+                        type == Java.Lang.Character.OtherSymbol)
                 {
                     return new Java.Lang.String("");
                 }
