@@ -42,9 +42,9 @@ namespace ByMeConfigurator.Common
 
         internal string DecryptBase64String(string cipherText)
         {
-            var bytesChiperText = Convert.FromBase64String(cipherText);
+            var cipherBytes = Convert.FromBase64String(cipherText);
 
-            return this.DecryptBytes(bytesChiperText);
+            return this.DecryptBytes(cipherBytes);
         }
 
         internal string DecryptBytes(byte[] cipherText)
@@ -52,11 +52,11 @@ namespace ByMeConfigurator.Common
             try
             {
                 var decryptedBuffer = WinRTCrypto.CryptographicEngine.Decrypt(this.key, cipherText);
-                char[] stringCharsFromHexString = new char[decryptedBuffer.Length / sizeof(char)];
+                char[] decryptedChars = new char[decryptedBuffer.Length / sizeof(char)];
 
-                Buffer.BlockCopy(decryptedBuffer, 0, stringCharsFromHexString, 0, decryptedBuffer.Length);
+                Buffer.BlockCopy(decryptedBuffer, 0, decryptedChars, 0, decryptedBuffer.Length);
 
-                return new string(stringCharsFromHexString);
+                return new string(decryptedChars);
             }
             catch (Exception)
             {

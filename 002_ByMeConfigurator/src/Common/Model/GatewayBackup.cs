@@ -17,8 +17,8 @@ namespace ByMeConfigurator.Common.Model
         public GatewayBackup(string fileName)
         {
             string name = Path.GetFileName(fileName);
-            int extension = name.IndexOf('.');
-            string[] parts = (extension >= 0 ? name.Substring(0, extension) : name).Split('_');
+            int extensionStart = name.IndexOf('.');
+            string[] parts = (extensionStart >= 0 ? name.Substring(0, extensionStart) : name).Split('_');
             DateTime creation;
             if (parts.Length >= 10 && DateTime.TryParseExact(string.Join("_", parts, parts.Length - 6, 6), CreationFormat, CultureInfo.InvariantCulture, DateTimeStyles.None, out creation))
             {

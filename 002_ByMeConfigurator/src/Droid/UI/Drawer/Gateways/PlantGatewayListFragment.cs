@@ -191,8 +191,8 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Gateways
 				updateRepositoryBroadcastReceiver = new UpdateRepositoryBroadcastReceiver(this);
 			}
 
-			var gatewayUpdatedFilter = new IntentFilter("BroadcastEventManager.Action.REPOSITORY_UPDATED_GATEWAY");
-			var connectionUpdatedFilter = new IntentFilter("BroadcastEventManager.Action.CONNECTION_UPDATED");
+			var gatewayUpdatedFilter = new IntentFilter(Service.BroadcastEventManager.ActionGatewayRepositoryUpdated);
+			var connectionUpdatedFilter = new IntentFilter(Service.BroadcastEventManager.ActionConnectionUpdated);
 			var manager = LocalBroadcastManager.GetInstance(Context);
 			manager.RegisterReceiver(updateRepositoryBroadcastReceiver, gatewayUpdatedFilter);
 			// One receiver serves both actions, so any gateway repository update or connection

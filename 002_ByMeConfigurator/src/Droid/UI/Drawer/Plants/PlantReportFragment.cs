@@ -25,6 +25,7 @@ using ByMeConfigurator.Common.Model;
 using ByMeConfigurator.Common.Service;
 using AuthenticationManager = ByMeConfigurator.Common.Service.AuthenticationManager;
 using ByMeConfigurator.Common;
+using LibIpConnector.Messages.Responses;
 using LibIpConnector.Model.Events;
 
 namespace ByMeConfigurator.Droid.UI.Drawer.Plants
@@ -140,7 +141,7 @@ namespace ByMeConfigurator.Droid.UI.Drawer.Plants
 
                         // An error code of 2 gets its own message. Any other failure, including a
                         // missing messageEventArgs, falls back to the generic connection error.
-                        if (r.Result.error != null && r.Result.error.ErrorCode == 2) //EnhancedSec
+                        if (r.Result.error != null && r.Result.error.ErrorCode == BaseIpConnectorResponse.ReturnCodeErrorPermissionDenied) //EnhancedSec
                         {
                             errorMessageTV.Text = Activity.GetString(Resource.String.gateway_view_connection_error_enha_sec);
                         }
