@@ -687,16 +687,16 @@ namespace LibIpConnector.Model {
             DoAttach();
         }
 
-        protected void WebsocketConnection_OnMessage(string obj) {
+        protected void WebsocketConnection_OnMessage(string message) {
             // Any message, even an unrelated push, cancels every pending timeout.
             CancelTimeout();
             try {
                 int errInt;
                 // A bare integer body is treated as an error code from the gateway.
-                if (Int32.TryParse(obj, out errInt)) {
+                if (Int32.TryParse(message, out errInt)) {
                     HandleConnectionError(websocketConnection, "unknown", errInt, "int-only error message received");
                 } else {
-                    var jsonObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(obj);
+                    var jsonObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(message);
                     var msgId = jsonObj["msgid"].ToString();
                     long curMsgId;
                     // A non-numeric msgid parses as 0 and leaves the counter unchanged.
@@ -723,18 +723,18 @@ namespace LibIpConnector.Model {
                         // Throws when "function" is missing, which lands in the catch below as a
                         // parse failure.
                         var function = (string)jsonObj["function"];
-                        HandleWellFormedWebsocketMessage(websocketConnection, function, obj);
+                        HandleWellFormedWebsocketMessage(websocketConnection, function, message);
                     }
                 }
 
             } catch (Exception e) {
-                HandleConnectionError(websocketConnection, "unknown", -1, String.Format("Failed to parse socket message {0}, exception: {1}", obj, e.Message));
+                HandleConnectionError(websocketConnection, "unknown", -1, String.Format("Failed to parse socket message {0}, exception: {1}", message, e.Message));
             }
         }
 
-        protected void WebsocketConnection_OnError(string obj) {
+        protected void WebsocketConnection_OnError(string errorMessage) {
             CancelTimeout();
-            HandleConnectionError(websocketConnection, this.AttachCompleted ? "post-attach" : "attach", -1, obj);
+            HandleConnectionError(websocketConnection, this.AttachCompleted ? "post-attach" : "attach", -1, errorMessage);
         }
 
         protected virtual void WebsocketConnection_OnClosed(int code, string reason) {

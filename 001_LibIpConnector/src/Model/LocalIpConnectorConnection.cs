@@ -160,13 +160,13 @@ namespace LibIpConnector.Model
             connection.Open(address, WebsocketProtocol, null, this.overrideWebsocketSslChainValidation);
         }
 
-        private bool Connection_OnServerCustomValidationRequested(object arg)
+        private bool Connection_OnServerCustomValidationRequested(object certificate)
         {
             Logger?.Debug("Socket connection request server custom validation");
 
             if (WebserverCustomValidationRequested != null)
             {
-                return WebserverCustomValidationRequested(arg);
+                return WebserverCustomValidationRequested(certificate);
             }
 
             return true;
@@ -190,7 +190,7 @@ namespace LibIpConnector.Model
             SendWithTimeout(sessionWebsocketConnection, msg, 30000, sessionRequest.Function, false);
         }
 
-        private void SessionWebsocketConnection_OnMessage(string obj)
+        private void SessionWebsocketConnection_OnMessage(string message)
         {
             CancelTimeout();
 
@@ -201,14 +201,14 @@ namespace LibIpConnector.Model
             {
                 int intValue;
 
-                if (int.TryParse(obj, out intValue))
+                if (int.TryParse(message, out intValue))
                 {
                     //The device may return only the error code without json format
                     IpConnectorError?.Invoke(this, new IpConnectorMessageEventArgs(TargetDevice, BaseIpConnectorMessage.FunctionSession, "int-only error message received", intValue));
                 }
                 else
                 {
-                    var msgJson = JsonConvert.DeserializeObject<Dictionary<string, object>>(obj);
+                    var msgJson = JsonConvert.DeserializeObject<Dictionary<string, object>>(message);
 
                     string messageId = msgJson["msgid"].ToString();
                     int errorCode = -1;
@@ -237,13 +237,13 @@ namespace LibIpConnector.Model
                     else
                     {
                         MessageHistory.Remove(messageId);
-                        HandleWellFormedWebsocketMessage(sessionWebsocketConnection, BaseIpConnectorMessage.FunctionSession, obj);
+                        HandleWellFormedWebsocketMessage(sessionWebsocketConnection, BaseIpConnectorMessage.FunctionSession, message);
                     }
                 }
             }
             catch (Exception ex)
             {
-                HandleConnectionError(sessionWebsocketConnection, BaseIpConnectorMessage.FunctionSession, -1, string.Format("Failed to parse socket message {0}, exception: {1}", obj, ex.Message));
+                HandleConnectionError(sessionWebsocketConnection, BaseIpConnectorMessage.FunctionSession, -1, string.Format("Failed to parse socket message {0}, exception: {1}", message, ex.Message));
             }
 
             sessionWebsocketConnection.OnMessage -= SessionWebsocketConnection_OnMessage;
@@ -265,7 +265,7 @@ namespace LibIpConnector.Model
             HandleConnectionError(sessionWebsocketConnection, BaseIpConnectorMessage.FunctionSession, -1, message);
         }
 
-        private void SessionWebsocketConnection_OnDispose(IWebSocketConnection obj)
+        private void SessionWebsocketConnection_OnDispose(IWebSocketConnection connection)
         {
             Logger?.Debug("Session socket disposed");
         }
