@@ -557,17 +557,18 @@ namespace LibIpConnector.Model {
             }
             switch (function) {
                 case "attach":
-                    response = JsonConvert.DeserializeObject<AttachResponse>(message);
+                    var attachResponse = JsonConvert.DeserializeObject<AttachResponse>(message);
+                    response = attachResponse;
                     if (response.IsSuccessful) {
                         this.AttachCompleted = true;
                         // An empty password or a reset request takes the password issued by the
                         // gateway, and flags the response so the app knows it changed. Assigning
                         // Password also clears ShouldResetPassword.
                         if (string.IsNullOrEmpty(this.User.Password) || this.User.ShouldResetPassword) {
-                            this.User.Password = ((AttachResponse)response).Password;
-                            ((AttachResponse)response).ShouldResetPassword = true;
+                            this.User.Password = attachResponse.Password;
+                            attachResponse.ShouldResetPassword = true;
                         }
-                        this.currentToken = ((AttachResponse)response).Token;
+                        this.currentToken = attachResponse.Token;
 
                         // Starts the timer only once; an already running timer is kept.
                         StartKeepAliveTimer();
@@ -603,12 +604,13 @@ namespace LibIpConnector.Model {
                     break;
 
                 case "expire":
-                    response = JsonConvert.DeserializeObject<ExpireResponse>(message);
+                    var expireResponse = JsonConvert.DeserializeObject<ExpireResponse>(message);
+                    response = expireResponse;
                     // A token expiry re-attaches on the same socket. A condition expiry only stops
                     // keep-alive, and any other reason closes the socket as requested.
-                    if (((ExpireResponse)response).Reason == (int)ExpireResponse.ReasonCode.ExpiredByToken) {
+                    if (expireResponse.Reason == (int)ExpireResponse.ReasonCode.ExpiredByToken) {
                         DoAttach();
-                    } else if (((ExpireResponse)response).Reason == (int)ExpireResponse.ReasonCode.ExpiredByCondition) {
+                    } else if (expireResponse.Reason == (int)ExpireResponse.ReasonCode.ExpiredByCondition) {
                         StopKeepAliveTimer();
                     } else {
                         CloseWebsocket(websocket);
