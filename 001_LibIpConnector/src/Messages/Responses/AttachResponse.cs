@@ -196,7 +196,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="AttachResponse"/> with default error code (0/success).
         /// </summary>
         public AttachResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

@@ -23,7 +23,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="DoActionResponse"/> with default error code (0/success).
         /// </summary>
         public DoActionResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

@@ -49,7 +49,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="GetStatusResponse"/> with default error code (0/success).
         /// </summary>
         public GetStatusResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

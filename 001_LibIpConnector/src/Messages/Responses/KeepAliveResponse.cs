@@ -23,7 +23,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="KeepAliveResponse"/> with default error code (0/success).
         /// </summary>
         public KeepAliveResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

@@ -39,7 +39,7 @@ namespace LibIpConnector.Messages.Responses
         /// Initializes a new instance of the <see cref="RegisterResponse" /> class.
         /// </summary>
         public RegisterResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
 
         }

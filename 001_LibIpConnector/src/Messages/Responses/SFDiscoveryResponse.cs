@@ -95,7 +95,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="SFDiscoveryResponse"/> with default error code (0/success).
         /// </summary>
         public SFDiscoveryResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

@@ -45,7 +45,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="SessionResponse"/> with default error code (0/success).
         /// </summary>
         public SessionResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 

@@ -20,7 +20,7 @@ namespace LibIpConnector.Messages.Responses
         /// Creates an instance of <see cref="UnregisterResponse"/> with default error code (0/success).
         /// </summary>
         public UnregisterResponse()
-            : this(0)
+            : this(ReturnCodeNoError)
         {
         }
 
