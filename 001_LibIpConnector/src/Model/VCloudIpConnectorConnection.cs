@@ -99,7 +99,7 @@ namespace LibIpConnector.Model
 
             websocketCloseRequested = false;
 
-            if (code == 1008 && RefreshAuthTokenCallback != null && numberOfRefreshTokenRetries < MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES)
+            if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError && RefreshAuthTokenCallback != null && numberOfRefreshTokenRetries < MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES)
             {
                 numberOfRefreshTokenRetries++;
                 Logger.Debug(string.Format("Connection refused. Trying to refresh token. Attempt {0} of {1}", numberOfRefreshTokenRetries, MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
@@ -126,7 +126,7 @@ namespace LibIpConnector.Model
             }
             else
             {
-                if (code == 1008)
+                if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError)
                 {
                     Logger.Error(string.Format("Websocket closed: reached max number of token refresh retries ({0}). Connection aborted.", MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
                 }
