@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Websockets;
 using LibIpConnector.Model.Events;
+using LibIpConnector.Messages;
 using LibIpConnector.Messages.Requests;
 using Newtonsoft.Json;
 using LibIpConnector.Messages.Responses;
@@ -174,7 +175,7 @@ namespace LibIpConnector.Model {
             if (websocketConnection == null) {
                 DoOpenConnection();
             } else {
-                var eventParam = new IpConnectorMessageEventArgs(TargetDevice, "session", "already connected. do detach first", -1);
+                var eventParam = new IpConnectorMessageEventArgs(TargetDevice, BaseIpConnectorMessage.FunctionSession, "already connected. do detach first", -1);
                 this.IpConnectorError?.Invoke(this, eventParam);
             }
         }
@@ -362,11 +363,11 @@ namespace LibIpConnector.Model {
                     if (confirm) {
                         DoOpenAttachWebsocket(websocketAddress);
                     } else {
-                        var errorParam = new IpConnectorMessageEventArgs(TargetDevice, "attach", "SSL error", -1);
+                        var errorParam = new IpConnectorMessageEventArgs(TargetDevice, BaseIpConnectorMessage.FunctionAttach, "SSL error", -1);
                         this.IpConnectorError?.Invoke(this, errorParam);
                     }
                 });
-                var eventParam = new IpConnectorWebsocketPreopenEventArgs(this.TargetDevice, "attach", websocketAddress, IsEncryptionRequired, proceed);
+                var eventParam = new IpConnectorWebsocketPreopenEventArgs(this.TargetDevice, BaseIpConnectorMessage.FunctionAttach, websocketAddress, IsEncryptionRequired, proceed);
                 IpConnectorWebsocketPreopen(this, eventParam);
             } else {
                 DoOpenAttachWebsocket(websocketAddress);
@@ -483,19 +484,19 @@ namespace LibIpConnector.Model {
             if (response != null) {
                 // Expire and changestatus are pushed by the gateway. They get their own events and
                 // never raise success or error.
-                if (response.Function == "expire") {
+                if (response.Function == BaseIpConnectorMessage.FunctionExpire) {
                     IpConnectorExpired?.Invoke(this, new IpConnectorMessageEventArgs(this.TargetDevice, response));
                     return;
                 }
-                if (response.Function == "changestatus") {
+                if (response.Function == BaseIpConnectorMessage.FunctionChangeStatus) {
                     IpConnectorStatusChanged?.Invoke(this, new IpConnectorMessageEventArgs(this.TargetDevice, response));
                     return;
                 }
                 if (response.IsSuccessful) {
-                    if (function == "sfdiscovery") {
+                    if (function == BaseIpConnectorMessage.FunctionSFDiscovery) {
                         var discoveryResponse = (SFDiscoveryResponse)response;
                         PrepareDiscoveryResponseCache(discoveryResponse);
-                    } else if (function == "attach") {
+                    } else if (function == BaseIpConnectorMessage.FunctionAttach) {
                         var attachResponse = (AttachResponse)response;
                         // The category list is replaced on every successful attach, not merged.
                         this.cachedSFCategories = attachResponse.SFCategories;
@@ -505,7 +506,7 @@ namespace LibIpConnector.Model {
                     IpConnectorSuccess?.Invoke(this, eventArgs);
                     // WebserverStarted fires after IpConnectorSuccess, so success handlers run
                     // before the web server URL is announced.
-                    if (function == "attach") {
+                    if (function == BaseIpConnectorMessage.FunctionAttach) {
                         var startWsParam = new WebserverStatusEventArgs(this.TargetDevice, WebserverUrl, IsUserAuthenticationNeededOnWebserver);
                         startWsParam.AttachToken = this.currentToken;
                         WebserverStarted?.Invoke(this, startWsParam);
@@ -513,13 +514,13 @@ namespace LibIpConnector.Model {
                 } else {
                     // An auth failure on keep-alive closes the socket marked unexpected and raises
                     // no IpConnectorError.
-                    if (function == "keepalive" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.AuthAndPrivilegeCheckingFail) {
+                    if (function == BaseIpConnectorMessage.FunctionKeepAlive && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.AuthAndPrivilegeCheckingFail) {
                         CloseWebsocket(websocket, true);
                     } else {
                         // Handlers are detached before closing, so no OnClosed event or
                         // WebserverTerminated comes from that close. Only the error event and the
                         // terminate call below are raised.
-                        if (function == "attach" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.UnauthorisedInstaller && websocketConnection != null) {
+                        if (function == BaseIpConnectorMessage.FunctionAttach && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.UnauthorisedInstaller && websocketConnection != null) {
                             websocketConnection.OnClosed -= WebsocketConnection_OnClosed;
                             websocketConnection.OnMessage -= WebsocketConnection_OnMessage;
                             websocketConnection.OnError -= WebsocketConnection_OnError;
@@ -533,7 +534,7 @@ namespace LibIpConnector.Model {
                     }
                     // Every failed attach stops the web server, except when another attach is
                     // already in progress.
-                    if (function == "attach" && response.ErrorCode != (int)AttachResponse.ConnectorErrorCode.AttachAlreadyInProgress) {
+                    if (function == BaseIpConnectorMessage.FunctionAttach && response.ErrorCode != (int)AttachResponse.ConnectorErrorCode.AttachAlreadyInProgress) {
                         var eventParam = new WebserverStatusEventArgs(this.TargetDevice, WebserverUrl, IsUserAuthenticationNeededOnWebserver);
                         WebserverTerminated?.Invoke(this, eventParam);
                     }
@@ -556,7 +557,7 @@ namespace LibIpConnector.Model {
                 Logger?.Info("RECEIVED " + function.ToUpperInvariant() + " " + message, true);
             }
             switch (function) {
-                case "attach":
+                case BaseIpConnectorMessage.FunctionAttach:
                     var attachResponse = JsonConvert.DeserializeObject<AttachResponse>(message);
                     response = attachResponse;
                     if (response.IsSuccessful) {
@@ -575,11 +576,11 @@ namespace LibIpConnector.Model {
                     }
                     break;
 
-                case "keepalive":
+                case BaseIpConnectorMessage.FunctionKeepAlive:
                     response = JsonConvert.DeserializeObject<KeepAliveResponse>(message);
                     break;
 
-                case "detach":
+                case BaseIpConnectorMessage.FunctionDetach:
                     response = JsonConvert.DeserializeObject<DetachResponse>(message);
                     // Attach is cleared even when detach fails. The socket is only marked for
                     // deliberate close on success.
@@ -590,20 +591,20 @@ namespace LibIpConnector.Model {
                     }
                     break;
 
-                case "sfdiscovery":
+                case BaseIpConnectorMessage.FunctionSFDiscovery:
                     response = JsonConvert.DeserializeObject<SFDiscoveryResponse>(message);
                     this.SFDiscoveryCompleted = true;
                     break;
 
-                case "getstatus":
+                case BaseIpConnectorMessage.FunctionGetStatus:
                     response = JsonConvert.DeserializeObject<GetStatusResponse>(message);
                     break;
 
-                case "doaction":
+                case BaseIpConnectorMessage.FunctionDoAction:
                     response = JsonConvert.DeserializeObject<DoActionResponse>(message);
                     break;
 
-                case "expire":
+                case BaseIpConnectorMessage.FunctionExpire:
                     var expireResponse = JsonConvert.DeserializeObject<ExpireResponse>(message);
                     response = expireResponse;
                     // A token expiry re-attaches on the same socket. A condition expiry only stops
@@ -617,15 +618,15 @@ namespace LibIpConnector.Model {
                     }
                     break;
 
-                case "changestatus":
+                case BaseIpConnectorMessage.FunctionChangeStatus:
                     response = JsonConvert.DeserializeObject<ChangeStatusResponse>(message);
                     break;
 
-                case "register":
+                case BaseIpConnectorMessage.FunctionRegister:
                     response = JsonConvert.DeserializeObject<RegisterResponse>(message);
                     break;
 
-                case "unregister":
+                case BaseIpConnectorMessage.FunctionUnregister:
                     response = JsonConvert.DeserializeObject<UnregisterResponse>(message);
                     break;
 

@@ -1,3 +1,4 @@
+using LibIpConnector.Messages;
 using LibIpConnector.Messages.Responses;
 using Websockets;
 using System;
@@ -140,7 +141,7 @@ namespace LibIpConnector.Model
         /// </summary>
         protected override BaseIpConnectorResponse GetResponseForWebsocketMessage(IWebSocketConnection websocket, string function, string message)
         {
-            if (!string.IsNullOrWhiteSpace(function) && function == "attach")
+            if (!string.IsNullOrWhiteSpace(function) && function == BaseIpConnectorMessage.FunctionAttach)
             {
                 // if a successful response is received for attach function, reset the counter
                 this.numberOfRefreshTokenRetries = 0;
