@@ -23,7 +23,7 @@ namespace LibIpConnector.Model {
         /// Default per-request timeout of 30 seconds, longer than the 25-second keep-alive period,
         /// so a healthy session sends its next keep-alive before a pending one times out.
         /// </summary>
-        private const long TimeoutMillis = 30000;
+        protected const long TimeoutMillis = 30000;
         #endregion
 
         #region Private/Internal Variables

@@ -93,9 +93,7 @@ namespace LibIpConnector.Model
                 iPort = 80;
             }
 
-            string webserverUrl = string.Format("{0}://{1}:{2}/{3}", protocol, TargetDevice.IpAddress, iPort, (TargetDevice as LocalIpConnectorDevice).Model.ToLowerInvariant() == "vgip" ? "vgip/#" : "#");
-
-            return webserverUrl;
+            return string.Format("{0}://{1}:{2}/{3}", protocol, TargetDevice.IpAddress, iPort, (TargetDevice as LocalIpConnectorDevice).Model.ToLowerInvariant() == "vgip" ? "vgip/#" : "#");
         }
 
         /// <summary>
@@ -187,7 +185,7 @@ namespace LibIpConnector.Model
 
             Logger?.Info("SESSION " + msg);
 
-            SendWithTimeout(sessionWebsocketConnection, msg, 30000, sessionRequest.Function, false);
+            SendWithTimeout(sessionWebsocketConnection, msg, TimeoutMillis, sessionRequest.Function, false);
         }
 
         private void SessionWebsocketConnection_OnMessage(string message)
