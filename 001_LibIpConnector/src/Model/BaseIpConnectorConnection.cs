@@ -333,21 +333,21 @@ namespace LibIpConnector.Model {
             foreach (var res in filteredResult) {
                 var id = res.SFId;
                 var type = res.SFType;
-                Dictionary<string, List<long>> d;
+                Dictionary<string, List<long>> idsByElementType;
                 if (cachedDiscoveryResults.ContainsKey(type)) {
-                    d = cachedDiscoveryResults[type];
+                    idsByElementType = cachedDiscoveryResults[type];
                 } else {
-                    d = new Dictionary<string, List<long>>();
-                    cachedDiscoveryResults.Add(type, d);
+                    idsByElementType = new Dictionary<string, List<long>>();
+                    cachedDiscoveryResults.Add(type, idsByElementType);
                 }
                 foreach (var ele in res.Elements) {
                     var elementType = ele.SFEType;
                     List<long> elementList;
-                    if (d.ContainsKey(elementType)) {
-                        elementList = d[elementType];
+                    if (idsByElementType.ContainsKey(elementType)) {
+                        elementList = idsByElementType[elementType];
                     } else {
                         elementList = new List<long>();
-                        d.Add(elementType, elementList);
+                        idsByElementType.Add(elementType, elementList);
                     }
                     // The same id can be added twice if a function is discovered again.
                     elementList.Add(id);
