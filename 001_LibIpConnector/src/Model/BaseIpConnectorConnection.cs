@@ -71,8 +71,7 @@ namespace LibIpConnector.Model {
                 TimeoutMillis = timeoutMillis;
                 Function = function;
                 IsARetry = isARetry;
-                var tmp = JsonConvert.DeserializeObject<Dictionary<string, Object>>(message);
-                MessageId = tmp["msgid"].ToString();
+                MessageId = JsonConvert.DeserializeObject<Dictionary<string, Object>>(message)["msgid"].ToString();
             }
         }
         /// <summary>
@@ -760,7 +759,7 @@ namespace LibIpConnector.Model {
             if (eventParam.IsUnexpected) {
                 Logger?.Error(String.Format("Attach socket closed UNEXPECTEDLY: {0} - {1}", code, reason), false);
             } else {
-                Logger?.Info(String.Format("Attach socket closed!"), false);
+                Logger?.Info("Attach socket closed!", false);
             }
             WebserverTerminated?.Invoke(this, eventParam);
             // Reset so the next connection starts by treating closes as unexpected.

@@ -95,7 +95,7 @@ namespace LibIpConnector.Model
             }
             else
             {
-                Logger.Info(string.Format("Attach socket closed!"));
+                Logger.Info("Attach socket closed!");
             }
 
             websocketCloseRequested = false;

@@ -59,8 +59,7 @@ namespace LibIpConnector.Messages.Requests
         {
             // The dictionary is added before Communication is assigned, because the setter writes
             // into Arguments.First().
-            Dictionary<string, object> firstArgument = new Dictionary<string, object>();
-            Arguments.Add(firstArgument);
+            Arguments.Add(new Dictionary<string, object>());
 
             // IP Port
             int ipPort = DefaultPeerIpPort;
