@@ -25,15 +25,15 @@ namespace LibIpConnector.Messages.Requests
             // detached copies of Arguments.
             get
             {
-                List<SFUnregisterRequest> registerRequests = new List<SFUnregisterRequest>();
+                List<SFUnregisterRequest> unregisterRequests = new List<SFUnregisterRequest>();
                 foreach (Dictionary<string, object> regArgument in Arguments)
                 {
                     // Json.NET binds "idsf" and "sfetype" to the constructor parameters, and a
                     // missing key falls back to the constructor defaults.
                     SFUnregisterRequest request = JsonConvert.DeserializeObject<SFUnregisterRequest>(JsonConvert.SerializeObject(regArgument));
-                    registerRequests.Add(request);
+                    unregisterRequests.Add(request);
                 }
-                return registerRequests;
+                return unregisterRequests;
             }
 
             // Throws on a null value, but only after Clear has already emptied Arguments.
