@@ -712,7 +712,7 @@ namespace LibIpConnector.Model {
                     if (jsonObj.ContainsKey("error")) {
                         int.TryParse(jsonObj["error"].ToString(), out errorCode);
                     } else {
-                        errorCode = 0;
+                        errorCode = BaseIpConnectorResponse.ReturnCodeNoError;
                     }
                     var history = MessageHistory.ContainsKey(msgId) ? MessageHistory[msgId] : null;
                     // A memory allocation error is retried once. A second refusal of the retry is

@@ -217,7 +217,7 @@ namespace LibIpConnector.Model
                     }
                     else
                     {
-                        errorCode = 0;
+                        errorCode = BaseIpConnectorResponse.ReturnCodeNoError;
                     }
 
                     MessageHistoryItem messageHistoryItem = MessageHistory.ContainsKey(messageId) ? MessageHistory[messageId] : null;
