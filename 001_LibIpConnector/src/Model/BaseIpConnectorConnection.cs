@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Collections.Generic;
 using Websockets;
 using LibIpConnector.Model.Events;
+using LibIpConnector.Messages;
 using LibIpConnector.Messages.Requests;
 using Newtonsoft.Json;
 using LibIpConnector.Messages.Responses;
@@ -22,7 +23,7 @@ namespace LibIpConnector.Model {
         /// Default per-request timeout of 30 seconds, longer than the 25-second keep-alive period,
         /// so a healthy session sends its next keep-alive before a pending one times out.
         /// </summary>
-        private const long TimeoutMillis = 30000;
+        protected const long TimeoutMillis = 30000;
         #endregion
 
         #region Private/Internal Variables
@@ -70,8 +71,7 @@ namespace LibIpConnector.Model {
                 TimeoutMillis = timeoutMillis;
                 Function = function;
                 IsARetry = isARetry;
-                var tmp = JsonConvert.DeserializeObject<Dictionary<string, Object>>(message);
-                MessageId = tmp["msgid"].ToString();
+                MessageId = JsonConvert.DeserializeObject<Dictionary<string, Object>>(message)["msgid"].ToString();
             }
         }
         /// <summary>
@@ -174,7 +174,7 @@ namespace LibIpConnector.Model {
             if (websocketConnection == null) {
                 DoOpenConnection();
             } else {
-                var eventParam = new IpConnectorMessageEventArgs(TargetDevice, "session", "already connected. do detach first", -1);
+                var eventParam = new IpConnectorMessageEventArgs(TargetDevice, BaseIpConnectorMessage.FunctionSession, "already connected. do detach first", -1);
                 this.IpConnectorError?.Invoke(this, eventParam);
             }
         }
@@ -332,21 +332,21 @@ namespace LibIpConnector.Model {
             foreach (var res in filteredResult) {
                 var id = res.SFId;
                 var type = res.SFType;
-                Dictionary<string, List<long>> d;
+                Dictionary<string, List<long>> idsByElementType;
                 if (cachedDiscoveryResults.ContainsKey(type)) {
-                    d = cachedDiscoveryResults[type];
+                    idsByElementType = cachedDiscoveryResults[type];
                 } else {
-                    d = new Dictionary<string, List<long>>();
-                    cachedDiscoveryResults.Add(type, d);
+                    idsByElementType = new Dictionary<string, List<long>>();
+                    cachedDiscoveryResults.Add(type, idsByElementType);
                 }
                 foreach (var ele in res.Elements) {
                     var elementType = ele.SFEType;
                     List<long> elementList;
-                    if (d.ContainsKey(elementType)) {
-                        elementList = d[elementType];
+                    if (idsByElementType.ContainsKey(elementType)) {
+                        elementList = idsByElementType[elementType];
                     } else {
                         elementList = new List<long>();
-                        d.Add(elementType, elementList);
+                        idsByElementType.Add(elementType, elementList);
                     }
                     // The same id can be added twice if a function is discovered again.
                     elementList.Add(id);
@@ -362,11 +362,11 @@ namespace LibIpConnector.Model {
                     if (confirm) {
                         DoOpenAttachWebsocket(websocketAddress);
                     } else {
-                        var errorParam = new IpConnectorMessageEventArgs(TargetDevice, "attach", "SSL error", -1);
+                        var errorParam = new IpConnectorMessageEventArgs(TargetDevice, BaseIpConnectorMessage.FunctionAttach, "SSL error", -1);
                         this.IpConnectorError?.Invoke(this, errorParam);
                     }
                 });
-                var eventParam = new IpConnectorWebsocketPreopenEventArgs(this.TargetDevice, "attach", websocketAddress, IsEncryptionRequired, proceed);
+                var eventParam = new IpConnectorWebsocketPreopenEventArgs(this.TargetDevice, BaseIpConnectorMessage.FunctionAttach, websocketAddress, IsEncryptionRequired, proceed);
                 IpConnectorWebsocketPreopen(this, eventParam);
             } else {
                 DoOpenAttachWebsocket(websocketAddress);
@@ -483,19 +483,19 @@ namespace LibIpConnector.Model {
             if (response != null) {
                 // Expire and changestatus are pushed by the gateway. They get their own events and
                 // never raise success or error.
-                if (response.Function == "expire") {
+                if (response.Function == BaseIpConnectorMessage.FunctionExpire) {
                     IpConnectorExpired?.Invoke(this, new IpConnectorMessageEventArgs(this.TargetDevice, response));
                     return;
                 }
-                if (response.Function == "changestatus") {
+                if (response.Function == BaseIpConnectorMessage.FunctionChangeStatus) {
                     IpConnectorStatusChanged?.Invoke(this, new IpConnectorMessageEventArgs(this.TargetDevice, response));
                     return;
                 }
                 if (response.IsSuccessful) {
-                    if (function == "sfdiscovery") {
+                    if (function == BaseIpConnectorMessage.FunctionSFDiscovery) {
                         var discoveryResponse = (SFDiscoveryResponse)response;
                         PrepareDiscoveryResponseCache(discoveryResponse);
-                    } else if (function == "attach") {
+                    } else if (function == BaseIpConnectorMessage.FunctionAttach) {
                         var attachResponse = (AttachResponse)response;
                         // The category list is replaced on every successful attach, not merged.
                         this.cachedSFCategories = attachResponse.SFCategories;
@@ -505,7 +505,7 @@ namespace LibIpConnector.Model {
                     IpConnectorSuccess?.Invoke(this, eventArgs);
                     // WebserverStarted fires after IpConnectorSuccess, so success handlers run
                     // before the web server URL is announced.
-                    if (function == "attach") {
+                    if (function == BaseIpConnectorMessage.FunctionAttach) {
                         var startWsParam = new WebserverStatusEventArgs(this.TargetDevice, WebserverUrl, IsUserAuthenticationNeededOnWebserver);
                         startWsParam.AttachToken = this.currentToken;
                         WebserverStarted?.Invoke(this, startWsParam);
@@ -513,13 +513,13 @@ namespace LibIpConnector.Model {
                 } else {
                     // An auth failure on keep-alive closes the socket marked unexpected and raises
                     // no IpConnectorError.
-                    if (function == "keepalive" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.AuthAndPrivilegeCheckingFail) {
+                    if (function == BaseIpConnectorMessage.FunctionKeepAlive && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.AuthAndPrivilegeCheckingFail) {
                         CloseWebsocket(websocket, true);
                     } else {
                         // Handlers are detached before closing, so no OnClosed event or
                         // WebserverTerminated comes from that close. Only the error event and the
                         // terminate call below are raised.
-                        if (function == "attach" && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.UnauthorisedInstaller && websocketConnection != null) {
+                        if (function == BaseIpConnectorMessage.FunctionAttach && response.ErrorCode == (int)AttachResponse.ConnectorErrorCode.UnauthorisedInstaller && websocketConnection != null) {
                             websocketConnection.OnClosed -= WebsocketConnection_OnClosed;
                             websocketConnection.OnMessage -= WebsocketConnection_OnMessage;
                             websocketConnection.OnError -= WebsocketConnection_OnError;
@@ -533,7 +533,7 @@ namespace LibIpConnector.Model {
                     }
                     // Every failed attach stops the web server, except when another attach is
                     // already in progress.
-                    if (function == "attach" && response.ErrorCode != (int)AttachResponse.ConnectorErrorCode.AttachAlreadyInProgress) {
+                    if (function == BaseIpConnectorMessage.FunctionAttach && response.ErrorCode != (int)AttachResponse.ConnectorErrorCode.AttachAlreadyInProgress) {
                         var eventParam = new WebserverStatusEventArgs(this.TargetDevice, WebserverUrl, IsUserAuthenticationNeededOnWebserver);
                         WebserverTerminated?.Invoke(this, eventParam);
                     }
@@ -556,29 +556,30 @@ namespace LibIpConnector.Model {
                 Logger?.Info("RECEIVED " + function.ToUpperInvariant() + " " + message, true);
             }
             switch (function) {
-                case "attach":
-                    response = JsonConvert.DeserializeObject<AttachResponse>(message);
+                case BaseIpConnectorMessage.FunctionAttach:
+                    var attachResponse = JsonConvert.DeserializeObject<AttachResponse>(message);
+                    response = attachResponse;
                     if (response.IsSuccessful) {
                         this.AttachCompleted = true;
                         // An empty password or a reset request takes the password issued by the
                         // gateway, and flags the response so the app knows it changed. Assigning
                         // Password also clears ShouldResetPassword.
                         if (string.IsNullOrEmpty(this.User.Password) || this.User.ShouldResetPassword) {
-                            this.User.Password = ((AttachResponse)response).Password;
-                            ((AttachResponse)response).ShouldResetPassword = true;
+                            this.User.Password = attachResponse.Password;
+                            attachResponse.ShouldResetPassword = true;
                         }
-                        this.currentToken = ((AttachResponse)response).Token;
+                        this.currentToken = attachResponse.Token;
 
                         // Starts the timer only once; an already running timer is kept.
                         StartKeepAliveTimer();
                     }
                     break;
 
-                case "keepalive":
+                case BaseIpConnectorMessage.FunctionKeepAlive:
                     response = JsonConvert.DeserializeObject<KeepAliveResponse>(message);
                     break;
 
-                case "detach":
+                case BaseIpConnectorMessage.FunctionDetach:
                     response = JsonConvert.DeserializeObject<DetachResponse>(message);
                     // Attach is cleared even when detach fails. The socket is only marked for
                     // deliberate close on success.
@@ -589,41 +590,42 @@ namespace LibIpConnector.Model {
                     }
                     break;
 
-                case "sfdiscovery":
+                case BaseIpConnectorMessage.FunctionSFDiscovery:
                     response = JsonConvert.DeserializeObject<SFDiscoveryResponse>(message);
                     this.SFDiscoveryCompleted = true;
                     break;
 
-                case "getstatus":
+                case BaseIpConnectorMessage.FunctionGetStatus:
                     response = JsonConvert.DeserializeObject<GetStatusResponse>(message);
                     break;
 
-                case "doaction":
+                case BaseIpConnectorMessage.FunctionDoAction:
                     response = JsonConvert.DeserializeObject<DoActionResponse>(message);
                     break;
 
-                case "expire":
-                    response = JsonConvert.DeserializeObject<ExpireResponse>(message);
+                case BaseIpConnectorMessage.FunctionExpire:
+                    var expireResponse = JsonConvert.DeserializeObject<ExpireResponse>(message);
+                    response = expireResponse;
                     // A token expiry re-attaches on the same socket. A condition expiry only stops
                     // keep-alive, and any other reason closes the socket as requested.
-                    if (((ExpireResponse)response).Reason == (int)ExpireResponse.ReasonCode.ExpiredByToken) {
+                    if (expireResponse.Reason == (int)ExpireResponse.ReasonCode.ExpiredByToken) {
                         DoAttach();
-                    } else if (((ExpireResponse)response).Reason == (int)ExpireResponse.ReasonCode.ExpiredByCondition) {
+                    } else if (expireResponse.Reason == (int)ExpireResponse.ReasonCode.ExpiredByCondition) {
                         StopKeepAliveTimer();
                     } else {
                         CloseWebsocket(websocket);
                     }
                     break;
 
-                case "changestatus":
+                case BaseIpConnectorMessage.FunctionChangeStatus:
                     response = JsonConvert.DeserializeObject<ChangeStatusResponse>(message);
                     break;
 
-                case "register":
+                case BaseIpConnectorMessage.FunctionRegister:
                     response = JsonConvert.DeserializeObject<RegisterResponse>(message);
                     break;
 
-                case "unregister":
+                case BaseIpConnectorMessage.FunctionUnregister:
                     response = JsonConvert.DeserializeObject<UnregisterResponse>(message);
                     break;
 
@@ -687,16 +689,16 @@ namespace LibIpConnector.Model {
             DoAttach();
         }
 
-        protected void WebsocketConnection_OnMessage(string obj) {
+        protected void WebsocketConnection_OnMessage(string message) {
             // Any message, even an unrelated push, cancels every pending timeout.
             CancelTimeout();
             try {
                 int errInt;
                 // A bare integer body is treated as an error code from the gateway.
-                if (Int32.TryParse(obj, out errInt)) {
+                if (Int32.TryParse(message, out errInt)) {
                     HandleConnectionError(websocketConnection, "unknown", errInt, "int-only error message received");
                 } else {
-                    var jsonObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(obj);
+                    var jsonObj = JsonConvert.DeserializeObject<Dictionary<string, object>>(message);
                     var msgId = jsonObj["msgid"].ToString();
                     long curMsgId;
                     // A non-numeric msgid parses as 0 and leaves the counter unchanged.
@@ -710,7 +712,7 @@ namespace LibIpConnector.Model {
                     if (jsonObj.ContainsKey("error")) {
                         int.TryParse(jsonObj["error"].ToString(), out errorCode);
                     } else {
-                        errorCode = 0;
+                        errorCode = BaseIpConnectorResponse.ReturnCodeNoError;
                     }
                     var history = MessageHistory.ContainsKey(msgId) ? MessageHistory[msgId] : null;
                     // A memory allocation error is retried once. A second refusal of the retry is
@@ -723,18 +725,18 @@ namespace LibIpConnector.Model {
                         // Throws when "function" is missing, which lands in the catch below as a
                         // parse failure.
                         var function = (string)jsonObj["function"];
-                        HandleWellFormedWebsocketMessage(websocketConnection, function, obj);
+                        HandleWellFormedWebsocketMessage(websocketConnection, function, message);
                     }
                 }
 
             } catch (Exception e) {
-                HandleConnectionError(websocketConnection, "unknown", -1, String.Format("Failed to parse socket message {0}, exception: {1}", obj, e.Message));
+                HandleConnectionError(websocketConnection, "unknown", -1, String.Format("Failed to parse socket message {0}, exception: {1}", message, e.Message));
             }
         }
 
-        protected void WebsocketConnection_OnError(string obj) {
+        protected void WebsocketConnection_OnError(string errorMessage) {
             CancelTimeout();
-            HandleConnectionError(websocketConnection, this.AttachCompleted ? "post-attach" : "attach", -1, obj);
+            HandleConnectionError(websocketConnection, this.AttachCompleted ? "post-attach" : "attach", -1, errorMessage);
         }
 
         protected virtual void WebsocketConnection_OnClosed(int code, string reason) {
@@ -757,7 +759,7 @@ namespace LibIpConnector.Model {
             if (eventParam.IsUnexpected) {
                 Logger?.Error(String.Format("Attach socket closed UNEXPECTEDLY: {0} - {1}", code, reason), false);
             } else {
-                Logger?.Info(String.Format("Attach socket closed!"), false);
+                Logger?.Info("Attach socket closed!", false);
             }
             WebserverTerminated?.Invoke(this, eventParam);
             // Reset so the next connection starts by treating closes as unexpected.

@@ -1,3 +1,4 @@
+using LibIpConnector.Messages;
 using LibIpConnector.Messages.Responses;
 using Websockets;
 using System;
@@ -94,12 +95,12 @@ namespace LibIpConnector.Model
             }
             else
             {
-                Logger.Info(string.Format("Attach socket closed!"));
+                Logger.Info("Attach socket closed!");
             }
 
             websocketCloseRequested = false;
 
-            if (code == 1008 && RefreshAuthTokenCallback != null && numberOfRefreshTokenRetries < MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES)
+            if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError && RefreshAuthTokenCallback != null && numberOfRefreshTokenRetries < MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES)
             {
                 numberOfRefreshTokenRetries++;
                 Logger.Debug(string.Format("Connection refused. Trying to refresh token. Attempt {0} of {1}", numberOfRefreshTokenRetries, MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
@@ -126,7 +127,7 @@ namespace LibIpConnector.Model
             }
             else
             {
-                if (code == 1008)
+                if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError)
                 {
                     Logger.Error(string.Format("Websocket closed: reached max number of token refresh retries ({0}). Connection aborted.", MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
                 }
@@ -140,7 +141,7 @@ namespace LibIpConnector.Model
         /// </summary>
         protected override BaseIpConnectorResponse GetResponseForWebsocketMessage(IWebSocketConnection websocket, string function, string message)
         {
-            if (!string.IsNullOrWhiteSpace(function) && function == "attach")
+            if (!string.IsNullOrWhiteSpace(function) && function == BaseIpConnectorMessage.FunctionAttach)
             {
                 // if a successful response is received for attach function, reset the counter
                 this.numberOfRefreshTokenRetries = 0;
