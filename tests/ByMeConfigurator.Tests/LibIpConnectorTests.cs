@@ -247,5 +247,31 @@ namespace ByMeConfigurator.Tests
             Assert.False(started);
             Assert.False(connection.AttachCompleted);
         }
+
+        [Fact]
+        public async Task RelayConnectionWithoutLoggerEndsWhenTheCloudRefusesItsToken()
+        {
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(X509Certificate2.CreateFromPem(File.ReadAllText(Environment.GetEnvironmentVariable("BYME_DEVICE_CA"))));
+            }
+            var cloud = await Cloud.CloudHost.StartAsync("https://" + Environment.GetEnvironmentVariable("BYME_CLOUD_HOST"));
+            var device = new VCloudIpConnectorDevice(Gateway.Duid, Environment.GetEnvironmentVariable("BYME_CLOUD_HOST"), "stale-token", Gateway.Model);
+            int refreshes = 0;
+            var connection = new VCloudIpConnectorConnection(new IpConnectorUser { UserUID = "installer-1" }, new App(), device, null, duid =>
+            {
+                refreshes++;
+                return Task.FromResult<VCloudIpConnectorDevice>(null);
+            });
+            var terminated = new TaskCompletionSource<WebserverStatusEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
+            connection.WebserverTerminated += (sender, e) => terminated.TrySetResult(e);
+
+            connection.OpenConnection();
+
+            Assert.True((await terminated.Task.WaitAsync(Timeout)).IsUnexpected);
+            Assert.Equal(1, refreshes);
+            await cloud.StopAsync();
+        }
     }
 }

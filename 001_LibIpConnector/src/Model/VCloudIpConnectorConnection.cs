@@ -91,11 +91,11 @@ namespace LibIpConnector.Model
 
             if (websocketStatusArgs.IsUnexpected)
             {
-                Logger.Error(string.Format("Attach socket closed UNEXPECTEDLY: {0} - {1}", code, reason));
+                Logger?.Error(string.Format("Attach socket closed UNEXPECTEDLY: {0} - {1}", code, reason));
             }
             else
             {
-                Logger.Info("Attach socket closed!");
+                Logger?.Info("Attach socket closed!");
             }
 
             websocketCloseRequested = false;
@@ -103,7 +103,7 @@ namespace LibIpConnector.Model
             if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError && RefreshAuthTokenCallback != null && numberOfRefreshTokenRetries < MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES)
             {
                 numberOfRefreshTokenRetries++;
-                Logger.Debug(string.Format("Connection refused. Trying to refresh token. Attempt {0} of {1}", numberOfRefreshTokenRetries, MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
+                Logger?.Debug(string.Format("Connection refused. Trying to refresh token. Attempt {0} of {1}", numberOfRefreshTokenRetries, MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
 
                 // A failing refresh ends the connection as a null device does.
                 VCloudIpConnectorDevice vCloudIpConnectorDevice = null;
@@ -113,7 +113,7 @@ namespace LibIpConnector.Model
                 }
                 catch (Exception e)
                 {
-                    Logger.Error(e);
+                    Logger?.Error(e);
                 }
                 TargetDevice = vCloudIpConnectorDevice;
                 if (TargetDevice != null)
@@ -129,7 +129,7 @@ namespace LibIpConnector.Model
             {
                 if (code == BaseIpConnectorResponse.ReturnCodeWebsocketClosedPolicyViolationError)
                 {
-                    Logger.Error(string.Format("Websocket closed: reached max number of token refresh retries ({0}). Connection aborted.", MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
+                    Logger?.Error(string.Format("Websocket closed: reached max number of token refresh retries ({0}). Connection aborted.", MAX_NUMBER_OF_REFRESH_TOKEN_RETRIES));
                 }
                 numberOfRefreshTokenRetries = 0;
                 WebserverTerminated?.Invoke(this, websocketStatusArgs);
