@@ -1,9 +1,11 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Android.App;
 using Android.Widget;
@@ -90,6 +92,16 @@ namespace ByMeConfigurator.Tests
             Assert.StartsWith(Gateways[0].Config.Duid + "_", ((ExternalActivity)Activity).Title);
             var saved = Pick(Path.Combine(DataDir, "gateway.log"));
             WaitFor(() => File.Exists(saved) && File.ReadAllText(saved).Contains("installer@example.com attached"));
+        }
+
+        [Fact]
+        public void ADownloadLinkTheGatewayRefusesOpensNoPicker()
+        {
+            Connect();
+            DeviceHost.Download(Phone.WebView(), "/api/v1/system/no-such-file");
+            WaitFor(() => Directory.GetFiles(Path.Combine(DataDir, "logs")).Any(f => File.ReadAllText(f).Contains("Error trying to download log at url")));
+            Thread.Sleep(500);
+            Assert.False(Activity is ExternalActivity);
         }
 
         [Fact]

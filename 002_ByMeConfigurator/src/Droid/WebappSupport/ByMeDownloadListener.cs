@@ -112,8 +112,12 @@ namespace ByMeConfigurator.Droid.WebappSupport
                 var token = (activity as IConnectionController)?.GetConnectionOrDefault((activity as IConnectionController)?.ConnectedDeviceUID)?.CurrentToken ?? string.Empty;
                 var service = GatewayDataService.Instance(ByMeApplication.GetInstance(activity));
 
-                await service.DownloadToFile(url, token,
-                    MainActivity.TempDeviceLogFilename);
+                // A refused download is already logged: no picker for a file that was never written.
+                if (await service.DownloadToFile(url, token,
+                    MainActivity.TempDeviceLogFilename) == null)
+                {
+                    return;
+                }
 
                 Intent intentDownloaded = new Intent(Intent.ActionCreateDocument);
                 intentDownloaded.PutExtra("android.content.extra.SHOW_ADVANCED", true);
