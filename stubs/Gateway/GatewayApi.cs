@@ -91,7 +91,16 @@ namespace Gateway
                 return Json(new JArray(entries.Select(e => new JObject { ["id"] = e, ["status"] = "IMPORTED" })));
             });
             api.MapPost("{model}/services/update/offline", UploadFirmwareAsync);
-            api.MapPost("{model}/services/upgrade/offline", UploadFirmwareAsync);
+            // An MTS installs the package it took on its own, shortly after.
+            api.MapPost("{model}/services/upgrade/offline", async (HttpContext c, string model) =>
+            {
+                var result = await UploadFirmwareAsync(c, model);
+                if (UpdateState == UpdatePending)
+                {
+                    _ = Task.Delay(FirmwareActivationTime).ContinueWith(t => ActivateFirmwareAsync());
+                }
+                return result;
+            });
             api.MapGet("{model}/services/update", () => Locked(() => Json(new JObject { ["state"] = updateState })));
             api.MapPut("{model}/services/update", async (HttpContext c) =>
             {
@@ -336,7 +345,7 @@ namespace Gateway
             }
             return Locked(() =>
             {
-                Log("firmware package " + (version ?? "refused"));
+                Log("firmware package " + (version ?? "refused") + " at " + context.Request.Path);
                 if (string.IsNullOrEmpty(version))
                 {
                     updateState = UpdateError;

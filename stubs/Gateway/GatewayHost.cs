@@ -28,6 +28,8 @@ namespace Gateway
         public const int SessionPort = 9000;
         public const int AttachPort = 9001;
         public const int WebPort = 443;
+        // An MTS takes its firmware and app packages here.
+        public const int MtsUploadPort = 8080;
         private const string Protocol = "ipconnector-protocol";
         private const string ConfDocElement = "SFE_State_ConfDoc";
         private const string ThirdPartySF = "SF_ThirdPartyConfiguration";
@@ -74,7 +76,7 @@ namespace Gateway
             builder.Services.AddSingleton<IHostLifetime, NoLifetime>();
             builder.WebHost.ConfigureKestrel(k =>
             {
-                foreach (var port in new[] { SessionPort, AttachPort, WebPort })
+                foreach (var port in config.Model.StartsWith("MTS") ? new[] { SessionPort, AttachPort, WebPort, MtsUploadPort } : new[] { SessionPort, AttachPort, WebPort })
                 {
                     k.Listen(ip, port, l => l.UseHttps(https));
                 }

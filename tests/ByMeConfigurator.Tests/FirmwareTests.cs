@@ -1,10 +1,13 @@
 using System.Formats.Tar;
 using System.IO;
+using System.IO.Compression;
 using System.Text;
 using Android.App;
 using Android.Widget;
 using ByMeConfigurator.Droid;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
+using Gateway;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ByMeConfigurator.Tests
@@ -15,19 +18,51 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void UpdateIsUploadedAppliedAndTheNewVersionShownAfterReconnect()
         {
-            UploadAndApply();
-            WaitFor(() => Gateways[0].Config.FirmwareVersion == "2.2.0");
+            OpenUpdate();
+            UploadAndApply(Gateways[0], "AG+", "2.2.0");
+            ConfirmAndShowInfo("2.2.0");
+        }
 
-            // The next visit confirms the finished update; its connection brings the new configuration.
-            Tap("update_button");
-            WaitForText(GetString(Resource.String.GW_SERVICES_UPDATE_DONE).ToUpperInvariant());
+        // The VGIP's version has a hex build; its package goes through its own API path (/vgip).
+        [Fact]
+        public void VgipRefusesAnOlderPackageAndAppliesANewerOne()
+        {
+            var office = Gateways[1].Config;
+            office.PlantUid = "plant-0002";
+            office.PlantName = "Ufficio Bianchi";
+            Cloud.Store.Devices.Add(JObject.Parse(office.ConfDoc()));
+            Cloud.Store.Users[0].Associations[office.Duid] = "assoc-pw-03";
+            OpenUpdate("Ufficio");
+            PickArchive(Archive("VGIP", "3.0.00000001"));
+            WaitForText(GetString(Resource.String.UpdateFirmwareInvalidFirmware).ToUpper());
             Tap("saveButton");
-            View<Button>("browseFirmware");
+
+            UploadAndApply(Gateways[1], "VGIP", "3.0.00000003");
+            ConfirmAndShowInfo("3.0.00000003");
+        }
+
+        // An MTS takes the package's .zip on its own port and installs it by itself; the next connection brings the new version.
+        [Fact]
+        public void MtsRefusesAnOlderPackageAndInstallsANewerOneByItself()
+        {
+            OpenMtsMaintenance("update_button");
+            PickArchive(Archive("MTS10", "1.3.0"));
+            WaitForText(GetString(Resource.String.UpdateFirmwareInvalidFirmware).ToUpper());
+            Tap("saveButton");
+
+            PickArchive(Archive("MTS10", "1.5.0"));
+            WaitForText("VERSION: 1.5.0");
+            Tap("confirmButton");
+            WaitForText(GetString(Resource.String.firmware_successdescription_2).ToUpperInvariant());
+            WaitFor(() => Mts.Config.FirmwareVersion == "1.5.0" && Mts.UpdateState == "GW_SERVICES_UPDATE_DONE");
+            Tap("btnCancel");
+            Tap("update_button");
+            WaitFor(() => View<Button>("browseFirmware").Enabled);
             Back();
             Back();
             Back();
             Tap("info_button");
-            WaitForText("\"2.2.0\"");
+            WaitForText("\"1.5.0\"");
         }
 
         [Fact]
@@ -45,7 +80,8 @@ namespace ByMeConfigurator.Tests
         public void FailedUpdateShowsTheErrorState()
         {
             Gateways[0].FailNextFirmwareUpdate = true;
-            UploadAndApply();
+            OpenUpdate();
+            UploadAndApply(Gateways[0], "AG+", "2.2.0");
             WaitFor(() => !Gateways[0].FailNextFirmwareUpdate);
 
             Tap("update_button");
@@ -53,16 +89,15 @@ namespace ByMeConfigurator.Tests
             Assert.Equal("2.1.0", Gateways[0].Config.FirmwareVersion);
         }
 
-        // The package for the AG+ is uploaded, then applied at the next visit of its update screen.
-        void UploadAndApply()
+        // The package is uploaded, then applied at the next visit of the update screen.
+        void UploadAndApply(GatewayHost gateway, string model, string version)
         {
-            OpenUpdate();
-            PickArchive(Archive("AG+", "2.2.0"));
-            WaitForText("VERSION: 2.2.0");
+            PickArchive(Archive(model, version));
+            WaitForText("VERSION: " + version);
             Tap("confirmButton");
             WaitForText(GetString(Resource.String.firmware_successfullytoast_1));
             // The label reads so before the upload's last progress report, which would find the screen gone: Back once the gateway has the package.
-            WaitFor(() => Gateways[0].UpdateState == "GW_SERVICES_UPDATE_PENDING");
+            WaitFor(() => gateway.UpdateState == "GW_SERVICES_UPDATE_PENDING");
             Back();
 
             Tap("update_button");
@@ -72,12 +107,32 @@ namespace ByMeConfigurator.Tests
             WaitFor(() => Activity is MessageActivity);
             WaitForText(GetString(Resource.String.connectionExpired).ToUpperInvariant());
             Tap("saveButton");
+            WaitFor(() => gateway.Config.FirmwareVersion == version || gateway.UpdateState == "GW_SERVICES_UPDATE_ERROR");
         }
 
-        // From the plant list: Casa Rossi's gateways, the AG+'s info, its maintenance, its update screen.
-        void OpenUpdate()
+        // The next visit confirms the finished update; its connection brings the new configuration to the gateway's info.
+        void ConfirmAndShowInfo(string version)
+        {
+            Tap("update_button");
+            WaitForText(GetString(Resource.String.GW_SERVICES_UPDATE_DONE).ToUpperInvariant());
+            Tap("saveButton");
+            View<Button>("browseFirmware");
+            Back();
+            Back();
+            Back();
+            Tap("info_button");
+            WaitForText("\"" + version + "\"");
+        }
+
+        // From the plant list: the gateways of the plant found by the search (else the first plant), the first one's info, its maintenance, its update screen.
+        void OpenUpdate(string plant = null)
         {
             Start();
+            if (plant != null)
+            {
+                Type("searchEditText", plant);
+                WaitFor(() => View<ListView>("android:list").ChildCount == 1);
+            }
             Item("android:list", 0);
             Tap("info_button");
             Tap("maintainanceButton");
@@ -90,15 +145,27 @@ namespace ByMeConfigurator.Tests
             Pick(archive);
         }
 
-        // A firmware package as the gateway takes it: a tar with metadata.json and the image.
+        // A firmware package: a tar with metadata.json and the image, a zip (what an MTS takes) with the same metadata.json.
         string Archive(string model, string version)
         {
             var path = Path.Combine(DataDir, model + "-" + version + ".tar");
             Directory.CreateDirectory(DataDir);
+            var metadata = Encoding.UTF8.GetBytes("{\"model\":\"" + model + "\",\"version\":\"" + version + "\",\"type\":\"firmware\"}");
+            var image = new MemoryStream();
+            using (var zip = new ZipArchive(image, ZipArchiveMode.Create, true))
+            {
+                foreach (var (name, data) in new[] { ("metadata.json", metadata), ("image.bin", new byte[100000]) })
+                {
+                    using (var entry = zip.CreateEntry(name).Open())
+                    {
+                        entry.Write(data);
+                    }
+                }
+            }
             using (var tar = new TarWriter(File.Create(path)))
             {
-                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "metadata.json") { DataStream = new MemoryStream(Encoding.UTF8.GetBytes("{\"model\":\"" + model + "\",\"version\":\"" + version + "\"}")) });
-                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "image.bin") { DataStream = new MemoryStream(new byte[100000]) });
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "metadata.json") { DataStream = new MemoryStream(metadata) });
+                tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "image.zip") { DataStream = new MemoryStream(image.ToArray()) });
             }
             return path;
         }
