@@ -9,6 +9,7 @@
 //   IReadOnlyList<string> Toasts;  Activity Activity;  string GetString(int resId)
 //   CloudHost Cloud (Cloud.Store: users, plants, devices...);  List<GatewayHost> Gateways;  Task StopCloudAsync() / StartCloudAsync();  string DataDir
 //   GatewayHost Mts;  void OpenMtsMaintenance(string button)  the shipped MTS gateway; the app started, that button of its maintenance screen tapped
+//   void AddOfficeToPlant(string plantUid, string plantName)  the VGIP in that plant, on the LAN and in the cloud, associated with the installer
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +27,7 @@ using ByMeConfigurator.Droid.UI.Drawer.Plants;
 using Cloud;
 using Device;
 using Gateway;
+using Newtonsoft.Json.Linq;
 using Xamarin.Auth;
 using Xunit;
 using Xunit.Sdk;
@@ -146,6 +148,15 @@ namespace ByMeConfigurator.Tests
             Tap("info_button");
             Tap("maintainanceButton");
             Tap(button);
+        }
+
+        public void AddOfficeToPlant(string plantUid, string plantName)
+        {
+            var office = Gateways[1].Config;
+            office.PlantUid = plantUid;
+            office.PlantName = plantName;
+            Cloud.Store.Devices.Add(JObject.Parse(office.ConfDoc()));
+            Cloud.Store.Users[0].Associations[office.Duid] = "assoc-pw-03";
         }
 
         public void WaitForPlantList() => WaitFor(() => DeviceHost.Fragments.Any(f => f is PlantListFragment) && (Phone.Find("android:list") as ListView)?.ChildCount > 0);

@@ -198,11 +198,7 @@ namespace ByMeConfigurator.Tests
         // The AG+ and the VGIP in "Casa Rossi" (plant-0001), on the LAN and in the cloud, associated with the installer; then its info page.
         void StartOnCasaRossi()
         {
-            var office = Gateways[1].Config;
-            office.PlantUid = "plant-0001";
-            office.PlantName = "Casa Rossi";
-            Cloud.Store.Devices.Add(JObject.Parse(office.ConfDoc()));
-            Cloud.Store.Users[0].Associations[office.Duid] = "assoc-pw-03";
+            AddOfficeToPlant("plant-0001", "Casa Rossi");
             Start();
             Tap("info_button");
         }

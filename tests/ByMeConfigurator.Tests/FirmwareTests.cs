@@ -7,7 +7,6 @@ using Android.Widget;
 using ByMeConfigurator.Droid;
 using ByMeConfigurator.Droid.UI.Drawer.Other;
 using Gateway;
-using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace ByMeConfigurator.Tests
@@ -27,11 +26,7 @@ namespace ByMeConfigurator.Tests
         [Fact]
         public void VgipRefusesAnOlderPackageAndAppliesANewerOne()
         {
-            var office = Gateways[1].Config;
-            office.PlantUid = "plant-0002";
-            office.PlantName = "Ufficio Bianchi";
-            Cloud.Store.Devices.Add(JObject.Parse(office.ConfDoc()));
-            Cloud.Store.Users[0].Associations[office.Duid] = "assoc-pw-03";
+            AddOfficeToPlant("plant-0002", "Ufficio Bianchi");
             OpenUpdate("Ufficio");
             PickArchive(Archive("VGIP", "3.0.00000001"));
             WaitForText(GetString(Resource.String.UpdateFirmwareInvalidFirmware).ToUpper());
@@ -57,12 +52,7 @@ namespace ByMeConfigurator.Tests
             WaitFor(() => Mts.Config.FirmwareVersion == "1.5.0" && Mts.UpdateState == "GW_SERVICES_UPDATE_DONE");
             Tap("btnCancel");
             Tap("update_button");
-            WaitFor(() => View<Button>("browseFirmware").Enabled);
-            Back();
-            Back();
-            Back();
-            Tap("info_button");
-            WaitForText("\"1.5.0\"");
+            ShowInfoAfterReconnect("1.5.0");
         }
 
         [Fact]
@@ -110,13 +100,19 @@ namespace ByMeConfigurator.Tests
             WaitFor(() => gateway.Config.FirmwareVersion == version || gateway.UpdateState == "GW_SERVICES_UPDATE_ERROR");
         }
 
-        // The next visit confirms the finished update; its connection brings the new configuration to the gateway's info.
+        // The next visit confirms the finished update.
         void ConfirmAndShowInfo(string version)
         {
             Tap("update_button");
             WaitForText(GetString(Resource.String.GW_SERVICES_UPDATE_DONE).ToUpperInvariant());
             Tap("saveButton");
-            View<Button>("browseFirmware");
+            ShowInfoAfterReconnect(version);
+        }
+
+        // Once the update screen's connection has brought the new configuration: back to the gateway list, then the gateway's info.
+        void ShowInfoAfterReconnect(string version)
+        {
+            WaitFor(() => View<Button>("browseFirmware").Enabled);
             Back();
             Back();
             Back();

@@ -267,11 +267,18 @@ namespace ByMeConfigurator.Tests
             var terminated = new TaskCompletionSource<WebserverStatusEventArgs>(TaskCreationOptions.RunContinuationsAsynchronously);
             connection.WebserverTerminated += (sender, e) => terminated.TrySetResult(e);
 
-            connection.OpenConnection();
+            try
+            {
+                connection.OpenConnection();
 
-            Assert.True((await terminated.Task.WaitAsync(Timeout)).IsUnexpected);
-            Assert.Equal(1, refreshes);
-            await cloud.StopAsync();
+                Assert.True((await terminated.Task.WaitAsync(Timeout)).IsUnexpected);
+                Assert.Equal(1, refreshes);
+            }
+            finally
+            {
+                // The next tests' cloud takes the same port.
+                await cloud.StopAsync();
+            }
         }
     }
 }
